@@ -1,0 +1,12 @@
+namespace Siemens.TiaPortal.OpennessContracts.Enums
+{
+    /// <summary>
+    /// Output format requested when exporting objects from the project.
+    /// </summary>
+    public enum GeneralExportFormats
+    {
+        SimaticML,
+        ExternalSource,
+        SimaticSD
+    }
+}

@@ -1,0 +1,13 @@
+namespace Siemens.TiaPortal.OpennessContracts.Enums
+{
+    /// <summary>
+    /// Import behaviour on conflicts and for project languages that are not active.
+    /// </summary>
+    public enum GeneralImportOptions
+    {
+        None,
+        Override,
+        SkipInactiveCultures,
+        ActivateInactiveCultures
+    }
+}

@@ -1,0 +1,12 @@
+namespace Siemens.TiaPortal.OpennessContracts.Enums
+{
+    /// <summary>
+    /// Chooses whether harmonizing aligns folder paths, names, or both.
+    /// </summary>
+    public enum LibraryHarmonizeOptions
+    {
+        HarmonizePathsAndNames,
+        HarmonizePaths,
+        HarmonizeNames
+    }
+}

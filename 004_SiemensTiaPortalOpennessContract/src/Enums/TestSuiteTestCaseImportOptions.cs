@@ -1,0 +1,11 @@
+namespace Siemens.TiaPortal.OpennessContracts.Enums
+{
+  /// <summary>
+  /// Whether a test case import skips invalid objects instead of stopping.
+  /// </summary>
+  public enum TestSuiteTestCaseImportOptions
+  {
+    None,
+    IgnoreInvalidObject,
+  }
+}

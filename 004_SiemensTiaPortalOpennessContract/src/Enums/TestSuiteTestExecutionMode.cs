@@ -1,0 +1,11 @@
+namespace Siemens.TiaPortal.OpennessContracts.Enums
+{
+    /// <summary>
+    /// Explicit values keep the numbering stable if members are reordered or added.
+    /// </summary>
+    public enum TestSuiteTestExecutionMode
+    {
+        SystemManagedPLCSIMInstance = 0,
+        ExternallyManagedPLCSIMInstance = 1
+    }
+}
