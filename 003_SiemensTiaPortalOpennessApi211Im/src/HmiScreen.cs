@@ -122,7 +122,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         public override List<string> _supportedExportFormats => new()
         {
-            nameof(GeneralExportOptions.SimaticML)
+            nameof(GeneralExportFormats.SimaticML)
         };
 
         protected override void InnerExport(string filePath, GeneralExportOptions exportOptions)

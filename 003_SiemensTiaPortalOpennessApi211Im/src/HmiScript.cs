@@ -59,8 +59,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         public override List<string> _supportedExportFormats => new()
         {
-            nameof(GeneralExportOptions.SimaticML),
-            nameof(GeneralExportOptions.SimaticSD)
+            nameof(GeneralExportFormats.SimaticML),
+            nameof(GeneralExportFormats.SimaticSD)
         };
 
         protected override void InnerExport(string filePath, GeneralExportOptions exportOptions)

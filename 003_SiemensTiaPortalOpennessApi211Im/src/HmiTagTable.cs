@@ -67,8 +67,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         public override List<string> _supportedExportFormats => new()
         {
-            nameof(GeneralExportOptions.SimaticML),
-            nameof(GeneralExportOptions.SimaticSD)
+            nameof(GeneralExportFormats.SimaticML),
+            nameof(GeneralExportFormats.SimaticSD)
         };
 
         protected override void InnerExport(string filePath, GeneralExportOptions exportOptions)

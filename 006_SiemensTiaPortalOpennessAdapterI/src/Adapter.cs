@@ -30,12 +30,12 @@ namespace Siemens.TiaPortal.OpennessAdapter.Implementations
          // ApiLevel. Any other portal is left out of AvailablePortals without an error.
          IReadOnlyList<PortalVersion> tiaPortalVersions = GetTiaPortalVersions();
          IReadOnlyList<OpennessVersion> opennessLibraries = GetOpennessLibraries();
-         // Every ApiLevel except Unspecified, mapped to its version. It is used first to filter
+         // Every ApiLevel except None, mapped to its version. It is used first to filter
          // libraries and then to map the chosen library back to its level.
          var apiLevelVersions = new Dictionary<ApiLevel, Version>();
          foreach(ApiLevel apiLevel in Enum.GetValues(typeof(ApiLevel))
                                           .Cast<ApiLevel>()
-                                          .Where(predicate => predicate != ApiLevel.Unspecified))
+                                          .Where(predicate => predicate != ApiLevel.None))
          {
             apiLevelVersions.Add(apiLevel, apiLevel.ToVersion());
          }

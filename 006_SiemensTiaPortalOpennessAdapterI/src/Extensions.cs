@@ -23,25 +23,13 @@ namespace Siemens.TiaPortal.OpennessAdapter.Implementations
       /// </returns>
       public static Type ToType(this ApiLevel apiLevel)
       {
-         // Maps each API level to the Global type of its Openness assembly. Unspecified, and any
+         // Maps each API level to the Global type of its Openness assembly. None, and any
          // level without a case, throws. A new ApiLevel member needs a case here before it can be
          // used.
          switch(apiLevel)
          {
-            case ApiLevel.TiaPortalV151:
-               return typeof(OpennessApi15_1.Implementations.Global);
-            case ApiLevel.TiaPortalV16:
-               return typeof(OpennessApi16.Implementations.Global);
-            case ApiLevel.TiaPortalV17:
-               return typeof(OpennessApi17.Implementations.Global);
-            case ApiLevel.TiaPortalV18:
-               return typeof(OpennessApi18.Implementations.Global);
-            case ApiLevel.TiaPortalV19:
-               return typeof(OpennessApi19.Implementations.Global);
-            case ApiLevel.TiaPortalV20:
-               return typeof(OpennessApi20.Implementations.Global);
-            case ApiLevel.TiaPortalV21:
-               return typeof(OpennessApi21.Implementations.Global);
+            case ApiLevel.V21:
+               return typeof(OpennessApi21_1.Implementations.Global);
             default:
                throw new ArgumentOutOfRangeException(nameof(apiLevel), apiLevel, null);
          }

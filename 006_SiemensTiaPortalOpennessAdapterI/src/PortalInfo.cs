@@ -46,9 +46,9 @@ namespace Siemens.TiaPortal.OpennessAdapter.Implementations
             throw new ArgumentNullException(nameof(softwareName));
          }
 
-         // Unspecified is a defined enum member, so IsDefined alone would accept it. It is
+         // None is a defined enum member, so IsDefined alone would accept it. It is
          // rejected here first.
-         if(usedApiLevel == ApiLevel.Unspecified)
+         if(usedApiLevel == ApiLevel.None)
          {
             throw new ArgumentOutOfRangeException(nameof(usedApiLevel), usedApiLevel, null);
          }

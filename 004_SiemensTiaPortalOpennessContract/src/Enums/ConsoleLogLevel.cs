@@ -5,9 +5,9 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     /// </summary>
     public enum ConsoleLogLevel
     {
-        All,
+        Verbose,
         Info,
-        Warning,
-        Error
+        Minimal,
+        Silent
     }
 }

@@ -4,22 +4,19 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
     public enum BlockNumbersManagementMode
     {
-        FixedRange = 0,
-        FSystemManaged = 1
-    }
-
-    public enum CleanUpMode
-    {
-        PreserveDefaultVersionOfUnusedTypes = 0,
-        DeleteUnusedTypes = 1
+        Manual = 0,
+        Automatic = 1
     }
 
     public enum ConflictMode
     {
-        None = 0,
-        CancelIfStructureConflicts = 1,
-        RetainStructure = 2,
-        UpdateStructure = 3
+        Unknown = 0,
+        Fail = 1,
+        Skip = 2,
+        Override = 3,
+        Generate = 4,
+        Merge = 5,
+        No = 6
     }
 
     public enum CrossReferenceFilter
@@ -27,14 +24,31 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
         AllObjects = 0,
         ObjectsWithReferences = 1,
         ObjectsWithoutReferences = 2,
-        UnusedObjects = 3
+        UnusedObjects = 3,
+        None = 4,
+        ExcludeTags = 5,
+        ExcludeSystemConstants = 6,
+        ForUiDisplayedText = 7,
+        Local = 8,
+        Global = 9,
+        Direct = 10,
+        All = 11,
+        IncomingOnly = 12,
+        OutgoingOnly = 13,
+        InstancesOnly = 14,
+        LibraryDependenciesOnly = 15,
+        SoftwareUnitsOnly = 16,
+        Unfiltered = 17
     }
 
     public enum DeleteMode
     {
-        None = 0,
-        AutomaticallyDelete = 1,
-        DoNotDelete = 2
+        Unknown = 0,
+        Scoped = 1,
+        Global = 2,
+        No = 3,
+        Yes = 4,
+        OnlyUserVersions = 5
     }
 
     public enum DependenciesMode
@@ -47,7 +61,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     {
         PLC = 0,
         HMI = 1,
-        Device = 2
+        Unknown = 2
     }
 
     public enum ExportFormats
@@ -55,13 +69,6 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
         SimaticML = 0,
         ExternalSource = 1,
         SimaticSD = 2
-    }
-
-    public enum ExportOptions
-    {
-        WithDefaults = 0,
-        None = 1,
-        WithReadOnly = 2
     }
 
     public enum HarmonizeOptions
@@ -74,14 +81,19 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     public enum HmiType
     {
         Comfort = 0,
-        Unified = 1
+        Unified = 1,
+        Default = Comfort,
+        HmiClassic = Comfort,
+        ClassicHmi = Comfort,
+        HmiUnified = Unified,
+        UnifiedHmi = Unified
     }
 
     public enum LibraryExportOptions
     {
         None = 0,
-        WithLibraryVersionInfoFile = 1,
-        OnlyLibraryVersionInfoFile = 2
+        Force = 1,
+        IgnoreUnitSpecificDependencies = 2
     }
 
     public enum LibraryTypeOrFolder
@@ -98,14 +110,14 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
 
     public enum OpcuaServerInterfaces
     {
-        StandardSIMATIC = 0,
-        UserDefined = 1
+        OpcuaServerSource = 0,
+        OpcuaServerObject = 1
     }
 
     public enum PortalMode
     {
-        WithGraphicalUserInterface = 0,
-        WithoutGraphicalUserInterface = 1,
+        WithUserInterface = 0,
+        WithoutUserInterface = 1,
         AnyUserInterface = 2
     }
 
@@ -117,7 +129,12 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     {
         Success = 0,
         Warning = 10,
-        Error = 20
+        Error = 20,
+        InvalidArgument = 30,
+        Warnings = Warning,
+        LibraryTextImportSuccess = Success,
+        LibraryTextImportWarning = Warning,
+        LibraryTextImportFail = Error
     }
 
     public enum TestExecutionMode
@@ -131,7 +148,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
         /// <summary>
         /// Global or project specific user
         /// </summary>
-        Project = 0,
+        Local = 0,
 
         /// <summary>
         /// Global only user
@@ -141,17 +158,20 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
 
     public enum UnitRelationType
     {
-        SoftwareUnit = 0,
-        NonUnitDB = 1,
-        TODB = 2
+        Uses = 0,
+        UsedBy = 1,
+        Isolated = 2
     }
 
     public enum UpdateMode
     {
-        None = 0,
-        ForceSetAnyUpdatedVersionAsDefault = 1,
-        NoDefaultVersionChange = 2,
-        SetOnlyHigherUpdatedVersionAsDefault = 3
+        Unknown = 0,
+        Copy = 1,
+        Update = 2,
+        CopyAndUpdate = 3,
+        Force = 4,
+        ForceOnlyLibraryLinks = 5,
+        No = 6
     }
 
     public static class ExtensionMethods

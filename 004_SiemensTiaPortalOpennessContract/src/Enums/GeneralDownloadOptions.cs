@@ -7,8 +7,8 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     {
         Hardware,
         Software,
-        HardwareAndSoftware,
-        SoftwareOnlyChanges,
-        HardwareAndSoftwareOnlyChanges
+        All,
+        force,
+        SettingsOnly
     }
 }

@@ -7,6 +7,9 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     {
         SimaticML,
         ExternalSource,
-        SimaticSD
+        SimaticSD,
+        UserXML = SimaticML,
+        SCL = ExternalSource,
+        SourceAndXML = SimaticSD
     }
 }

@@ -5,9 +5,9 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     /// </summary>
     public enum GeneralImportOptions
     {
-        None,
+        Ignore,
         Override,
-        SkipInactiveCultures,
-        ActivateInactiveCultures
+        Append,
+        SkipExisting
     }
 }

@@ -5,7 +5,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
   /// </summary>
   public enum LibraryCleanUpMode
   {
-    PreserveDefaultVersionOfUnusedTypes,
-    DeleteUnusedTypes,
+    OnlyEmptyDirectories,
+    Recursive,
   }
 }

@@ -5,7 +5,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
   /// </summary>
   public enum LibraryDependenciesMode
   {
-    DoNotAutomaticallyCreateOrReleaseDependencies,
-    AutomaticallyCreateOrReleaseDependenciesIfRequired,
+    Global,
+    Local,
   }
 }

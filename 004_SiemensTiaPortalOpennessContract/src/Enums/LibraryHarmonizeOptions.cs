@@ -5,8 +5,11 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     /// </summary>
     public enum LibraryHarmonizeOptions
     {
-        HarmonizePathsAndNames,
-        HarmonizePaths,
-        HarmonizeNames
+        ExactlyAsLibrary,
+        ImproveOnly,
+        AddOnly,
+        AddNewOutdated,
+        OutdatedVersion,
+        OutdatedNotVersioned
     }
 }

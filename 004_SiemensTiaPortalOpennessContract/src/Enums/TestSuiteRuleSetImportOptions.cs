@@ -5,10 +5,10 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     /// </summary>
     public enum TestSuiteRuleSetImportOptions
     {
-        None,
-        IgnorePropertyErrors,
-        IgnoreMissingAttributes,
-        SkipInvalidObjects,
-        IgnoreErrorsAndAttributes
+        AllPreconfiguredRules,
+        ConfiguredCustomRules,
+        PreconfiguredRuleSets,
+        RuleSetAndConfiguredRules,
+        WholeThingAsProvided
     }
 }

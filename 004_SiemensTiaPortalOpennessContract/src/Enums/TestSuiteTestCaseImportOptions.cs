@@ -5,7 +5,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
   /// </summary>
   public enum TestSuiteTestCaseImportOptions
   {
-    None,
-    IgnoreInvalidObject,
+    All,
+    OnltyTestcases,
   }
 }

@@ -5,7 +5,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
     /// </summary>
     public enum TestSuiteTestExecutionMode
     {
-        SystemManagedPLCSIMInstance = 0,
-        ExternallyManagedPLCSIMInstance = 1
+        Simulation = 0,
+        OnPlc = 1
     }
 }

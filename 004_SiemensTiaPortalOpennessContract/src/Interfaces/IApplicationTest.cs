@@ -29,6 +29,6 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         /// <param name="plcName"> The name of the SIMATIC PLC. </param>
         /// <param name="instanceName"> The name of the PLCSIM instance. </param>
         /// <param name="executionMode"> The test execution mode. </param>
-        void SetScope(string plcName, string instanceName, TestExecutionMode executionMode);
+        void SetScope(string plcName, string instanceName, TestSuiteTestExecutionMode executionMode);
     }
 }

@@ -101,7 +101,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         /// Aligns project paths, names or both with the library; when typeGuids is omitted no
         /// specific types are named.
         /// </summary>
-        void HarmonizeProject(HarmonizeOptions harmonizeOptions, [Optional] List<string> typeGuids);
+        void HarmonizeProject(LibraryHarmonizeOptions harmonizeOptions, [Optional] List<string> typeGuids);
 
         /// <summary>
         ///     Saves this instance.

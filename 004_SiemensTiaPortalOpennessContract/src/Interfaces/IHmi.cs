@@ -1,3 +1,4 @@
+using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces.Base;
 using System.Collections.Generic;
 
@@ -18,9 +19,9 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
 
         void OpenDeviceEditor();
 
-        bool CompileSoftware();
+        IExecutionResult CompileSoftware();
 
-        bool CompileHardware();
+        IExecutionResult CompileHardware();
 
         void UpgradeHardware(bool fullUpgrade);
 
@@ -69,31 +70,31 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
 
         IReadOnlyList<IHmiGraphicList> GetGraphicLists();
 
-        void ImportHmiTags(string importRootDirectory, string targetFolderPath);
+        void ImportHmiTags(string importRootDirectory, string targetFolderPath, GeneralImportOptions importOptions);
 
-        void ImportHmiConnections(string importRootDirectory);
+        void ImportHmiConnections(string importRootDirectory, GeneralImportOptions importOptions);
 
-        void ImportHmiCycles(string importRootDirectory);
+        void ImportHmiCycles(string importRootDirectory, GeneralImportOptions importOptions);
 
-        void ImportHmiScripts(string importRootDirectory, string targetFolderPath);
+        void ImportHmiScripts(string importRootDirectory, string targetFolderPath, GeneralImportOptions importOptions);
 
-        void ImportHmiTextLists(string importRootDirectory);
+        void ImportHmiTextLists(string importRootDirectory, GeneralImportOptions importOptions);
 
-        void ImportHmiGraphicLists(string importRootDirectory);
+        void ImportHmiGraphicLists(string importRootDirectory, GeneralImportOptions importOptions);
 
-        void ImportHmiScreens(string importRootDirectory, string targetFolderPath);
+        void ImportHmiScreens(string importRootDirectory, string targetFolderPath, GeneralImportOptions importOptions);
 
-        void ImportHmiPopupScreens(string importRootDirectory, string targetFolderPath);
+        void ImportHmiPopupScreens(string importRootDirectory, string targetFolderPath, GeneralImportOptions importOptions);
 
-        void ImportHmiTemplateScreens(string importRootDirectory, string targetFolderPath);
+        void ImportHmiTemplateScreens(string importRootDirectory, string targetFolderPath, GeneralImportOptions importOptions);
 
         /// <summary>
         /// Slide-in screens take no target folder, unlike the other screen imports.
         /// </summary>
-        void ImportHmiSlideInScreens(string importRootDirectory);
+        void ImportHmiSlideInScreens(string importRootDirectory, GeneralImportOptions importOptions);
 
-        void ImportGlobalElements(string file);
+        void ImportGlobalElements(string file, GeneralImportOptions importOptions);
 
-        void ImportScreenOverview(string file);
+        void ImportScreenOverview(string file, GeneralImportOptions importOptions);
         }
     }

@@ -42,7 +42,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
             );
 
         /// <summary>
-        /// The format is a string here, whereas IPlcDataBase.Export takes the ExportFormats enum.
+        /// The format is a string here, whereas IPlcDataBase.Export takes the GeneralExportFormats enum.
         /// keepFolderStructure defaults to false.
         /// </summary>
         void Export(
@@ -64,7 +64,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         /// The version string is passed separately from the Version-typed GetVersionNumber.
         /// </summary>
         void Release(
-            DependenciesMode mode,
+            LibraryDependenciesMode mode,
             string version,
             string author,
             string comment

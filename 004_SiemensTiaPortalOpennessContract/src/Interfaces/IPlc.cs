@@ -1,3 +1,4 @@
+using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces.Base;
 using System.Collections.Generic;
 
@@ -34,7 +35,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         /// <summary>
         /// Takes the same interface triple as GoOnline.
         /// </summary>
-        string Download(
+        IExecutionResult Download(
             string pcInterfaceType,
             string pcInterfaceName,
             string targetInterface
@@ -50,15 +51,15 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
             );
 
         /// <summary>
-        /// Returns a bool, unlike Download and GoOnline, which return strings.
+        /// Returns a bool, unlike GoOnline, which returns a string.
         /// </summary>
         bool CompareToOnline();
 
         bool UpdateModuleDescription();
 
-        bool CompileHardware();
+        IExecutionResult CompileHardware();
 
-        bool CompileSoftware();
+        IExecutionResult CompileSoftware();
 
 
         /// <summary>
@@ -113,27 +114,32 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         /// </summary>
         void ImportBlocks(
             string importRootDirectory,
-            string targetFolderPath
+            string targetFolderPath,
+            GeneralImportOptions importOptions
             );
 
         void ImportPlcTags(
             string importRootDirectory,
-            string targetFolderPath
+            string targetFolderPath,
+            GeneralImportOptions importOptions
             );
 
         void ImportDataTypes(
             string importRootDirectory,
-            string targetFolderPath
+            string targetFolderPath,
+            GeneralImportOptions importOptions
             );
 
         void ImportTechnologyObjects(
             string importRootDirectory, 
-            string targetFolderPath
+            string targetFolderPath,
+            GeneralImportOptions importOptions
             );
 
         void ImportWatchTables(
             string importRootDirectory,
-            string targetFolderPath
+            string targetFolderPath,
+            GeneralImportOptions importOptions
             );
 
 

@@ -14,7 +14,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         /// </summary>
         bool IsConsistent();
 
-        void Compile();
+        IExecutionResult Compile();
 
         void ExportCrossReferences(
             string targetDirectoryPath,

@@ -9,7 +9,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
     public interface IProjectLibrary
     {
         void CleanUp(
-            CleanUpMode mode,
+            LibraryCleanUpMode mode,
             string folderPath
             );
 
@@ -30,9 +30,9 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
         void UpdateLibrary(
             List<string> typeGuids = null,
             string libraryName = "MyLibrary",
-            UpdateMode updateMode = UpdateMode.ReplaceWithNewestVersion,
-            DeleteMode deleteMode = DeleteMode.ErrorIfInUse,
-            ConflictMode conflictMode = ConflictMode.AbortUpdate
+            UpdateMode updateMode = UpdateMode.Update,
+            DeleteMode deleteMode = DeleteMode.Scoped,
+            ConflictMode conflictMode = ConflictMode.Fail
             );
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
             );
 
         void HarmonizeProject(
-            HarmonizeOptions harmonizeOptions,
+            LibraryHarmonizeOptions harmonizeOptions,
             List<string> typeGuids = null
             );
 

@@ -13,7 +13,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
     {
         string GetName();
 
-        void Compile();
+        IExecutionResult Compile();
 
 
         IReadOnlyList<IPlcTagTable> GetPlcTagTables();
@@ -45,15 +45,18 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
 
 
         void ImportBlocks(
-            string importRootDirectory
+            string importRootDirectory,
+            GeneralImportOptions importOptions
             );
 
         void ImportPlcTags(
-            string importRootDirectory
+            string importRootDirectory,
+            GeneralImportOptions importOptions
             );
 
         void ImportDataTypes(
-            string importRootDirectory
+            string importRootDirectory,
+            GeneralImportOptions importOptions
             );
 
 

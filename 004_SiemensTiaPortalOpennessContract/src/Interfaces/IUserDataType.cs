@@ -11,7 +11,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
     {
         bool IsConsistent();
 
-        void Compile();
+        IExecutionResult Compile();
 
         void ExportCrossReferences(
             string targetDirectoryPath,

@@ -7,7 +7,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces.Base
     /// </summary>
     public interface IBaseScripting : IGetProperties
     {
-        string GetProperty(
+        object GetProperty(
             string name
             );
 

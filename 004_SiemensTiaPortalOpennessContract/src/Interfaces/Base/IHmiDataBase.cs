@@ -11,8 +11,8 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces.Base
     {
         void Export(
             string targetDirectoryPath,
-            ExportFormats exportFormat,
-            ExportOptions exportOptions,
+            GeneralExportFormats exportFormat,
+            GeneralExportOptions exportOptions,
             bool keepFolderStructure
             );
 

@@ -16,8 +16,8 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces.Base
         /// </summary>
         void Export(
             string targetDirectoryPath,
-            ExportFormats exportFormat,
-            ExportOptions exportOptions,
+            GeneralExportFormats exportFormat,
+            GeneralExportOptions exportOptions,
             bool keepFolderStructure
             );
 

@@ -11,8 +11,8 @@ namespace Siemens.TiaPortal.OpennessContracts.Models.Serialization
     public class AssignmentOfBlockNumbers
     {
         /// <summary>
-        /// FixedRange means the From and To pairs below bound the numbers handed out;
-        /// FSystemManaged leaves numbering to the safety system.
+        /// Manual means the From and To pairs below bound the numbers handed out;
+        /// Automatic leaves numbering to the safety system.
         /// </summary>
         [DataMember(Order = 1)]
         public BlockNumbersManagementMode ManagementMode;

@@ -1,0 +1,128 @@
+// Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
+// Writes a tree of stand-in objects as plain XML and reads it back: the project file, the library
+// file and the export files of the stand-in all use it.
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Siemens.Engineering
+{
+    internal static class ModelFile
+    {
+        internal static XElement Write(EngineeringObject item)
+        {
+            var element = new XElement("Object", new XAttribute("Type", item.GetType().FullName));
+            foreach (var attribute in item.Attributes)
+            {
+                var text = ToText(attribute.Value);
+                if (text != null)
+                {
+                    element.Add(new XElement("Attribute", new XAttribute("Name", attribute.Key),
+                        new XAttribute("Type", attribute.Value.GetType().FullName), text));
+                }
+            }
+            foreach (var child in item.Children)
+            {
+                element.Add(new XElement("Child", new XAttribute("Key", child.Key), Write(child.Value)));
+            }
+            foreach (var composition in item.Compositions)
+            {
+                element.Add(new XElement("Composition", new XAttribute("Key", composition.Key),
+                    new XAttribute("Type", composition.Value.GetType().FullName),
+                    composition.Value.Items.Select(Write)));
+            }
+            return element;
+        }
+
+        internal static EngineeringObject Read(XElement element, IEngineeringObject parent)
+        {
+            var item = (EngineeringObject)Activator.CreateInstance(FindType((string)element.Attribute("Type")), true);
+            item.Parent = parent;
+            Fill(item, element);
+            return item;
+        }
+
+        /// <summary>Replaces the attributes, children and compositions of the object by those of the element.</summary>
+        internal static void Fill(EngineeringObject item, XElement element)
+        {
+            foreach (var attribute in element.Elements("Attribute"))
+            {
+                item.Attributes[(string)attribute.Attribute("Name")] = FromText(FindType((string)attribute.Attribute("Type")), attribute.Value);
+            }
+            foreach (var child in element.Elements("Child"))
+            {
+                item.Children[(string)child.Attribute("Key")] = Read(child.Element("Object"), item);
+            }
+            foreach (var compositionElement in element.Elements("Composition"))
+            {
+                var composition = (CompositionBase)Activator.CreateInstance(FindType((string)compositionElement.Attribute("Type")), true);
+                composition.Owner = item;
+                item.Compositions[(string)compositionElement.Attribute("Key")] = composition;
+                foreach (var itemElement in compositionElement.Elements("Object"))
+                {
+                    composition.AddItem(Read(itemElement, item));
+                }
+            }
+        }
+
+        /// <summary>A copy of the object under a new parent.</summary>
+        internal static T Copy<T>(T item, IEngineeringObject parent) where T : EngineeringObject
+        {
+            return (T)Read(Write(item), parent);
+        }
+
+        private static Type FindType(string name)
+        {
+            return typeof(ModelFile).Assembly.GetType(name) ?? Type.GetType(name, true);
+        }
+
+        private static string ToText(object value)
+        {
+            switch (value)
+            {
+                case null:
+                    return null;
+                case string text:
+                    return text;
+                case DateTime time:
+                    return time.ToString("o", CultureInfo.InvariantCulture);
+                case byte[] bytes:
+                    return Convert.ToBase64String(bytes);
+                case Enum _:
+                case Guid _:
+                case Version _:
+                    return value.ToString();
+                case IConvertible convertible:
+                    return convertible.ToString(CultureInfo.InvariantCulture);
+                default:
+                    return null;
+            }
+        }
+
+        private static object FromText(Type type, string text)
+        {
+            if (type == typeof(DateTime))
+            {
+                return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
+            if (type == typeof(byte[]))
+            {
+                return Convert.FromBase64String(text);
+            }
+            if (type.IsEnum)
+            {
+                return Enum.Parse(type, text);
+            }
+            if (type == typeof(Guid))
+            {
+                return Guid.Parse(text);
+            }
+            if (type == typeof(Version))
+            {
+                return Version.Parse(text);
+            }
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+    }
+}
