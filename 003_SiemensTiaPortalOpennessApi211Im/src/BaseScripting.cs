@@ -391,7 +391,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 // method returns null.
                 if (Instance is DeviceItem deviceItem)
                 {
-                    var device = BasicHelper.GetParentObjectByType<Device>(Instance);
+                    var device = BasicHelper.GetParentObjectByType<Siemens.Engineering.HW.Device>(Instance);
 
                     if (device != null)
                     {

@@ -5,14 +5,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
     using Siemens.Engineering;
     using Siemens.Engineering.Compiler;
     using Siemens.Engineering.HW;
-    using Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources;
     using Siemens.TiaPortal.OpennessContracts;
     using Siemens.TiaPortal.OpennessContracts.Interfaces;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
-    using ValidatorType = Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources.ValidatorType;
     #endregion
 
     /// <summary>

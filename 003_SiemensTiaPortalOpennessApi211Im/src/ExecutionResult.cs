@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Siemens.TiaPortal.OpennessApi16.Implementations
+namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 {
     /// <summary>
     /// Universal implementation of the IExecutionResult interface
@@ -169,7 +169,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                             break;
                         default:
                             // Information and any state not listed above map to Info.
-                            state = Siemens.TiaPortal.OpennessContracts.Enums.ExecutionResultMessageState.Info;
+                            state = Siemens.TiaPortal.OpennessContracts.Enums.ExecutionResultMessageState.Information;
                             break;
                     }
                     // Keys are the message texts, so identical texts collapse into one entry and
@@ -200,7 +200,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                             break;
                         default:
                             // Information and any state not listed above map to Info.
-                            state = Siemens.TiaPortal.OpennessContracts.Enums.ExecutionResultMessageState.Info;
+                            state = Siemens.TiaPortal.OpennessContracts.Enums.ExecutionResultMessageState.Information;
                             break;
                     }
                     messagesWithState[message.Key] = state;
@@ -305,7 +305,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 switch (_downloadResult.State)
                 {
                     case Siemens.Engineering.Download.DownloadResultState.Warning:
-                        return Siemens.TiaPortal.OpennessContracts.Enums.ReturnCode.SuccessWithWarning;
+                        return Siemens.TiaPortal.OpennessContracts.Enums.ReturnCode.Warning;
                     case Siemens.Engineering.Download.DownloadResultState.Error:
                         return Siemens.TiaPortal.OpennessContracts.Enums.ReturnCode.Error;
                     default:
@@ -319,7 +319,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 switch (_compilerResult.State)
                 {
                     case Siemens.Engineering.Compiler.CompilerResultState.Warning:
-                        return Siemens.TiaPortal.OpennessContracts.Enums.ReturnCode.SuccessWithWarning;
+                        return Siemens.TiaPortal.OpennessContracts.Enums.ReturnCode.Warning;
                     case Siemens.Engineering.Compiler.CompilerResultState.Error:
                         return Siemens.TiaPortal.OpennessContracts.Enums.ReturnCode.Error;
                     default:

@@ -13,6 +13,8 @@ using Siemens.TiaPortal.OpennessContracts.Models.UMAC;
 
 namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 {
+    using TiaPortal = Siemens.Engineering.TiaPortal;
+
     // ReSharper disable once UnusedMember.Global
     public sealed class Global : MarshalByRefObject, IGlobal
     {
@@ -390,7 +392,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                                     throw new NotSupportedException("An unsaved project is still open.");
                                 }
 
-                                ((Project)project).Close();
+                                ((Siemens.Engineering.Project)project).Close();
                             }
                             _log.Debug($"Open project with upgrade {projectFile}");
                             if (projectFile.Extension.StartsWith(".ap", StringComparison.OrdinalIgnoreCase))

@@ -14,7 +14,6 @@ using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Siemens.TiaPortal.OpennessContracts.Interfaces.Base;
-using Siemens.TiaPortal.OpennessContracts.LibraryTexts;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -25,8 +24,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Permissions;
-using Siemens.TiaPortal.OpennessContracts.Interfaces.Base.Loggable;
-using Siemens.TiaPortal.OpennessContracts.Logger;
 using Siemens.Engineering.Compiler.Messages;
 
 #endregion
@@ -53,7 +50,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         #region Fields
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]private List<IUpdateProjectScope> _updateProjectScopes;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]private List<Device> _devices;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]private List<Siemens.Engineering.HW.Device> _devices;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]private DeviceItem _deviceItem;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]private PlcSoftware _plc;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]private List<ICompilable> _plcCompilerServices;
@@ -131,6 +128,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         [SecurityCritical]
         public override object InitializeLifetimeService() => null;
+
+        /// <summary>
+        /// Deleting a global library through this wrapper is not supported.
+        /// </summary>
+        protected override void InnerDelete()
+        {
+            throw new NotSupportedException();
+        }
 
         public string GetName()
         {
@@ -558,7 +563,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             var project = GetProjectOrLocalSession(_portal);
             _updateProjectScopes = project switch
             {
-                Project castedEngineeringObject => EnumeratePlcSoftware(castedEngineeringObject).Cast<IUpdateProjectScope>().ToList(),
+                Siemens.Engineering.Project castedEngineeringObject => EnumeratePlcSoftware(castedEngineeringObject).Cast<IUpdateProjectScope>().ToList(),
                 _ => new List<IUpdateProjectScope>(),
             };
         }
@@ -576,7 +581,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             return null;
         }
 
-        private static IEnumerable<PlcSoftware> EnumeratePlcSoftware(Project project)
+        private static IEnumerable<PlcSoftware> EnumeratePlcSoftware(Siemens.Engineering.Project project)
         {
             if (project == null) yield break;
             foreach (var plcSoftware in EnumeratePlcSoftwareInDevices(project.Devices))
@@ -606,7 +611,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         private static IEnumerable<PlcSoftware> EnumeratePlcSoftwareInDevices(DeviceComposition devices)
         {
-            foreach (Device device in devices)
+            foreach (Siemens.Engineering.HW.Device device in devices)
             {
                 foreach (DeviceItem deviceItem in device.DeviceItems)
                 {
@@ -648,7 +653,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal List<ICompilable> GetCompilerServices()
         {
-            _devices = new List<Device>();
+            _devices = new List<Siemens.Engineering.HW.Device>();
             // Add all devices of the projet
             _devices.AddRange(_portal.LocalSessions[0].Project.Devices);
 

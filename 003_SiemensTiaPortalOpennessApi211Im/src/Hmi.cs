@@ -26,7 +26,6 @@ using Siemens.Engineering.HmiUnified.UI.ScreenGroup;
 using Siemens.Engineering.HmiUnified.UI.Screens;
 using Siemens.Engineering.HW;
 using Siemens.Engineering.HW.Features;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations.@base;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -81,6 +80,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             // A null lease keeps a remoting proxy to this object alive for as long as its
             // application domain lives.
             return null;
+        }
+
+        /// <summary>
+        /// Deleting an HMI through this wrapper is not supported.
+        /// </summary>
+        protected override void InnerDelete()
+        {
+            throw new NotSupportedException();
         }
 
         /// <inheritdoc />
@@ -147,12 +154,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     // Parents are climbed until the owning Device is reached. Each step assumes
                     // the current object is an IEngineeringInstance.
                     IEngineeringObject obj = _hmi;
-                    while (!(obj is Device))
+                    while (!(obj is Siemens.Engineering.HW.Device))
                     {
                         obj = ((IEngineeringInstance)obj).Parent;
                     }
 
-                    (obj as Device)?.ShowInEditor();
+                    (obj as Siemens.Engineering.HW.Device)?.ShowInEditor();
                 }
                 _log.Debug("Device editor opened successfully");
             }
@@ -193,7 +200,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 }
                 else
                 {
-                    compileService = ((HardwareObject)BasicHelper.GetParentObjectByType<Device>(_hmi)).GetService<ICompilable>();
+                    compileService = ((HardwareObject)BasicHelper.GetParentObjectByType<Siemens.Engineering.HW.Device>(_hmi)).GetService<ICompilable>();
                 }
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
@@ -258,13 +265,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             try
             {
                 IEngineeringObject hmiDevice = _hmi;
-                while (!(hmiDevice is Device))
+                while (!(hmiDevice is Siemens.Engineering.HW.Device))
                 {
                     hmiDevice = ((IEngineeringInstance)hmiDevice).Parent;
                 }
 
                 // Only the direct device items of the Device are checked, not nested items.
-                foreach (var item in (hmiDevice as Device).DeviceItems)
+                foreach (var item in (hmiDevice as Siemens.Engineering.HW.Device).DeviceItems)
                 {
                     if (item.HasValidOrderNumber())
                     {

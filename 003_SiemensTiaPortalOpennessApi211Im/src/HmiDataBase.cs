@@ -6,7 +6,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
     using Siemens.TiaPortal.OpennessContracts.Enums;
     using Siemens.TiaPortal.OpennessContracts.Interfaces;
     using Siemens.TiaPortal.OpennessContracts.Interfaces.Base;
-    using ValidatorType = Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources.ValidatorType;
     #endregion
 
     /// <summary>

@@ -9,7 +9,6 @@ using Siemens.Engineering.HmiUnified;
 using Siemens.Engineering.HmiUnified.UI.Base;
 using Siemens.Engineering.HmiUnified.UI.ScreenGroup;
 using Siemens.Engineering.HmiUnified.UI.Screens;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations.Base;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using UnifiedHmiScreen = Siemens.Engineering.HmiUnified.UI.Screens.HmiScreen;

@@ -8,7 +8,6 @@ using Siemens.Engineering.Hmi.RuntimeScripting;
 using Siemens.Engineering.Hmi.Screen;
 using Siemens.Engineering.HmiUnified;
 using Siemens.Engineering.HmiUnified.Scripts;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations.Base;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 

@@ -9,7 +9,6 @@ using Siemens.Engineering.Hmi.Communication;
 using Siemens.Engineering.Hmi.Tag;
 using Siemens.Engineering.HmiUnified;
 using Siemens.Engineering.HmiUnified.HmiTags;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations.Base;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using UnifiedHmiTag = Siemens.Engineering.HmiUnified.HmiTags.HmiTag;

@@ -7,7 +7,6 @@ using Siemens.Engineering.Hmi;
 using Siemens.Engineering.Hmi.TextGraphicList;
 using Siemens.Engineering.HmiUnified;
 using Siemens.Engineering.HmiUnified.TextGraphicList;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations.Base;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using UnifiedHmiTextList = Siemens.Engineering.HmiUnified.TextGraphicList.HmiTextList;

@@ -4,8 +4,6 @@ using Siemens.Engineering.HW;
 using Siemens.Engineering.HW.HardwareCatalog;
 using Siemens.Engineering.Safety;
 using Siemens.Engineering.SW.WatchAndForceTables;
-using Siemens.TiaPortal.OpennessApi21_1.Extensions;
-using Siemens.TiaPortal.OpennessContracts.Interfaces.HardwareConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -164,7 +162,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         private bool CheckSafetyAdministration(DeviceItem deviceItemToUpgrade)
         {
-            var safetyAdmin = deviceItemToUpgrade.GetService<SafetyAdministration>();
+            var safetyAdmin = deviceItemToUpgrade.GetService<Siemens.Engineering.Safety.SafetyAdministration>();
             if (safetyAdmin != null && safetyAdmin.IsSafetyOfflineProgramPasswordSet == true)
             {
                 return true;

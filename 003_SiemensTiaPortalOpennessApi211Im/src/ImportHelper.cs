@@ -606,7 +606,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     log.Debug($"Importing HMI unified tag table: {filename}");
                     // The table name comes from the file name. An existing table of that name is
                     // reused rather than duplicated.
-                    HmiTagTable hmiTagTable = rootHmiSoftware.TagTables.Find(filename);
+                    Siemens.Engineering.HmiUnified.HmiTags.HmiTagTable hmiTagTable = rootHmiSoftware.TagTables.Find(filename);
 
                     // if non existing then create it
                     if (hmiTagTable == null)
@@ -651,7 +651,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     log.Debug($"Importing HMI unified tag table: {filename}");
                     // Same lookup as at root level, but inside the given group's tag table
                     // collection.
-                    HmiTagTable hmiTagTable = hmiTagTableGroup.TagTables.Find(filename);
+                    Siemens.Engineering.HmiUnified.HmiTags.HmiTagTable hmiTagTable = hmiTagTableGroup.TagTables.Find(filename);
 
                     // if non existing then create it
                     if (hmiTagTable == null)
@@ -1572,7 +1572,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             // and created there if absent, so the returned table is never null for a non-empty
             // list.
             string tableName = folders[folders.Count - 1];
-            PlcTagTable tagTable = plcTagTableGroupComposition.TagTables.Find(tableName);
+            Siemens.Engineering.SW.Tags.PlcTagTable tagTable = plcTagTableGroupComposition.TagTables.Find(tableName);
             if (tagTable == null)
             {
                 tagTable = plcTagTableGroupComposition.TagTables.Create(tableName);

@@ -193,7 +193,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         }
                         parent = ((IEngineeringInstance)parent).Parent;
                     }
-                    else if (parent is ProjectLibrary)
+                    else if (parent is Siemens.Engineering.Library.ProjectLibrary)
                     {
                         pathSegments.Insert(0, "ProjectLibrary");
                         parent = ((IEngineeringInstance)parent).Parent;
@@ -252,7 +252,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
             try
             {
-                Project project = BasicHelper.GetParentProject(_libraryType);
+                Siemens.Engineering.Project project = BasicHelper.GetParentProject(_libraryType);
                 System.Globalization.CultureInfo editLanguage = project.LanguageSettings.EditingLanguage.Culture;
                 // Only the text in the project's current editing language is returned. The comment
                 // is not replaced by another language's text, and null is returned when none

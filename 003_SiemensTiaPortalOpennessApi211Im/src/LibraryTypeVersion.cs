@@ -271,7 +271,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 (string.IsNullOrEmpty(folderPath) ? "" : $", folder '{folderPath}'") + "...");
             try
             {
-                Project engineeringObjectProject = BasicHelper.GetParentProject(_libraryTypeVersion);
+                Siemens.Engineering.Project engineeringObjectProject = BasicHelper.GetParentProject(_libraryTypeVersion);
                 SoftwareContainer softwareContainer = BasicHelper.GetSoftwareContainerByDeviceName(deviceName, engineeringObjectProject);
                 // This is computed before the container check. An empty path gives zero parts and
                 // selects the root group.
@@ -1043,7 +1043,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             Guid projectUniqueId = GetProjectUniqueId(project);
 
             // Get the hash code of the associated TIA Portal instance
-            Siemens.Engineering.TiaPortal tiaPortal = (project as Project)?.Parent as Siemens.Engineering.TiaPortal
+            Siemens.Engineering.TiaPortal tiaPortal = (project as Siemens.Engineering.Project)?.Parent as Siemens.Engineering.TiaPortal
                 ?? (project as Siemens.Engineering.Multiuser.MultiuserProject)?.Parent.Parent as Siemens.Engineering.TiaPortal;
 
             // Any other ProjectBase subtype, or an unexpected parent chain, ends here.

@@ -18,7 +18,6 @@ using Siemens.Engineering.SW.Types;
 using Siemens.Engineering.SW.Units;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
-using Siemens.TiaPortal.OpennessContracts.Properties;
 using log4net;
 using ProjectBase = Siemens.Engineering.ProjectBase;
 
@@ -439,7 +438,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         PlcUnitBase softwareUnit = BasicHelper.GetSoftwareUnitByName(softwareUnitName, softwareContainer.Software as PlcSoftware);
                         if (softwareUnit != null)
                         {
-                            PlcTagTable tagTable = ImportHelper.CreateOrGetTagTable(softwareUnit.TagTableGroup, folderNamePathCollection.ToList());
+                            Siemens.Engineering.SW.Tags.PlcTagTable tagTable = ImportHelper.CreateOrGetTagTable(softwareUnit.TagTableGroup, folderNamePathCollection.ToList());
 
                             tagTable.Tags.CreateFrom(_masterCopy);
                             _log.Info($"PLC tag '{masterCopyName}' instantiated in unit '{softwareUnitName}', tag table '{tagTable.Name}' on device '{deviceName}'");
@@ -453,7 +452,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                     else
                     {
-                        PlcTagTable tagTable = ImportHelper.CreateOrGetTagTable((softwareContainer.Software as PlcSoftware).TagTableGroup, folderNamePathCollection.ToList());
+                        Siemens.Engineering.SW.Tags.PlcTagTable tagTable = ImportHelper.CreateOrGetTagTable((softwareContainer.Software as PlcSoftware).TagTableGroup, folderNamePathCollection.ToList());
 
                         tagTable.Tags.CreateFrom(_masterCopy);
                         _log.Info($"PLC tag '{masterCopyName}' instantiated in tag table '{tagTable.Name}' on device '{deviceName}'");

@@ -5,12 +5,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
     using Siemens.Engineering;
     using Siemens.Engineering.Compiler;
     using Siemens.Engineering.HW;
-    using Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources;
     using Siemens.TiaPortal.OpennessContracts;
     using Siemens.TiaPortal.OpennessContracts.Interfaces;
     using System;
     using System.Diagnostics;
-    using ValidatorType = Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources.ValidatorType;
     #endregion
 
     /// <summary>

@@ -17,7 +17,6 @@ using Siemens.Engineering.SW.Types;
 using Siemens.Engineering.SW.Units;
 using Siemens.Engineering.SW.WatchAndForceTables;
 using Siemens.Engineering.Safety;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations.Base;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -95,11 +94,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 IEngineeringObject parent = _plcHardware;
                 // Climbs from the CPU item to its owning Device; this assumes a Device ancestor
                 // exists, otherwise Parent becomes null and the loop throws.
-                while (!(parent is Device))
+                while (!(parent is Siemens.Engineering.HW.Device))
                 {
                     parent = parent.Parent;
                 }
-                (parent as Device).ShowInEditor();
+                (parent as Siemens.Engineering.HW.Device).ShowInEditor();
                 _log.Debug("PLC device editor opened successfully");
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
@@ -123,11 +122,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     _log.Info("Online provider not available, trying to get R\\H Online Provider");
                     IEngineeringObject parent = _plcHardware;
-                    while (!(parent is Device))
+                    while (!(parent is Siemens.Engineering.HW.Device))
                     {
                         parent = parent.Parent;
                     }
-                    RHOnlineProvider rhOnlineProvider = (parent as Device).GetService<RHOnlineProvider>();
+                    RHOnlineProvider rhOnlineProvider = (parent as Siemens.Engineering.HW.Device).GetService<RHOnlineProvider>();
                     if (rhOnlineProvider != null)
                     {
                         result = rhOnlineProvider.PrimaryState.ToString();
@@ -161,11 +160,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     _log.Info("Online provider not available, trying to get RHOnlineProvider");
                     IEngineeringObject parent = _plcHardware;
-                    while (!(parent is Device))
+                    while (!(parent is Siemens.Engineering.HW.Device))
                     {
                         parent = parent.Parent;
                     }
-                    var rhOnlineProvider = (parent as Device).GetService<RHOnlineProvider>();
+                    var rhOnlineProvider = (parent as Siemens.Engineering.HW.Device).GetService<RHOnlineProvider>();
                     if (rhOnlineProvider != null)
                     {
                         rhOnlineProvider.GoOffline();
@@ -278,11 +277,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     _log.Info("Online provider not available, trying to get RHOnlineProvider");
                     IEngineeringObject parent = _plcHardware;
-                    while (!(parent is Device))
+                    while (!(parent is Siemens.Engineering.HW.Device))
                     {
                         parent = parent.Parent;
                     }
-                    rhDownloadProvider = (parent as Device).GetService<RHDownloadProvider>();
+                    rhDownloadProvider = (parent as Siemens.Engineering.HW.Device).GetService<RHDownloadProvider>();
                     connectionConfiguration = rhDownloadProvider?.Configuration;
                 }
 
@@ -1318,7 +1317,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                     else
                     {
-                        Project project = BasicHelper.GetParentProject(_plcHardware);
+                        Siemens.Engineering.Project project = BasicHelper.GetParentProject(_plcHardware);
                         if (project != null)
                         {
                             // With no path given, the PDF goes to the project's UserFiles folder,

@@ -6,7 +6,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
     using Siemens.Engineering.SW;
     using Siemens.Engineering.SW.Tags;
     using Siemens.Engineering.SW.Types;
-    using Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources;
     using Siemens.TiaPortal.OpennessContracts;
     using Siemens.TiaPortal.OpennessContracts.Enums;
     using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -16,7 +15,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
     using System.IO;
     using System.Linq;
     using System.Runtime.InteropServices;
-    using ValidatorType = Siemens.TiaPortal.OpennessApi21_1.Implementations.Resources.ValidatorType;
     #endregion
 
     /// <summary>
@@ -132,19 +130,19 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// Export option <see cref="GeneralExportOptions"/>
         /// </param>
         /// <returns></returns>
-        protected ExportOptions ParseOptions(GeneralExportOptions exportOptions)
+        protected Siemens.Engineering.ExportOptions ParseOptions(GeneralExportOptions exportOptions)
         {
-            ExportOptions options;
+            Siemens.Engineering.ExportOptions options;
             switch (exportOptions)
             {
                 case GeneralExportOptions.WithDefaults:
-                    options = ExportOptions.WithDefaults;
+                    options = Siemens.Engineering.ExportOptions.WithDefaults;
                     break;
                 case GeneralExportOptions.None:
-                    options = ExportOptions.None;
+                    options = Siemens.Engineering.ExportOptions.None;
                     break;
                 case GeneralExportOptions.WithReadOnly:
-                    options = ExportOptions.WithReadOnly;
+                    options = Siemens.Engineering.ExportOptions.WithReadOnly;
                     break;
                 default:
                     // Any option outside the three mapped values throws, so a new contract value
@@ -153,6 +151,22 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         exportOptions, null);
             }
             return options;
+        }
+
+        /// <summary>
+        /// GUID of the library type that the instance belongs to.
+        /// </summary>
+        protected string GetTypeGuidBase(Siemens.Engineering.Library.Types.LibraryTypeInstanceInfo info)
+        {
+            return info.LibraryTypeVersion.TypeObject.Guid.ToString();
+        }
+
+        /// <summary>
+        /// GUID of the library type version that the instance was created from.
+        /// </summary>
+        protected string GetTypeVersionGuidBase(Siemens.Engineering.Library.Types.LibraryTypeInstanceInfo info)
+        {
+            return info.LibraryTypeVersion.Guid.ToString();
         }
 
         #region methods

@@ -5,7 +5,6 @@ using System.IO;
 using Siemens.Engineering;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Tags;
-using Siemens.TiaPortal.OpennessApi21_1.Utilities;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -152,6 +151,60 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
             _log.Debug($"Retrieved {result.Count} system constant(s) from table '{_plcTagTable.Name}'");
             return result;
+        }
+
+        public void ExportCrossReferences(string targetDirectoryPath, CrossReferenceFilter filter)
+        {
+            try
+            {
+                _log.Info($"Export cross references for plc tag table '{_plcTagTable.Name}' ...");
+
+                // Same pattern as PlcTag: without the service no file is written and only a
+                // warning is logged.
+                Siemens.Engineering.CrossReference.CrossReferenceService crossReferenceService = _plcTagTable.GetService<Siemens.Engineering.CrossReference.CrossReferenceService>();
+                if (crossReferenceService != null)
+                {
+                    Siemens.Engineering.CrossReference.CrossReferenceFilter engineeringFilter;
+                    switch (filter)
+                    {
+                        case CrossReferenceFilter.AllObjects:
+                            engineeringFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.AllObjects;
+                            break;
+                        case CrossReferenceFilter.ObjectsWithReferences:
+                            engineeringFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.ObjectsWithReferences;
+                            break;
+                        case CrossReferenceFilter.ObjectsWithoutReferences:
+                            engineeringFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.ObjectsWithoutReferences;
+                            break;
+                        case CrossReferenceFilter.UnusedObjects:
+                            engineeringFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.UnusedObjects;
+                            break;
+                        default:
+                            throw new ArgumentOutOfRangeException(nameof(filter), filter, null);
+                    }
+
+                    // "<table>_XRef.xml" under the same group folders as the table.
+                    string filePath = BasicHelper.BuildPath(targetDirectoryPath,
+                                                            GetParentGroupName(),
+                                                            $"{_plcTagTable.Name}_XRef",
+                                                            "xml");
+
+                    Siemens.TiaPortal.OpennessContracts.Models.Serialization.CrossReferences crossReferences = BasicHelper.GetCrossReferences(crossReferenceService.GetCrossReferences(engineeringFilter));
+
+                    BasicHelper.WriteXml(filePath, crossReferences);
+                    _log.Debug($"Cross references for plc tag table '{_plcTagTable.Name}' exported successfully to '{filePath}'.");
+                }
+                else
+                {
+                    _log.Warn($"CrossReferenceService is not available for plc tag table '{_plcTagTable.Name}'. Cross references export skipped.");
+                }
+            }
+            catch (Exception e) when (e is EngineeringException || e is NonRecoverableException)
+            {
+                OpennessAccessException exception = new OpennessAccessException(e.Message?.Trim());
+                _log.Error($" ", exception);
+                throw exception;
+            }
         }
 
         public void ShowInEditor()

@@ -1382,6 +1382,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             }
         }
 
+        protected override void InnerDelete()
+        {
+            // Base deletion is not available for this type. Use Delete, which closes the project
+            // and removes its folder.
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Starts a Transaction. A transaction can be used to hide multiple changes with an undo function.
         /// </summary>

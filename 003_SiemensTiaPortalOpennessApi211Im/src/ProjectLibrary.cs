@@ -73,17 +73,17 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             {
                 // Recursive is the fallback, so any LibraryCleanUpMode value without a case below
                 // still cleans up recursively.
-                CleanUpMode cleanUpMode = CleanUpMode.Recursive;
+                Siemens.Engineering.Library.Types.CleanUpMode cleanUpMode = Siemens.Engineering.Library.Types.CleanUpMode.Recursive;
                 switch (mode)
                 {
                     case LibraryCleanUpMode.OnlyEmptyDirectories:
-                        cleanUpMode = CleanUpMode.OnlyEmptyDirectories;
+                        cleanUpMode = Siemens.Engineering.Library.Types.CleanUpMode.OnlyEmptyDirectories;
                         break;
                     case LibraryCleanUpMode.Recursive:
-                        cleanUpMode = CleanUpMode.Recursive;
+                        cleanUpMode = Siemens.Engineering.Library.Types.CleanUpMode.Recursive;
                         break;
                     default:
-                        cleanUpMode = CleanUpMode.Recursive;
+                        cleanUpMode = Siemens.Engineering.Library.Types.CleanUpMode.Recursive;
                         break;
                 }
 

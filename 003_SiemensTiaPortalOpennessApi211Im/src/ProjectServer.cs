@@ -1,5 +1,4 @@
 using Siemens.Engineering;
-using Siemens.TiaPortal.OpennessApi21_1.Extensions;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using log4net;
 using System;

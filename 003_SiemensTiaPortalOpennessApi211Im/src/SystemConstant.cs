@@ -77,7 +77,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             // ends the walk.
             while (item != null)
             {
-                if (item is PlcTagTable sysTagTable)
+                if (item is Siemens.Engineering.SW.Tags.PlcTagTable sysTagTable)
                 {
 
                     string tableName = sysTagTable.Name;

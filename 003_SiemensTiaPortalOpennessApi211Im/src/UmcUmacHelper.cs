@@ -2,10 +2,8 @@ using log4net;
 using Siemens.Engineering;
 using Siemens.Engineering.HW;
 using Siemens.Engineering.Umac;
-using Siemens.TiaPortal.OpennessApi21_1.Extensions;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
-using Siemens.TiaPortal.OpennessContracts.LibraryUtilities;
 using Siemens.TiaPortal.OpennessContracts.Models.Serialization.UmcUmacConfig;
 using Siemens.TiaPortal.OpennessContracts.Models.UMAC;
 using System;
@@ -105,7 +103,7 @@ public class UmcUmacHelper
 
                     // The device type picks which of the three maps the rights go into; on import
                     // the map decides which type a "*" entry expands to.
-                    switch (BasicHelper.GetTypeOfDevice(umacDevice.Value.Parent as Device))
+                    switch (BasicHelper.GetTypeOfDevice(umacDevice.Value.Parent as Siemens.Engineering.HW.Device))
                     {
                         case DeviceType.PLC:
                             roleConfig.DeviceFunctionRights.PLCs.Add(umacDevice.Key, umacDeviceFunctionRights);
@@ -796,7 +794,7 @@ public class UmcUmacHelper
             // Assign the device function rights to all devices of the given type
             foreach (var umacDevice in _umacDevices)
             {
-                var deviceTypeActual = BasicHelper.GetTypeOfDevice(umacDevice.Value.Parent as Device);
+                var deviceTypeActual = BasicHelper.GetTypeOfDevice(umacDevice.Value.Parent as Siemens.Engineering.HW.Device);
                 if (deviceTypeActual == deviceType)
                 {
                     foreach (var deviceRuntimeRight in deviceFunctionRights.AssignedDeviceFunctionRights)
