@@ -1159,6 +1159,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     {
                         log.Debug($"Importing data type file: {file}");
 
+                        // Unlike blocks, types are imported without IgnoreStructuralChanges.
+                        plcTypeGroup.Types.Import(new FileInfo(file), BasicHelper.ParseImportOptions(importOptions), SWImportOptions.IgnoreMissingReferencedObjects | SWImportOptions.IgnoreUnitAttributes);
+
                         importedFilesCount++;
                     }
 

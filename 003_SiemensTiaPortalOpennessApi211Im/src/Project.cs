@@ -866,12 +866,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
                 if (hmiNames.Count > 0 && plcNames.Count > 0)
                 {
-                    // This only checks that the SiVArc service exists and logs the names. No
-                    // generation call is made here.
-                    if (project?.GetService<Sivarc>() != null)
+                    var sivarc = project?.GetService<Sivarc>();
+                    if (sivarc != null)
                     {
                         _log.Debug($"HMI(s): {string.Join(", ", hmiNames)}");
                         _log.Debug($"PLC(s): {string.Join(", ", plcNames)}");
+                        sivarc.Generate(hmiNames, plcNames,
+                            Siemens.Engineering.SiVArc.GenerationOptions.FillMissingTags | Siemens.Engineering.SiVArc.GenerationOptions.Functions | Siemens.Engineering.SiVArc.GenerationOptions.DataBlocks);
                         _log.Debug("SiVArc generation completed successfully");
                     }
                     else

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 
@@ -27,6 +28,10 @@ namespace Siemens.TiaPortal.OpennessAdapter.Implementations
             Type globalType = portalInfo.UsedApiLevel.ToType();
             var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(globalType.Assembly.Location) };
             appDomain = AppDomain.CreateDomain(portalInfo.SoftwareName, null, setup);
+            // Mono reads the methods of the global, whose signatures name the host's types, when
+            // it hands the global out of the domain, so the host's API is loaded there first.
+            appDomain.SetData(nameof(IPortalInfo.LibraryFilePath), portalInfo.LibraryFilePath);
+            appDomain.DoCallBack(LoadLibrary);
             var global = (IGlobal)appDomain.CreateInstanceAndUnwrap(globalType.Assembly.FullName, globalType.FullName);
             global.PortalInfo = portalInfo;
             appDomain.AssemblyResolve += global.AssemblyResolveEventHandler;
@@ -47,6 +52,14 @@ namespace Siemens.TiaPortal.OpennessAdapter.Implementations
 
             return null;
          }
+      }
+
+      /// <summary>
+      ///    Loads the host's API in the current domain from the library path set in its data.
+      /// </summary>
+      private static void LoadLibrary()
+      {
+         Assembly.LoadFrom((string)AppDomain.CurrentDomain.GetData(nameof(IPortalInfo.LibraryFilePath)));
       }
    }
 }
