@@ -132,29 +132,45 @@ namespace Openness.Tests
             comfort.ImportHmiTags(input, "Plant", GeneralImportOptions.Override);
             File.WriteAllText(Path.Combine(input, "Levels.hmi.yml"), "HmiTags:\n  - Name: \"Level1\"\n");
             unified.ImportHmiTags(input, null, GeneralImportOptions.Override);
+            var documents = _host.NewFolder("export-documents");
+            File.WriteAllText(Path.Combine(documents, "Helpers.hmi.yml"), "HmiScriptModules:\n  - Name: \"Helpers\"\n    Code: \"x = 1\"\n");
+            unified.ImportHmiScripts(documents, null, GeneralImportOptions.Override);
+            File.Delete(Path.Combine(documents, "Helpers.hmi.yml"));
+            File.WriteAllText(Path.Combine(documents, "Modes.hmi.yml"), "HmiTextLists:\n  - Name: \"Modes\"\n");
+            unified.ImportHmiTextLists(documents, GeneralImportOptions.Override);
 
             var output = _host.NewFolder("export-output");
             comfort.GetHmiTagTables().Single().Export(Path.Combine(output, "tags"), GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, true);
             comfort.GetSlideInScreens("Left").Single().Export(Path.Combine(output, "slideins"), GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false);
-            comfort.GetGlobalScreenElements().Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, true);
+            var globalElements = comfort.GetGlobalScreenElements();
+            globalElements.Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, true);
             var levels = unified.GetHmiTagTables().Single(t => t.GetName() == "Levels");
             levels.Export(Path.Combine(output, "unified"), GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false);
+            Assert.Single(unified.GetScripts()).Export(Path.Combine(output, "scripts"), GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false);
+            Assert.Single(unified.GetTextLists()).Export(Path.Combine(output, "texts"), GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false);
 
             Assert.True(File.Exists(Path.Combine(output, "tags", "Plant", "Motors.xml")));
             Assert.True(File.Exists(Path.Combine(output, "slideins", "Left.xml")));
             Assert.True(File.Exists(Path.Combine(output, "ScreenGlobalElements.xml")));
             Assert.Contains("Level1", File.ReadAllText(Path.Combine(output, "unified", "Levels.hmi.yml")));
+            Assert.Contains("x = 1", File.ReadAllText(Path.Combine(output, "scripts", "Helpers.hmi.yml")));
+            Assert.True(File.Exists(Path.Combine(output, "texts", "Modes.hmi.yml")));
             Assert.Throws<NotSupportedException>(() => levels.Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false));
+            Assert.Throws<NotSupportedException>(() => globalElements.Export(output, GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false));
 
             var (comfort2, unified2) = Hmis("HmiExportTarget");
             comfort2.ImportHmiTags(Path.Combine(output, "tags"), null, GeneralImportOptions.Override);
-            unified2.ImportHmiTags(Path.Combine(output, "unified"), null, GeneralImportOptions.Override);
             comfort2.ImportGlobalElements(Path.Combine(output, "ScreenGlobalElements.xml"), GeneralImportOptions.Override);
             comfort2.ImportHmiSlideInScreens(Path.Combine(output, "slideins"), GeneralImportOptions.Override);
+            unified2.ImportHmiTags(Path.Combine(output, "unified"), null, GeneralImportOptions.Override);
+            unified2.ImportHmiScripts(Path.Combine(output, "scripts"), null, GeneralImportOptions.Override);
+            unified2.ImportHmiTextLists(Path.Combine(output, "texts"), GeneralImportOptions.Override);
 
             Assert.Equal("Speed", Assert.Single(Assert.Single(comfort2.GetHmiTagTables("Plant")).GetHmiTags()).GetName());
-            Assert.Equal("Level1", Assert.Single(unified2.GetHmiTagTables().Single(t => t.GetName() == "Levels").GetHmiTags()).GetName());
             Assert.Equal(4, comfort2.GetSlideInScreens().Count);
+            Assert.Equal("Level1", Assert.Single(unified2.GetHmiTagTables().Single(t => t.GetName() == "Levels").GetHmiTags()).GetName());
+            Assert.Equal("x = 1", Assert.Single(unified2.GetScripts()).GetProperty("Code"));
+            Assert.Equal("Modes", Assert.Single(unified2.GetTextLists()).GetName());
         }
 
         [Fact]
