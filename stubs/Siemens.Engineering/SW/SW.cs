@@ -20,6 +20,14 @@ namespace Siemens.Engineering.SW
     {
         internal PlcSoftware()
         {
+            // The system groups always exist, so a copy of the software (e.g. the one downloaded to the
+            // device, which the compare pairs with) holds them too.
+            _ = BlockGroup;
+            _ = TypeGroup;
+            _ = ExternalSourceGroup;
+            _ = TagTableGroup;
+            _ = TechnologicalObjectGroup;
+            _ = WatchAndForceTableGroup;
         }
 
         public string Name => NameValue;

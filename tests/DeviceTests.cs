@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Siemens.TiaPortal.OpennessContracts.Enums;
+using Siemens.TiaPortal.OpennessContracts.Interfaces;
+using Xunit;
+
+namespace Openness.Tests
+{
+    [Collection(nameof(Host))]
+    public class DeviceTests : IDisposable
+    {
+        private readonly Host _host;
+
+        public DeviceTests(Host host)
+        {
+            _host = host;
+        }
+
+        /// <summary>Closes the project a test left open, so the next one can create its own.</summary>
+        public void Dispose()
+        {
+            _host.Portal.GetProject()?.Close();
+        }
+
+        [Fact]
+        public void CaxExportWritesTheDevicesThatAnImportCreatesInAnotherProject()
+        {
+            var folder = _host.NewFolder("cax");
+            var aml = Path.Combine(folder, "plant.aml");
+            var source = _host.NewProjectWithDevices("CaxSource");
+            Assert.True(source.ExportCaxData(aml, Path.Combine(folder, "export.log")));
+            source.Close();
+            var devices = XElement.Load(aml).Descendants("InternalElement").Where(e => (string)e.Attribute("Kind") == "Device");
+            Assert.Equal(new[] { "PLC_1", "HMI_1", "HMI_2" }, devices.Select(e => (string)e.Attribute("Name")));
+            Assert.Contains("Exported device 'PLC_1'.", File.ReadAllLines(Path.Combine(folder, "export.log")));
+
+            var target = _host.NewProject("CaxTarget");
+            Assert.True(target.ImportCaxData(aml, Path.Combine(folder, "import.log")));
+            Assert.Equal("PLC_1", target.GetPlcs().Single().GetName());
+            Assert.Equal(new[] { "HMI_1", "HMI_2" }, target.GetHmis().Select(hmi => hmi.GetName()));
+        }
+
+        [Fact]
+        public void CaxExportAndImportCheckTheirFilesFirst()
+        {
+            var project = _host.NewProject("CaxChecks");
+            var folder = _host.NewFolder("caxchecks");
+            var aml = Path.Combine(folder, "present.aml");
+            var log = Path.Combine(folder, "present.log");
+            File.WriteAllText(aml, "<CAEXFile/>");
+            File.WriteAllText(log, "");
+            var newAml = Path.Combine(folder, "new.aml");
+            var newLog = Path.Combine(folder, "new.log");
+
+            Assert.Throws<ArgumentNullException>(() => project.ExportCaxData(" ", newLog));
+            Assert.Throws<ArgumentNullException>(() => project.ImportCaxData(aml, ""));
+            Assert.Throws<InvalidOperationException>(() => project.ExportCaxData(aml, newLog));
+            Assert.Throws<NotSupportedException>(() => project.ExportCaxData(Path.Combine(folder, "new.xml"), newLog));
+            Assert.Throws<InvalidOperationException>(() => project.ExportCaxData(newAml, log));
+            Assert.Throws<NotSupportedException>(() => project.ExportCaxData(newAml, Path.Combine(folder, "new.txt")));
+            Assert.Throws<FileNotFoundException>(() => project.ImportCaxData(newAml, newLog));
+            Assert.Throws<NotSupportedException>(() => project.ImportCaxData(log, newLog));
+            Assert.Throws<InvalidOperationException>(() => project.ImportCaxData(aml, log));
+            Assert.False(File.Exists(newAml) || File.Exists(newLog));
+        }
+
+        [Fact]
+        public void ListsDevicesWithTheirModulesPlcsAndHmis()
+        {
+            var project = _host.NewProjectWithDevices("Lists");
+
+            var devices = Call<IReadOnlyList<IDevice>>(project, "GetDevices");
+            Assert.Equal(new[] { "PLC_1", "HMI_1", "HMI_2" }, devices.Select(device => device.GetName()));
+            Assert.Equal("PLC_1", devices[0].GetModules().Single().GetName());
+            Assert.Equal("PLC_1", project.GetPlcs().Single().GetName());
+            Assert.Equal(new[] { "HMI_1:ClassicHmi", "HMI_2:HmiUnified" }, project.GetHmis().Select(hmi => hmi.GetName() + ":" + hmi.GetHmiType()));
+            project.Close();
+            Assert.Empty(_host.NewProject("Empty").GetPlcs());
+        }
+
+        [Fact]
+        public void CompileResultsNameWhatWasCompiledAndCarryItsState()
+        {
+            var project = _host.NewProjectWithDevices("Compile");
+            var plc = project.GetPlcs().Single();
+            var sources = _host.NewFolder("sources");
+            File.WriteAllText(Path.Combine(sources, "Calc.scl"), "FUNCTION \"Calc\" : Void\nBEGIN\n  \"Missing\"();\nEND_FUNCTION\n");
+            plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
+            var block = plc.GetProgramBlocks("").Single();
+
+            var software = plc.CompileSoftware();
+            Assert.Equal(ReturnCode.Error, software.GetResultState());
+            Assert.Contains("PLC_1 > BlockGroup/Blocks[Calc] > Error: 'Calc' could not be compiled.", software.GetErrors());
+            Assert.False(block.IsConsistent());
+            Assert.Equal(ReturnCode.Error, block.Compile().GetResultState());
+
+            File.WriteAllText(Path.Combine(sources, "Missing.scl"), "FUNCTION \"Missing\" : Void\nBEGIN\nEND_FUNCTION\n");
+            File.Delete(Path.Combine(sources, "Calc.scl"));
+            plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
+            Assert.Equal(ReturnCode.Success, plc.CompileSoftware().GetResultState());
+            Assert.True(block.IsConsistent());
+
+            var hardware = plc.CompileHardware();
+            Assert.Equal(ReturnCode.Success, hardware.GetResultState());
+            Assert.Equal("PLC_1 > 'PLC_1' was compiled successfully.", hardware.GetAllMessages().First());
+            var hmis = project.GetHmis();
+            Assert.Contains("HMI_1 > 'HMI_1' was compiled successfully.", hmis[0].CompileSoftware().GetAllMessages());
+            Assert.Contains("HMI_2 > DeviceItems[HMI_2]/Software > 'HMI_2' was compiled successfully.", hmis[1].CompileSoftware().GetAllMessages());
+            // The HMI hardware cannot be compiled: an empty result.
+            Assert.Empty(hmis[0].CompileHardware().GetAllMessages());
+            var device = Call<IReadOnlyList<IDevice>>(project, "GetDevices")[0];
+            Assert.Contains("PLC_1 > DeviceItems[PLC_1]/Software > 'PLC_1' was compiled successfully.", device.Compile().GetAllMessages());
+            Assert.Equal(ReturnCode.Success, device.GetModules()[0].Compile().GetResultState());
+        }
+
+        [Fact]
+        public void HardwareUpgradeTakesTheNewestCatalogEntry()
+        {
+            var project = _host.NewProjectWithDevices("Upgrade");
+            var plc = project.GetPlcs().Single();
+
+            plc.UpgradeHardware(false);
+            Assert.Equal("OrderNumber:6ES7 513-1AL02-0AB0/V2.9", plc.GetProperty("TypeIdentifier"));
+            project.UpgradeHardware(true);
+            Assert.Equal("OrderNumber:6ES7 513-1AL03-0AB0/V3.1", plc.GetProperty("TypeIdentifier"));
+            Assert.Equal(new[] { "OrderNumber:6AV2 124-0GC01-0AX0/V18.0.0.0", "OrderNumber:6AV2 128-3GB06-0AX1/V21.0.0.0" },
+                project.GetHmis().Select(hmi => hmi.GetProperty("TypeIdentifier")));
+            project.GetHmis()[0].UpgradeHardware(true);
+            Assert.Equal("OrderNumber:6AV2 124-0GC01-0AX0/V18.0.0.0", project.GetHmis()[0].GetProperty("TypeIdentifier"));
+        }
+
+        [Fact]
+        public void ModuleDescriptionsFollowTheUpgradedType()
+        {
+            var project = _host.NewProjectWithDevices("Descriptions");
+            var plc = project.GetPlcs().Single();
+            Assert.False(plc.UpdateModuleDescription());
+
+            project.UpgradeHardware(true);
+            Assert.True(plc.UpdateModuleDescription());
+            Assert.Equal("CPU 1513-1 PN (6ES7 513-1AL03-0AB0), firmware V3.1", plc.GetProperty("Description"));
+            Assert.False(plc.UpdateModuleDescription());
+            project.UpdateModuleDescription();
+            Assert.Equal("TP700 Comfort (6AV2 124-0GC01-0AX0), firmware V18.0.0.0", project.GetHmis()[0].GetProperty("Description"));
+        }
+
+        [Fact]
+        public void WebServerBlocksAreGeneratedFromTheHtmlDirectoryOfAnActiveWebServer()
+        {
+            var project = _host.NewProjectWithDevices("Web");
+            var plc = project.GetPlcs().Single();
+            var html = _host.NewFolder("html");
+            File.WriteAllText(Path.Combine(html, "index.html"), "<html/>");
+            File.WriteAllText(Path.Combine(html, "style.css"), "");
+            Assert.Equal(ReturnCode.Success, plc.SetProperty("WebserverHTMLDirectory", html));
+            plc.SetProperty("WebserverDefaultHTMLPage", Path.Combine(html, "index.html"));
+            plc.SetProperty("WebserverApplicationName", "App");
+
+            project.WebBlockGenerate();
+            Assert.Empty(plc.GetProgramBlocks(""));
+
+            plc.SetProperty("WebserverActivate", "true");
+            project.WebBlockGenerate();
+            Assert.Equal(new[] { "WWW_App", "App_Fragment0", "App_Fragment1" }, plc.GetProgramBlocks("").Select(block => block.GetName()));
+        }
+
+        [Fact]
+        public void SiVArcGeneratesForTheHmiFromThePlc()
+        {
+            var project = _host.NewProjectWithDevices("SiVArc");
+            project.SiVArcFunctionGenerate();
+            project.Save();
+
+            var model = XElement.Load(Directory.GetFiles(_host.Root, "SiVArc.ap21", SearchOption.AllDirectories).Single());
+            var generated = model.Descendants("Attribute").Single(a => (string)a.Attribute("Name") == "SivarcGeneratedFrom");
+            Assert.Equal("PLC_1", generated.Value);
+            Assert.Equal("HMI_1", generated.Parent.Elements("Attribute").Single(a => (string)a.Attribute("Name") == "Name").Value);
+        }
+
+        /// <summary>Calls a public method of the 003 class behind an interface the library handed out.</summary>
+        internal static T Call<T>(object target, string method, params object[] arguments)
+        {
+            return (T)target.GetType().GetMethod(method).Invoke(target, arguments);
+        }
+    }
+}
