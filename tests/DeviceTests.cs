@@ -71,11 +71,19 @@ namespace Openness.Tests
         public void ListsDevicesWithTheirModulesPlcsAndHmis()
         {
             var project = _host.NewProjectWithDevices("Lists");
+            // A device in a group, whose CPU sits one level below its first module.
+            var folder = _host.NewFolder("grouped");
+            File.WriteAllText(Path.Combine(folder, "line.aml"),
+                "<CAEXFile><InstanceHierarchy><InternalElement Name=\"Line\" Kind=\"DeviceGroup\"><InternalElement Name=\"Station\" Kind=\"Device\">" +
+                Item("Rack", "6ES7 521-1BH00-0AB0/V2.0", Item("PLC_2", "6ES7 511-1AK02-0AB0/V2.0", "")) +
+                "</InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
+            Assert.True(project.ImportCaxData(Path.Combine(folder, "line.aml"), Path.Combine(folder, "line.log")));
 
             var devices = Call<IReadOnlyList<IDevice>>(project, "GetDevices");
-            Assert.Equal(new[] { "PLC_1", "HMI_1", "HMI_2" }, devices.Select(device => device.GetName()));
+            Assert.Equal(new[] { "PLC_1", "HMI_1", "HMI_2", "Station" }, devices.Select(device => device.GetName()));
             Assert.Equal("PLC_1", devices[0].GetModules().Single().GetName());
-            Assert.Equal("PLC_1", project.GetPlcs().Single().GetName());
+            Assert.Equal(new[] { "Rack", "PLC_2" }, devices[3].GetModules().Select(module => module.GetName()));
+            Assert.Equal(new[] { "PLC_1", "PLC_2" }, project.GetPlcs().Select(plc => plc.GetName()));
             Assert.Equal(new[] { "HMI_1:ClassicHmi", "HMI_2:HmiUnified" }, project.GetHmis().Select(hmi => hmi.GetName() + ":" + hmi.GetHmiType()));
             project.Close();
             Assert.Empty(_host.NewProject("Empty").GetPlcs());
@@ -109,8 +117,10 @@ namespace Openness.Tests
             var hmis = project.GetHmis();
             Assert.Contains("HMI_1 > 'HMI_1' was compiled successfully.", hmis[0].CompileSoftware().GetAllMessages());
             Assert.Contains("HMI_2 > DeviceItems[HMI_2]/Software > 'HMI_2' was compiled successfully.", hmis[1].CompileSoftware().GetAllMessages());
-            // The HMI hardware cannot be compiled: an empty result.
-            Assert.Empty(hmis[0].CompileHardware().GetAllMessages());
+            // The HMI hardware cannot be compiled: an empty result, which counts as an error.
+            var hmiHardware = hmis[0].CompileHardware();
+            Assert.Empty(hmiHardware.GetAllMessages());
+            Assert.Equal(ReturnCode.Error, hmiHardware.GetResultState());
             var device = Call<IReadOnlyList<IDevice>>(project, "GetDevices")[0];
             Assert.Contains("PLC_1 > DeviceItems[PLC_1]/Software > 'PLC_1' was compiled successfully.", device.Compile().GetAllMessages());
             Assert.Equal(ReturnCode.Success, device.GetModules()[0].Compile().GetResultState());
@@ -155,6 +165,11 @@ namespace Openness.Tests
             var html = _host.NewFolder("html");
             File.WriteAllText(Path.Combine(html, "index.html"), "<html/>");
             File.WriteAllText(Path.Combine(html, "style.css"), "");
+            // Active without an HTML directory: the failure is only logged.
+            plc.SetProperty("WebserverActivate", "true");
+            project.WebBlockGenerate();
+            Assert.Empty(plc.GetProgramBlocks(""));
+            plc.SetProperty("WebserverActivate", "false");
             Assert.Equal(ReturnCode.Success, plc.SetProperty("WebserverHTMLDirectory", html));
             plc.SetProperty("WebserverDefaultHTMLPage", Path.Combine(html, "index.html"));
             plc.SetProperty("WebserverApplicationName", "App");
@@ -178,6 +193,11 @@ namespace Openness.Tests
             var generated = model.Descendants("Attribute").Single(a => (string)a.Attribute("Name") == "SivarcGeneratedFrom");
             Assert.Equal("PLC_1", generated.Value);
             Assert.Equal("HMI_1", generated.Parent.Elements("Attribute").Single(a => (string)a.Attribute("Name") == "Name").Value);
+        }
+
+        private static string Item(string name, string typeIdentifier, string inner)
+        {
+            return $"<InternalElement Name=\"{name}\" Kind=\"DeviceItem\"><Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:{typeIdentifier}</Value></Attribute>{inner}</InternalElement>";
         }
 
         /// <summary>Calls a public method of the 003 class behind an interface the library handed out.</summary>
