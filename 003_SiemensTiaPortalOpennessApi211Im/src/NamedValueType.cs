@@ -115,7 +115,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     // The directory levels below the last TYPES folder are taken over. For
                     // ...\TYPES\a\b\X.nvt the levels are a and b. Without a TYPES folder, IndexOf
                     // gives -1 and every level of the source directory is kept.
-                    string[] partsOfPath = Path.GetDirectoryName(_fileFullPath).Split('\\');
+                    string[] partsOfPath = Path.GetDirectoryName(_fileFullPath).Split('\\', '/');
 
                     int iTypesDirectoryPosition = Array.IndexOf(partsOfPath, "TYPES");
 

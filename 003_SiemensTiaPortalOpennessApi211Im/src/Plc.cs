@@ -1379,17 +1379,43 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Has no body, so calls return without doing anything.
+        /// Exports the CFC charts of the PLC software into one file.
         /// </summary>
         public void ExportCFCCharts(string exportFilePath, string modelVersion, int filter = 0, bool unattended = true)
         {
+            try
+            {
+                PlcSoftware plcSoftware = CheckPlcSoftware(_plcHardware);
+                _log.Info($"Start exporting CFC charts to '{exportFilePath}'");
+                plcSoftware.ExportCfcCharts(new FileInfo(exportFilePath), modelVersion, filter, unattended);
+                _log.Debug("Finished exporting CFC charts");
+            }
+            catch (Exception ex)
+            {
+                OpennessAccessException exception = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error("", exception);
+                throw exception;
+            }
         }
 
         /// <summary>
-        /// Has no body, so calls return without doing anything.
+        /// Imports the CFC charts of a file into the PLC software.
         /// </summary>
         public void ImportCFCCharts(string importFilePath, string modelVersion, int filter = 0, bool unattended = true, bool deleteAtTarget = true)
         {
+            try
+            {
+                PlcSoftware plcSoftware = CheckPlcSoftware(_plcHardware);
+                _log.Info($"Start importing CFC charts from '{importFilePath}'");
+                plcSoftware.ImportCfcCharts(new FileInfo(importFilePath), modelVersion, filter, unattended, deleteAtTarget);
+                _log.Debug("Finished importing CFC charts");
+            }
+            catch (Exception ex)
+            {
+                OpennessAccessException exception = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error("", exception);
+                throw exception;
+            }
         }
     }
 }

@@ -69,6 +69,12 @@ namespace Siemens.Engineering.HW
         {
         }
 
+        /// <summary>The name of the host's class of device objects, which the callers compare with.</summary>
+        public override string ToString()
+        {
+            return "Siemens.Engineering.HW.DeviceImpl";
+        }
+
         /// <summary>
         /// Services of a device: compiler; UMAC device when it holds software; R/H online and download
         /// access when it holds two or more PLC CPUs (a redundant system).

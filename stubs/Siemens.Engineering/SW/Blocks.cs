@@ -25,7 +25,8 @@ namespace Siemens.Engineering.SW.Blocks
         AWL,
         DB,
         ProDiagLad,
-        ProDiagFbd
+        ProDiagFbd,
+        CFC
     }
 
     /// <summary>Options of ImportFromDocuments.</summary>

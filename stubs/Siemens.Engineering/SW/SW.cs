@@ -1,8 +1,11 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
-// This file holds the PLC software (Siemens.Engineering.SW) with its system groups and services,
+// This file holds the PLC software (Siemens.Engineering.SW) with its system groups, services and CFC chart exchange,
 // and the small types of this namespace (import options, document results, simulation setting).
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Siemens.Engineering.Compare;
 using Siemens.Engineering.Compiler;
 using Siemens.Engineering.Library.Types;
@@ -40,6 +43,47 @@ namespace Siemens.Engineering.SW
         public CompareResult CompareToOnline()
         {
             return new CompareResult(this);
+        }
+
+        /// <summary>
+        /// Writes the CFC charts (the blocks of language CFC) into one file: each as its SimaticML
+        /// block element, under a root that names the model version.
+        /// </summary>
+        public void ExportCfcCharts(FileInfo path, string modelVersion, int filter, bool unattended)
+        {
+            var charts = CfcCharts().Select(chart => Sw1Code.WriteXml(Sw1Code.ToUnit(chart), ExportOptions.None, chart.IsKnowHowProtected, chart.IsConsistent).Root.Elements().Last());
+            Sw1Files.WriteXml(path, new XDocument(new XElement("CfcCharts", new XAttribute("ModelVersion", modelVersion ?? ""), charts)));
+        }
+
+        /// <summary>
+        /// Reads a file of ExportCfcCharts of the same model version and puts its charts into the
+        /// block group, replacing those of the same name; with deleteAtTarget the CFC charts that
+        /// the file does not hold are deleted.
+        /// </summary>
+        public void ImportCfcCharts(FileInfo path, string modelVersion, int filter, bool unattended, bool deleteAtTarget)
+        {
+            var root = Sw1Files.ReadXml(path).Root;
+            if (root.Name.LocalName != "CfcCharts" || (string)root.Attribute("ModelVersion") != modelVersion)
+            {
+                throw new EngineeringException($"The file '{path.Name}' holds no CFC charts of the model version '{modelVersion}'.");
+            }
+            var units = root.Elements().Select(element => Sw1Code.ReadXml(new XDocument(element))).Where(unit => unit != null).ToList();
+            if (deleteAtTarget)
+            {
+                foreach (var chart in CfcCharts().Where(chart => units.All(unit => unit.Name != chart.Name)))
+                {
+                    chart.Delete();
+                }
+            }
+            foreach (var unit in units)
+            {
+                Sw1Code.Place(BlockGroup.Blocks, Sw1Code.NewBlock(unit), true);
+            }
+        }
+
+        private List<PlcBlock> CfcCharts()
+        {
+            return Descendants().OfType<PlcBlock>().Where(block => block.ProgrammingLanguage == ProgrammingLanguage.CFC).ToList();
         }
 
         internal override object CreateService(Type serviceType)
