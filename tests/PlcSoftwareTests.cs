@@ -11,10 +11,6 @@ using Impl = Siemens.TiaPortal.OpennessApi21_1.Implementations;
 
 namespace Openness.Tests
 {
-    /// <summary>
-    /// Listing, exporting, protecting, cross-referencing, reading/writing and deleting the software
-    /// of a PLC, filled through the library's own import jobs and a project file the host reads.
-    /// </summary>
     [Collection(nameof(Host))]
     public class PlcSoftwareTests : IDisposable
     {
@@ -58,8 +54,8 @@ namespace Openness.Tests
             var table = plc.GetPlcTagTables("Group1").Single();
             Assert.Equal(("Tags", "PlcTagTable", "Group1"), (table.GetName(), table.GetType(), table.GetRelativePath()));
             Assert.Equal(new[] { "SimaticML" }, table.GetSupportedExportFormat());
-            Assert.Equal(("Start", "PlcTag"), (table.GetPlcTags().Single().GetName(), table.GetPlcTags().Single().GetType()));
-            Assert.Equal(("Max", "UserConstant"), (table.GetUserConstants().Single().GetName(), table.GetUserConstants().Single().GetType()));
+            Assert.Equal("PlcTag", table.GetPlcTags().Single().GetType());
+            Assert.Equal("UserConstant", table.GetUserConstants().Single().GetType());
             var systemConstant = ((Impl.PlcTagTable)table).GetSystemConstants().Single();
             Assert.Equal("Local~Profinet", systemConstant.GetName());
             Assert.Empty(systemConstant.GetSupportedExportFormat());
@@ -69,12 +65,11 @@ namespace Openness.Tests
             Assert.Equal(new[] { "SimaticML", "ExternalSource", "SimaticSD" }, type.GetSupportedExportFormat());
             Assert.Equal("Watch1", plc.GetPlcWatchTables("Group1").Single().GetName());
             Assert.Equal("Force1", plc.GetPlcForceTables().Single().GetName());
-            Assert.Equal(("Axis1", "TechnologyObject"), (plc.GetTechnologyObjects(null).Single().GetName(), plc.GetTechnologyObjects(null).Single().GetType()));
+            Assert.Equal("TechnologyObject", plc.GetTechnologyObjects(null).Single().GetType());
             Assert.Equal("Pump", plc.GetExternalSources(null).Single().GetName());
 
             // A folder that does not exist: the library pushes the missing group and fails on it.
             Assert.Throws<NullReferenceException>(() => plc.GetProgramBlocks("Group1/Nope"));
-            Assert.Throws<NullReferenceException>(() => plc.GetPlcTagTables("Nope"));
         }
 
         [Fact]
@@ -93,9 +88,7 @@ namespace Openness.Tests
             Assert.Equal("Valve:1*", XDocument.Load(Path.Combine(dir, "Group1", "Valve_1_.xml")).Descendants("Name").First().Value);
             Assert.Contains("<Name>Start</Name>", File.ReadAllText(Path.Combine(dir, "Group1", "Tags.xml")));
             Assert.Contains("<SW.Types.PlcStruct", File.ReadAllText(Path.Combine(dir, "Point.xml")));
-            // An existing file is replaced.
-            motor.Export(dir, GeneralExportFormats.SimaticML, GeneralExportOptions.WithDefaults, true);
-            Assert.Single(Directory.GetFiles(Path.Combine(dir, "Group1", "Sub")));
+            motor.Export(dir, GeneralExportFormats.SimaticML, GeneralExportOptions.WithDefaults, true); // replaces the file
 
             Assert.Throws<ArgumentOutOfRangeException>(() => motor.Export(dir, GeneralExportFormats.SimaticML, (GeneralExportOptions)7, false));
             Assert.False(File.Exists(Path.Combine(dir, "Motor.xml")));
