@@ -47,7 +47,8 @@ namespace Siemens.Engineering.SW
 
         /// <summary>
         /// Writes the CFC charts (the blocks of language CFC) into one file: each as its SimaticML
-        /// block element, under a root that names the model version.
+        /// block element, under a root that names the model version. The filter and unattended
+        /// change nothing here (the stand-in shows no dialogs).
         /// </summary>
         public void ExportCfcCharts(FileInfo path, string modelVersion, int filter, bool unattended)
         {
