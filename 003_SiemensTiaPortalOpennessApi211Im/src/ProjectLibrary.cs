@@ -268,8 +268,69 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             }
         }
 
+        /// <summary>
+        /// Imports the documents (.s7dcl with their .s7res) of the directory into the PLC software of
+        /// the device, or into its software unit: blocks into the block group of the group path,
+        /// PLC data types into the root type group. Each imported object becomes a library type in
+        /// the folder. A file that fails is logged and the next one is taken.
+        /// </summary>
         private void ParseAndImportDir(LibraryTypeFolder? folder, string directory, List<string> groups, SoftwareContainer? softwareContainer, string softwareUnitName)
         {
+            if (folder == null || !(softwareContainer?.Software is PlcSoftware plcSoftware))
+            {
+                _log.Warn($"No PLC software found, nothing imported from '{directory}'");
+                return;
+            }
+
+            Siemens.Engineering.SW.Blocks.PlcBlockGroup blockGroup = plcSoftware.BlockGroup;
+            Siemens.Engineering.SW.Types.PlcTypeGroup typeGroup = plcSoftware.TypeGroup;
+            if (!string.IsNullOrEmpty(softwareUnitName))
+            {
+                var unit = BasicHelper.GetSoftwareUnitByName(softwareUnitName, plcSoftware);
+                if (unit == null)
+                {
+                    _log.Warn($"Software unit '{softwareUnitName}' not found, nothing imported from '{directory}'");
+                    return;
+                }
+                blockGroup = unit.BlockGroup;
+                typeGroup = unit.TypeGroup;
+            }
+
+            if (groups.Count > 0)
+            {
+                blockGroup = ImportHelper.CreateOrGetBlockGroupStructure(blockGroup, groups);
+            }
+
+            foreach (string file in System.IO.Directory.GetFiles(directory, "*.s7dcl"))
+            {
+                string name = System.IO.Path.GetFileNameWithoutExtension(file);
+                try
+                {
+                    var result = blockGroup.Blocks.ImportFromDocuments(new System.IO.DirectoryInfo(directory), name, Siemens.Engineering.SW.Blocks.ImportDocumentOptions.None);
+                    if (result.State == Siemens.Engineering.SW.DocumentResultState.Error)
+                    {
+                        foreach (var message in result.Messages)
+                        {
+                            _log.Error($"Import message: {message}");
+                        }
+                        continue;
+                    }
+
+                    IEngineeringObject imported = (IEngineeringObject)blockGroup.Blocks.Find(name) ?? typeGroup.Types.Find(name);
+                    if (imported == null)
+                    {
+                        _log.Error($"'{name}' not found after the import of '{file}'");
+                        continue;
+                    }
+
+                    folder.Types.Create(imported);
+                    _log.Debug($"Library type '{name}' created from '{file}'");
+                }
+                catch (Exception ex)
+                {
+                    _log.Error($"'{file}' cannot be imported: {ex.Message}");
+                }
+            }
         }
 
         /// <summary>

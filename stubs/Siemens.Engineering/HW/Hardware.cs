@@ -102,7 +102,7 @@ namespace Siemens.Engineering.HW
     /// and for CPUs the web server settings (WebserverActivate, WebserverHTMLDirectory,
     /// WebserverDefaultHTMLPage, WebserverApplicationName). Its software (if any) is the child "Software".
     /// </summary>
-    public class DeviceItem : HardwareObject
+    public class DeviceItem : HardwareObject, IMasterCopySource
     {
         internal DeviceItem()
         {

@@ -87,7 +87,9 @@ namespace Siemens.Engineering.Hmi
             {
                 throw new EngineeringException($"An object with the name '{content.NameValue}' already exists.");
             }
-            return composition.Add(ModelFile.Copy(content, composition.Owner));
+            return composition.Add(source is Library.Types.LibraryTypeVersion version
+                ? (T)version.CreateInstanceCopy(composition.Owner)
+                : ModelFile.Copy(content, composition.Owner));
         }
     }
 }

@@ -133,6 +133,50 @@ namespace Siemens.Engineering.Library.Types
         internal LibraryTypeComposition()
         {
         }
+
+        /// <summary>
+        /// Creates a type from the object (a block, PLC data type, screen or VB script), named like it, with
+        /// the released default version 0.0.1 holding a copy of the object; the object becomes its instance.
+        /// </summary>
+        public LibraryType Create(IEngineeringObject source)
+        {
+            LibraryTypeVersion version;
+            switch (source)
+            {
+                case SW.Blocks.PlcBlock _:
+                    version = new SW.Blocks.CodeBlockLibraryTypeVersion();
+                    break;
+                case SW.Types.PlcType _:
+                    version = new SW.Types.PlcTypeLibraryTypeVersion();
+                    break;
+                case Hmi.Screen.Screen _:
+                    version = new Hmi.Screen.ScreenLibraryTypeVersion();
+                    break;
+                case Hmi.RuntimeScripting.VBScript _:
+                    version = new Hmi.RuntimeScripting.VBScriptLibraryTypeVersion();
+                    break;
+                default:
+                    throw new EngineeringException($"A library type cannot be made of '{source}'.");
+            }
+            var item = (EngineeringObject)source;
+            if (item.Attributes.ContainsKey(LibraryTypeVersion.InstanceAttribute))
+            {
+                throw new EngineeringException($"'{item.NameValue}' is already an instance of a library type.");
+            }
+            if (Find(item.NameValue) != null)
+            {
+                throw new EngineeringException($"The folder already holds a type named '{item.NameValue}'.");
+            }
+            var type = CreateItem<LibraryType>(item.NameValue);
+            type.Attributes["Author"] = Environment.UserName;
+            version.Attributes["Author"] = Environment.UserName;
+            version.Attributes["State"] = LibraryTypeVersionState.Committed;
+            version.Attributes["IsDefault"] = true;
+            type.Versions.Add(version);
+            version.SetContent(item);
+            item.Set(LibraryTypeVersion.InstanceAttribute, version.Guid);
+            return type;
+        }
     }
 
     public enum LibraryTypeVersionState
@@ -324,9 +368,10 @@ namespace Siemens.Engineering.Library.Types
         }
 
         /// <summary>
-        /// Writes the content of the version into the directory: SimaticSD as &lt;fileName&gt;.s7dcl (the content)
-        /// and &lt;fileName&gt;.s7res (the comment texts), SimaticML as &lt;fileName&gt;.xml, external sources as
-        /// &lt;fileName&gt;.scl/.awl/.udt. Existing files are refused unless the option Force is given.
+        /// Writes the content of the version into the directory: SimaticSD as &lt;fileName&gt;.s7dcl and
+        /// &lt;fileName&gt;.s7res, SimaticML as &lt;fileName&gt;.xml, external sources as &lt;fileName&gt;.scl/.awl/.udt;
+        /// a block or PLC data type in the shapes of its own exports, other contents as model XML (the .s7res
+        /// then holds the comment texts). Existing files are refused unless the option Force is given.
         /// </summary>
         public TransferResult ExportAsDocuments(DirectoryInfo directory, string fileName, string format, LibraryExportOptions options)
         {
@@ -339,20 +384,21 @@ namespace Siemens.Engineering.Library.Types
                 throw new EngineeringException($"The format '{format}' is not supported by the type '{TypeObject?.Name}'.");
             }
             var content = Content ?? throw new EngineeringException($"The type version '{TypeObject.Name}' V{VersionNumber} has no content.");
-            var files = new Dictionary<string, XElement>();
+            var unit = content is SW.Blocks.PlcBlock block ? SW.Sw1Code.ToUnit(block) : content is SW.Types.PlcType plcType ? SW.Sw1Code.ToUnit(plcType) : null;
+            var files = new Dictionary<string, string>();
             switch (format)
             {
                 case "SimaticSD":
-                    files[".s7dcl"] = ModelFile.Write(content);
-                    files[".s7res"] = ModelFile.Write(Comment);
+                    files[".s7dcl"] = unit != null ? null : ModelFile.Write(content).ToString();
+                    files[".s7res"] = unit != null ? null : ModelFile.Write(Comment).ToString();
                     break;
                 case "SCL":
                 case "AWL":
                 case "UDT":
-                    files["." + format.ToLowerInvariant()] = ModelFile.Write(content);
+                    files["." + format.ToLowerInvariant()] = unit != null ? SW.Sw1Code.WriteSource(unit, true) : ModelFile.Write(content).ToString();
                     break;
                 default:
-                    files[".xml"] = ModelFile.Write(content);
+                    files[".xml"] = (unit != null ? SW.Sw1Code.WriteXml(unit, ExportOptions.None, false, true).Root : ModelFile.Write(content)).ToString();
                     break;
             }
             directory.Create();
@@ -363,7 +409,15 @@ namespace Siemens.Engineering.Library.Types
                 {
                     throw new EngineeringException($"The file '{path}' already exists.");
                 }
-                new XDocument(file.Value).Save(path);
+                File.Delete(path);
+                if (file.Value != null)
+                {
+                    File.WriteAllText(path, file.Value);
+                }
+            }
+            if (format == "SimaticSD" && unit != null)
+            {
+                SW.Sw1Code.WriteDocuments(unit, directory, fileName, true);
             }
             return new TransferResult(TransferResultState.Successful);
         }
@@ -395,7 +449,7 @@ namespace Siemens.Engineering.Library.Types
             return version;
         }
 
-        private void SetContent(EngineeringObject content)
+        internal void SetContent(EngineeringObject content)
         {
             var copy = ModelFile.Copy(content, this);
             copy.Attributes.Remove(InstanceAttribute);
