@@ -307,7 +307,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     // With no library name, the destination is the project library of the first
                     // open project, or of the first local session's project.
-                    destination = GetProjectOrLocalSession(_portal).ProjectLibrary;
+                    destination = GetProjectOrLocalSession(_portal)?.ProjectLibrary;
                 }
                
 
