@@ -48,8 +48,10 @@ namespace Openness.Tests
             var udt = (Impl.UserDataType)plc.GetUserDataTypes(string.Empty).Single();
             Assert.Equal(library.FindLibraryType("Valve").GetGuid().ToString(), udt.GetTypeGuid());
 
-            // Imported again: the folders are reused, the documents whose objects exist are refused.
+            // Imported again, or for an unknown device or unit: the folders are made, no type.
             library.Import(Sources(), "PLC_1", string.Empty, "Imported", "Lib");
+            library.Import(Sources(), "Unknown", string.Empty, string.Empty, "Other");
+            library.Import(Sources(), "PLC_1", "Unknown", string.Empty, "Other");
             Assert.Equal(2, library.GetTypes().Count);
             Assert.Null(library.FindLibraryType("Nothing"));
         }
@@ -203,6 +205,11 @@ namespace Openness.Tests
             library.CleanUp(LibraryCleanUpMode.OnlyEmptyDirectories, null);
             project.Save();
             Assert.DoesNotContain(">X</Attribute>", File.ReadAllText(file));
+
+            var plc = project.GetPlcs().Single();
+            plc.GetUserDataTypes(string.Empty).Single().SetProperty("Name", "Valve_2");
+            library.HarmonizeProject(LibraryHarmonizeOptions.ExactlyAsLibrary);
+            Assert.Equal("Valve", plc.GetUserDataTypes(string.Empty).Single().GetName());
 
             Assert.Throws<ArgumentOutOfRangeException>(() => library.UpdateLibrary(null, "Shared", UpdateMode.Unknown, DeleteMode.Scoped, ConflictMode.Fail));
             Assert.Throws<InvalidEnumArgumentException>(() => library.UpdateLibrary(null, "Shared", (UpdateMode)42, DeleteMode.Scoped, ConflictMode.Fail));
