@@ -196,9 +196,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                             _importedFiles.Add(importFile.Name);
                             continue;
                         }
+                        _importedFiles.Add(file.Key);
+                        ImportFileToTia.ImportNoDependencies(_plc, file, importOptions);
                     }
-                    _importedFiles.Add(file.Key);
-                    ImportFileToTia.ImportNoDependencies(_plc, file, importOptions);
                 }
             }
         } 

@@ -38,8 +38,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     PlcExternalSource externalSource =
                         software.ExternalSourceGroup.ExternalSources.CreateFromFile(importFileToTia.Name, importFileToTia.FilePath);
-                    // KeepOnNameConflict leaves an existing block with the same name in place.
-                    externalSource.GenerateBlocksFromSource(GenerateBlockOption.KeepOnNameConflict);
+                    // KeepOnNameConflict leaves an existing block with the same name in place. The
+                    // blocks go to the file's block group; the source is removed again afterwards.
+                    if (importFileToTia.Group is PlcBlockUserGroup userGroup)
+                        externalSource.GenerateBlocksFromSource(userGroup, GenerateBlockOption.KeepOnNameConflict);
+                    else
+                        externalSource.GenerateBlocksFromSource(GenerateBlockOption.KeepOnNameConflict);
+                    externalSource.Delete();
                 }
                 _log.Debug("Successfully imported file: " + importFileToTia.FilePath);
             }
@@ -56,10 +61,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             switch (importFileToTia.Type)
             {
                 case EnumType.Udt:
-                    (importFileToTia.Group as PlcTypeGroup).Types.Import(fileInfo,ImportOptions.Override, SWImportOptions.IgnoreMissingReferencedObjects);
+                    software.TypeGroup.Types.Import(fileInfo,ImportOptions.Override, SWImportOptions.IgnoreMissingReferencedObjects);
                     break;
                 case EnumType.TagTable:
-                    (importFileToTia.Group as PlcTagTableGroup).TagTables.Import(fileInfo, BasicHelper.ParseImportOptions(importOptions));
+                    software.TagTableGroup.TagTables.Import(fileInfo, BasicHelper.ParseImportOptions(importOptions));
                     break;
                 default:
                     (importFileToTia.Group as PlcBlockGroup).Blocks.Import(fileInfo, BasicHelper.ParseImportOptions(importOptions), SWImportOptions.IgnoreMissingReferencedObjects);
@@ -84,12 +89,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         switch (blockInfo.Value.Type)
                         {
                             case EnumType.Udt:
-                                (blockInfo.Value.Group as PlcTypeGroup).Types.Import(fileInfo,
+                                software.TypeGroup.Types.Import(fileInfo,
                                     BasicHelper.ParseImportOptions(importOptions),
                                     SWImportOptions.IgnoreMissingReferencedObjects);
                                 break;
                             case EnumType.TagTable:
-                                (blockInfo.Value.Group as PlcTagTableGroup).TagTables.Import(fileInfo,
+                                software.TagTableGroup.TagTables.Import(fileInfo,
                                     BasicHelper.ParseImportOptions(importOptions));
                                 break;
                             default:
@@ -119,7 +124,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     default:
                         PlcExternalSource externalSource =
                             software.ExternalSourceGroup.ExternalSources.CreateFromFile(blockInfo.Key, blockInfo.Value.Path);    
-                        externalSource.GenerateBlocksFromSource(GenerateBlockOption.KeepOnNameConflict);
+                        if (blockInfo.Value.Group is PlcBlockUserGroup userGroup)
+                            externalSource.GenerateBlocksFromSource(userGroup, GenerateBlockOption.KeepOnNameConflict);
+                        else
+                            externalSource.GenerateBlocksFromSource(GenerateBlockOption.KeepOnNameConflict);
+                        externalSource.Delete();
                         break;
                 }
                 

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Linq;
+using Siemens.TiaPortal.OpennessContracts.Enums;
+using Siemens.TiaPortal.OpennessContracts.Interfaces;
+using Xunit;
+
+namespace Openness.Tests
+{
+    [Collection(nameof(Host))]
+    public class PlcImportTests : IDisposable
+    {
+        private readonly Host _host;
+        private IProject _project;
+
+        public PlcImportTests(Host host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public void ImportBlocksImportsEachFileOnceInDependencyOrderAndMirrorsTheFolders()
+        {
+            var plc = NewPlc("blocks");
+            var root = _host.NewFolder("blocks-src");
+            Write(root, "Lib.scl", "FUNCTION \"Lib\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\n  ;\nEND_FUNCTION\n");
+            Write(root, "Sub/Calc.scl", "FUNCTION \"Calc\" : Void\nVAR_TEMP\n  t : Int;\nEND_VAR\nBEGIN\n  \"Lib\"(x := 1);\nEND_FUNCTION\n");
+            Write(root, "Main.scl", "FUNCTION_BLOCK \"Main\"\nVAR\n  n : Int;\nEND_VAR\nBEGIN\n  \"Calc\"();\n  \"Lib\"(x := 2);\nEND_FUNCTION_BLOCK\n");
+            Write(root, "Main_DB.db", "DATA_BLOCK \"Main_DB\"\nVERSION : 0.1\n\"Main\"\nBEGIN\nEND_DATA_BLOCK\n");
+            Write(root, "Sub/Deep/Xml.xml", "<Document><SW.Blocks.FC ID=\"0\"><AttributeList><Name>Xml</Name><Number>7</Number><ProgrammingLanguage>SCL</ProgrammingLanguage></AttributeList></SW.Blocks.FC></Document>");
+            Write(root, "Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
+            Write(root, "notes.txt", "not a block");
+            var log = LogTo("blocks");
+
+            plc.ImportBlocks(root, "A/B", GeneralImportOptions.Ignore);
+
+            var imports = File.ReadAllLines(log).Where(line => line.Contains("Importing file")).Select(line => Path.GetFileName(line.Substring(line.IndexOf(": ", line.IndexOf("Importing file")) + 2))).ToList();
+            Assert.Equal(new[] { "Calc.scl", "Doc.s7dcl", "Lib.scl", "Main.scl", "Main_DB.db", "Xml.xml" }, imports.OrderBy(n => n));
+            Assert.True(imports.IndexOf("Lib.scl") < imports.IndexOf("Calc.scl"));
+            Assert.True(imports.IndexOf("Calc.scl") < imports.IndexOf("Main.scl"));
+            Assert.True(imports.IndexOf("Main.scl") < imports.IndexOf("Main_DB.db"));
+            Assert.Equal(new[] { "Calc", "Doc", "Lib", "Main", "Main_DB", "Xml" }, plc.GetProgramBlocks("A/B").Select(b => b.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "Calc", "Xml" }, plc.GetProgramBlocks("A/B/Sub").Select(b => b.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "Xml" }, plc.GetProgramBlocks("A/B/Sub/Deep").Select(b => b.GetName()));
+        }
+
+        [Fact]
+        public void ImportBlocksWithoutDependenciesImportsEachFileOnceAndLeavesTheRestOut()
+        {
+            var plc = NewPlc("flat");
+            var root = _host.NewFolder("flat-src");
+            Write(root, "One.scl", "FUNCTION \"One\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
+            Write(root, "Two.xml", "<Document><SW.Blocks.FC ID=\"0\"><AttributeList><Name>Two</Name></AttributeList></SW.Blocks.FC></Document>");
+            Write(root, "Sub/One.scl", "FUNCTION \"OneAgain\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
+            Write(root, "Type.xml", "<Document><SW.Types.PlcStruct ID=\"0\"><AttributeList><Name>Type</Name></AttributeList></SW.Types.PlcStruct></Document>");
+            Write(root, "Broken.xml", "<Document><Nothing/></Document>");
+            Write(root, "Lower.SCL", "FUNCTION \"Lower\" : Void\nBEGIN\nEND_FUNCTION\n");
+            var log = LogTo("flat");
+
+            plc.ImportBlocks(root, null, GeneralImportOptions.Ignore);
+            // A second run finds the blocks there and leaves them (no Override), the source name is free again.
+            plc.ImportBlocks(root, null, GeneralImportOptions.Ignore);
+
+            var lines = File.ReadAllLines(log);
+            Assert.Equal(2, lines.Count(line => line.Contains("Importing file") && line.EndsWith("One.scl")));
+            Assert.Equal(2, lines.Count(line => line.Contains("Importing file") && line.EndsWith("Two.xml")));
+            Assert.Equal(new[] { "One", "Two" }, plc.GetProgramBlocks("").Select(b => b.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "Type" }, plc.GetUserDataTypes("").Select(t => t.GetName()));
+            Assert.Empty(plc.GetExternalSources(""));
+            Assert.Throws<DirectoryNotFoundException>(() => plc.ImportBlocks(Path.Combine(root, "missing"), null, GeneralImportOptions.Ignore));
+        }
+
+        public void Dispose()
+        {
+            _project?.Close();
+        }
+
+        private IPlc NewPlc(string name)
+        {
+            _project = _host.NewProjectWithDevices(name);
+            return _project.GetPlcs().Single();
+        }
+
+        private string LogTo(string name)
+        {
+            var log = Path.Combine(_host.NewFolder(name + "-log"), "run.log");
+            _host.Adapter.SetLogPath(log);
+            return log;
+        }
+
+        private static void Write(string root, string relativePath, string text)
+        {
+            var path = Path.Combine(root, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+    }
+}
