@@ -70,6 +70,73 @@ namespace Openness.Tests
             Assert.Throws<DirectoryNotFoundException>(() => plc.ImportBlocks(Path.Combine(root, "missing"), null, GeneralImportOptions.Ignore));
         }
 
+        [Fact]
+        public void ImportPlcTagsMirrorsTheFoldersAndMapsIgnoreAndOverrideOnAnExistingTable()
+        {
+            var plc = NewPlc("tags");
+            var root = _host.NewFolder("tags-src");
+            Write(root, "Motors.xml", TagTable("Motors", "Start"));
+            Write(root, "Area1/Valves.xml", TagTable("Valves", "Open"));
+            Write(root, "readme.txt", "no tag table");
+            var again = _host.NewFolder("tags-again");
+            Write(again, "Motors.xml", TagTable("Motors", "Stop"));
+
+            plc.ImportPlcTags(root, "Tags", GeneralImportOptions.Ignore);
+            Assert.Equal(new[] { "Motors", "Valves" }, plc.GetPlcTagTables("Tags").Select(t => t.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "Valves" }, plc.GetPlcTagTables("Tags/Area1").Select(t => t.GetName()));
+
+            plc.ImportPlcTags(again, "Tags", GeneralImportOptions.Ignore);
+            Assert.Equal(new[] { "Start" }, Tags(plc, "Tags", "Motors"));
+            plc.ImportPlcTags(again, "Tags", GeneralImportOptions.Override);
+            Assert.Equal(new[] { "Stop" }, Tags(plc, "Tags", "Motors"));
+            Assert.Throws<DirectoryNotFoundException>(() => plc.ImportPlcTags(Path.Combine(root, "missing"), null, GeneralImportOptions.Ignore));
+        }
+
+        [Fact]
+        public void ImportDataTypesImportsUdtXmlAndDocumentsIntoTheRootAndUserGroups()
+        {
+            var plc = NewPlc("types");
+            var root = _host.NewFolder("types-src");
+            Write(root, "Point.udt", Udt("Point"));
+            Write(root, "Sub/Line.udt", Udt("Line"));
+            Write(root, "Sub/Xml.xml", "<Document><SW.Types.PlcStruct ID=\"0\"><AttributeList><Name>Xml</Name></AttributeList></SW.Types.PlcStruct></Document>");
+            Write(root, "Sub/Doc.s7dcl", Udt("Doc"));
+            Write(root, "Sub/Bad.udt", "TYPE \"Bad\"\n");
+
+            plc.ImportDataTypes(root, null, GeneralImportOptions.Ignore);
+            Assert.Equal(new[] { "Doc", "Line", "Point", "Xml" }, plc.GetUserDataTypes("").Select(t => t.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "Doc", "Line", "Xml" }, plc.GetUserDataTypes("Sub").Select(t => t.GetName()).OrderBy(n => n));
+
+            plc.ImportDataTypes(Path.Combine(root, "Sub"), "Target", GeneralImportOptions.Override);
+            Assert.Equal(new[] { "Doc", "Line", "Xml" }, plc.GetUserDataTypes("Target").Select(t => t.GetName()).OrderBy(n => n));
+            // Only the source whose generation failed stays behind.
+            Assert.Equal(new[] { "Bad.udt" }, plc.GetExternalSources("").Select(source => source.GetName()));
+        }
+
+        [Fact]
+        public void ImportWatchTablesAndTechnologyObjectsMirrorTheFolders()
+        {
+            var plc = NewPlc("watch");
+            var root = _host.NewFolder("watch-src");
+            Write(root, "W1.xml", Element("SW.WatchAndForceTables.PlcWatchTable", "W1"));
+            Write(root, "Sub/W2.xml", Element("SW.WatchAndForceTables.PlcWatchTable", "W2"));
+            var objects = _host.NewFolder("to-src");
+            Write(objects, "Axis.xml", Element("SW.TechnologicalObjects.TechnologicalInstanceDB", "Axis"));
+            Write(objects, "Sub/Cam.xml", Element("SW.TechnologicalObjects.TechnologicalInstanceDB", "Cam"));
+            Write(objects, "Sub/Bad.xml", "no xml");
+
+            plc.ImportWatchTables(root, "Watch", GeneralImportOptions.Ignore);
+            plc.ImportTechnologyObjects(objects, null, GeneralImportOptions.Ignore);
+
+            Assert.Equal(new[] { "W1", "W2" }, plc.GetPlcWatchTables("Watch").Select(t => t.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "W2" }, plc.GetPlcWatchTables("Watch/Sub").Select(t => t.GetName()));
+            Assert.Equal(new[] { "Axis", "Cam" }, plc.GetTechnologyObjects("").Select(t => t.GetName()).OrderBy(n => n));
+            Assert.Equal(new[] { "Cam" }, plc.GetTechnologyObjects("Sub").Select(t => t.GetName()));
+            // A failing watch table file ends the whole import.
+            Write(root, "Bad.xml", "no xml");
+            Assert.ThrowsAny<Exception>(() => plc.ImportWatchTables(root, "Other", GeneralImportOptions.Ignore));
+        }
+
         public void Dispose()
         {
             _project?.Close();
@@ -86,6 +153,28 @@ namespace Openness.Tests
             var log = Path.Combine(_host.NewFolder(name + "-log"), "run.log");
             _host.Adapter.SetLogPath(log);
             return log;
+        }
+
+        private static string[] Tags(IPlc plc, string folder, string table)
+        {
+            return plc.GetPlcTagTables(folder).Single(t => t.GetName() == table).GetPlcTags().Select(t => t.GetName()).ToArray();
+        }
+
+        private static string TagTable(string name, string tag)
+        {
+            return $"<Document><SW.Tags.PlcTagTable ID=\"0\"><AttributeList><Name>{name}</Name></AttributeList><ObjectList>" +
+                   $"<SW.Tags.PlcTag ID=\"1\" CompositionName=\"Tags\"><AttributeList><Name>{tag}</Name><DataTypeName>Bool</DataTypeName></AttributeList></SW.Tags.PlcTag>" +
+                   "</ObjectList></SW.Tags.PlcTagTable></Document>";
+        }
+
+        private static string Udt(string name)
+        {
+            return $"TYPE \"{name}\"\nVERSION : 0.1\n   STRUCT\n      x : Int;\n   END_STRUCT;\nEND_TYPE\n";
+        }
+
+        private static string Element(string element, string name)
+        {
+            return $"<Document><{element} ID=\"0\"><AttributeList><Name>{name}</Name></AttributeList></{element}></Document>";
         }
 
         private static void Write(string root, string relativePath, string text)

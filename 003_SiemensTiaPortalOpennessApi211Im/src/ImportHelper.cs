@@ -1173,19 +1173,32 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         // A UDT file is added as an external source under its file name. That name
                         // must be free in the external source group, or the create call throws and
                         // the file is logged as failed.
-                        plcExternalSourceGroup.ExternalSources.CreateFromFile(Path.GetFileName(file), file);
-                        PlcExternalSource newExternalSource = plcExternalSourceGroup.ExternalSources.First();
-                        // Generation without a target group is used only when the type group is
-                        // the system group.
+                        PlcExternalSource newExternalSource = plcExternalSourceGroup.ExternalSources.CreateFromFile(Path.GetFileName(file), file);
+                        // The system group uses the overload without a target. A user group receives
+                        // the generated types directly.
                         if (plcTypeGroup is PlcTypeSystemGroup)
                         {
                             // UDT files are really types, but Siemens decided to special case, that system types
                             // groups have to be created with a special function that has a different name in the API
                             newExternalSource.GenerateBlocksFromSource(GenerateBlockOption.KeepOnError);
                         }
+                        else
+                        {
+                            newExternalSource.GenerateBlocksFromSource(plcTypeGroup as PlcTypeUserGroup, GenerateBlockOption.KeepOnError);
+                        }
                         // The external source is found again by file name and deleted, so the same
                         // name can be used by a later import.
                         plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file)).Delete();
+
+                        importedFilesCount++;
+                    }
+
+                    if (file.EndsWith(".s7dcl"))
+                    {
+                        log.Debug($"Importing data type file: {file}");
+
+                        // Imports by document base name from the whole folder, as for blocks.
+                        plcTypeGroup.Types.ImportFromDocuments(new DirectoryInfo(directory), Path.GetFileNameWithoutExtension(file), BasicHelper.ParseImportDocumentOptions(importOptions));
 
                         importedFilesCount++;
                     }

@@ -103,12 +103,18 @@ namespace Siemens.Engineering.SW.ExternalSources
             Generate(targetGroup, option);
         }
 
+        /// <summary>Creates the types of the source in the given type group (blocks go to the owner's block group).</summary>
+        public void GenerateBlocksFromSource(PlcTypeUserGroup targetGroup, GenerateBlockOption option)
+        {
+            Generate(null, option, targetGroup);
+        }
+
         /// <summary>
         /// KeepOnNameConflict: a block or type whose name exists already is left as it is, and an
         /// error removes what this call generated. KeepOnError: existing ones are replaced, and what
         /// was generated before an error is kept. Both throw when the source has an error.
         /// </summary>
-        private void Generate(PlcBlockGroup targetGroup, GenerateBlockOption option)
+        private void Generate(PlcBlockGroup targetGroup, GenerateBlockOption option, PlcTypeGroup typeGroup = null)
         {
             List<Sw1Unit> units;
             try
@@ -124,7 +130,7 @@ namespace Siemens.Engineering.SW.ExternalSources
                 throw new EngineeringException($"External source '{Name}' holds no block or type.");
             }
             var blocks = targetGroup?.Blocks ?? Sw1Code.OwnerGroup<PlcBlockSystemGroup>(this, "BlockGroup")?.Blocks;
-            var types = Sw1Code.OwnerGroup<PlcTypeSystemGroup>(this, "TypeGroup")?.Types;
+            var types = typeGroup?.Types ?? Sw1Code.OwnerGroup<PlcTypeSystemGroup>(this, "TypeGroup")?.Types;
             var keepExisting = option == GenerateBlockOption.KeepOnNameConflict;
             var generated = new List<EngineeringObject>();
             var errors = new List<string>();

@@ -7,6 +7,7 @@ using Siemens.Engineering.Compiler;
 using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.Library.MasterCopies;
 using Siemens.Engineering.Library.Types;
+using Siemens.Engineering.SW.Blocks;
 using Siemens.Engineering.SW.ExternalSources;
 
 namespace Siemens.Engineering.SW.Types
@@ -148,6 +149,20 @@ namespace Siemens.Engineering.SW.Types
                 }
             }
             Sw1Code.Place(this, type, (importOptions & ImportOptions.Override) != 0);
+        }
+
+        /// <summary>Reads &lt;name&gt;.s7dcl (and .s7res) from the directory and creates its types; a type of the same name is replaced only with ImportDocumentOptions.Override.</summary>
+        public void ImportFromDocuments(DirectoryInfo directory, string name, ImportDocumentOptions options)
+        {
+            var units = Sw1Code.ReadDocuments(directory, name);
+            if (units.Count == 0)
+            {
+                throw new EngineeringException($"The document '{name}' holds no PLC data type.");
+            }
+            foreach (var unit in units)
+            {
+                Sw1Code.Place(this, Sw1Code.NewType(unit), (options & ImportDocumentOptions.Override) != 0);
+            }
         }
 
         public PlcType CreateFrom(MasterCopy masterCopy)
