@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Xunit;
@@ -137,6 +138,37 @@ namespace Openness.Tests
             Assert.ThrowsAny<Exception>(() => plc.ImportWatchTables(root, "Other", GeneralImportOptions.Ignore));
         }
 
+        [Fact]
+        public void BlockGenCreatesTheBlocksOfAnExternalSourceOfTheProject()
+        {
+            // The project file gets a source "Gen.scl" the way the host keeps one.
+            var folder = _host.NewFolder("gen");
+            _project = _host.Portal.CreateProject(folder, "Gen", false);
+            var aml = Path.Combine(folder, "plc.aml");
+            File.WriteAllText(aml, "<CAEXFile><InstanceHierarchy Name=\"Devices\"><InternalElement Name=\"PLC_1\" Kind=\"Device\"><InternalElement Name=\"PLC_1\" Kind=\"DeviceItem\">" +
+                                   "<Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:6ES7 513-1AL02-0AB0/V2.5</Value></Attribute></InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
+            Assert.True(_project.ImportCaxData(aml, Path.Combine(folder, "cax.log")));
+            Assert.Empty(_project.GetPlcs().Single().GetExternalSources(""));
+            _project.Save();
+            _project.Close();
+            var file = Path.Combine(folder, "Gen", "Gen.ap21");
+            var model = XDocument.Load(file);
+            model.Descendants("Composition").Single(c => (string)c.Attribute("Key") == "ExternalSources").Add(
+                new XElement("Object", new XAttribute("Type", "Siemens.Engineering.SW.ExternalSources.PlcExternalSource"),
+                    Attribute("Name", "Gen.scl"), Attribute("Extension", ".scl"),
+                    Attribute("Text", "FUNCTION \"GenFc\" : Void\nBEGIN\nEND_FUNCTION\nFUNCTION_BLOCK \"GenFb\"\nVAR\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n")));
+            model.Save(file);
+            _project = _host.Portal.OpenProject(file);
+            var plc = _project.GetPlcs().Single();
+
+            var source = plc.GetExternalSources("").Single();
+            Assert.Equal("Gen.scl", source.GetName());
+            source.BlockGen();
+            source.BlockGen();
+
+            Assert.Equal(new[] { "GenFb", "GenFc" }, plc.GetProgramBlocks("").Select(b => b.GetName()).OrderBy(n => n));
+        }
+
         public void Dispose()
         {
             _project?.Close();
@@ -175,6 +207,11 @@ namespace Openness.Tests
         private static string Element(string element, string name)
         {
             return $"<Document><{element} ID=\"0\"><AttributeList><Name>{name}</Name></AttributeList></{element}></Document>";
+        }
+
+        private static XElement Attribute(string name, string value)
+        {
+            return new XElement("Attribute", new XAttribute("Name", name), new XAttribute("Type", "System.String"), value);
         }
 
         private static void Write(string root, string relativePath, string text)
