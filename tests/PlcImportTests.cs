@@ -28,7 +28,7 @@ namespace Openness.Tests
             Write(root, "Sub/Calc.scl", "FUNCTION \"Calc\" : Void\nVAR_TEMP\n  t : Int;\nEND_VAR\nBEGIN\n  \"Lib\"(x := 1);\nEND_FUNCTION\n");
             Write(root, "Main.scl", "FUNCTION_BLOCK \"Main\"\nVAR\n  n : Int;\nEND_VAR\nBEGIN\n  \"Calc\"();\n  \"Lib\"(x := 2);\nEND_FUNCTION_BLOCK\n");
             Write(root, "Main_DB.db", "DATA_BLOCK \"Main_DB\"\nVERSION : 0.1\n\"Main\"\nBEGIN\nEND_DATA_BLOCK\n");
-            Write(root, "Sub/Deep/Xml.xml", "<Document><SW.Blocks.FC ID=\"0\"><AttributeList><Name>Xml</Name><Number>7</Number><ProgrammingLanguage>SCL</ProgrammingLanguage></AttributeList></SW.Blocks.FC></Document>");
+            Write(root, "Sub/Deep/Xml.xml", Element("SW.Blocks.FC", "Xml"));
             Write(root, "Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
             Write(root, "notes.txt", "not a block");
             var log = LogTo("blocks");
@@ -51,9 +51,9 @@ namespace Openness.Tests
             var plc = NewPlc("flat");
             var root = _host.NewFolder("flat-src");
             Write(root, "One.scl", "FUNCTION \"One\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
-            Write(root, "Two.xml", "<Document><SW.Blocks.FC ID=\"0\"><AttributeList><Name>Two</Name></AttributeList></SW.Blocks.FC></Document>");
+            Write(root, "Two.xml", Element("SW.Blocks.FC", "Two"));
             Write(root, "Sub/One.scl", "FUNCTION \"OneAgain\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
-            Write(root, "Type.xml", "<Document><SW.Types.PlcStruct ID=\"0\"><AttributeList><Name>Type</Name></AttributeList></SW.Types.PlcStruct></Document>");
+            Write(root, "Type.xml", Element("SW.Types.PlcStruct", "Type"));
             Write(root, "Broken.xml", "<Document><Nothing/></Document>");
             Write(root, "Lower.SCL", "FUNCTION \"Lower\" : Void\nBEGIN\nEND_FUNCTION\n");
             var log = LogTo("flat");
@@ -100,7 +100,7 @@ namespace Openness.Tests
             var root = _host.NewFolder("types-src");
             Write(root, "Point.udt", Udt("Point"));
             Write(root, "Sub/Line.udt", Udt("Line"));
-            Write(root, "Sub/Xml.xml", "<Document><SW.Types.PlcStruct ID=\"0\"><AttributeList><Name>Xml</Name></AttributeList></SW.Types.PlcStruct></Document>");
+            Write(root, "Sub/Xml.xml", Element("SW.Types.PlcStruct", "Xml"));
             Write(root, "Sub/Doc.s7dcl", Udt("Doc"));
             Write(root, "Sub/Bad.udt", "TYPE \"Bad\"\n");
 
@@ -142,23 +142,12 @@ namespace Openness.Tests
         public void BlockGenCreatesTheBlocksOfAnExternalSourceOfTheProject()
         {
             // The project file gets a source "Gen.scl" the way the host keeps one.
-            var folder = _host.NewFolder("gen");
-            _project = _host.Portal.CreateProject(folder, "Gen", false);
-            var aml = Path.Combine(folder, "plc.aml");
-            File.WriteAllText(aml, "<CAEXFile><InstanceHierarchy Name=\"Devices\"><InternalElement Name=\"PLC_1\" Kind=\"Device\"><InternalElement Name=\"PLC_1\" Kind=\"DeviceItem\">" +
-                                   "<Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:6ES7 513-1AL02-0AB0/V2.5</Value></Attribute></InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
-            Assert.True(_project.ImportCaxData(aml, Path.Combine(folder, "cax.log")));
+            _project = NewProject(_host, "Gen", "6ES7 513-1AL02-0AB0/V2.5", out var file);
             Assert.Empty(_project.GetPlcs().Single().GetExternalSources(""));
-            _project.Save();
-            _project.Close();
-            var file = Path.Combine(folder, "Gen", "Gen.ap21");
-            var model = XDocument.Load(file);
-            model.Descendants("Composition").Single(c => (string)c.Attribute("Key") == "ExternalSources").Add(
+            _project = Reopen(_host, _project, file, model => model.Descendants("Composition").Single(c => (string)c.Attribute("Key") == "ExternalSources").Add(
                 new XElement("Object", new XAttribute("Type", "Siemens.Engineering.SW.ExternalSources.PlcExternalSource"),
                     Attribute("Name", "Gen.scl"), Attribute("Extension", ".scl"),
-                    Attribute("Text", "FUNCTION \"GenFc\" : Void\nBEGIN\nEND_FUNCTION\nFUNCTION_BLOCK \"GenFb\"\nVAR\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n")));
-            model.Save(file);
-            _project = _host.Portal.OpenProject(file);
+                    Attribute("Text", "FUNCTION \"GenFc\" : Void\nBEGIN\nEND_FUNCTION\nFUNCTION_BLOCK \"GenFb\"\nVAR\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n"))));
             var plc = _project.GetPlcs().Single();
 
             var source = plc.GetExternalSources("").Single();
@@ -199,14 +188,38 @@ namespace Openness.Tests
                    "</ObjectList></SW.Tags.PlcTagTable></Document>";
         }
 
-        private static string Udt(string name)
+        internal static string Udt(string name)
         {
             return $"TYPE \"{name}\"\nVERSION : 0.1\n   STRUCT\n      x : Int;\n   END_STRUCT;\nEND_TYPE\n";
         }
 
-        private static string Element(string element, string name)
+        internal static string Element(string element, string name)
         {
             return $"<Document><{element} ID=\"0\"><AttributeList><Name>{name}</Name></AttributeList></{element}></Document>";
+        }
+
+        /// <summary>A project of its own folder holding one CPU "PLC_1" of the order number, from a CAx file.</summary>
+        internal static IProject NewProject(Host host, string name, string orderNumber, out string file)
+        {
+            var folder = host.NewFolder(name);
+            var project = host.Portal.CreateProject(folder, name, false);
+            var aml = Path.Combine(folder, "plc.aml");
+            File.WriteAllText(aml, "<CAEXFile><InstanceHierarchy Name=\"D\"><InternalElement Name=\"PLC_1\" Kind=\"Device\"><InternalElement Name=\"PLC_1\" Kind=\"DeviceItem\">" +
+                                   $"<Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:{orderNumber}</Value></Attribute></InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
+            Assert.True(project.ImportCaxData(aml, Path.Combine(folder, "cax.log")));
+            file = Path.Combine(folder, name, name + ".ap21");
+            return project;
+        }
+
+        /// <summary>Saves and closes the project, edits its file and opens it again.</summary>
+        internal static IProject Reopen(Host host, IProject project, string file, Action<XDocument> edit)
+        {
+            project.Save();
+            project.Close();
+            var model = XDocument.Load(file);
+            edit(model);
+            model.Save(file);
+            return host.Portal.OpenProject(file);
         }
 
         private static XElement Attribute(string name, string value)
@@ -214,7 +227,7 @@ namespace Openness.Tests
             return new XElement("Attribute", new XAttribute("Name", name), new XAttribute("Type", "System.String"), value);
         }
 
-        private static void Write(string root, string relativePath, string text)
+        internal static void Write(string root, string relativePath, string text)
         {
             var path = Path.Combine(root, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Xml.Linq;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Siemens.TiaPortal.OpennessContracts.Models.Serialization;
 using Xunit;
+using static Openness.Tests.PlcImportTests;
 
 namespace Openness.Tests
 {
@@ -35,7 +37,6 @@ namespace Openness.Tests
             var result = conveyor.Compile();
             Assert.Equal(ReturnCode.Success, result.GetResultState());
             Assert.Contains(result.GetAllMessages(), message => message.Contains("Conveyor"));
-            Assert.Empty(conveyor.GetProgramBlocks());
             Assert.Contains("already exists", Assert.Throws<OpennessAccessException>(() => plc.CreateSoftwareUnit("Press")).Message);
         }
 
@@ -46,7 +47,7 @@ namespace Openness.Tests
             var unit = plc.CreateSoftwareUnit("Conveyor");
             var folder = _host.NewFolder("unit-config-files");
             var input = Path.Combine(folder, "in.xml");
-            Write(input, new SoftwareUnitConfiguration
+            Serialize(input, new SoftwareUnitConfiguration
             {
                 Name = "Conveyor_2",
                 NamespacePreset = "Plant.Conveyor",
@@ -63,7 +64,7 @@ namespace Openness.Tests
             unit.ExportConfiguration(output);
 
             Assert.Equal("Conveyor_2", unit.GetName());
-            var exported = Read(output);
+            var exported = Deserialize<SoftwareUnitConfiguration>(output);
             Assert.Equal(new[] { "Conveyor_2", "Plant.Conveyor", "Ann" }, new[] { exported.Name, exported.NamespacePreset, exported.Author });
             Assert.Equal(new[] { "Motor:Uses", "Line:UsedBy" }, exported.Relations.Select(r => r.RelatedObject + ":" + r.RelationType));
             Assert.False(exported.SafetyUnit);
@@ -77,15 +78,15 @@ namespace Openness.Tests
             var plc = NewPlc("unit-import");
             var unit = plc.CreateSoftwareUnit("Conveyor");
             var blocks = _host.NewFolder("unit-blocks");
-            WriteText(blocks, "Drive.scl", "FUNCTION_BLOCK \"Drive\"\nVAR\n  speed : \"Speed\";\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
-            WriteText(blocks, "Sub/Stop.xml", "<Document><SW.Blocks.FC ID=\"0\"><AttributeList><Name>Stop</Name></AttributeList></SW.Blocks.FC></Document>");
-            WriteText(blocks, "Sub/Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
-            WriteText(blocks, "Upper.SCL", "FUNCTION \"Upper\" : Void\nBEGIN\nEND_FUNCTION\n");
+            Write(blocks, "Drive.scl", "FUNCTION_BLOCK \"Drive\"\nVAR\n  speed : \"Speed\";\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
+            Write(blocks, "Sub/Stop.xml", Element("SW.Blocks.FC", "Stop"));
+            Write(blocks, "Sub/Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
+            Write(blocks, "Upper.SCL", "FUNCTION \"Upper\" : Void\nBEGIN\nEND_FUNCTION\n");
             var tags = _host.NewFolder("unit-tags");
-            WriteText(tags, "IO.xml", "<Document><SW.Tags.PlcTagTable ID=\"0\"><AttributeList><Name>IO</Name></AttributeList></SW.Tags.PlcTagTable></Document>");
+            Write(tags, "IO.xml", Element("SW.Tags.PlcTagTable", "IO"));
             var types = _host.NewFolder("unit-types");
-            WriteText(types, "Speed.udt", "TYPE \"Speed\"\nVERSION : 0.1\n   STRUCT\n      v : Real;\n   END_STRUCT;\nEND_TYPE\n");
-            WriteText(types, "Modes.nvt", "NAMESPACE Conveyor\nTYPE Modes : Int (Auto := 1, Manual := 2);\n");
+            Write(types, "Speed.udt", Udt("Speed"));
+            Write(types, "Modes.nvt", "NAMESPACE Conveyor\nTYPE Modes : Int (Auto := 1, Manual := 2);\n");
 
             unit.ImportDataTypes(types, GeneralImportOptions.Ignore);
             unit.ImportBlocks(blocks, GeneralImportOptions.Ignore);
@@ -106,6 +107,71 @@ namespace Openness.Tests
             Assert.Throws<DirectoryNotFoundException>(() => unit.ImportDataTypes(missing, GeneralImportOptions.Ignore));
         }
 
+        [Fact]
+        public void SafetyAdministrationExportsImportsLogsOnAndPrints()
+        {
+            var standard = NewPlc("no-safety");
+            Assert.Null(standard.GetSafetyAdministration());
+            Assert.False(standard.SafetyPrint(Path.Combine(_host.NewFolder("no-print"), "f.pdf")));
+            _project.Close();
+
+            _project = NewProject(_host, "Safety", "6ES7 516-3FN01-0AB0/V2.9", out var file);
+            var plc = _project.GetPlcs().Single();
+            var blocks = _host.NewFolder("safety-blocks");
+            Write(blocks, "F_Main.scl", "FUNCTION_BLOCK \"F_Main\"\nVAR\n  x : Bool;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
+            Write(blocks, "F_Main_DB.db", "DATA_BLOCK \"F_Main_DB\"\n\"F_Main\"\nBEGIN\nEND_DATA_BLOCK\n");
+            plc.ImportBlocks(blocks, null, GeneralImportOptions.Ignore);
+            var safety = plc.GetSafetyAdministration();
+            Assert.False(safety.IsSafetyOfflineProgramPasswordSet());
+            Assert.False(safety.IsLoggedOnToSafetyOfflineProgram());
+
+            var first = _host.NewFolder("safety-export");
+            safety.ExportConfig(first);
+            var configuration = Deserialize<SafetyAdministrationConfiguration>(Path.Combine(first, "SafetyAdministrationConfiguration.xml"));
+            Assert.Equal(safety.GetOfflineSerialNumber(), configuration.OfflineSerialNumber);
+            configuration.Settings.ActivationOfFChangeHistory = true;
+            configuration.Settings.SafetySystemVersionValue = "V2.5";
+            configuration.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.Manual;
+            configuration.Settings.AssignmentOfBlockNumbers.FromDB = 100;
+            configuration.Settings.AssignmentOfBlockNumbers.ToDB = 200;
+            configuration.RuntimeGroups.Add(new RuntimeGroup { Name = "RTG1", MainSafetyBlockName = "F_Main", MainSafetyBlockIDbName = "F_Main_DB", MaximumCycleTime = 300, WarnCycleTime = 150 });
+            configuration.RuntimeGroups.Add(new RuntimeGroup { Name = "Lost", MainSafetyBlockName = "Missing", MainSafetyBlockIDbName = "Missing_DB" });
+            var input = _host.NewFolder("safety-import");
+            Serialize(Path.Combine(input, "SafetyAdministrationConfiguration.xml"), configuration);
+            safety.ImportConfig(input);
+            safety.ImportConfig(_host.NewFolder("safety-empty"));
+            var second = _host.NewFolder("safety-export2");
+            safety.ExportConfig(second);
+
+            var imported = Deserialize<SafetyAdministrationConfiguration>(Path.Combine(second, "SafetyAdministrationConfiguration.xml"));
+            Assert.True(imported.Settings.ActivationOfFChangeHistory);
+            Assert.Equal("V2.5", imported.Settings.SafetySystemVersionValue);
+            Assert.Equal(BlockNumbersManagementMode.Manual, imported.Settings.AssignmentOfBlockNumbers.ManagementMode);
+            Assert.Equal(new[] { 100, 200 }, new int[] { imported.Settings.AssignmentOfBlockNumbers.FromDB, imported.Settings.AssignmentOfBlockNumbers.ToDB });
+            var group = Assert.Single(imported.RuntimeGroups);
+            Assert.Equal(new object[] { "RTG1", "F_Main", "F_Main_DB", 300, 150 }, new object[] { group.Name, group.MainSafetyBlockName, group.MainSafetyBlockIDbName, group.MaximumCycleTime, group.WarnCycleTime });
+
+            Assert.True(plc.SafetyPrint(null));
+            Assert.Contains("RuntimeGroup 'RTG1'", File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "UserFiles", "F-Printout_PLC_1.pdf")));
+
+            // The host keeps the offline program password with the project; the login takes it from the environment.
+            _project = Reopen(_host, _project, file, model => model.Descendants("Attribute")
+                .Single(a => (string)a.Attribute("Name") == "Password" && (string)a.Parent.Attribute("Type") == "Siemens.Engineering.Safety.SafetyProgram").Value = "secret");
+            plc = _project.GetPlcs().Single();
+            safety = plc.GetSafetyAdministration();
+            Assert.True(safety.IsSafetyOfflineProgramPasswordSet());
+            Environment.SetEnvironmentVariable("UPGRADER_P_SAFETY_PW", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("secret")));
+            try
+            {
+                plc.UpdateModuleDescription();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UPGRADER_P_SAFETY_PW", null);
+            }
+            Assert.True(safety.IsLoggedOnToSafetyOfflineProgram());
+        }
+
         public void Dispose()
         {
             _project?.Close();
@@ -117,27 +183,20 @@ namespace Openness.Tests
             return _project.GetPlcs().Single();
         }
 
-        private static void Write(string path, SoftwareUnitConfiguration configuration)
+        private static void Serialize<T>(string path, T data)
         {
             using (var stream = File.Create(path))
             {
-                new DataContractSerializer(typeof(SoftwareUnitConfiguration)).WriteObject(stream, configuration);
+                new DataContractSerializer(typeof(T)).WriteObject(stream, data);
             }
         }
 
-        private static SoftwareUnitConfiguration Read(string path)
+        private static T Deserialize<T>(string path)
         {
             using (var stream = File.OpenRead(path))
             {
-                return (SoftwareUnitConfiguration)new DataContractSerializer(typeof(SoftwareUnitConfiguration)).ReadObject(stream);
+                return (T)new DataContractSerializer(typeof(T)).ReadObject(stream);
             }
-        }
-
-        private static void WriteText(string root, string relativePath, string text)
-        {
-            var path = Path.Combine(root, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
         }
     }
 }

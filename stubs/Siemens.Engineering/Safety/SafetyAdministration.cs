@@ -117,6 +117,8 @@ namespace Siemens.Engineering.Safety
         /// <summary>A signature of the settings and runtime groups, as 8 hex digits.</summary>
         internal string SerialNumber()
         {
+            // The block number assignment is created on first use; it belongs to the signature from the start.
+            Settings.AssignmentOfBlockNumbers.ToString();
             var text = ModelFile.Write(Settings).ToString() + string.Concat(RuntimeGroups.Select(group => ModelFile.Write(group).ToString()));
             uint hash = 2166136261;
             foreach (var c in text)
