@@ -70,6 +70,7 @@ namespace Siemens.Engineering
         /// <summary>Protects the project: opening it later asks for these credentials (see Authenticate).</summary>
         public void ProtectProject(string user, SecureString password)
         {
+            UmacConfigurator.ProtectProject(this, user, password);
             if (string.IsNullOrEmpty(user) || password == null || password.Length == 0)
             {
                 throw new EngineeringException("The user name and the password of the project protection must not be empty.");

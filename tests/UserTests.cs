@@ -1,0 +1,167 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using Siemens.TiaPortal.OpennessContracts.Enums;
+using Xunit;
+
+namespace Openness.Tests
+{
+    [Collection(nameof(Host))]
+    public class UserTests
+    {
+        private readonly Host _host;
+
+        public UserTests(Host host)
+        {
+            _host = host;
+        }
+
+        private const string Settings =
+            "\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Adm1n!pass\"," +
+            "\"UmcServerUsername\":\"umc\",\"UmcServerPassword\":\"umcpass\"}";
+
+        private const string Content =
+            "\"ImportConfig\":{" +
+            "\"CustomDeviceFunctionRights\":{\"OpenValve\":{\"Group\":\"Valves\",\"Comment\":\"opens\"}}," +
+            "\"CustomRoles\":{\"Operator\":{\"Comment\":\"runs the line\",\"EngineeringFunctionRights\":[\"OpenProject\"]," +
+            "\"DeviceFunctionRights\":{\"PLCs\":{\"*\":{\"AssignedDeviceFunctionRights\":[\"ReadAccess\",\"OpenValve\"]}},\"HMIs\":{},\"Devices\":{}}}}," +
+            "\"ProjectUsers\":{\"Anna\":{\"Password\":\"Anna#2024pw\",\"Roles\":[\"Operator\"],\"Comment\":\"shift A\",\"IsRuntimeSessionTimeoutActive\":true,\"SessionTimeOut\":15}}," +
+            "\"UmcUserGroups\":{\"Maintenance\":{\"Roles\":[\"Operator\"]}}," +
+            "\"UmcUsers\":{\"bob\":{\"Roles\":[\"Operator\"]}}}";
+
+        private static XElement ReadJson(string path)
+        {
+            using (var reader = JsonReaderWriterFactory.CreateJsonReader(File.ReadAllBytes(path), XmlDictionaryReaderQuotas.Max))
+            {
+                return XElement.Load(reader);
+            }
+        }
+
+        [Fact]
+        public void ImportsTheUserConfigurationAndExportsItBack()
+        {
+            var project = _host.NewProjectWithDevices("Umac");
+            var folder = _host.NewFolder("umac");
+            var import = Path.Combine(folder, "umac.json");
+            File.WriteAllText(import, "{" + Settings + "," + Content + "}");
+            try
+            {
+                Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(import, null, null));
+
+                var export = Path.Combine(folder, "out", "umac.json");
+                project.ExportUmacUmcConfig(export);
+                var config = ReadJson(export).Element("ImportConfig");
+                var role = config.Element("CustomRoles").Element("Operator");
+                Assert.Equal("runs the line", role.Element("Comment").Value);
+                Assert.Equal(new[] { "OpenProject" }, role.Element("EngineeringFunctionRights").Elements().Select(e => e.Value));
+                // "*" under PLCs gives the rights to the one PLC only.
+                var plc = role.Element("DeviceFunctionRights").Element("PLCs").Element("PLC_1");
+                Assert.Equal(new[] { "ReadAccess", "OpenValve" }, plc.Element("AssignedDeviceFunctionRights").Elements().Select(e => e.Value));
+                Assert.Empty(role.Element("DeviceFunctionRights").Element("HMIs").Elements().SelectMany(e => e.Element("AssignedDeviceFunctionRights").Elements()));
+                Assert.Equal("Valves", config.Element("CustomDeviceFunctionRights").Element("OpenValve").Element("Group").Value);
+
+                var users = config.Element("ProjectUsers");
+                Assert.Equal(new[] { "Admin", "Anna" }, users.Elements().Select(e => e.Name.LocalName).OrderBy(n => n));
+                var anna = users.Element("Anna");
+                Assert.Equal("", anna.Element("Password").Value);
+                Assert.Equal(new[] { "Operator" }, anna.Element("Roles").Elements().Select(e => e.Value));
+                Assert.Equal("shift A", anna.Element("Comment").Value);
+                Assert.Equal("true", anna.Element("IsRuntimeSessionTimeoutActive").Value);
+                Assert.Equal("15", anna.Element("SessionTimeOut").Value);
+                Assert.Contains("EngineeringAdministrator", users.Element("Admin").Element("Roles").Elements().Select(e => e.Value));
+                Assert.Equal(new[] { "Operator" }, config.Element("UmcUserGroups").Element("Maintenance").Element("Roles").Elements().Select(e => e.Value));
+                Assert.Equal(new[] { "Operator" }, config.Element("UmcUsers").Element("bob").Element("Roles").Elements().Select(e => e.Value));
+
+                Assert.Throws<ArgumentNullException>(() => project.ExportUmacUmcConfig(" "));
+            }
+            finally
+            {
+                project.Close();
+            }
+        }
+
+        [Fact]
+        public void ImportsAnEncryptedConfigurationOnlyWithItsSecretAndNeverThrows()
+        {
+            var folder = _host.NewFolder("umac-enc");
+            var plain = Path.Combine(folder, "umac.json");
+            File.WriteAllText(plain, "{" + Settings + "," + Content + "}");
+            var encrypted = _host.Adapter.EncryptUmacUmcConfig(plain, "s3cret", null);
+            Assert.Equal(Path.Combine(folder, "umac_encrypted.json"), encrypted);
+            Assert.DoesNotContain("Anna#2024pw", File.ReadAllText(encrypted));
+
+            var project = _host.NewProjectWithDevices("UmacEnc");
+            try
+            {
+                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, null, null));
+                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "wrong", null));
+                Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", "s3cret");
+                // Both a secret and an environment name: neither is used.
+                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "s3cret", "UMAC_TEST_SECRET"));
+                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(Path.Combine(folder, "missing.json"), null, null));
+                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig("", null, null));
+
+                Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(encrypted, null, "UMAC_TEST_SECRET"));
+                var export = Path.Combine(folder, "export.json");
+                project.ExportUmacUmcConfig(export);
+                Assert.Equal("shift A", ReadJson(export).Element("ImportConfig").Element("ProjectUsers").Element("Anna").Element("Comment").Value);
+            }
+            finally
+            {
+                project.Close();
+            }
+        }
+
+        [Fact]
+        public void ExportsThePasswordPolicyAndImportsItBack()
+        {
+            var folder = _host.NewFolder("policy");
+            var file = Path.Combine(folder, "policy.json");
+            File.WriteAllText(file,
+                "{\"SettingsRuntimeAndEngineering\":{\"MinimumLength\":12,\"MinimumNumericCharacterLength\":2,\"MinimumSpecialCharacterLength\":1," +
+                "\"IncludesLowerCaseAndUpperCaseCharacters\":true,\"MinimumUserPasswordsBlockedForReuse\":3,\"EnablePasswordAging\":true," +
+                "\"PasswordValidity\":60,\"PasswordValidityPrewarningTime\":7}," +
+                "\"SettingsS71200And1500Plcs\":{\"PasswordPolicyEnabled\":true}," +
+                "\"SettingsLegacyPlcs\":{\"PasswordPolicyEnabled\":false,\"IncludesLowerCaseAndUpperCaseCharacters\":true," +
+                "\"MinimumLength\":10,\"MinimumNumericCharacterLength\":1,\"MinimumSpecialCharacterLength\":2}}");
+            var project = _host.NewProject("Policy");
+            try
+            {
+
+                project.ImportPasswordPolicy(file);
+                var export = Path.Combine(folder, "sub", "export.json");
+                project.ExportPasswordPolicy(export);
+
+                var policy = ReadJson(export);
+                var runtime = policy.Element("SettingsRuntimeAndEngineering");
+                Assert.Equal("12", runtime.Element("MinimumLength").Value);
+                Assert.Equal("2", runtime.Element("MinimumNumericCharacterLength").Value);
+                Assert.Equal("1", runtime.Element("MinimumSpecialCharacterLength").Value);
+                Assert.Equal("true", runtime.Element("IncludesLowerCaseAndUpperCaseCharacters").Value);
+                Assert.Equal("3", runtime.Element("MinimumUserPasswordsBlockedForReuse").Value);
+                Assert.Equal("true", runtime.Element("EnablePasswordAging").Value);
+                Assert.Equal("60", runtime.Element("PasswordValidity").Value);
+                Assert.Equal("7", runtime.Element("PasswordValidityPrewarningTime").Value);
+                Assert.Equal("true", policy.Element("SettingsS71200And1500Plcs").Element("PasswordPolicyEnabled").Value);
+                var legacy = policy.Element("SettingsLegacyPlcs");
+                Assert.Equal("false", legacy.Element("PasswordPolicyEnabled").Value);
+                Assert.Equal("true", legacy.Element("IncludesLowerCaseAndUpperCaseCharacters").Value);
+                Assert.Equal("10", legacy.Element("MinimumLength").Value);
+                Assert.Equal("1", legacy.Element("MinimumNumericCharacterLength").Value);
+                Assert.Equal("2", legacy.Element("MinimumSpecialCharacterLength").Value);
+
+                Assert.Throws<ArgumentNullException>(() => project.ExportPasswordPolicy(""));
+                Assert.Throws<ArgumentNullException>(() => project.ImportPasswordPolicy(" "));
+                Assert.Throws<FileNotFoundException>(() => project.ImportPasswordPolicy(Path.Combine(folder, "missing.json")));
+            }
+            finally
+            {
+                project.Close();
+            }
+        }
+    }
+}
