@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Linq;
+using Siemens.TiaPortal.OpennessContracts;
+using Siemens.TiaPortal.OpennessContracts.Interfaces;
+using Xunit;
+
+namespace Openness.Tests
+{
+    [Collection(nameof(Host))]
+    public class ServerTests
+    {
+        private readonly Host _host;
+
+        public ServerTests(Host host)
+        {
+            _host = host;
+        }
+
+        /// <summary>A new server on a loopback port of its own; the stand-in keeps its projects in a folder of this machine.</summary>
+        private IProjectServer NewServer(out string name, string scheme = "http")
+        {
+            var port = new Random().Next(20000, 60000);
+            name = "Srv" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return _host.Portal.AddProjectServer($"{scheme}://127.0.0.1:{port}", name);
+        }
+
+        /// <summary>The folder the stand-in keeps the server's projects in.</summary>
+        private static string ServerFolder(IProjectServer server)
+        {
+            return Path.Combine(Path.GetTempPath(), "stand-in-project-servers", server.GetHost() + "_" + server.GetPort());
+        }
+
+        /// <summary>A saved and closed plain project; returns its project file.</summary>
+        private string SavedProject(string name)
+        {
+            var folder = _host.NewFolder(name);
+            var project = _host.Portal.CreateProject(folder, name, false);
+            project.Save();
+            project.Close();
+            return Path.Combine(folder, name, name + ".ap21");
+        }
+
+        [Fact]
+        public void AddsAServerListsItAndItsProjects()
+        {
+            var server = NewServer(out var name);
+            try
+            {
+                Assert.Equal("127.0.0.1", server.GetHost());
+                Assert.Equal(name, server.GetServerName());
+                server.PrintInfo();
+                Assert.Equal(name, Assert.Single(_host.Portal.GetProjectServers(name)).GetServerName());
+                Assert.Contains(_host.Portal.GetProjectServers("127.0.0.1"), found => found.GetPort() == server.GetPort());
+                Assert.Empty(_host.Portal.GetProjectServers("Srv-none"));
+                Assert.Equal("TCPIP", server.GetProperty("Protocol"));
+
+                server.AddProject(SavedProject("Line"));
+                server.AddProject(SavedProject("Press"));
+                // A group of the server: a folder holding server projects.
+                Directory.CreateDirectory(Path.Combine(ServerFolder(server), "Area"));
+                Directory.Move(Path.Combine(ServerFolder(server), "Press"), Path.Combine(ServerFolder(server), "Area", "Press"));
+                Assert.Equal(new[] { "Line", "Area/Press" }, server.GetServerProjectPaths());
+                Assert.Equal(new[] { "Area/Press" }, server.GetServerProjectPaths("area"));
+                Assert.Empty(server.GetServerProjectPaths("Hall"));
+
+                var folder = _host.NewFolder("bad");
+                var archive = Path.Combine(folder, "Line.zap21");
+                File.WriteAllText(archive, "");
+                var longName = Path.Combine(folder, new string('n', 95) + ".ap21");
+                File.WriteAllText(longName, "");
+                var longDir = Directory.CreateDirectory(Path.Combine(folder, new string('d', 150))).FullName;
+                File.WriteAllText(Path.Combine(longDir, "Deep.ap21"), "");
+                Assert.Throws<ArgumentNullException>(() => server.AddProject(" "));
+                Assert.Throws<FileNotFoundException>(() => server.AddProject(Path.Combine(folder, "missing.ap21")));
+                Assert.Throws<NotSupportedException>(() => server.AddProject(archive));
+                Assert.Throws<ArgumentOutOfRangeException>(() => server.AddProject(longName));
+                Assert.Throws<ArgumentOutOfRangeException>(() => server.AddProject(Path.Combine(longDir, "Deep.ap21")));
+                Assert.Throws<OpennessAccessException>(() => _host.Portal.AddProjectServer("no url", "Broken"));
+                var secure = NewServer(out _, "https");
+                Assert.Equal("HTTPS", secure.GetProperty("Protocol"));
+                Directory.Delete(ServerFolder(secure), true);
+            }
+            finally
+            {
+                Directory.Delete(ServerFolder(server), true);
+            }
+        }
+
+        [Fact]
+        public void CreatesOpensCommitsAndDeletesALocalSession()
+        {
+            var server = NewServer(out _);
+            try
+            {
+                server.AddProject(SavedProject("Cell"));
+                var sessions = _host.NewFolder("sessions");
+                var sessionFile = server.CreateLocalSession("Cell", sessions, "Work");
+                Assert.Equal(Path.Combine(sessions, "Work", "Work.als21"), sessionFile);
+
+                var project = _host.Portal.OpenProject(sessionFile);
+                Assert.True(project.IsLocalSession());
+                Assert.Throws<ArgumentNullException>(() => project.CommitAndClose(" "));
+                Assert.Equal(2, project.CommitAndClose("first change"));
+                var serverView = _host.Portal.OpenProject(sessionFile, true);
+                Assert.True(serverView.IsLocalSession());
+                serverView.Close();
+
+                server.DeleteLocalSession(sessionFile, "Cell");
+                Assert.False(Directory.Exists(Path.Combine(sessions, "Work")));
+                // The session is gone from the server: a reserved one can be made again.
+                Assert.NotNull(server.CreateLocalSession("Cell", _host.NewFolder("again"), "Work"));
+
+                var plain = _host.Portal.OpenProject(SavedProject("Plain"));
+                Assert.False(plain.IsLocalSession());
+                Assert.Equal(-1, plain.CommitAndClose("nothing to commit"));
+            }
+            finally
+            {
+                Directory.Delete(ServerFolder(server), true);
+            }
+        }
+
+        [Fact]
+        public void RefusesBadSessionArguments()
+        {
+            var server = NewServer(out _);
+            try
+            {
+                server.AddProject(SavedProject("Mill"));
+                var sessions = _host.NewFolder("sessions");
+                Directory.CreateDirectory(Path.Combine(sessions, "Taken"));
+                var text = Path.Combine(sessions, "notes.txt");
+                File.WriteAllText(text, "");
+                Assert.Throws<ArgumentNullException>(() => server.CreateLocalSession("Mill", sessions, " "));
+                Assert.Throws<ArgumentException>(() => server.CreateLocalSession("A/B/Mill", sessions, "S"));
+                Assert.Throws<InvalidOperationException>(() => server.CreateLocalSession("Saw", sessions, "S"));
+                Assert.Throws<InvalidOperationException>(() => server.CreateLocalSession("Area/Mill", sessions, "S"));
+                Assert.Throws<InvalidOperationException>(() => server.CreateLocalSession("Mill", sessions, "Taken"));
+                Assert.Throws<FileNotFoundException>(() => server.DeleteLocalSession(Path.Combine(sessions, "S.als21"), "Mill"));
+                Assert.Throws<NotSupportedException>(() => server.DeleteLocalSession(text, "Mill"));
+                Assert.Throws<ArgumentNullException>(() => server.DeleteLocalSession(text, ""));
+            }
+            finally
+            {
+                Directory.Delete(ServerFolder(server), true);
+            }
+        }
+    }
+}
