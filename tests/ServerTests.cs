@@ -17,7 +17,7 @@ namespace Openness.Tests
             _host = host;
         }
 
-        /// <summary>A new server on a loopback port of its own; the stand-in keeps its projects in a folder of this machine.</summary>
+        /// <summary>A new server on a loopback port of its own.</summary>
         private IProjectServer NewServer(out string name, string scheme = "http")
         {
             var port = new Random().Next(20000, 60000);
@@ -49,7 +49,6 @@ namespace Openness.Tests
             {
                 Assert.Equal("127.0.0.1", server.GetHost());
                 Assert.Equal(name, server.GetServerName());
-                server.PrintInfo();
                 Assert.Equal(name, Assert.Single(_host.Portal.GetProjectServers(name)).GetServerName());
                 Assert.Contains(_host.Portal.GetProjectServers("127.0.0.1"), found => found.GetPort() == server.GetPort());
                 Assert.Empty(_host.Portal.GetProjectServers("Srv-none"));

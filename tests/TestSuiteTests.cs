@@ -6,6 +6,7 @@ using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Xunit;
+using ProgramBlock = Siemens.TiaPortal.OpennessApi21_1.Implementations.ProgramBlock;
 using Project = Siemens.TiaPortal.OpennessApi21_1.Implementations.Project;
 
 namespace Openness.Tests
@@ -100,6 +101,53 @@ namespace Openness.Tests
             finally
             {
                 project.Close();
+            }
+        }
+
+        [Fact]
+        public void OpensEditorsOnlyInAPortalWithUserInterface()
+        {
+            // The fixture's portal has no user interface: the project's editors are skipped, the
+            // host refuses a device editor.
+            var project = _host.NewProjectWithDevices("Editors");
+            project.OpenTopologyEditor();
+            project.OpenNetworkEditor();
+            Assert.DoesNotContain("ShownInEditor", project.GetProperties());
+            Assert.Throws<OpennessAccessException>(() => Assert.Single(project.GetPlcs()).OpenDeviceEditor());
+            project.Save();
+            var path = Directory.GetFiles(_host.Root, "Editors.ap21", SearchOption.AllDirectories).Single();
+            project.Close();
+
+            var portal = _host.Adapter.OpenPortal(PortalMode.WithUserInterface);
+            try
+            {
+                var opened = portal.OpenProject(path);
+                opened.OpenTopologyEditor();
+                Assert.Equal("Topology", opened.GetProperty("ShownInEditor"));
+                opened.OpenNetworkEditor();
+                Assert.Equal("Network", opened.GetProperty("ShownInEditor"));
+
+                Assert.Single(opened.GetPlcs()).OpenDeviceEditor();
+                var devices = ((Project)opened).GetDevices();
+                Assert.Equal("Device", devices.Single(d => d.GetName() == "PLC_1").GetProperty("ShownInEditor"));
+                opened.GetHmis().Single(h => h.GetName() == "HMI_1").OpenDeviceEditor();
+                Assert.Equal("Device", devices.Single(d => d.GetName() == "HMI_1").GetProperty("ShownInEditor"));
+                var panel = devices.Single(d => d.GetName() == "HMI_2");
+                panel.OpenDeviceEditor();
+                Assert.Equal("Topology", panel.GetProperty("ShownInEditor"));
+
+                var sources = _host.NewFolder("editor-blocks");
+                File.WriteAllText(Path.Combine(sources, "Motor.scl"), "FUNCTION_BLOCK \"Motor\"\nBEGIN\nEND_FUNCTION_BLOCK\n");
+                var plc = opened.GetPlcs()[0];
+                plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
+                var block = (ProgramBlock)plc.GetProgramBlocks("").Single(b => b.GetName() == "Motor");
+                block.ShowInEditor();
+                Assert.Equal("Editor", block.GetProperty("ShownInEditor"));
+                opened.Close();
+            }
+            finally
+            {
+                portal.Dispose();
             }
         }
     }

@@ -63,10 +63,12 @@ namespace Siemens.Engineering.HW
 
         public void ShowInEditor()
         {
+            TiaPortal.ShowInEditor(this, View.Device.ToString());
         }
 
         public void ShowInEditor(View view)
         {
+            TiaPortal.ShowInEditor(this, view.ToString());
         }
 
         /// <summary>

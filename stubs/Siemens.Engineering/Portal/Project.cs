@@ -105,6 +105,7 @@ namespace Siemens.Engineering
 
         public void ShowHwEditor(View view)
         {
+            TiaPortal.ShowInEditor(this, view.ToString());
         }
 
         /// <summary>

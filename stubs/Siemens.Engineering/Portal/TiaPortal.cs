@@ -122,6 +122,20 @@ namespace Siemens.Engineering
             Authentication?.Invoke(this, new AuthenticationEventArgs(credentials));
         }
 
+        /// <summary>
+        /// Shows the object in an editor of the portal's user interface: the object records the editor
+        /// (attribute "ShownInEditor"); a portal without user interface refuses.
+        /// </summary>
+        internal static void ShowInEditor(EngineeringObject item, string editor)
+        {
+            var portal = item.Ancestor<TiaPortal>() ?? throw new EngineeringException("The object is not part of a project open in a portal.");
+            if (portal.Mode != TiaPortalMode.WithUserInterface)
+            {
+                throw new EngineeringException("Editors cannot be shown: the portal runs without user interface.");
+            }
+            item.Set("ShownInEditor", editor);
+        }
+
         internal override object CreateService(Type serviceType)
         {
             if (serviceType == typeof(FingerprintDataProvider))

@@ -122,6 +122,7 @@ namespace Siemens.Engineering.SW.Blocks
 
         public void ShowInEditor()
         {
+            TiaPortal.ShowInEditor(this, "Editor");
         }
 
         /// <summary>Writes the block as SimaticML; a know-how-protected block is written without its code.</summary>

@@ -68,6 +68,7 @@ namespace Siemens.Engineering.SW.Tags
 
         public void ShowInEditor()
         {
+            TiaPortal.ShowInEditor(this, "Editor");
         }
 
         internal override object CreateService(Type serviceType)

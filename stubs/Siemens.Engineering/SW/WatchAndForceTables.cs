@@ -66,6 +66,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
 
         public void ShowInEditor()
         {
+            TiaPortal.ShowInEditor(this, "Editor");
         }
 
         internal override object CreateService(Type serviceType)
@@ -104,6 +105,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
 
         public void ShowInEditor()
         {
+            TiaPortal.ShowInEditor(this, "Editor");
         }
 
         internal override object CreateService(Type serviceType)
