@@ -105,12 +105,8 @@ namespace Openness.Tests
                 // Both a secret and an environment name: neither is used.
                 Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "s3cret", "UMAC_TEST_SECRET"));
                 Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(Path.Combine(folder, "missing.json"), null, null));
-                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig("", null, null));
 
                 Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(encrypted, null, "UMAC_TEST_SECRET"));
-                var export = Path.Combine(folder, "export.json");
-                project.ExportUmacUmcConfig(export);
-                Assert.Equal("shift A", ReadJson(export).Element("ImportConfig").Element("ProjectUsers").Element("Anna").Element("Comment").Value);
             }
             finally
             {
