@@ -1,0 +1,255 @@
+using System;
+using System.IO;
+using System.Linq;
+using Siemens.TiaPortal.OpennessContracts;
+using Siemens.TiaPortal.OpennessContracts.Enums;
+using Siemens.TiaPortal.OpennessContracts.Interfaces;
+using Xunit;
+
+namespace Openness.Tests
+{
+    /// <summary>Jobs B1–B9, B11: open, copy, create, save, archive, delete projects, transactions, options, texts.</summary>
+    [Collection(nameof(Host))]
+    public class ProjectTests
+    {
+        private const string VirtualPlc = "IsVirtualPlcDuringBlockCompilationEnabled";
+        private readonly Host _host;
+
+        public ProjectTests(Host host)
+        {
+            _host = host;
+        }
+
+        private IPortal Portal => _host.Portal;
+
+        [Fact]
+        public void B1_OpensAProjectFileAndRefusesWrongInput()
+        {
+            var folder = _host.NewFolder("open");
+            var file = Created(folder, "Line");
+            _host.Portal.GetProject().Close();
+
+            var project = Portal.OpenProject(file);
+            Assert.Equal("Line", project.GetProperty("Name"));
+            Assert.Equal("Line", Portal.GetProject().GetProperty("Name"));
+
+            // Another project is open with unsaved changes: it stays open.
+            var other = Created(_host.NewFolder("other"), "Other");
+            Portal.GetProject().SetVirtualPlcSupport(true);
+            Assert.Contains("unsaved", Assert.Throws<NotSupportedException>(() => Portal.OpenProject(file)).Message);
+            Assert.Equal("Other", Portal.GetProject().GetProperty("Name"));
+            Portal.GetProject().Save();
+            Assert.Equal("Line", Portal.OpenProject(file).GetProperty("Name"));
+
+            var text = Path.Combine(folder, "Line.txt");
+            File.WriteAllText(text, "");
+            var longName = Path.Combine(folder, new string('n', 95) + ".ap21");
+            File.WriteAllText(longName, "");
+            var deep = Directory.CreateDirectory(Path.Combine(folder, new string('d', 150))).FullName;
+            var deepFile = Path.Combine(deep, "Deep.ap21");
+            File.WriteAllText(deepFile, "");
+            Assert.Throws<ArgumentNullException>(() => Portal.OpenProject(" "));
+            Assert.Throws<FileNotFoundException>(() => Portal.OpenProject(Path.Combine(folder, "missing.ap21")));
+            Assert.Throws<NotSupportedException>(() => Portal.OpenProject(text));
+            Assert.Contains("name", Assert.Throws<ArgumentOutOfRangeException>(() => Portal.OpenProject(longName)).Message);
+            Assert.Contains("path", Assert.Throws<ArgumentOutOfRangeException>(() => Portal.OpenProject(deepFile)).Message);
+            Assert.True(File.Exists(other));
+        }
+
+        [Fact]
+        public void B2_OpensACopyOfTheWholeProjectFolder()
+        {
+            var file = Created(_host.NewFolder("source"), "Press");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "notes.txt"), "kept");
+            var target = _host.NewFolder("copies");
+
+            var copy = Portal.OpenProjectWithCopy(file, target, false);
+            Assert.Equal("Press", copy.GetProperty("Name"));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "Press", "notes.txt")));
+            Assert.True(File.Exists(Path.Combine(target, "Press", "Press.ap21")));
+
+            Assert.Contains("already exists", Assert.Throws<InvalidOperationException>(() => Portal.OpenProjectWithCopy(file, target, false)).Message);
+            copy.Close();
+            File.WriteAllText(Path.Combine(target, "Press", "stale.txt"), "");
+            Assert.Equal("Press", Portal.OpenProjectWithCopy(file, target, true).GetProperty("Name"));
+            Assert.False(File.Exists(Path.Combine(target, "Press", "stale.txt")));
+            Assert.Throws<ArgumentNullException>(() => Portal.OpenProjectWithCopy(file, "", false));
+            Assert.Throws<DirectoryNotFoundException>(() => Portal.OpenProjectWithCopy(file, Path.Combine(target, "missing"), false));
+        }
+
+        [Fact]
+        public void B3_CreatesAProjectFolderWithItsFile()
+        {
+            var folder = _host.NewFolder("create");
+            var project = Portal.CreateProject(folder, "Plant", false);
+            Assert.Equal("Plant", project.GetProperty("Name"));
+            Assert.True(File.Exists(Path.Combine(folder, "Plant", "Plant.ap21")));
+
+            Assert.Throws<ArgumentNullException>(() => Portal.CreateProject(folder, " ", false));
+            Assert.Throws<ArgumentNullException>(() => Portal.CreateProject("", "Plant", false));
+            Assert.Throws<DirectoryNotFoundException>(() => Portal.CreateProject(Path.Combine(folder, "missing"), "Plant", false));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Portal.CreateProject(folder, new string('p', 95), false));
+            Assert.Throws<InvalidOperationException>(() => Portal.CreateProject(folder, "Plant", false));
+            project.SetVirtualPlcSupport(true);
+            Assert.Throws<NotSupportedException>(() => Portal.CreateProject(folder, "Second", false));
+            project.Save();
+            Assert.Equal("Second", Portal.CreateProject(folder, "Second", false).GetProperty("Name"));
+        }
+
+        [Fact]
+        public void B4_B9_CurrentProjectSavesOptionsAndKnowsItsPortal()
+        {
+            var file = Created(_host.NewFolder("current"), "Cell");
+            var project = Portal.GetProject();
+            Assert.Equal(Portal.GetProcessId(), project.GetPortal().GetProcessId());
+
+            project.SetVirtualPlcSupport(true);
+            project.SetSimulationSupport(true);
+            project.SetSimulationSupport(true);
+            project.Save();
+            project.Close();
+            Assert.Null(Portal.GetProject());
+
+            var reopened = Portal.OpenProject(file);
+            Assert.Equal(true, reopened.GetProperty(VirtualPlc));
+            Assert.Equal(true, reopened.GetProperty("IsSimulationDuringBlockCompilationEnabled"));
+            reopened.SetVirtualPlcSupport(false);
+            Assert.Equal(false, reopened.GetProperty(VirtualPlc));
+            reopened.Close();
+        }
+
+        [Fact]
+        public void B5_SavesTheProjectUnderANewName()
+        {
+            var folder = _host.NewFolder("saveas");
+            Created(folder, "Draft");
+            var project = Portal.GetProject();
+            var target = _host.NewFolder("saved");
+
+            var path = project.SaveAs(target, "Final");
+            Assert.Equal(Path.Combine(target, "Final", "Final.ap21"), path);
+            Assert.True(File.Exists(path));
+            Assert.Equal("Final", project.GetProperty("Name"));
+            Assert.True(File.Exists(Path.Combine(folder, "Draft", "Draft.ap21")));
+
+            Assert.Throws<ArgumentNullException>(() => project.SaveAs(" ", "Other"));
+            Assert.Throws<NullReferenceException>(() => project.SaveAs(target, null));
+            Assert.Throws<InvalidOperationException>(() => project.SaveAs(target, "Final"));
+            Assert.Throws<DirectoryNotFoundException>(() => project.SaveAs(Path.Combine(target, "missing"), "Other"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => project.SaveAs(target, new string('f', 95)));
+        }
+
+        [Fact]
+        public void B6_ArchivesAndRetrievesAProjectByTheNameInsideTheArchive()
+        {
+            Created(_host.NewFolder("archive"), "Mill");
+            var project = Portal.GetProject();
+            var archives = _host.NewFolder("archives");
+
+            var archive = project.Archive(archives, "Backup", false);
+            Assert.Equal(Path.Combine(archives, "Backup.zap21"), archive);
+            Assert.True(File.Exists(archive));
+            Assert.Throws<InvalidOperationException>(() => project.Archive(archives, "Backup", false));
+            Assert.Equal(archive, project.Archive(archives, "Backup", true));
+            Directory.CreateDirectory(Path.Combine(archives, "Folder"));
+            Assert.Throws<InvalidOperationException>(() => project.Archive(archives, "Folder", false));
+            Assert.Throws<ArgumentNullException>(() => project.Archive("", "Backup", false));
+            Assert.Throws<NullReferenceException>(() => project.Archive(archives, null, false));
+            Assert.Throws<ArgumentOutOfRangeException>(() => project.Archive(archives, new string('a', 89), false));
+            Assert.Throws<DirectoryNotFoundException>(() => project.Archive(Path.Combine(archives, "missing"), "Backup", false));
+
+            var target = _host.NewFolder("retrieved");
+            var retrieved = Portal.RetrieveArchive(target, archive, false);
+            Assert.Equal("Mill", retrieved.GetProperty("Name"));
+            Assert.True(File.Exists(Path.Combine(target, "Mill", "Mill.ap21")));
+            retrieved.Close();
+
+            // The project folder named inside the archive ("Mill") exists already.
+            Assert.Contains("Mill", Assert.Throws<InvalidOperationException>(() => Portal.RetrieveArchive(target, archive, false)).Message);
+            Assert.Equal("Mill", Portal.RetrieveArchive(target, archive, true).GetProperty("Name"));
+            var wrong = Path.Combine(archives, "Backup.zip");
+            File.Copy(archive, wrong);
+            Assert.Throws<NotSupportedException>(() => Portal.RetrieveArchive(target, wrong, false));
+            Assert.Throws<FileNotFoundException>(() => Portal.RetrieveArchive(target, Path.Combine(archives, "missing.zap21"), false));
+            Assert.Throws<ArgumentNullException>(() => Portal.RetrieveArchive(target, " ", false));
+        }
+
+        [Fact]
+        public void B7_DeletesTheProjectFolder()
+        {
+            var folder = _host.NewFolder("delete");
+            var file = Created(folder, "Scrap");
+            Portal.GetProject().Delete();
+            Assert.False(Directory.Exists(Path.GetDirectoryName(file)));
+            Assert.True(Directory.Exists(folder));
+            Assert.Null(Portal.GetProject());
+        }
+
+        [Fact]
+        public void B8_TransactionsCommitOrRollBack()
+        {
+            Created(_host.NewFolder("transaction"), "Undo");
+            var project = Portal.GetProject();
+
+            project.EndTransaction(true);
+            project.UpdateTransaction("nothing");
+            project.StartTransaction("", "");
+            project.StartTransaction("again", "again");
+            project.UpdateTransaction("Working");
+            project.UpdateTransaction("");
+            project.SetVirtualPlcSupport(true);
+            project.EndTransaction(true);
+            Assert.Equal(false, project.GetProperty(VirtualPlc));
+
+            project.StartTransaction("Enable virtual PLC", "Working");
+            project.SetVirtualPlcSupport(true);
+            project.EndTransaction(false);
+            Assert.Equal(true, project.GetProperty(VirtualPlc));
+            project.Close();
+        }
+
+        [Fact]
+        public void B11_ExportsAndImportsProjectAndLibraryTexts()
+        {
+            var project = _host.NewProjectWithDevices("Texts");
+            var folder = _host.NewFolder("texts");
+            var domain = SessionTests.PortalDomain.In(_host.Adapter);
+            var export = Path.Combine(folder, "texts.tsv");
+
+            // No target: one file per active language (en-US, de-DE).
+            domain.Call(project, "ExportProjectTexts", export, null, null);
+            Assert.True(File.Exists(Path.Combine(folder, "texts_en-US.tsv")));
+            var german = Path.Combine(folder, "texts_de-DE.tsv");
+            Assert.StartsWith("Path\ten-US\tde-DE", File.ReadAllText(german));
+            domain.Call(project, "ExportProjectTexts", export, "en-US", "de-DE");
+            Assert.Equal(File.ReadAllText(german), File.ReadAllText(export));
+            Assert.Equal(ReturnCode.Success, domain.Call(project, "ImportProjectTexts", export, false));
+
+            Assert.Contains("OpennessAccessException", Assert.Throws<InvalidOperationException>(() => domain.Call(project, "ExportProjectTexts", export, "fr-FR", "zh-CN")).Message);
+            Assert.Contains("OpennessAccessException", Assert.Throws<InvalidOperationException>(() => domain.Call(project, "ExportProjectTexts", export, "it-IT", null)).Message);
+            Assert.Contains("CultureNotFoundException", Assert.Throws<InvalidOperationException>(() => domain.Call(project, "ExportProjectTexts", export, "xx-nope", null)).Message);
+            Assert.Contains("ArgumentNullException", Assert.Throws<InvalidOperationException>(() => domain.Call(project, "ExportProjectTexts", "", null, null)).Message);
+            Assert.Contains("FileNotFoundException", Assert.Throws<InvalidOperationException>(() => domain.Call(project, "ImportProjectTexts", Path.Combine(folder, "missing.tsv"), false)).Message);
+
+            var library = project.GetProjectLibrary();
+            var libraryTexts = Path.Combine(folder, "library.tsv");
+            domain.Call(library, "ExportLibraryTexts", libraryTexts, "en-US", new System.Collections.Generic.List<string> { "de-DE" }, null, null);
+            Assert.True(File.Exists(libraryTexts));
+            Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(library, "ImportLibraryTexts", libraryTexts, false));
+
+            var globalLibrary = Portal.CreateGlobalLibrary(folder, "Shared", false);
+            var globalTexts = Path.Combine(folder, "shared.tsv");
+            domain.Call(globalLibrary, "ExportLibraryTexts", globalTexts, "en-US", null, null, null);
+            Assert.True(File.Exists(globalTexts));
+            Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(globalLibrary, "ImportLibraryTexts", globalTexts, false));
+            project.Close();
+        }
+
+        /// <summary>A saved new project &lt;folder&gt;/&lt;name&gt;/&lt;name&gt;.ap21, left open; returns its file.</summary>
+        private string Created(string folder, string name)
+        {
+            Portal.CreateProject(folder, name, false);
+            return Path.Combine(folder, name, name + ".ap21");
+        }
+    }
+}
