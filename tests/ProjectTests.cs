@@ -57,6 +57,27 @@ namespace Openness.Tests
         }
 
         [Fact]
+        public void B1_OpensALocalSessionWhichCannotBeSavedAsOrArchived()
+        {
+            var name = "Shared" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var file = Created(_host.NewFolder("server"), name);
+            var server = Portal.AddProjectServer("http://127.0.0.9:8735", "Loopback");
+            server.AddProject(file);
+            var sessions = _host.NewFolder("sessions");
+            var session = server.CreateLocalSession(server.GetServerProjectPaths().Single(path => path.EndsWith(name)), sessions, "Mine");
+            Assert.EndsWith(".als21", session);
+
+            var project = Portal.OpenProject(session);
+            Assert.True(project.IsLocalSession());
+            Assert.True(Portal.GetProject().IsLocalSession());
+            Assert.Throws<NotSupportedException>(() => project.SaveAs(sessions, "Copy"));
+            Assert.Throws<NotSupportedException>(() => project.Archive(sessions, "Copy", false));
+            Assert.False(File.Exists(Path.Combine(sessions, "Copy.zap21")));
+            project.Close();
+            Assert.Null(Portal.GetProject());
+        }
+
+        [Fact]
         public void B2_OpensACopyOfTheWholeProjectFolder()
         {
             var file = Created(_host.NewFolder("source"), "Press");

@@ -91,7 +91,7 @@ namespace Openness.Tests
         [Fact]
         public void A3_A4_OpensReusesAttachesDetachesAndClosesPortals()
         {
-            using (var adapter = new Adapter())
+            var adapter = OwnAdapter();
             {
                 Assert.Contains("No matching TIA Portal version", Assert.Throws<OpennessAccessException>(() => adapter.AttachToPortal(PortalMode.WithUserInterface)).Message);
                 Assert.Null(adapter.AttachToPortal(PortalMode.AnyUserInterface, "21.0"));
@@ -124,7 +124,7 @@ namespace Openness.Tests
         [Fact]
         public void A5_LogsToTheGivenFileAndToTheConsoleByLevel()
         {
-            using (var adapter = new Adapter())
+            var adapter = OwnAdapter();
             {
                 var folder = _host.NewFolder("logging");
                 var log = Path.Combine(folder, "run.log");
@@ -176,7 +176,7 @@ namespace Openness.Tests
             File.WriteAllText(config, "{\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Secret-1\"}," +
                                       "\"ImportConfig\":{\"ProjectUsers\":{\"Operator\":{\"Password\":\"Operator-1\",\"Roles\":[]}}}}");
             string file;
-            using (var adapter = new Adapter())
+            var adapter = OwnAdapter();
             {
                 var portal = adapter.OpenPortal(PortalMode.WithoutUserInterface);
                 var project = portal.CreateProject(folder, "Guarded", false);
@@ -247,6 +247,14 @@ namespace Openness.Tests
                 portal.OpenProject(file).Close();
             }
         }
+
+        /// <summary>
+        /// An adapter of the test's own: its installation runs in a domain of its own, so the static state
+        /// of the implementation (credentials, logging, portal processes) stays there. It is not disposed:
+        /// under Mono, unloading a domain in which the host's code ran makes later calls of the host in
+        /// the other domains crash (SIGSEGV).
+        /// </summary>
+        private static Adapter OwnAdapter() => new Adapter();
 
         /// <summary>The Global of the adapter's only installation.</summary>
         internal static IGlobal Global(Adapter adapter)
