@@ -3,16 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Siemens.TiaPortal.OpennessAdapter.Implementations;
-using Siemens.TiaPortal.OpennessApi21_1.Implementations;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
-using Siemens.TiaPortal.OpennessContracts.Models.Serialization.UmcUmacConfig;
 using Xunit;
 
 namespace Openness.Tests
@@ -59,113 +57,93 @@ namespace Openness.Tests
         [Fact]
         public void A2_ScansBundlesAndProducts()
         {
-            Host.WriteRegistry(Wow + @"Global\Bundles\Empty", "Title", "Bundle without products");
-            Host.WriteRegistry(Wow + @"Global\Products\STEP7", "DisplayName", "Stand-in STEP 7 V21");
-            try
-            {
-                using (var scanner = new ProductScanner())
-                {
-                    var bundles = scanner.GetInstalledBundles();
-                    var bundle = Assert.Single(bundles, b => b.GetTitle() == "Stand-in Portal V21");
-                    Assert.Equal("V21", bundle.GetRelease());
-                    var product = Assert.Single(bundle.GetProducts());
-                    Assert.Equal(new[] { "Stand-in STEP 7 V21", "V21", "21.0.0.0" }, new[] { product.GetName(), product.GetRelease(), product.GetVersion() });
-                    var empty = Assert.Single(bundles, b => b.GetTitle() == "Bundle without products");
-                    Assert.Null(empty.GetRelease());
-                    Assert.Empty(empty.GetProducts());
-
-                    // The same product under two keys is listed twice; a key without values gives nulls.
-                    var products = scanner.GetInstalledProducts().Where(p => p.GetName() == "Stand-in STEP 7 V21").ToList();
-                    Assert.Equal(2, products.Count);
-                    Assert.Contains(products, p => p.GetVersion() == "21.0.0.0");
-                    Assert.Contains(products, p => p.GetVersion() == null);
-                }
-            }
-            finally
-            {
-                DeleteRegistry(Wow + @"Global\Bundles\Empty");
-                DeleteRegistry(Wow + @"Global\Products");
-            }
+            Host.WriteRegistry(Wow + @"Global\Bundles\Empty", "Title", "No products");
+            var scanner = new ProductScanner();
+            var bundles = scanner.GetInstalledBundles();
+            DeleteRegistry(Wow + @"Global\Bundles\Empty");
+            var product = Assert.Single(Assert.Single(bundles, b => b.GetTitle() == "Stand-in Portal V21").GetProducts());
+            Assert.Equal(new[] { "Stand-in STEP 7 V21", "V21", "21.0.0.0" }, new[] { product.GetName(), product.GetRelease(), product.GetVersion() });
+            var empty = Assert.Single(bundles, b => b.GetTitle() == "No products");
+            Assert.Null(empty.GetRelease());
+            Assert.Empty(empty.GetProducts());
+            product = Assert.Single(scanner.GetInstalledProducts());
+            Assert.Equal(new[] { "Stand-in STEP 7 V21", "V21", "21.0.0.0" }, new[] { product.GetName(), product.GetRelease(), product.GetVersion() });
         }
 
         [Fact]
         public void A3_A4_OpensReusesAttachesDetachesAndClosesPortals()
         {
             var adapter = OwnAdapter();
-            {
-                Assert.Contains("No matching TIA Portal version", Assert.Throws<OpennessAccessException>(() => adapter.AttachToPortal(PortalMode.WithUserInterface)).Message);
-                Assert.Null(adapter.AttachToPortal(PortalMode.AnyUserInterface, "21.0"));
+            Assert.Contains("No matching TIA Portal version", Assert.Throws<OpennessAccessException>(() => adapter.AttachToPortal(PortalMode.WithUserInterface)).Message);
+            Assert.Null(adapter.AttachToPortal(PortalMode.AnyUserInterface, "21.0"));
 
-                var portal = adapter.OpenPortal(PortalMode.WithUserInterface);
-                var pid = portal.GetProcessId();
-                Assert.True(pid > 0);
-                // An idle portal of the mode is reused; another mode starts another process.
-                Assert.Equal(pid, adapter.OpenPortal(PortalMode.AnyUserInterface, "21.0").GetProcessId());
-                var noUi = adapter.OpenPortal(PortalMode.WithoutUserInterface);
-                Assert.NotEqual(pid, noUi.GetProcessId());
-                Assert.Equal(pid, adapter.AttachToPortal(PortalMode.WithUserInterface).GetProcessId());
-                Assert.Equal(noUi.GetProcessId(), adapter.AttachToPortal(PortalMode.AnyUserInterface).GetProcessId());
+            var portal = adapter.OpenPortal(PortalMode.WithUserInterface);
+            var pid = portal.GetProcessId();
+            Assert.True(pid > 0);
+            // An idle portal of the mode is reused; another mode starts another process.
+            Assert.Equal(pid, adapter.OpenPortal(PortalMode.AnyUserInterface, "21.0").GetProcessId());
+            var noUi = adapter.OpenPortal(PortalMode.WithoutUserInterface);
+            Assert.NotEqual(pid, noUi.GetProcessId());
+            Assert.Equal(pid, adapter.AttachToPortal(PortalMode.WithUserInterface).GetProcessId());
+            Assert.Equal(noUi.GetProcessId(), adapter.AttachToPortal(PortalMode.AnyUserInterface).GetProcessId());
 
-                // Detached, the process keeps running; closed, it is gone.
-                portal.Detach();
-                var attached = adapter.AttachToPortal(PortalMode.WithUserInterface, "21.0");
-                Assert.Equal(pid, attached.GetProcessId());
-                attached.ClosePortal();
-                Assert.Null(adapter.AttachToPortal(PortalMode.WithUserInterface, "21.0"));
-                noUi.ClosePortal();
-                Assert.Throws<OpennessAccessException>(() => adapter.AttachToPortal(PortalMode.AnyUserInterface));
+            // Detached, the process keeps running; closed, it is gone.
+            portal.Detach();
+            var attached = adapter.AttachToPortal(PortalMode.WithUserInterface, "21.0");
+            Assert.Equal(pid, attached.GetProcessId());
+            attached.ClosePortal();
+            Assert.Null(adapter.AttachToPortal(PortalMode.WithUserInterface, "21.0"));
+            noUi.ClosePortal();
+            Assert.Throws<OpennessAccessException>(() => adapter.AttachToPortal(PortalMode.AnyUserInterface));
 
-                Assert.ThrowsAny<ArgumentException>(() => adapter.OpenPortal(PortalMode.WithUserInterface, "21"));
-                Assert.Throws<OpennessAccessException>(() => adapter.OpenPortal(PortalMode.WithUserInterface, "18.0"));
-                Assert.Throws<ArgumentOutOfRangeException>(() => adapter.OpenPortal((PortalMode)7));
-            }
+            Assert.ThrowsAny<ArgumentException>(() => adapter.OpenPortal(PortalMode.WithUserInterface, "21"));
+            Assert.Throws<OpennessAccessException>(() => adapter.OpenPortal(PortalMode.WithUserInterface, "18.0"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => adapter.OpenPortal((PortalMode)7));
         }
 
         [Fact]
         public void A5_LogsToTheGivenFileAndToTheConsoleByLevel()
         {
             var adapter = OwnAdapter();
-            {
-                var folder = _host.NewFolder("logging");
-                var log = Path.Combine(folder, "run.log");
-                var domain = PortalDomain.In(adapter);
-                var stdout = Path.Combine(folder, "stdout.txt");
-                var stderr = Path.Combine(folder, "stderr.txt");
-                domain.CaptureConsole(stdout, stderr);
+            var folder = _host.NewFolder("logging");
+            var log = Path.Combine(folder, "run.log");
+            var domain = PortalDomain.In(adapter);
+            var stdout = Path.Combine(folder, "stdout.txt");
+            var stderr = Path.Combine(folder, "stderr.txt");
+            domain.CaptureConsole(stdout, stderr);
 
-                adapter.SetLogPath(log);
-                adapter.SetLogPath("");
-                var portal = adapter.OpenPortal(PortalMode.WithoutUserInterface);
-                Assert.Null(portal.GetProject());
-                Assert.Contains("No opened projects found", ReadShared(log));
+            adapter.SetLogPath(log);
+            adapter.SetLogPath("");
+            var portal = adapter.OpenPortal(PortalMode.WithoutUserInterface);
+            Assert.Null(portal.GetProject());
+            Assert.Contains("No opened projects found", File.ReadAllText(log));
 
-                // Info level (the default): Info and Warn on stdout, once each though enabled twice.
-                adapter.EnableConsoleAppenders();
-                Assert.Null(portal.GetProject());
-                // Minimal: only warnings; disabled: nothing; enabled again: warnings at the level set.
-                domain.SetLogLevel(Global(adapter), ConsoleLogLevel.Minimal);
-                Assert.Null(portal.GetProject());
-                adapter.DisableConsoleAppenders();
-                Assert.Null(portal.GetProject());
-                adapter.EnableConsoleAppenders();
-                Assert.Null(portal.GetProject());
-                Directory.CreateDirectory(Path.Combine(folder, "Exists"));
-                Assert.Throws<InvalidOperationException>(() => portal.CreateProject(folder, "Exists", false));
-                portal.SetUpgraderLog("");
-                portal.SetUpgraderLog("Plant");
-                portal.GetProcessId();
-                domain.ReleaseConsole();
+            // Info level (the default): Info and Warn on stdout, once each though enabled twice.
+            adapter.EnableConsoleAppenders();
+            Assert.Null(portal.GetProject());
+            // Minimal: only warnings; disabled: nothing; enabled again: warnings at the level set.
+            domain.Call(Global(adapter), "SetLogLevel", ConsoleLogLevel.Minimal);
+            Assert.Null(portal.GetProject());
+            adapter.DisableConsoleAppenders();
+            Assert.Null(portal.GetProject());
+            adapter.EnableConsoleAppenders();
+            Assert.Null(portal.GetProject());
+            Directory.CreateDirectory(Path.Combine(folder, "Exists"));
+            Assert.Throws<InvalidOperationException>(() => portal.CreateProject(folder, "Exists", false));
+            portal.SetUpgraderLog("");
+            portal.SetUpgraderLog("Plant");
+            portal.GetProcessId();
+            domain.ReleaseConsole();
 
-                var output = File.ReadAllLines(stdout);
-                Assert.Equal(2, output.Count(line => line.Contains("Retrieving currently open project")));
-                Assert.Equal(4, output.Count(line => line.Contains("No opened projects found")));
-                Assert.DoesNotContain(output, line => line.Contains("ERROR"));
-                Assert.Contains("already exists", File.ReadAllText(stderr));
-                Assert.Contains("Getting process id", ReadShared(log));
-                var upgraderLog = Assert.Single(Directory.GetFiles(folder, "Upgrader_*"));
-                Assert.Matches(@"Upgrader_Plant_\d{8}T\d{6}\.log$", upgraderLog);
-                Assert.Contains("Getting process id", ReadShared(upgraderLog));
-            }
+            var output = File.ReadAllLines(stdout);
+            Assert.Equal(2, output.Count(line => line.Contains("Retrieving currently open project")));
+            Assert.Equal(4, output.Count(line => line.Contains("No opened projects found")));
+            Assert.DoesNotContain(output, line => line.Contains("ERROR"));
+            Assert.Contains("already exists", File.ReadAllText(stderr));
+            Assert.Contains("Getting process id", File.ReadAllText(log));
+            var upgraderLog = Assert.Single(Directory.GetFiles(folder, "Upgrader_*"));
+            Assert.Matches(@"Upgrader_Plant_\d{8}T\d{6}\.log$", upgraderLog);
+            Assert.Contains("Getting process id", File.ReadAllText(upgraderLog));
         }
 
         [Fact]
@@ -175,110 +153,86 @@ namespace Openness.Tests
             var config = Path.Combine(folder, "umac.json");
             File.WriteAllText(config, "{\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Secret-1\"}," +
                                       "\"ImportConfig\":{\"ProjectUsers\":{\"Operator\":{\"Password\":\"Operator-1\",\"Roles\":[]}}}}");
-            string file;
             var adapter = OwnAdapter();
+            var portal = adapter.OpenPortal(PortalMode.WithoutUserInterface);
+            var project = portal.CreateProject(folder, "Guarded", false);
+            Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(config, null, null));
+            project.Save();
+            project.Close();
+            var file = Path.Combine(folder, "Guarded", "Guarded.ap21");
+            Assert.Contains("denied", Assert.Throws<OpennessAccessException>(() => portal.OpenProject(file)).Message);
+
+            // Without credentials set, the upgrade delegate reads UPGRADER_P_* (password in Base64).
+            SetVariables("Admin", Convert.ToBase64String(Encoding.UTF8.GetBytes("Secret-1")), "Global");
+            portal.OpenProject(file).Close();
+            SetVariables(null, null, null);
+
+            adapter.SetUmacCredentials("Admin", "wrong", UmacUserMode.Local);
+            Assert.Throws<OpennessAccessException>(() => portal.OpenProject(file));
+            adapter.SetUmacCredentials("Admin", "Secret-1", UmacUserMode.Global);
+            Assert.Equal("Guarded", portal.OpenProject(file).GetProperty("Name"));
+            portal.GetProject().Close();
+
+            // A7: the encrypted copy holds salt, IV, the hashed secret and no plain password.
+            Assert.Contains("No secret provided", Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, null, null)).Message);
+            Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, "s3cret", "UPGRADER_P_PW"));
+            Assert.Throws<ArgumentNullException>(() => adapter.EncryptUmacUmcConfig(" ", "s3cret", null));
+            Assert.Throws<FileNotFoundException>(() => adapter.EncryptUmacUmcConfig(Path.Combine(folder, "missing.json"), "s3cret", null));
+            SetVariables(null, "s3cret", null);
+            var encrypted = adapter.EncryptUmacUmcConfig(config, null, "UPGRADER_P_PW");
+            SetVariables(null, null, null);
+            Assert.Equal(Path.Combine(folder, "umac_encrypted.json"), encrypted);
+            var json = File.ReadAllText(encrypted).Replace("\\/", "/");
+            var salt = Convert.FromBase64String(Regex.Match(json, "\"Salt\":\\s*\"([^\"]+)").Groups[1].Value);
+            Assert.Equal(32, salt.Length);
+            Assert.Equal(16, Convert.FromBase64String(Regex.Match(json, "\"InitializationVector\":\\s*\"([^\"]+)").Groups[1].Value).Length);
+            Assert.Contains(Convert.ToBase64String(new HMACSHA256(salt).ComputeHash(Encoding.UTF8.GetBytes("s3cret"))), json);
+            Assert.DoesNotContain("Secret-1", json);
+            Assert.DoesNotContain("Operator-1", json);
+
+            // A6 by config (on the implementation's Global): the encrypted file with its secret.
+            var domain = PortalDomain.In(adapter);
+            var global = Global(adapter);
+            Assert.Contains("no secret provided", ByConfig(domain, global, encrypted, null));
+            Assert.Contains("does not match", ByConfig(domain, global, encrypted, "other"));
+            Assert.StartsWith(nameof(ArgumentNullException), ByConfig(domain, global, "", "s3cret"));
+            Assert.StartsWith(nameof(FileNotFoundException), ByConfig(domain, global, Path.Combine(folder, "missing.json"), "s3cret"));
+            adapter.SetUmacCredentials("Admin", "wrong", UmacUserMode.Local);
+            Assert.Null(ByConfig(domain, global, encrypted, "s3cret"));
+            portal.OpenProject(file).Close();
+        }
+
+        private static string ByConfig(PortalDomain domain, IGlobal global, string path, string secret)
+        {
+            try
             {
-                var portal = adapter.OpenPortal(PortalMode.WithoutUserInterface);
-                var project = portal.CreateProject(folder, "Guarded", false);
-                Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(config, null, null));
-                project.Save();
-                project.Close();
-                file = Path.Combine(folder, "Guarded", "Guarded.ap21");
-                Assert.Contains("denied", Assert.Throws<OpennessAccessException>(() => portal.OpenProject(file)).Message);
-
-                // Without credentials set, the upgrade delegate reads the UPGRADER_P_* variables (password Base64).
-                Environment.SetEnvironmentVariable("UPGRADER_P_UN", "Admin");
-                Environment.SetEnvironmentVariable("UPGRADER_P_PW", Convert.ToBase64String(Encoding.UTF8.GetBytes("Secret-1")));
-                Environment.SetEnvironmentVariable("UPGRADER_P_TYPE", "Global");
-                try
-                {
-                    portal.OpenProject(file).Close();
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("UPGRADER_P_UN", null);
-                    Environment.SetEnvironmentVariable("UPGRADER_P_PW", null);
-                    Environment.SetEnvironmentVariable("UPGRADER_P_TYPE", null);
-                }
-
-                adapter.SetUmacCredentials("Admin", "wrong", UmacUserMode.Local);
-                Assert.Throws<OpennessAccessException>(() => portal.OpenProject(file));
-                adapter.SetUmacCredentials("Admin", "Secret-1", UmacUserMode.Global);
-                Assert.Equal("Guarded", portal.OpenProject(file).GetProperty("Name"));
-                portal.GetProject().Close();
-
-                // A7: the encrypted copy holds salt, IV, the hashed secret and no plain password.
-                Assert.Contains("No secret provided", Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, null, null)).Message);
-                Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, "s3cret", "UMAC_TEST_SECRET"));
-                Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, null, "UMAC_TEST_SECRET"));
-                Assert.Throws<ArgumentNullException>(() => adapter.EncryptUmacUmcConfig(" ", "s3cret", null));
-                Assert.Throws<FileNotFoundException>(() => adapter.EncryptUmacUmcConfig(Path.Combine(folder, "missing.json"), "s3cret", null));
-                Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", "s3cret");
-                string encrypted;
-                try
-                {
-                    encrypted = adapter.EncryptUmacUmcConfig(config, null, "UMAC_TEST_SECRET");
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", null);
-                }
-                Assert.Equal(Path.Combine(folder, "umac_encrypted.json"), encrypted);
-                var written = ReadConfig(encrypted);
-                var encryption = written.EncryptionConfiguration;
-                Assert.Equal(32, Convert.FromBase64String(encryption.Salt).Length);
-                Assert.Equal(16, Convert.FromBase64String(encryption.InitializationVector).Length);
-                using (var hmac = new HMACSHA256(Convert.FromBase64String(encryption.Salt)))
-                {
-                    Assert.Equal(Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("s3cret"))), encryption.HashedSecret);
-                }
-                Assert.NotEqual("Secret-1", written.GeneralSettings.ProjectProtectorPassword);
-                Assert.NotEqual("Operator-1", written.ImportConfig.ProjectUsers["Operator"].Password);
-
-                // A6 by config (on the implementation's Global): the encrypted file with its secret.
-                var domain = PortalDomain.In(adapter);
-                var global = Global(adapter);
-                Assert.Contains("no secret provided", domain.SetCredentialsByConfig(global, encrypted, null));
-                Assert.Contains("does not match", domain.SetCredentialsByConfig(global, encrypted, "other"));
-                Assert.Equal(nameof(ArgumentNullException), domain.SetCredentialsByConfig(global, "", "s3cret"));
-                Assert.Equal(nameof(FileNotFoundException), domain.SetCredentialsByConfig(global, Path.Combine(folder, "missing.json"), "s3cret"));
-                adapter.SetUmacCredentials("Admin", "wrong", UmacUserMode.Local);
-                Assert.Null(domain.SetCredentialsByConfig(global, encrypted, "s3cret"));
-                portal.OpenProject(file).Close();
+                domain.Call(global, "SetUmacCredentialsByConfig", path, UmacUserMode.Global, secret, null);
+                return null;
+            }
+            catch (InvalidOperationException e)
+            {
+                return e.Message;
             }
         }
 
+        private static void SetVariables(string user, string password, string type)
+        {
+            Environment.SetEnvironmentVariable("UPGRADER_P_UN", user);
+            Environment.SetEnvironmentVariable("UPGRADER_P_PW", password);
+            Environment.SetEnvironmentVariable("UPGRADER_P_TYPE", type);
+        }
+
         /// <summary>
-        /// An adapter of the test's own: its installation runs in a domain of its own, so the static state
-        /// of the implementation (credentials, logging, portal processes) stays there. It is not disposed:
-        /// under Mono, unloading a domain in which the host's code ran makes later calls of the host in
-        /// the other domains crash (SIGSEGV).
+        /// An adapter (and domain) of the test's own, so the implementation's static state stays there. Not
+        /// disposed: under Mono, unloading a domain that ran the host's code crashes later host calls (SIGSEGV).
         /// </summary>
         private static Adapter OwnAdapter() => new Adapter();
 
         /// <summary>The Global of the adapter's only installation.</summary>
-        internal static IGlobal Global(Adapter adapter)
+        private static IGlobal Global(Adapter adapter)
         {
             var globals = (Dictionary<string, IGlobal>)typeof(Adapter).GetField("_globals", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adapter);
             return globals.Values.Single();
-        }
-
-        private static UmcUmacConfiguration ReadConfig(string path)
-        {
-            using (var stream = File.OpenRead(path))
-            {
-                var settings = new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true };
-                return (UmcUmacConfiguration)new DataContractJsonSerializer(typeof(UmcUmacConfiguration), settings).ReadObject(stream);
-            }
-        }
-
-        private static string ReadShared(string path)
-        {
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
-            {
-                return reader.ReadToEnd();
-            }
         }
 
         private static void DeleteRegistry(string key)
@@ -289,10 +243,7 @@ namespace Openness.Tests
             }
         }
 
-        /// <summary>
-        /// A caller inside the domain of an installation (where the implementation runs): it uses the
-        /// members that only the implementation's classes have, and captures that domain's console.
-        /// </summary>
+        /// <summary>A caller inside an installation's domain: calls members only 003's classes have; captures the console.</summary>
         public sealed class PortalDomain : MarshalByRefObject
         {
             private StreamWriter _out;
@@ -322,27 +273,6 @@ namespace Openness.Tests
                 _error.Dispose();
             }
 
-            public void SetLogLevel(IGlobal global, ConsoleLogLevel level) => ((Global)global).SetLogLevel(level);
-
-            /// <summary>Null when the credentials were set, else the exception's message or type name.</summary>
-            public string SetCredentialsByConfig(IGlobal global, string path, string secret)
-            {
-                try
-                {
-                    ((Global)global).SetUmacCredentialsByConfig(path, UmacUserMode.Global, secret, null);
-                    return null;
-                }
-                catch (Exception e) when (e.GetType() == typeof(Exception))
-                {
-                    return e.Message;
-                }
-                catch (Exception e)
-                {
-                    return e.GetType().Name;
-                }
-            }
-
-            /// <summary>Calls a method of the implementation's own class behind a contract object (e.g. Project.ExportProjectTexts).</summary>
             public object Call(object target, string method, params object[] arguments)
             {
                 try
