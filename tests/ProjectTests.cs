@@ -230,6 +230,9 @@ namespace Openness.Tests
             domain.Call(project, "ExportProjectTexts", export, "en-US", "de-DE");
             Assert.Equal(File.ReadAllText(german), File.ReadAllText(export));
             Assert.Equal(ReturnCode.Success, domain.Call(project, "ImportProjectTexts", export, false));
+            var bad = Path.Combine(folder, "bad.tsv");
+            File.WriteAllText(bad, "not texts");
+            Assert.Equal(ReturnCode.Error, domain.Call(project, "ImportProjectTexts", bad, false));
 
             Assert.StartsWith("OpennessAccessException", Fails(() => domain.Call(project, "ExportProjectTexts", export, "fr-FR", "zh-CN")));
             Assert.StartsWith("CultureNotFoundException", Fails(() => domain.Call(project, "ExportProjectTexts", export, "xx-nope", null)));
@@ -241,6 +244,7 @@ namespace Openness.Tests
             domain.Call(library, "ExportLibraryTexts", libraryTexts, "en-US", new System.Collections.Generic.List<string> { "de-DE" }, null, null);
             Assert.True(File.Exists(libraryTexts));
             Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(library, "ImportLibraryTexts", libraryTexts, false));
+            Assert.Equal(ReturnCode.LibraryTextImportFail, domain.Call(library, "ImportLibraryTexts", bad, false));
 
             var globalLibrary = Portal.CreateGlobalLibrary(folder, "Shared", false);
             var globalTexts = Path.Combine(folder, "shared.tsv");
