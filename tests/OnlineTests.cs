@@ -117,7 +117,7 @@ namespace Openness.Tests
             AddBlock(plc, "Extra");
             Assert.True(plc.CompareToOnline());
             var lines = ReadLog(log).Where(line => line.Contains("Missing: ") || line.Contains("Different: ")).Select(line => line.Substring(line.IndexOf(" - ", StringComparison.Ordinal) + 3).TrimEnd());
-            Assert.Equal(new[] { "RightMissing: BlockGroup > Extra > Extra :::", "RightMissing: ExternalSourceGroup > Extra > Extra :::" }, lines);
+            Assert.Equal(new[] { "RightMissing: BlockGroup > Extra > Extra :::" }, lines);
         }
 
         [Fact]

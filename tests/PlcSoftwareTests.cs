@@ -66,7 +66,7 @@ namespace Openness.Tests
             Assert.Equal("Watch1", plc.GetPlcWatchTables("Group1").Single().GetName());
             Assert.Equal("Force1", plc.GetPlcForceTables().Single().GetName());
             Assert.Equal("TechnologyObject", plc.GetTechnologyObjects(null).Single().GetType());
-            Assert.Equal("Pump", plc.GetExternalSources(null).Single().GetName());
+            Assert.Equal("Pump.scl", plc.GetExternalSources(null).Single().GetName());
 
             // A folder that does not exist: the library pushes the missing group and fails on it.
             Assert.Throws<NullReferenceException>(() => plc.GetProgramBlocks("Group1/Nope"));
@@ -309,8 +309,8 @@ namespace Openness.Tests
         }
 
         /// <summary>
-        /// A project with the PLC "PLC_1", whose project file is given a system block "Sys_FB" and a
-        /// force table "Force1" (objects that no job creates), filled through the import jobs:
+        /// A project with the PLC "PLC_1", whose project file is given a system block "Sys_FB", a
+        /// force table "Force1" and an external source "Pump.scl" (objects that no job keeps), filled through the import jobs:
         /// blocks Motor (SCL FB in Group1/Sub, input of type "Point"), Valve:1* (LAD FC in Group1) and
         /// Pump (SCL source in the root, reads the tag "Start"); tag table Tags in Group1 (tag
         /// Start, constant Max, system constant Local~Profinet); type Point and watch table Watch1
@@ -342,6 +342,9 @@ namespace Openness.Tests
                 "<Child Key=\"WatchAndForceTableGroup\"><Object Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcWatchAndForceTableSystemGroup\">" +
                 "<Composition Key=\"ForceTables\" Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcForceTableComposition\"><Object Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcForceTable\">" +
                 "<Attribute Name=\"Name\" Type=\"System.String\">Force1</Attribute></Object></Composition></Object></Child>"));
+            software.Elements("Child").Single(c => (string)c.Attribute("Key") == "ExternalSourceGroup").Element("Object").Add(XElement.Parse(
+                "<Composition Key=\"ExternalSources\" Type=\"Siemens.Engineering.SW.ExternalSources.PlcExternalSourceComposition\"><Object Type=\"Siemens.Engineering.SW.ExternalSources.PlcExternalSource\">" +
+                "<Attribute Name=\"Name\" Type=\"System.String\">Pump.scl</Attribute></Object></Composition>"));
             model.Save(file);
 
             _project = _host.Portal.OpenProject(file);

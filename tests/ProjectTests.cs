@@ -246,11 +246,12 @@ namespace Openness.Tests
             Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(library, "ImportLibraryTexts", libraryTexts, false));
             Assert.Equal(ReturnCode.LibraryTextImportFail, domain.Call(library, "ImportLibraryTexts", bad, false));
 
-            var globalLibrary = Portal.CreateGlobalLibrary(folder, "Shared", false);
+            var globalLibrary = Portal.CreateGlobalLibrary(folder, "Texts", false);
             var globalTexts = Path.Combine(folder, "shared.tsv");
             domain.Call(globalLibrary, "ExportLibraryTexts", globalTexts, "en-US", null, null, null);
             Assert.True(File.Exists(globalTexts));
             Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(globalLibrary, "ImportLibraryTexts", globalTexts, false));
+            globalLibrary.CloseGlobalLibrary();
             project.Close();
         }
 
