@@ -342,11 +342,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         foreach (string fullFileName in subdirNvtFiles)
                         {
                             string nvtName = Path.GetFileNameWithoutExtension(fullFileName);
-                            // The path is split on backslashes, and the folders after the import
+                            // The path is split on its separators, and the folders after the import
                             // root's own name are recreated under TYPES. For root C:\in\types and
                             // file C:\in\types\A\B\x.nvt, this gives folders A and B, and the file
                             // goes to TYPES\A\B\x.nvt.
-                            var folderStructure = Path.GetDirectoryName(fullFileName)?.Split('\\');
+                            var folderStructure = Path.GetDirectoryName(fullFileName)?.Split('\\', '/');
                             var dirName = new DirectoryInfo(importRootDirectory).Name;
                             // IndexOf returns the first folder that matches the root's name, so a
                             // path segment with the same name higher up shifts where the relative
