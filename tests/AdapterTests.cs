@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Siemens.TiaPortal.OpennessAdapter.Implementations;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
@@ -9,7 +8,7 @@ using Xunit;
 namespace Openness.Tests
 {
     [Collection(nameof(Host))]
-    public class AdapterTests
+    public class AdapterTests : IDisposable
     {
         private readonly Host _host;
 
@@ -17,6 +16,8 @@ namespace Openness.Tests
         {
             _host = host;
         }
+
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void ListsTheInstallationAndOpensItsPortalWithTheHostLoadedInItsOwnDomain()
@@ -33,35 +34,17 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void LeavesOutAnInstallationWhoseLibraryIsMissing()
-        {
-            Host.WriteRegistry(@"SOFTWARE\Siemens\Automation\_InstalledSW\TIAP20\EditionMain", "Path", _host.Root);
-            Host.WriteRegistry(@"SOFTWARE\Siemens\Automation\_InstalledSW\TIAP20\EditionMain", "TechnVersion", "V20.0");
-            Host.WriteRegistry(@"SOFTWARE\Siemens\Automation\Openness\20.0\PublicAPI\20.0", "Siemens.Engineering", Path.Combine(_host.Root, "missing", "Siemens.Engineering.dll"));
-
-            using (var adapter = new Adapter())
-            {
-                Assert.Equal(new[] { "tiap21" }, adapter.AvailablePortals.Select(info => info.SoftwareName.ToLowerInvariant()));
-            }
-        }
-
-        [Fact]
         public void OpenAttachProjectPicksThePortalByTheDigitsOfTheExtension()
         {
             var folder = _host.NewFolder("attach");
-            var created = _host.Portal.CreateProject(folder, "Attach", false);
-            created.Save();
-            var file = Path.Combine(folder, "Attach", "Attach.ap21");
+            _host.Portal.CreateProject(folder, "Attach", false).Save();
 
-            var project = _host.Adapter.OpenAttachProject(file);
+            var project = _host.Adapter.OpenAttachProject(Path.Combine(folder, "Attach", "Attach.ap21"));
             Assert.Equal("Attach", project.GetProperty("Name"));
 
-            var noDigits = Path.Combine(folder, "Attach.ap");
-            File.WriteAllText(noDigits, string.Empty);
-            var noPortal = Path.Combine(folder, "Attach.ap18");
-            File.WriteAllText(noPortal, string.Empty);
-            var wrongExtension = Path.Combine(folder, "Attach.txt");
-            File.WriteAllText(wrongExtension, string.Empty);
+            var noDigits = Host.Write(folder, "Attach.ap", "");
+            var noPortal = Host.Write(folder, "Attach.ap18", "");
+            var wrongExtension = Host.Write(folder, "Attach.txt", "");
             Assert.Contains("Invalid or no version number", Assert.Throws<OpennessAccessException>(() => _host.Adapter.OpenAttachProject(noDigits)).Message);
             Assert.Contains("No matching TIA Portal version", Assert.Throws<OpennessAccessException>(() => _host.Adapter.OpenAttachProject(noPortal)).Message);
             Assert.Throws<NotSupportedException>(() => _host.Adapter.OpenAttachProject(wrongExtension));

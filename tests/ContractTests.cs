@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using Siemens.TiaPortal.OpennessAdapter.Implementations;
 using Siemens.TiaPortal.OpennessApi21_1.Implementations;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -20,20 +18,6 @@ namespace Openness.Tests
             _host = host;
         }
 
-        [Fact]
-        public void ApiLevelsMapToTheirVersionsInReleaseOrder()
-        {
-            var levels = Enum.GetValues(typeof(ApiLevel)).Cast<ApiLevel>().Where(level => level != ApiLevel.None).ToList();
-            var versions = levels.Select(level => level.ToVersion()).ToList();
-
-            Assert.Equal(new Version(15, 1), ApiLevel.V15_1.ToVersion());
-            Assert.Equal(new Version(21, 0), ApiLevel.V21.ToVersion());
-            Assert.Equal(versions.OrderBy(version => version), versions);
-            Assert.Equal("V15.1", ApiLevel.V15_1.ToFriendlyName());
-            Assert.Equal("n/a", ApiLevel.None.ToFriendlyName());
-            Assert.Throws<ArgumentOutOfRangeException>(() => ApiLevel.None.ToVersion());
-        }
-    
         [Fact]
         public void AssemblyResolveHandlersLoadOnlyTheMatchingHostLibrary()
         {

@@ -1,16 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
-using System.Linq;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Xunit;
+using Impl = Siemens.TiaPortal.OpennessApi21_1.Implementations;
 
 namespace Openness.Tests
 {
     /// <summary>Jobs B1–B9, B11: open, copy, create, save, archive, delete projects, transactions, options, texts.</summary>
     [Collection(nameof(Host))]
-    public class ProjectTests
+    public class ProjectTests : IDisposable
     {
         private const string VirtualPlc = "IsVirtualPlcDuringBlockCompilationEnabled";
         private readonly Host _host;
@@ -21,6 +23,8 @@ namespace Openness.Tests
         }
 
         private IPortal Portal => _host.Portal;
+
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void B1_OpensAProjectFileAndRefusesWrongInput()
@@ -41,10 +45,8 @@ namespace Openness.Tests
             Portal.GetProject().Save();
             Assert.Equal("Line", Portal.OpenProject(file).GetProperty("Name"));
 
-            var text = Path.Combine(folder, "Line.txt");
-            File.WriteAllText(text, "");
-            var longName = Path.Combine(folder, new string('n', 95) + ".ap21");
-            File.WriteAllText(longName, "");
+            var text = Host.Write(folder, "Line.txt", "");
+            var longName = Host.Write(folder, new string('n', 95) + ".ap21", "");
             Assert.Throws<ArgumentNullException>(() => Portal.OpenProject(" "));
             Assert.Throws<FileNotFoundException>(() => Portal.OpenProject(Path.Combine(folder, "missing.ap21")));
             Assert.Throws<NotSupportedException>(() => Portal.OpenProject(text));
@@ -52,31 +54,10 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B1_OpensALocalSessionWhichCannotBeSavedAsOrArchived()
-        {
-            var name = "Shared" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var file = Created(_host.NewFolder("server"), name);
-            var server = Portal.AddProjectServer("http://127.0.0.9:8735", "Loopback");
-            server.AddProject(file);
-            var sessions = _host.NewFolder("sessions");
-            var session = server.CreateLocalSession(server.GetServerProjectPaths().Single(path => path.EndsWith(name)), sessions, "Mine");
-            Assert.EndsWith(".als21", session);
-
-            var project = Portal.OpenProject(session);
-            Assert.True(project.IsLocalSession());
-            Assert.True(Portal.GetProject().IsLocalSession());
-            Assert.Throws<NotSupportedException>(() => project.SaveAs(sessions, "Copy"));
-            Assert.Throws<NotSupportedException>(() => project.Archive(sessions, "Copy", false));
-            Assert.False(File.Exists(Path.Combine(sessions, "Copy.zap21")));
-            project.Close();
-            Assert.Null(Portal.GetProject());
-        }
-
-        [Fact]
         public void B2_OpensACopyOfTheWholeProjectFolder()
         {
             var file = Created(_host.NewFolder("source"), "Press");
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "notes.txt"), "kept");
+            Host.Write(Path.GetDirectoryName(file), "notes.txt", "kept");
             var target = _host.NewFolder("copies");
 
             var copy = Portal.OpenProjectWithCopy(file, target, false);
@@ -85,7 +66,7 @@ namespace Openness.Tests
 
             Assert.Contains("already exists", Assert.Throws<InvalidOperationException>(() => Portal.OpenProjectWithCopy(file, target, false)).Message);
             copy.Close();
-            File.WriteAllText(Path.Combine(target, "Press", "stale.txt"), "");
+            Host.Write(target, Path.Combine("Press", "stale.txt"), "");
             Assert.Equal("Press", Portal.OpenProjectWithCopy(file, target, true).GetProperty("Name"));
             Assert.False(File.Exists(Path.Combine(target, "Press", "stale.txt")));
         }
@@ -128,7 +109,6 @@ namespace Openness.Tests
             Assert.Equal(true, reopened.GetProperty("IsSimulationDuringBlockCompilationEnabled"));
             reopened.SetVirtualPlcSupport(false);
             Assert.Equal(false, reopened.GetProperty(VirtualPlc));
-            reopened.Close();
         }
 
         [Fact]
@@ -211,51 +191,45 @@ namespace Openness.Tests
             project.SetVirtualPlcSupport(true);
             project.EndTransaction(false);
             Assert.Equal(true, project.GetProperty(VirtualPlc));
-            project.Close();
         }
 
         [Fact]
         public void B11_ExportsAndImportsProjectAndLibraryTexts()
         {
-            var project = _host.NewProjectWithDevices("Texts");
+            var project = (Impl.Project)_host.NewProjectWithDevices("Texts");
             var folder = _host.NewFolder("texts");
-            var domain = SessionTests.PortalDomain.In(_host.Adapter);
             var export = Path.Combine(folder, "texts.tsv");
 
             // No target: one file per active language (en-US, de-DE).
-            domain.Call(project, "ExportProjectTexts", export, null, null);
+            project.ExportProjectTexts(export);
             Assert.True(File.Exists(Path.Combine(folder, "texts_en-US.tsv")));
             var german = Path.Combine(folder, "texts_de-DE.tsv");
             Assert.StartsWith("Path\ten-US\tde-DE", File.ReadAllText(german));
-            domain.Call(project, "ExportProjectTexts", export, "en-US", "de-DE");
+            project.ExportProjectTexts(export, "en-US", "de-DE");
             Assert.Equal(File.ReadAllText(german), File.ReadAllText(export));
-            Assert.Equal(ReturnCode.Success, domain.Call(project, "ImportProjectTexts", export, false));
-            var bad = Path.Combine(folder, "bad.tsv");
-            File.WriteAllText(bad, "not texts");
-            Assert.Equal(ReturnCode.Error, domain.Call(project, "ImportProjectTexts", bad, false));
+            Assert.Equal(ReturnCode.Success, project.ImportProjectTexts(export, false));
+            var bad = Host.Write(folder, "bad.tsv", "not texts");
+            Assert.Equal(ReturnCode.Error, project.ImportProjectTexts(bad, false));
 
-            Assert.StartsWith("OpennessAccessException", Fails(() => domain.Call(project, "ExportProjectTexts", export, "fr-FR", "zh-CN")));
-            Assert.StartsWith("CultureNotFoundException", Fails(() => domain.Call(project, "ExportProjectTexts", export, "xx-nope", null)));
-            Assert.StartsWith("ArgumentNullException", Fails(() => domain.Call(project, "ExportProjectTexts", "", null, null)));
-            Assert.StartsWith("FileNotFoundException", Fails(() => domain.Call(project, "ImportProjectTexts", export + ".missing", false)));
+            Assert.Throws<OpennessAccessException>(() => project.ExportProjectTexts(export, "fr-FR", "zh-CN"));
+            Assert.Throws<CultureNotFoundException>(() => project.ExportProjectTexts(export, "xx-nope"));
+            Assert.Throws<ArgumentNullException>(() => project.ExportProjectTexts(""));
+            Assert.Throws<FileNotFoundException>(() => project.ImportProjectTexts(export + ".missing", false));
 
-            var library = project.GetProjectLibrary();
+            var library = (Impl.ProjectLibrary)project.GetProjectLibrary();
             var libraryTexts = Path.Combine(folder, "library.tsv");
-            domain.Call(library, "ExportLibraryTexts", libraryTexts, "en-US", new System.Collections.Generic.List<string> { "de-DE" }, null, null);
+            library.ExportLibraryTexts(libraryTexts, "en-US", new List<string> { "de-DE" });
             Assert.True(File.Exists(libraryTexts));
-            Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(library, "ImportLibraryTexts", libraryTexts, false));
-            Assert.Equal(ReturnCode.LibraryTextImportFail, domain.Call(library, "ImportLibraryTexts", bad, false));
+            Assert.Equal(ReturnCode.LibraryTextImportSuccess, library.ImportLibraryTexts(libraryTexts, false));
+            Assert.Equal(ReturnCode.LibraryTextImportFail, library.ImportLibraryTexts(bad, false));
 
-            var globalLibrary = Portal.CreateGlobalLibrary(folder, "Texts", false);
+            var globalLibrary = (Impl.GlobalLibrary)Portal.CreateGlobalLibrary(folder, "Texts", false);
             var globalTexts = Path.Combine(folder, "shared.tsv");
-            domain.Call(globalLibrary, "ExportLibraryTexts", globalTexts, "en-US", null, null, null);
+            globalLibrary.ExportLibraryTexts(globalTexts, "en-US");
             Assert.True(File.Exists(globalTexts));
-            Assert.Equal(ReturnCode.LibraryTextImportSuccess, domain.Call(globalLibrary, "ImportLibraryTexts", globalTexts, false));
+            Assert.Equal(ReturnCode.LibraryTextImportSuccess, globalLibrary.ImportLibraryTexts(globalTexts, false));
             globalLibrary.CloseGlobalLibrary();
-            project.Close();
         }
-
-        private static string Fails(Action call) => Assert.Throws<InvalidOperationException>(call).Message;
 
         /// <summary>A saved new project &lt;folder&gt;/&lt;name&gt;/&lt;name&gt;.ap21, left open; returns its file.</summary>
         private string Created(string folder, string name)

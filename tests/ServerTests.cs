@@ -99,6 +99,11 @@ namespace Openness.Tests
 
                 var project = _host.Portal.OpenProject(sessionFile);
                 Assert.True(project.IsLocalSession());
+                Assert.True(_host.Portal.GetProject().IsLocalSession());
+                // A local session is neither saved under another name nor archived.
+                Assert.Throws<NotSupportedException>(() => project.SaveAs(sessions, "Copy"));
+                Assert.Throws<NotSupportedException>(() => project.Archive(sessions, "Copy", false));
+                Assert.False(File.Exists(Path.Combine(sessions, "Copy.zap21")));
                 Assert.Throws<ArgumentNullException>(() => project.CommitAndClose(" "));
                 Assert.Equal(2, project.CommitAndClose("first change"));
                 var serverView = _host.Portal.OpenProject(sessionFile, true);

@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Siemens.TiaPortal.OpennessAdapter.Implementations;
+using Siemens.TiaPortal.OpennessApi21_1.Implementations;
 using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -21,6 +22,7 @@ namespace Openness.Tests
     {
         private const string Edition = @"SOFTWARE\Siemens\Automation\_InstalledSW\";
         private const string Wow = @"SOFTWARE\WOW6432Node\Siemens\Automation\_InstalledSW\";
+        private const string Openness = @"SOFTWARE\Siemens\Automation\Openness\";
         private readonly Host _host;
 
         public SessionTests(Host host)
@@ -31,26 +33,34 @@ namespace Openness.Tests
         [Fact]
         public void A1_ListsInstallationsWithTheirHighestPublicApiAndSkipsIncompleteOnes()
         {
-            Host.WriteRegistry(@"SOFTWARE\Siemens\Automation\Openness\21.0\PublicAPI\20.0", "Siemens.Engineering", _host.LibraryFilePath);
+            // Portal 21.0 gets a lower second public API; TIAP19 has no path; the library of TIAP20 is missing.
+            Host.WriteRegistry(Openness + @"21.0\PublicAPI\20.0", "Siemens.Engineering", _host.LibraryFilePath);
             Host.WriteRegistry(Edition + @"TIAP19\EditionMain", "TechnVersion", "V19.0");
-            using (var adapter = new Adapter())
-            {
-                Assert.True(adapter.IsAnyPortalAvailable);
-                var info = Assert.Single(adapter.AvailablePortals);
-                Assert.Equal(new Version(21, 0), info.TechnicalVersion);
-                Assert.Equal(new Version(21, 0), info.PublicApiVersion);
-                Assert.Equal(Path.Combine(_host.Root, "installation"), info.InstallationPath);
-            }
-
-            Host.WriteRegistry(Edition + @"TIAP99\EditionMain", "Path", _host.Root);
-            Host.WriteRegistry(Edition + @"TIAP99\EditionMain", "TechnVersion", "not a version");
+            Host.WriteRegistry(Openness + @"19.0\PublicAPI\19.0", "Siemens.Engineering", _host.LibraryFilePath);
+            Host.WriteRegistry(Edition + @"TIAP20\EditionMain", "Path", _host.Root);
+            Host.WriteRegistry(Edition + @"TIAP20\EditionMain", "TechnVersion", "V20.0");
+            Host.WriteRegistry(Openness + @"20.0\PublicAPI\20.0", "Siemens.Engineering", Path.Combine(_host.Root, "missing", "Siemens.Engineering.dll"));
             try
             {
+                using (var adapter = new Adapter())
+                {
+                    Assert.True(adapter.IsAnyPortalAvailable);
+                    var info = Assert.Single(adapter.AvailablePortals);
+                    Assert.Equal(new Version(21, 0), info.TechnicalVersion);
+                    Assert.Equal(new Version(21, 0), info.PublicApiVersion);
+                    Assert.Equal(Path.Combine(_host.Root, "installation"), info.InstallationPath);
+                }
+
+                Host.WriteRegistry(Edition + @"TIAP99\EditionMain", "Path", _host.Root);
+                Host.WriteRegistry(Edition + @"TIAP99\EditionMain", "TechnVersion", "not a version");
                 Assert.ThrowsAny<ArgumentException>(() => new Adapter());
             }
             finally
             {
-                DeleteRegistry(Edition + "TIAP99");
+                foreach (var key in new[] { Edition + "TIAP19", Edition + "TIAP20", Edition + "TIAP99", Openness + "19.0", Openness + "20.0", Openness + @"21.0\PublicAPI\20.0" })
+                {
+                    DeleteRegistry(key);
+                }
             }
         }
 
@@ -122,7 +132,7 @@ namespace Openness.Tests
             adapter.EnableConsoleAppenders();
             Assert.Null(portal.GetProject());
             // Minimal: only warnings; disabled: nothing; enabled again: warnings at the level set.
-            domain.Call(Global(adapter), "SetLogLevel", ConsoleLogLevel.Minimal);
+            Global(adapter).SetLogLevel(ConsoleLogLevel.Minimal);
             Assert.Null(portal.GetProject());
             adapter.DisableConsoleAppenders();
             Assert.Null(portal.GetProject());
@@ -191,28 +201,15 @@ namespace Openness.Tests
             Assert.DoesNotContain("Operator-1", json);
 
             // A6 by config (on the implementation's Global): the encrypted file with its secret.
-            var domain = PortalDomain.In(adapter);
             var global = Global(adapter);
-            Assert.Contains("no secret provided", ByConfig(domain, global, encrypted, null));
-            Assert.Contains("does not match", ByConfig(domain, global, encrypted, "other"));
-            Assert.StartsWith(nameof(ArgumentNullException), ByConfig(domain, global, "", "s3cret"));
-            Assert.StartsWith(nameof(FileNotFoundException), ByConfig(domain, global, Path.Combine(folder, "missing.json"), "s3cret"));
+            var missing = Path.Combine(folder, "missing.json");
+            Assert.Contains("no secret provided", Assert.Throws<Exception>(() => global.SetUmacCredentialsByConfig(encrypted, UmacUserMode.Global, null, null)).Message);
+            Assert.Contains("does not match", Assert.Throws<Exception>(() => global.SetUmacCredentialsByConfig(encrypted, UmacUserMode.Global, "other", null)).Message);
+            Assert.Throws<ArgumentNullException>(() => global.SetUmacCredentialsByConfig("", UmacUserMode.Global, "s3cret", null));
+            Assert.Throws<FileNotFoundException>(() => global.SetUmacCredentialsByConfig(missing, UmacUserMode.Global, "s3cret", null));
             adapter.SetUmacCredentials("Admin", "wrong", UmacUserMode.Local);
-            Assert.Null(ByConfig(domain, global, encrypted, "s3cret"));
+            global.SetUmacCredentialsByConfig(encrypted, UmacUserMode.Global, "s3cret", null);
             portal.OpenProject(file).Close();
-        }
-
-        private static string ByConfig(PortalDomain domain, IGlobal global, string path, string secret)
-        {
-            try
-            {
-                domain.Call(global, "SetUmacCredentialsByConfig", path, UmacUserMode.Global, secret, null);
-                return null;
-            }
-            catch (InvalidOperationException e)
-            {
-                return e.Message;
-            }
         }
 
         private static void SetVariables(string user, string password, string type)
@@ -228,11 +225,11 @@ namespace Openness.Tests
         /// </summary>
         private static Adapter OwnAdapter() => new Adapter();
 
-        /// <summary>The Global of the adapter's only installation.</summary>
-        private static IGlobal Global(Adapter adapter)
+        /// <summary>The Global (003's class) of the adapter's only installation.</summary>
+        private static Global Global(Adapter adapter)
         {
             var globals = (Dictionary<string, IGlobal>)typeof(Adapter).GetField("_globals", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adapter);
-            return globals.Values.Single();
+            return (Global)globals.Values.Single();
         }
 
         private static void DeleteRegistry(string key)
@@ -243,7 +240,7 @@ namespace Openness.Tests
             }
         }
 
-        /// <summary>A caller inside an installation's domain: calls members only 003's classes have; captures the console.</summary>
+        /// <summary>A caller inside an installation's domain that captures its console.</summary>
         public sealed class PortalDomain : MarshalByRefObject
         {
             private StreamWriter _out;
@@ -271,18 +268,6 @@ namespace Openness.Tests
                 Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
                 _out.Dispose();
                 _error.Dispose();
-            }
-
-            public object Call(object target, string method, params object[] arguments)
-            {
-                try
-                {
-                    return target.GetType().GetMethod(method).Invoke(target, arguments);
-                }
-                catch (TargetInvocationException e)
-                {
-                    throw new InvalidOperationException(e.InnerException.GetType().Name + ": " + e.InnerException.Message);
-                }
             }
         }
     }
