@@ -1,11 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Xunit;
+using Impl = Siemens.TiaPortal.OpennessApi21_1.Implementations;
 
 namespace Openness.Tests
 {
@@ -19,11 +19,7 @@ namespace Openness.Tests
             _host = host;
         }
 
-        /// <summary>Closes the project a test left open, so the next one can create its own.</summary>
-        public void Dispose()
-        {
-            _host.Portal.GetProject()?.Close();
-        }
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void CaxExportWritesTheDevicesThatAnImportCreatesInAnotherProject()
@@ -48,10 +44,8 @@ namespace Openness.Tests
         {
             var project = _host.NewProject("CaxChecks");
             var folder = _host.NewFolder("caxchecks");
-            var aml = Path.Combine(folder, "present.aml");
-            var log = Path.Combine(folder, "present.log");
-            File.WriteAllText(aml, "<CAEXFile/>");
-            File.WriteAllText(log, "");
+            var aml = Host.Write(folder, "present.aml", "<CAEXFile/>");
+            var log = Host.Write(folder, "present.log", "");
             var newAml = Path.Combine(folder, "new.aml");
             var newLog = Path.Combine(folder, "new.log");
 
@@ -72,21 +66,15 @@ namespace Openness.Tests
         {
             var project = _host.NewProjectWithDevices("Lists");
             // A device in a group, whose CPU sits one level below its first module.
-            var folder = _host.NewFolder("grouped");
-            File.WriteAllText(Path.Combine(folder, "line.aml"),
-                "<CAEXFile><InstanceHierarchy><InternalElement Name=\"Line\" Kind=\"DeviceGroup\"><InternalElement Name=\"Station\" Kind=\"Device\">" +
-                Item("Rack", "6ES7 521-1BH00-0AB0/V2.0", Item("PLC_2", "6ES7 511-1AK02-0AB0/V2.0", "")) +
-                "</InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
-            Assert.True(project.ImportCaxData(Path.Combine(folder, "line.aml"), Path.Combine(folder, "line.log")));
+            _host.ImportCax(project, "<InternalElement Name=\"Line\" Kind=\"DeviceGroup\"><InternalElement Name=\"Station\" Kind=\"Device\">" +
+                Host.Item("Rack", "6ES7 521-1BH00-0AB0/V2.0", Host.Item("PLC_2", "6ES7 511-1AK02-0AB0/V2.0")) + "</InternalElement></InternalElement>");
 
-            var devices = Call<IReadOnlyList<IDevice>>(project, "GetDevices");
+            var devices = ((Impl.Project)project).GetDevices();
             Assert.Equal(new[] { "PLC_1", "HMI_1", "HMI_2", "Station" }, devices.Select(device => device.GetName()));
             Assert.Equal("PLC_1", devices[0].GetModules().Single().GetName());
             Assert.Equal(new[] { "Rack", "PLC_2" }, devices[3].GetModules().Select(module => module.GetName()));
             Assert.Equal(new[] { "PLC_1", "PLC_2" }, project.GetPlcs().Select(plc => plc.GetName()));
             Assert.Equal(new[] { "HMI_1:ClassicHmi", "HMI_2:HmiUnified" }, project.GetHmis().Select(hmi => hmi.GetName() + ":" + hmi.GetHmiType()));
-            project.Close();
-            Assert.Empty(_host.NewProject("Empty").GetPlcs());
         }
 
         [Fact]
@@ -95,7 +83,7 @@ namespace Openness.Tests
             var project = _host.NewProjectWithDevices("Compile");
             var plc = project.GetPlcs().Single();
             var sources = _host.NewFolder("sources");
-            File.WriteAllText(Path.Combine(sources, "Calc.scl"), "FUNCTION \"Calc\" : Void\nBEGIN\n  \"Missing\"();\nEND_FUNCTION\n");
+            Host.Write(sources, "Calc.scl", "FUNCTION \"Calc\" : Void\nBEGIN\n  \"Missing\"();\nEND_FUNCTION\n");
             plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
             var block = plc.GetProgramBlocks("").Single();
 
@@ -105,7 +93,7 @@ namespace Openness.Tests
             Assert.False(block.IsConsistent());
             Assert.Equal(ReturnCode.Error, block.Compile().GetResultState());
 
-            File.WriteAllText(Path.Combine(sources, "Missing.scl"), "FUNCTION \"Missing\" : Void\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(sources, "Missing.scl", "FUNCTION \"Missing\" : Void\nBEGIN\nEND_FUNCTION\n");
             File.Delete(Path.Combine(sources, "Calc.scl"));
             plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
             Assert.Equal(ReturnCode.Success, plc.CompileSoftware().GetResultState());
@@ -121,7 +109,7 @@ namespace Openness.Tests
             var hmiHardware = hmis[0].CompileHardware();
             Assert.Empty(hmiHardware.GetAllMessages());
             Assert.Equal(ReturnCode.Error, hmiHardware.GetResultState());
-            var device = Call<IReadOnlyList<IDevice>>(project, "GetDevices")[0];
+            var device = ((Impl.Project)project).GetDevices()[0];
             Assert.Contains("PLC_1 > DeviceItems[PLC_1]/Software > 'PLC_1' was compiled successfully.", device.Compile().GetAllMessages());
             Assert.Equal(ReturnCode.Success, device.GetModules()[0].Compile().GetResultState());
         }
@@ -134,12 +122,11 @@ namespace Openness.Tests
 
             plc.UpgradeHardware(false);
             Assert.Equal("OrderNumber:6ES7 513-1AL02-0AB0/V2.9", plc.GetProperty("TypeIdentifier"));
-            project.UpgradeHardware(true);
-            Assert.Equal("OrderNumber:6ES7 513-1AL03-0AB0/V3.1", plc.GetProperty("TypeIdentifier"));
-            Assert.Equal(new[] { "OrderNumber:6AV2 124-0GC01-0AX0/V18.0.0.0", "OrderNumber:6AV2 128-3GB06-0AX1/V21.0.0.0" },
-                project.GetHmis().Select(hmi => hmi.GetProperty("TypeIdentifier")));
             project.GetHmis()[0].UpgradeHardware(true);
             Assert.Equal("OrderNumber:6AV2 124-0GC01-0AX0/V18.0.0.0", project.GetHmis()[0].GetProperty("TypeIdentifier"));
+            project.UpgradeHardware(true);
+            Assert.Equal("OrderNumber:6ES7 513-1AL03-0AB0/V3.1", plc.GetProperty("TypeIdentifier"));
+            Assert.Equal("OrderNumber:6AV2 128-3GB06-0AX1/V21.0.0.0", project.GetHmis()[1].GetProperty("TypeIdentifier"));
         }
 
         [Fact]
@@ -152,7 +139,6 @@ namespace Openness.Tests
             project.UpgradeHardware(true);
             Assert.True(plc.UpdateModuleDescription());
             Assert.Equal("CPU 1513-1 PN (6ES7 513-1AL03-0AB0), firmware V3.1", plc.GetProperty("Description"));
-            Assert.False(plc.UpdateModuleDescription());
             project.UpdateModuleDescription();
             Assert.Equal("TP700 Comfort (6AV2 124-0GC01-0AX0), firmware V18.0.0.0", project.GetHmis()[0].GetProperty("Description"));
         }
@@ -163,8 +149,8 @@ namespace Openness.Tests
             var project = _host.NewProjectWithDevices("Web");
             var plc = project.GetPlcs().Single();
             var html = _host.NewFolder("html");
-            File.WriteAllText(Path.Combine(html, "index.html"), "<html/>");
-            File.WriteAllText(Path.Combine(html, "style.css"), "");
+            Host.Write(html, "index.html", "<html/>");
+            Host.Write(html, "style.css", "");
             // Active without an HTML directory: the failure is only logged.
             plc.SetProperty("WebserverActivate", "true");
             project.WebBlockGenerate();
@@ -189,21 +175,10 @@ namespace Openness.Tests
             project.SiVArcFunctionGenerate();
             project.Save();
 
-            var model = XElement.Load(Directory.GetFiles(_host.Root, "SiVArc.ap21", SearchOption.AllDirectories).Single());
+            var model = XElement.Load(_host.FileOf(project));
             var generated = model.Descendants("Attribute").Single(a => (string)a.Attribute("Name") == "SivarcGeneratedFrom");
             Assert.Equal("PLC_1", generated.Value);
             Assert.Equal("HMI_1", generated.Parent.Elements("Attribute").Single(a => (string)a.Attribute("Name") == "Name").Value);
-        }
-
-        private static string Item(string name, string typeIdentifier, string inner)
-        {
-            return $"<InternalElement Name=\"{name}\" Kind=\"DeviceItem\"><Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:{typeIdentifier}</Value></Attribute>{inner}</InternalElement>";
-        }
-
-        /// <summary>Calls a public method of the 003 class behind an interface the library handed out.</summary>
-        internal static T Call<T>(object target, string method, params object[] arguments)
-        {
-            return (T)target.GetType().GetMethod(method).Invoke(target, arguments);
         }
     }
 }

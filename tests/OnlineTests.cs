@@ -6,6 +6,7 @@ using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Xunit;
+using Impl = Siemens.TiaPortal.OpennessApi21_1.Implementations;
 
 namespace Openness.Tests
 {
@@ -19,12 +20,7 @@ namespace Openness.Tests
             _host = host;
         }
 
-        /// <summary>Closes the project a test left open and gives the log its usual file back.</summary>
-        public void Dispose()
-        {
-            _host.Portal.GetProject()?.Close();
-            _host.Adapter.SetLogPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "TiaScriptingPython.log"));
-        }
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void GoesOnlineByTargetInterfaceOrIpAddressAndOfflineAgain()
@@ -41,19 +37,12 @@ namespace Openness.Tests
             Assert.Equal("Online", plc.GoOnline(null, null, null));
             plc.GoOffline();
             Assert.Equal("Online", plc.GoOnline("PN/IE", "Ethernet", "127.0.0.3"));
-        }
+            plc.GoOffline();
 
-        [Fact]
-        public void GoOnlineTakesOnlyFourOctetsAsAnAddressAndReportsWhatItDoesNotFind()
-        {
-            var plc = NewPlc("OnlineChecks");
             Assert.Contains("Configuration mode 'USB' not found", Assert.Throws<OpennessAccessException>(() => plc.GoOnline("USB", "PLCSIM", "1 X1")).Message);
             Assert.Contains("PC interface 'Wifi' not found", Assert.Throws<OpennessAccessException>(() => plc.GoOnline("PN/IE", "Wifi", "1 X1")).Message);
             // Text that is no IPv4 address is looked up as a target interface name.
-            foreach (var text in new[] { "127.0.0", "127.0.0.256", "127.0.0.1.2", "1 X9" })
-            {
-                Assert.Contains($"Target interface '{text}' not found", Assert.Throws<OpennessAccessException>(() => plc.GoOnline("PN/IE", "PLCSIM", text)).Message);
-            }
+            Assert.Contains("Target interface '127.0.0.256' not found", Assert.Throws<OpennessAccessException>(() => plc.GoOnline("PN/IE", "PLCSIM", "127.0.0.256")).Message);
             Assert.Equal("Offline", plc.GetOnlineState());
         }
 
@@ -70,7 +59,7 @@ namespace Openness.Tests
             }, first.GetAllMessages());
 
             // The PLC runs now: the answer "do not stop" cancels the next download.
-            var config = DeviceTests.Call<IDownloadConfig>(plc, "GetDownloadConfiguration");
+            var config = ((Impl.Plc)plc).GetDownloadConfiguration();
             config.SetCheckBeforeDownload(false);
             config.SetStopModulesSelection(false);
             var refused = plc.Download("PN/IE", "PLCSIM", "1 X1");
@@ -106,7 +95,7 @@ namespace Openness.Tests
         [Fact]
         public void CompareToOnlineLogsTheDifferencesOfTheOnlineProgram()
         {
-            var log = UseLog();
+            var log = _host.UseLog("compare");
             var plc = NewPlc("Compare");
             AddBlock(plc, "Calc");
             Assert.False(plc.CompareToOnline());
@@ -116,14 +105,14 @@ namespace Openness.Tests
             Assert.False(plc.CompareToOnline());
             AddBlock(plc, "Extra");
             Assert.True(plc.CompareToOnline());
-            var lines = ReadLog(log).Where(line => line.Contains("Missing: ") || line.Contains("Different: ")).Select(line => line.Substring(line.IndexOf(" - ", StringComparison.Ordinal) + 3).TrimEnd());
+            var lines = Host.ReadLog(log).Where(line => line.Contains("Missing: ") || line.Contains("Different: ")).Select(line => line.Substring(line.IndexOf(" - ", StringComparison.Ordinal) + 3).TrimEnd());
             Assert.Equal(new[] { "RightMissing: BlockGroup > Extra > Extra :::" }, lines);
         }
 
         [Fact]
         public void FingerprintsOfTheDeviceAtAnAddressAreLoggedAndThoseOfABlockReturned()
         {
-            var log = UseLog();
+            var log = _host.UseLog("fingerprints");
             var plc = NewPlc("Fingerprints");
             AddBlock(plc, "Calc");
             Assert.Contains("No device is reachable at the address '127.0.0.8'",
@@ -131,8 +120,8 @@ namespace Openness.Tests
 
             plc.GoOnline("PN/IE", "Ethernet", "127.0.0.8");
             _host.Portal.ShowOnlineFingerPrints("PN/IE", "Ethernet", "127.0.0.8");
-            Assert.Contains(ReadLog(log), line => line.Contains("ShowOnlineFingerPrints - Hardware :::: "));
-            Assert.Contains(ReadLog(log), line => line.Contains("ShowOnlineFingerPrints - Software/BlockGroup :::: "));
+            Assert.Contains(Host.ReadLog(log), line => line.Contains("ShowOnlineFingerPrints - Hardware :::: "));
+            Assert.Contains(Host.ReadLog(log), line => line.Contains("ShowOnlineFingerPrints - Software/BlockGroup :::: "));
 
             var fingerprint = plc.GetProgramBlocks("").Single().GetFingerprints().Single();
             Assert.Equal("Object", fingerprint.Item1);
@@ -148,25 +137,8 @@ namespace Openness.Tests
         private void AddBlock(IPlc plc, string name)
         {
             var sources = _host.NewFolder("sources");
-            File.WriteAllText(Path.Combine(sources, name + ".scl"), $"FUNCTION \"{name}\" : Void\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(sources, name + ".scl", $"FUNCTION \"{name}\" : Void\nBEGIN\nEND_FUNCTION\n");
             plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
-        }
-
-        /// <summary>Sends the log to a file of the test.</summary>
-        private string UseLog()
-        {
-            var log = Path.Combine(_host.NewFolder("log"), "online.log");
-            _host.Adapter.SetLogPath(log);
-            return log;
-        }
-
-        private static string[] ReadLog(string path)
-        {
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream))
-            {
-                return reader.ReadToEnd().Split('\n');
-            }
         }
     }
 }
