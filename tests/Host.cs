@@ -128,7 +128,7 @@ namespace Openness.Tests
             using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var reader = new StreamReader(stream))
             {
-                return reader.ReadToEnd().Split('\n');
+                return reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             }
         }
 

@@ -12,30 +12,31 @@ namespace Openness.Tests
     public class PlcImportTests : IDisposable
     {
         private readonly Host _host;
-        private IProject _project;
 
         public PlcImportTests(Host host)
         {
             _host = host;
         }
 
+        public void Dispose() => _host.Clean();
+
         [Fact]
         public void ImportBlocksImportsEachFileOnceInDependencyOrderAndMirrorsTheFolders()
         {
             var plc = NewPlc("blocks");
             var root = _host.NewFolder("blocks-src");
-            Write(root, "Lib.scl", "FUNCTION \"Lib\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\n  ;\nEND_FUNCTION\n");
-            Write(root, "Sub/Calc.scl", "FUNCTION \"Calc\" : Void\nVAR_TEMP\n  t : Int;\nEND_VAR\nBEGIN\n  \"Lib\"(x := 1);\nEND_FUNCTION\n");
-            Write(root, "Main.scl", "FUNCTION_BLOCK \"Main\"\nVAR\n  n : Int;\nEND_VAR\nBEGIN\n  \"Calc\"();\n  \"Lib\"(x := 2);\nEND_FUNCTION_BLOCK\n");
-            Write(root, "Main_DB.db", "DATA_BLOCK \"Main_DB\"\nVERSION : 0.1\n\"Main\"\nBEGIN\nEND_DATA_BLOCK\n");
-            Write(root, "Sub/Deep/Xml.xml", Element("SW.Blocks.FC", "Xml"));
-            Write(root, "Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
-            Write(root, "notes.txt", "not a block");
-            var log = LogTo("blocks");
+            Host.Write(root, "Lib.scl", "FUNCTION \"Lib\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\n  ;\nEND_FUNCTION\n");
+            Host.Write(root, "Sub/Calc.scl", "FUNCTION \"Calc\" : Void\nVAR_TEMP\n  t : Int;\nEND_VAR\nBEGIN\n  \"Lib\"(x := 1);\nEND_FUNCTION\n");
+            Host.Write(root, "Main.scl", "FUNCTION_BLOCK \"Main\"\nVAR\n  n : Int;\nEND_VAR\nBEGIN\n  \"Calc\"();\n  \"Lib\"(x := 2);\nEND_FUNCTION_BLOCK\n");
+            Host.Write(root, "Main_DB.db", "DATA_BLOCK \"Main_DB\"\nVERSION : 0.1\n\"Main\"\nBEGIN\nEND_DATA_BLOCK\n");
+            Host.Write(root, "Sub/Deep/Xml.xml", Element("SW.Blocks.FC", "Xml"));
+            Host.Write(root, "Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(root, "notes.txt", "not a block");
+            var log = _host.UseLog("blocks");
 
             plc.ImportBlocks(root, "A/B", GeneralImportOptions.Ignore);
 
-            var imports = File.ReadAllLines(log).Where(line => line.Contains("Importing file")).Select(line => Path.GetFileName(line.Substring(line.IndexOf(": ", line.IndexOf("Importing file")) + 2))).ToList();
+            var imports = Host.ReadLog(log).Where(line => line.Contains("Importing file")).Select(line => Path.GetFileName(line.Substring(line.IndexOf(": ", line.IndexOf("Importing file")) + 2))).ToList();
             Assert.Equal(new[] { "Calc.scl", "Doc.s7dcl", "Lib.scl", "Main.scl", "Main_DB.db", "Xml.xml" }, imports.OrderBy(n => n));
             Assert.True(imports.IndexOf("Lib.scl") < imports.IndexOf("Calc.scl"));
             Assert.True(imports.IndexOf("Calc.scl") < imports.IndexOf("Main.scl"));
@@ -50,19 +51,19 @@ namespace Openness.Tests
         {
             var plc = NewPlc("flat");
             var root = _host.NewFolder("flat-src");
-            Write(root, "One.scl", "FUNCTION \"One\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
-            Write(root, "Two.xml", Element("SW.Blocks.FC", "Two"));
-            Write(root, "Sub/One.scl", "FUNCTION \"OneAgain\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
-            Write(root, "Type.xml", Element("SW.Types.PlcStruct", "Type"));
-            Write(root, "Broken.xml", "<Document><Nothing/></Document>");
-            Write(root, "Lower.SCL", "FUNCTION \"Lower\" : Void\nBEGIN\nEND_FUNCTION\n");
-            var log = LogTo("flat");
+            Host.Write(root, "One.scl", "FUNCTION \"One\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(root, "Two.xml", Element("SW.Blocks.FC", "Two"));
+            Host.Write(root, "Sub/One.scl", "FUNCTION \"OneAgain\" : Void\nVAR_INPUT\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(root, "Type.xml", Element("SW.Types.PlcStruct", "Type"));
+            Host.Write(root, "Broken.xml", "<Document><Nothing/></Document>");
+            Host.Write(root, "Lower.SCL", "FUNCTION \"Lower\" : Void\nBEGIN\nEND_FUNCTION\n");
+            var log = _host.UseLog("flat");
 
             plc.ImportBlocks(root, null, GeneralImportOptions.Ignore);
             // A second run finds the blocks there and leaves them (no Override), the source name is free again.
             plc.ImportBlocks(root, null, GeneralImportOptions.Ignore);
 
-            var lines = File.ReadAllLines(log);
+            var lines = Host.ReadLog(log);
             Assert.Equal(2, lines.Count(line => line.Contains("Importing file") && line.EndsWith("One.scl")));
             Assert.Equal(2, lines.Count(line => line.Contains("Importing file") && line.EndsWith("Two.xml")));
             Assert.Equal(new[] { "One", "Two" }, plc.GetProgramBlocks("").Select(b => b.GetName()).OrderBy(n => n));
@@ -76,11 +77,11 @@ namespace Openness.Tests
         {
             var plc = NewPlc("tags");
             var root = _host.NewFolder("tags-src");
-            Write(root, "Motors.xml", TagTable("Motors", "Start"));
-            Write(root, "Area1/Valves.xml", TagTable("Valves", "Open"));
-            Write(root, "readme.txt", "no tag table");
+            Host.Write(root, "Motors.xml", TagTable("Motors", "Start"));
+            Host.Write(root, "Area1/Valves.xml", TagTable("Valves", "Open"));
+            Host.Write(root, "readme.txt", "no tag table");
             var again = _host.NewFolder("tags-again");
-            Write(again, "Motors.xml", TagTable("Motors", "Stop"));
+            Host.Write(again, "Motors.xml", TagTable("Motors", "Stop"));
 
             plc.ImportPlcTags(root, "Tags", GeneralImportOptions.Ignore);
             Assert.Equal(new[] { "Motors", "Valves" }, plc.GetPlcTagTables("Tags").Select(t => t.GetName()).OrderBy(n => n));
@@ -98,11 +99,11 @@ namespace Openness.Tests
         {
             var plc = NewPlc("types");
             var root = _host.NewFolder("types-src");
-            Write(root, "Point.udt", Udt("Point"));
-            Write(root, "Sub/Line.udt", Udt("Line"));
-            Write(root, "Sub/Xml.xml", Element("SW.Types.PlcStruct", "Xml"));
-            Write(root, "Sub/Doc.s7dcl", Udt("Doc"));
-            Write(root, "Sub/Bad.udt", "TYPE \"Bad\"\n");
+            Host.Write(root, "Point.udt", Udt("Point"));
+            Host.Write(root, "Sub/Line.udt", Udt("Line"));
+            Host.Write(root, "Sub/Xml.xml", Element("SW.Types.PlcStruct", "Xml"));
+            Host.Write(root, "Sub/Doc.s7dcl", Udt("Doc"));
+            Host.Write(root, "Sub/Bad.udt", "TYPE \"Bad\"\n");
 
             plc.ImportDataTypes(root, null, GeneralImportOptions.Ignore);
             Assert.Equal(new[] { "Doc", "Line", "Point", "Xml" }, plc.GetUserDataTypes("").Select(t => t.GetName()).OrderBy(n => n));
@@ -119,12 +120,12 @@ namespace Openness.Tests
         {
             var plc = NewPlc("watch");
             var root = _host.NewFolder("watch-src");
-            Write(root, "W1.xml", Element("SW.WatchAndForceTables.PlcWatchTable", "W1"));
-            Write(root, "Sub/W2.xml", Element("SW.WatchAndForceTables.PlcWatchTable", "W2"));
+            Host.Write(root, "W1.xml", Element("SW.WatchAndForceTables.PlcWatchTable", "W1"));
+            Host.Write(root, "Sub/W2.xml", Element("SW.WatchAndForceTables.PlcWatchTable", "W2"));
             var objects = _host.NewFolder("to-src");
-            Write(objects, "Axis.xml", Element("SW.TechnologicalObjects.TechnologicalInstanceDB", "Axis"));
-            Write(objects, "Sub/Cam.xml", Element("SW.TechnologicalObjects.TechnologicalInstanceDB", "Cam"));
-            Write(objects, "Sub/Bad.xml", "no xml");
+            Host.Write(objects, "Axis.xml", Element("SW.TechnologicalObjects.TechnologicalInstanceDB", "Axis"));
+            Host.Write(objects, "Sub/Cam.xml", Element("SW.TechnologicalObjects.TechnologicalInstanceDB", "Cam"));
+            Host.Write(objects, "Sub/Bad.xml", "no xml");
 
             plc.ImportWatchTables(root, "Watch", GeneralImportOptions.Ignore);
             plc.ImportTechnologyObjects(objects, null, GeneralImportOptions.Ignore);
@@ -134,7 +135,7 @@ namespace Openness.Tests
             Assert.Equal(new[] { "Axis", "Cam" }, plc.GetTechnologyObjects("").Select(t => t.GetName()).OrderBy(n => n));
             Assert.Equal(new[] { "Cam" }, plc.GetTechnologyObjects("Sub").Select(t => t.GetName()));
             // A failing watch table file ends the whole import.
-            Write(root, "Bad.xml", "no xml");
+            Host.Write(root, "Bad.xml", "no xml");
             Assert.ThrowsAny<Exception>(() => plc.ImportWatchTables(root, "Other", GeneralImportOptions.Ignore));
         }
 
@@ -142,13 +143,13 @@ namespace Openness.Tests
         public void BlockGenCreatesTheBlocksOfAnExternalSourceOfTheProject()
         {
             // The project file gets a source "Gen.scl" the way the host keeps one.
-            _project = NewProject(_host, "Gen", "6ES7 513-1AL02-0AB0/V2.5", out var file);
-            Assert.Empty(_project.GetPlcs().Single().GetExternalSources(""));
-            _project = Reopen(_host, _project, file, model => model.Descendants("Composition").Single(c => (string)c.Attribute("Key") == "ExternalSources").Add(
+            var project = _host.NewProjectWithDevices("Gen");
+            Assert.Empty(project.GetPlcs().Single().GetExternalSources(""));
+            project = _host.Reopen(project, model => model.Descendants("Composition").Single(c => (string)c.Attribute("Key") == "ExternalSources").Add(
                 new XElement("Object", new XAttribute("Type", "Siemens.Engineering.SW.ExternalSources.PlcExternalSource"),
                     Attribute("Name", "Gen.scl"), Attribute("Extension", ".scl"),
                     Attribute("Text", "FUNCTION \"GenFc\" : Void\nBEGIN\nEND_FUNCTION\nFUNCTION_BLOCK \"GenFb\"\nVAR\n  x : Int;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n"))));
-            var plc = _project.GetPlcs().Single();
+            var plc = project.GetPlcs().Single();
 
             var source = plc.GetExternalSources("").Single();
             Assert.Equal("Gen.scl", source.GetName());
@@ -158,22 +159,9 @@ namespace Openness.Tests
             Assert.Equal(new[] { "GenFb", "GenFc" }, plc.GetProgramBlocks("").Select(b => b.GetName()).OrderBy(n => n));
         }
 
-        public void Dispose()
-        {
-            _project?.Close();
-        }
-
         private IPlc NewPlc(string name)
         {
-            _project = _host.NewProjectWithDevices(name);
-            return _project.GetPlcs().Single();
-        }
-
-        private string LogTo(string name)
-        {
-            var log = Path.Combine(_host.NewFolder(name + "-log"), "run.log");
-            _host.Adapter.SetLogPath(log);
-            return log;
+            return _host.NewProjectWithDevices(name).GetPlcs().Single();
         }
 
         private static string[] Tags(IPlc plc, string folder, string table)
@@ -198,40 +186,9 @@ namespace Openness.Tests
             return $"<Document><{element} ID=\"0\"><AttributeList><Name>{name}</Name></AttributeList></{element}></Document>";
         }
 
-        /// <summary>A project of its own folder holding one CPU "PLC_1" of the order number, from a CAx file.</summary>
-        internal static IProject NewProject(Host host, string name, string orderNumber, out string file)
-        {
-            var folder = host.NewFolder(name);
-            var project = host.Portal.CreateProject(folder, name, false);
-            var aml = Path.Combine(folder, "plc.aml");
-            File.WriteAllText(aml, "<CAEXFile><InstanceHierarchy Name=\"D\"><InternalElement Name=\"PLC_1\" Kind=\"Device\"><InternalElement Name=\"PLC_1\" Kind=\"DeviceItem\">" +
-                                   $"<Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:{orderNumber}</Value></Attribute></InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
-            Assert.True(project.ImportCaxData(aml, Path.Combine(folder, "cax.log")));
-            file = Path.Combine(folder, name, name + ".ap21");
-            return project;
-        }
-
-        /// <summary>Saves and closes the project, edits its file and opens it again.</summary>
-        internal static IProject Reopen(Host host, IProject project, string file, Action<XDocument> edit)
-        {
-            project.Save();
-            project.Close();
-            var model = XDocument.Load(file);
-            edit(model);
-            model.Save(file);
-            return host.Portal.OpenProject(file);
-        }
-
         private static XElement Attribute(string name, string value)
         {
             return new XElement("Attribute", new XAttribute("Name", name), new XAttribute("Type", "System.String"), value);
-        }
-
-        internal static void Write(string root, string relativePath, string text)
-        {
-            var path = Path.Combine(root, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
         }
     }
 }

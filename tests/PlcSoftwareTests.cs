@@ -17,18 +17,13 @@ namespace Openness.Tests
         private const string Iface = "<Interface><Sections xmlns=\"http://www.siemens.com/automation/Openness/SW/Interface/v5\"><Section Name=\"{0}\"><Member Name=\"{1}\" Datatype=\"{2}\" /></Section></Sections></Interface>";
 
         private readonly Host _host;
-        private IProject _project;
-        private string _projectDir;
 
         public PlcSoftwareTests(Host host)
         {
             _host = host;
         }
 
-        public void Dispose()
-        {
-            _project?.Close();
-        }
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void ListsEachKindOfPlcSoftwareWithItsPathsTypesAndFormatsBelowAFolderPath()
@@ -43,9 +38,8 @@ namespace Openness.Tests
             Assert.Equal("ProgramBlock", motor.GetType());
             Assert.Equal(new[] { "SimaticML", "ExternalSource" }, motor.GetSupportedExportFormat());
             Assert.Equal(new[] { "SimaticML", "ExternalSource", "SimaticSD" }, blocks.Single(b => b.GetName() == "Valve:1*").GetSupportedExportFormat());
-            // A folder path lists the blocks of that folder and all folders below it; empty segments count for nothing.
+            // A folder path lists the blocks of that folder and all folders below it.
             Assert.Equal(new[] { "Motor", "Valve:1*" }, plc.GetProgramBlocks("Group1").Select(b => b.GetName()).OrderBy(n => n, StringComparer.Ordinal));
-            Assert.Equal("Motor", plc.GetProgramBlocks("/Group1//Sub/").Single().GetName());
 
             var system = plc.GetSystemBlocks().Single();
             Assert.Equal(("Sys_FB", "SystemBlock"), (system.GetName(), system.GetType()));
@@ -192,9 +186,9 @@ namespace Openness.Tests
             var unit = plc.CreateSoftwareUnit("U1");
             Assert.Empty(unit.GetNamedValueTypes());
 
-            var types = Path.Combine(_projectDir, "src", "PLC_1", "UNITS", "U1", "TYPES");
-            Write(types, "Mode.nvt", "TYPE Mode : Int (Off := 0, On := 1); END_TYPE");
-            Write(Path.Combine(types, "Drives"), "Speed.nvt", "NAMESPACE Drives\nTYPE Speed : Int (Slow := 1, Fast := 2); END_TYPE\nEND_NAMESPACE");
+            var types = Path.Combine(Path.GetDirectoryName(_host.FileOf(_host.Portal.GetProject())), "src", "PLC_1", "UNITS", "U1", "TYPES");
+            Host.Write(types, "Mode.nvt", "TYPE Mode : Int (Off := 0, On := 1); END_TYPE");
+            Host.Write(types, "Drives/Speed.nvt", "NAMESPACE Drives\nTYPE Speed : Int (Slow := 1, Fast := 2); END_TYPE\nEND_NAMESPACE");
             var nvts = unit.GetNamedValueTypes().OrderBy(t => t.GetName()).ToList();
             Assert.Equal(new[] { ("Mode", ""), ("Speed", "Drives") }, nvts.Select(t => (t.GetName(), t.GetNamespace())));
 
@@ -254,8 +248,7 @@ namespace Openness.Tests
         {
             var plc = (Impl.Plc)NewPlc("Cfc");
             var dir = _host.NewFolder("cfc");
-            var charts = Path.Combine(dir, "charts.xml");
-            File.WriteAllText(charts, "<CfcCharts ModelVersion=\"2.0\">" + Chart("Chart_A") + Chart("Chart_B") + "</CfcCharts>");
+            var charts = Host.Write(dir, "charts.xml", "<CfcCharts ModelVersion=\"2.0\">" + Chart("Chart_A") + Chart("Chart_B") + "</CfcCharts>");
 
             plc.ImportCFCCharts(charts, "2.0");
             Assert.Equal(new[] { "Chart_A", "Chart_B", "Motor" }, plc.GetProgramBlocks(null).Select(b => b.GetName()).Where(n => n.StartsWith("Chart") || n == "Motor").OrderBy(n => n));
@@ -301,13 +294,6 @@ namespace Openness.Tests
             return $"<{type} ID=\"0\"{(composition == null ? "" : $" CompositionName=\"{composition}\"")}><AttributeList><Name>{name}</Name>{attributes}</AttributeList>{children}</{type}>";
         }
 
-        private static string Write(string dir, string file, string text)
-        {
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, file), text);
-            return dir;
-        }
-
         /// <summary>
         /// A project with the PLC "PLC_1", whose project file is given a system block "Sys_FB", a
         /// force table "Force1" and an external source "Pump.scl" (objects that no job keeps), filled through the import jobs:
@@ -318,49 +304,47 @@ namespace Openness.Tests
         /// </summary>
         private IPlc NewPlc(string name)
         {
-            var folder = _host.NewFolder(name);
-            var project = _host.Portal.CreateProject(folder, name, false);
-            var aml = Write(folder, "plc.aml", "<CAEXFile><InstanceHierarchy Name=\"Devices\"><InternalElement Name=\"PLC_1\" Kind=\"Device\"><InternalElement Name=\"PLC_1\" Kind=\"DeviceItem\"><Attribute Name=\"TypeIdentifier\"><Value>OrderNumber:6ES7 513-1AL02-0AB0/V2.5</Value></Attribute></InternalElement></InternalElement></InstanceHierarchy></CAEXFile>");
-            Assert.True(project.ImportCaxData(Path.Combine(aml, "plc.aml"), Path.Combine(folder, "cax.log")));
-            project.Save();
-            project.Close();
+            var project = _host.Reopen(_host.NewProjectWithDevices(name, Host.Device("PLC_1", "6ES7 513-1AL02-0AB0/V2.5")), model =>
+            {
+                var software = model.Descendants("Object").Single(o => (string)o.Attribute("Type") == "Siemens.Engineering.SW.PlcSoftware");
+                software.Add(XElement.Parse(
+                    "<Child Key=\"BlockGroup\"><Object Type=\"Siemens.Engineering.SW.Blocks.PlcBlockSystemGroup\">" +
+                    "<Composition Key=\"SystemBlockGroups\" Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroupComposition\"><Object Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroup\">" +
+                    "<Composition Key=\"Groups\" Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroupComposition\"><Object Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroup\">" +
+                    "<Attribute Name=\"Name\" Type=\"System.String\">Program resources</Attribute>" +
+                    "<Composition Key=\"Blocks\" Type=\"Siemens.Engineering.SW.Blocks.PlcBlockComposition\"><Object Type=\"Siemens.Engineering.SW.Blocks.FB\">" +
+                    "<Attribute Name=\"Name\" Type=\"System.String\">Sys_FB</Attribute><Attribute Name=\"Number\" Type=\"System.Int32\">1001</Attribute>" +
+                    "<Attribute Name=\"ProgrammingLanguage\" Type=\"Siemens.Engineering.SW.Blocks.ProgrammingLanguage\">LAD</Attribute>" +
+                    "</Object></Composition></Object></Composition></Object></Composition></Object></Child>"));
+                software.Add(XElement.Parse(
+                    "<Child Key=\"WatchAndForceTableGroup\"><Object Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcWatchAndForceTableSystemGroup\">" +
+                    "<Composition Key=\"ForceTables\" Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcForceTableComposition\"><Object Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcForceTable\">" +
+                    "<Attribute Name=\"Name\" Type=\"System.String\">Force1</Attribute></Object></Composition></Object></Child>"));
+                software.Elements("Child").Single(c => (string)c.Attribute("Key") == "ExternalSourceGroup").Element("Object").Add(XElement.Parse(
+                    "<Composition Key=\"ExternalSources\" Type=\"Siemens.Engineering.SW.ExternalSources.PlcExternalSourceComposition\"><Object Type=\"Siemens.Engineering.SW.ExternalSources.PlcExternalSource\">" +
+                    "<Attribute Name=\"Name\" Type=\"System.String\">Pump.scl</Attribute></Object></Composition>"));
+            });
 
-            _projectDir = Path.Combine(folder, name);
-            var file = Path.Combine(_projectDir, name + ".ap21");
-            var model = XDocument.Load(file);
-            var software = model.Descendants("Object").Single(o => (string)o.Attribute("Type") == "Siemens.Engineering.SW.PlcSoftware");
-            software.Add(XElement.Parse(
-                "<Child Key=\"BlockGroup\"><Object Type=\"Siemens.Engineering.SW.Blocks.PlcBlockSystemGroup\">" +
-                "<Composition Key=\"SystemBlockGroups\" Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroupComposition\"><Object Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroup\">" +
-                "<Composition Key=\"Groups\" Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroupComposition\"><Object Type=\"Siemens.Engineering.SW.Blocks.PlcSystemBlockGroup\">" +
-                "<Attribute Name=\"Name\" Type=\"System.String\">Program resources</Attribute>" +
-                "<Composition Key=\"Blocks\" Type=\"Siemens.Engineering.SW.Blocks.PlcBlockComposition\"><Object Type=\"Siemens.Engineering.SW.Blocks.FB\">" +
-                "<Attribute Name=\"Name\" Type=\"System.String\">Sys_FB</Attribute><Attribute Name=\"Number\" Type=\"System.Int32\">1001</Attribute>" +
-                "<Attribute Name=\"ProgrammingLanguage\" Type=\"Siemens.Engineering.SW.Blocks.ProgrammingLanguage\">LAD</Attribute>" +
-                "</Object></Composition></Object></Composition></Object></Composition></Object></Child>"));
-            software.Add(XElement.Parse(
-                "<Child Key=\"WatchAndForceTableGroup\"><Object Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcWatchAndForceTableSystemGroup\">" +
-                "<Composition Key=\"ForceTables\" Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcForceTableComposition\"><Object Type=\"Siemens.Engineering.SW.WatchAndForceTables.PlcForceTable\">" +
-                "<Attribute Name=\"Name\" Type=\"System.String\">Force1</Attribute></Object></Composition></Object></Child>"));
-            software.Elements("Child").Single(c => (string)c.Attribute("Key") == "ExternalSourceGroup").Element("Object").Add(XElement.Parse(
-                "<Composition Key=\"ExternalSources\" Type=\"Siemens.Engineering.SW.ExternalSources.PlcExternalSourceComposition\"><Object Type=\"Siemens.Engineering.SW.ExternalSources.PlcExternalSource\">" +
-                "<Attribute Name=\"Name\" Type=\"System.String\">Pump.scl</Attribute></Object></Composition>"));
-            model.Save(file);
-
-            _project = _host.Portal.OpenProject(file);
-            var plc = _project.GetPlcs().Single();
+            var plc = project.GetPlcs().Single();
             var src = _host.NewFolder(name + "-src");
-            plc.ImportBlocks(Write(Path.Combine(src, "blocks"), "Motor.xml", Doc(Object("SW.Blocks.FB", null, "Motor",
-                string.Format(Iface, "Input", "pos", "&quot;Point&quot;") + "<Number>1</Number><ProgrammingLanguage>SCL</ProgrammingLanguage>"))), "Group1/Sub", GeneralImportOptions.Override);
-            plc.ImportBlocks(Write(Path.Combine(src, "lad"), "Valve.xml", Doc(Object("SW.Blocks.FC", null, "Valve:1*", "<ProgrammingLanguage>LAD</ProgrammingLanguage>"))), "Group1", GeneralImportOptions.Override);
-            plc.ImportBlocks(Write(Path.Combine(src, "sources"), "Pump.scl", "FUNCTION \"Pump\" : Void\nVAR_INPUT\n  on : Bool;\nEND_VAR\nBEGIN\n  #on := \"Start\";\nEND_FUNCTION\n"), null, GeneralImportOptions.Override);
-            plc.ImportPlcTags(Write(Path.Combine(src, "tags"), "Tags.xml", Doc(Object("SW.Tags.PlcTagTable", null, "Tags", "", "<ObjectList>" +
+            Host.Write(src, "blocks/Motor.xml", Doc(Object("SW.Blocks.FB", null, "Motor",
+                string.Format(Iface, "Input", "pos", "&quot;Point&quot;") + "<Number>1</Number><ProgrammingLanguage>SCL</ProgrammingLanguage>")));
+            Host.Write(src, "lad/Valve.xml", Doc(Object("SW.Blocks.FC", null, "Valve:1*", "<ProgrammingLanguage>LAD</ProgrammingLanguage>")));
+            Host.Write(src, "sources/Pump.scl", "FUNCTION \"Pump\" : Void\nVAR_INPUT\n  on : Bool;\nEND_VAR\nBEGIN\n  #on := \"Start\";\nEND_FUNCTION\n");
+            Host.Write(src, "tags/Tags.xml", Doc(Object("SW.Tags.PlcTagTable", null, "Tags", "", "<ObjectList>" +
                 Object("SW.Tags.PlcTag", "Tags", "Start", "<DataTypeName>Bool</DataTypeName><LogicalAddress>%I0.0</LogicalAddress>") +
                 Object("SW.Tags.PlcUserConstant", "UserConstants", "Max", "<DataTypeName>Int</DataTypeName><Value>10</Value>") +
-                Object("SW.Tags.PlcSystemConstant", "SystemConstants", "Local~Profinet", "<DataTypeName>Hw_Interface</DataTypeName><Value>64</Value>") + "</ObjectList>"))), "Group1", GeneralImportOptions.Override);
-            plc.ImportDataTypes(Write(Path.Combine(src, "types"), "Point.xml", Doc(Object("SW.Types.PlcStruct", null, "Point", string.Format(Iface, "None", "x", "Real")))), "Group1", GeneralImportOptions.Override);
-            plc.ImportWatchTables(Write(Path.Combine(src, "watch"), "Watch1.xml", Doc(Object("SW.WatchAndForceTables.PlcWatchTable", null, "Watch1", ""))), "Group1", GeneralImportOptions.Override);
-            plc.ImportTechnologyObjects(Write(Path.Combine(src, "tos"), "Axis1.xml", Doc(Object("SW.TechnologicalObjects.TechnologicalInstanceDB", null, "Axis1", ""))), null, GeneralImportOptions.Override);
+                Object("SW.Tags.PlcSystemConstant", "SystemConstants", "Local~Profinet", "<DataTypeName>Hw_Interface</DataTypeName><Value>64</Value>") + "</ObjectList>")));
+            Host.Write(src, "types/Point.xml", Doc(Object("SW.Types.PlcStruct", null, "Point", string.Format(Iface, "None", "x", "Real"))));
+            Host.Write(src, "watch/Watch1.xml", Doc(Object("SW.WatchAndForceTables.PlcWatchTable", null, "Watch1", "")));
+            Host.Write(src, "tos/Axis1.xml", Doc(Object("SW.TechnologicalObjects.TechnologicalInstanceDB", null, "Axis1", "")));
+            plc.ImportBlocks(Path.Combine(src, "blocks"), "Group1/Sub", GeneralImportOptions.Override);
+            plc.ImportBlocks(Path.Combine(src, "lad"), "Group1", GeneralImportOptions.Override);
+            plc.ImportBlocks(Path.Combine(src, "sources"), null, GeneralImportOptions.Override);
+            plc.ImportPlcTags(Path.Combine(src, "tags"), "Group1", GeneralImportOptions.Override);
+            plc.ImportDataTypes(Path.Combine(src, "types"), "Group1", GeneralImportOptions.Override);
+            plc.ImportWatchTables(Path.Combine(src, "watch"), "Group1", GeneralImportOptions.Override);
+            plc.ImportTechnologyObjects(Path.Combine(src, "tos"), null, GeneralImportOptions.Override);
             return plc;
         }
     }

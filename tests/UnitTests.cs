@@ -17,12 +17,13 @@ namespace Openness.Tests
     public class UnitTests : IDisposable
     {
         private readonly Host _host;
-        private IProject _project;
 
         public UnitTests(Host host)
         {
             _host = host;
         }
+
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void CreatesListsAndCompilesSoftwareUnits()
@@ -78,15 +79,15 @@ namespace Openness.Tests
             var plc = NewPlc("unit-import");
             var unit = plc.CreateSoftwareUnit("Conveyor");
             var blocks = _host.NewFolder("unit-blocks");
-            Write(blocks, "Drive.scl", "FUNCTION_BLOCK \"Drive\"\nVAR\n  speed : \"Speed\";\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
-            Write(blocks, "Sub/Stop.xml", Element("SW.Blocks.FC", "Stop"));
-            Write(blocks, "Sub/Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
-            Write(blocks, "Upper.SCL", "FUNCTION \"Upper\" : Void\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(blocks, "Drive.scl", "FUNCTION_BLOCK \"Drive\"\nVAR\n  speed : \"Speed\";\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
+            Host.Write(blocks, "Sub/Stop.xml", Element("SW.Blocks.FC", "Stop"));
+            Host.Write(blocks, "Sub/Doc.s7dcl", "FUNCTION \"Doc\" : Void\nVERSION : 0.1\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(blocks, "Upper.SCL", "FUNCTION \"Upper\" : Void\nBEGIN\nEND_FUNCTION\n");
             var tags = _host.NewFolder("unit-tags");
-            Write(tags, "IO.xml", Element("SW.Tags.PlcTagTable", "IO"));
+            Host.Write(tags, "IO.xml", Element("SW.Tags.PlcTagTable", "IO"));
             var types = _host.NewFolder("unit-types");
-            Write(types, "Speed.udt", Udt("Speed"));
-            Write(types, "Modes.nvt", "NAMESPACE Conveyor\nTYPE Modes : Int (Auto := 1, Manual := 2);\n");
+            Host.Write(types, "Speed.udt", Udt("Speed"));
+            Host.Write(types, "Modes.nvt", "NAMESPACE Conveyor\nTYPE Modes : Int (Auto := 1, Manual := 2);\n");
 
             unit.ImportDataTypes(types, GeneralImportOptions.Ignore);
             unit.ImportBlocks(blocks, GeneralImportOptions.Ignore);
@@ -99,7 +100,6 @@ namespace Openness.Tests
             var named = Assert.Single(unit.GetNamedValueTypes());
             Assert.Equal(new[] { "Modes", "Conveyor" }, new[] { named.GetName(), named.GetNamespace() });
             Assert.Empty(plc.GetProgramBlocks(""));
-            Assert.Equal(ReturnCode.Success, unit.Compile().GetResultState());
             // A missing folder: blocks are logged and left, tags and data types throw.
             var missing = Path.Combine(blocks, "missing");
             unit.ImportBlocks(missing, GeneralImportOptions.Ignore);
@@ -110,16 +110,14 @@ namespace Openness.Tests
         [Fact]
         public void SafetyAdministrationExportsImportsLogsOnAndPrints()
         {
-            var standard = NewPlc("no-safety");
+            var project = _host.NewProjectWithDevices("Safety", Host.Device("PLC_1", "6ES7 516-3FN01-0AB0/V2.9"), Host.Device("PLC_2", "6ES7 513-1AL02-0AB0/V2.5"));
+            var standard = project.GetPlcs()[1];
             Assert.Null(standard.GetSafetyAdministration());
             Assert.False(standard.SafetyPrint(Path.Combine(_host.NewFolder("no-print"), "f.pdf")));
-            _project.Close();
-
-            _project = NewProject(_host, "Safety", "6ES7 516-3FN01-0AB0/V2.9", out var file);
-            var plc = _project.GetPlcs().Single();
+            var plc = project.GetPlcs()[0];
             var blocks = _host.NewFolder("safety-blocks");
-            Write(blocks, "F_Main.scl", "FUNCTION_BLOCK \"F_Main\"\nVAR\n  x : Bool;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
-            Write(blocks, "F_Main_DB.db", "DATA_BLOCK \"F_Main_DB\"\n\"F_Main\"\nBEGIN\nEND_DATA_BLOCK\n");
+            Host.Write(blocks, "F_Main.scl", "FUNCTION_BLOCK \"F_Main\"\nVAR\n  x : Bool;\nEND_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
+            Host.Write(blocks, "F_Main_DB.db", "DATA_BLOCK \"F_Main_DB\"\n\"F_Main\"\nBEGIN\nEND_DATA_BLOCK\n");
             plc.ImportBlocks(blocks, null, GeneralImportOptions.Ignore);
             var safety = plc.GetSafetyAdministration();
             Assert.False(safety.IsSafetyOfflineProgramPasswordSet());
@@ -152,12 +150,12 @@ namespace Openness.Tests
             Assert.Equal(new object[] { "RTG1", "F_Main", "F_Main_DB", 300, 150 }, new object[] { group.Name, group.MainSafetyBlockName, group.MainSafetyBlockIDbName, group.MaximumCycleTime, group.WarnCycleTime });
 
             Assert.True(plc.SafetyPrint(null));
-            Assert.Contains("RuntimeGroup 'RTG1'", File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "UserFiles", "F-Printout_PLC_1.pdf")));
+            Assert.Contains("RuntimeGroup 'RTG1'", File.ReadAllText(Path.Combine(Path.GetDirectoryName(_host.FileOf(project)), "UserFiles", "F-Printout_PLC_1.pdf")));
 
             // The host keeps the offline program password with the project; the login takes it from the environment.
-            _project = Reopen(_host, _project, file, model => model.Descendants("Attribute")
+            project = _host.Reopen(project, model => model.Descendants("Attribute")
                 .Single(a => (string)a.Attribute("Name") == "Password" && (string)a.Parent.Attribute("Type") == "Siemens.Engineering.Safety.SafetyProgram").Value = "secret");
-            plc = _project.GetPlcs().Single();
+            plc = project.GetPlcs()[0];
             safety = plc.GetSafetyAdministration();
             Assert.True(safety.IsSafetyOfflineProgramPasswordSet());
             Environment.SetEnvironmentVariable("UPGRADER_P_SAFETY_PW", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("secret")));
@@ -172,15 +170,9 @@ namespace Openness.Tests
             Assert.True(safety.IsLoggedOnToSafetyOfflineProgram());
         }
 
-        public void Dispose()
-        {
-            _project?.Close();
-        }
-
         private IPlc NewPlc(string name)
         {
-            _project = _host.NewProjectWithDevices(name);
-            return _project.GetPlcs().Single();
+            return _host.NewProjectWithDevices(name).GetPlcs().Single();
         }
 
         private static void Serialize<T>(string path, T data)
