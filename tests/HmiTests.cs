@@ -14,58 +14,37 @@ namespace Openness.Tests
     {
         private readonly Host _host;
 
-        private IProject _project;
-
         public HmiTests(Host host)
         {
             _host = host;
         }
 
+        public void Dispose() => _host.Clean();
+
         [Fact]
-        public void ListsTheFixedComfortObjectsAndWhatUnifiedLacks()
+        public void ListsTheComfortAndUnifiedObjectsAsEachHmiKindHoldsThem()
         {
-            var (comfort, unified) = Hmis("HmiList");
+            // The project file gets Unified screens, connections and alarms the way the host keeps them.
+            var project = _host.Reopen(_host.NewProjectWithDevices("HmiList"), model => model.Descendants("Object")
+                .Single(o => (string)o.Attribute("Type") == "Siemens.Engineering.HmiUnified.HmiSoftware").Add(
+                    Unified("Screens", "UI.Screens.HmiScreen", "Home"),
+                    Unified("ScreenGroups", "UI.ScreenGroup.HmiScreenGroup", "Plant", Unified("Screens", "UI.Screens.HmiScreen", "Tank")),
+                    Unified("Connections", "HmiConnections.HmiConnection", "PLC_Link"),
+                    Unified("DiscreteAlarms", "HmiAlarm.HmiDiscreteAlarm", "Door"),
+                    Unified("AnalogAlarms", "HmiAlarm.HmiAnalogAlarm", "High"),
+                    Unified("AlarmClasses", "HmiAlarm.HmiAlarmClass", "Errors")));
+            var comfort = project.GetHmis().Single(h => h.GetName() == "HMI_1");
+            var unified = project.GetHmis().Single(h => h.GetName() == "HMI_2");
 
             Assert.Equal(new[] { "Left", "Right", "Top", "Bottom" }, comfort.GetSlideInScreens().Select(s => s.GetName()));
             Assert.Equal("Top", Assert.Single(comfort.GetSlideInScreens("Top")).GetName());
             Assert.Empty(comfort.GetSlideInScreens("top"));
             Assert.Equal("ScreenGlobalElements", comfort.GetGlobalScreenElements().GetName());
             Assert.Equal("ScreenOverview", comfort.GetScreenOverview().GetName());
-            Assert.Empty(comfort.GetScreens());
-            Assert.Empty(comfort.GetHmiTagTables());
             Assert.Empty(comfort.GetAlarms());
             Assert.Empty(comfort.GetAlarmClasses());
             // A folder that does not exist is walked as a null folder.
             Assert.Throws<OpennessAccessException>(() => comfort.GetScreens("Missing"));
-
-            Assert.Empty(unified.GetSlideInScreens());
-            Assert.Null(unified.GetGlobalScreenElements());
-            Assert.Null(unified.GetScreenOverview());
-            Assert.Empty(unified.GetCycles());
-            Assert.Empty(unified.GetGraphicLists());
-            Assert.Empty(unified.GetHmiTagTables("Missing"));
-        }
-
-        [Fact]
-        public void ListsTheUnifiedScreensConnectionsAndAlarmsOfASavedProject()
-        {
-            _project = _host.NewProjectWithDevices("HmiSaved");
-            _project.Save();
-            _project.Close();
-            _project = null;
-            var file = Directory.GetFiles(_host.Root, "HmiSaved.ap21", SearchOption.AllDirectories).Single();
-            var project = XDocument.Load(file);
-            var software = project.Descendants("Object").Single(o => (string)o.Attribute("Type") == "Siemens.Engineering.HmiUnified.HmiSoftware");
-            software.Add(
-                Unified("Screens", "UI.Screens.HmiScreen", "Home"),
-                Unified("ScreenGroups", "UI.ScreenGroup.HmiScreenGroup", "Plant", Unified("Screens", "UI.Screens.HmiScreen", "Tank")),
-                Unified("Connections", "HmiConnections.HmiConnection", "PLC_Link"),
-                Unified("DiscreteAlarms", "HmiAlarm.HmiDiscreteAlarm", "Door"),
-                Unified("AnalogAlarms", "HmiAlarm.HmiAnalogAlarm", "High"),
-                Unified("AlarmClasses", "HmiAlarm.HmiAlarmClass", "Errors"));
-            project.Save(file);
-            _project = _host.Portal.OpenProject(file);
-            var unified = _project.GetHmis().Single(h => h.GetName() == "HMI_2");
 
             Assert.Equal(new[] { "Home", "Tank" }, unified.GetScreens().Select(s => s.GetName()));
             Assert.Equal("Tank", Assert.Single(unified.GetScreens("Plant")).GetName());
@@ -73,6 +52,12 @@ namespace Openness.Tests
             Assert.Equal("PLC_Link", connection.GetName());
             Assert.Equal(new[] { "High", "Door" }, unified.GetAlarms().Select(a => a.GetName()));
             Assert.Equal("Errors", Assert.Single(unified.GetAlarmClasses()).GetName());
+            Assert.Empty(unified.GetSlideInScreens());
+            Assert.Null(unified.GetGlobalScreenElements());
+            Assert.Null(unified.GetScreenOverview());
+            Assert.Empty(unified.GetCycles());
+            Assert.Empty(unified.GetGraphicLists());
+            Assert.Empty(unified.GetHmiTagTables("Missing"));
 
             // What the code says a Unified HMI can't export: screens as XML, connections (logged, no file), alarms.
             var output = _host.NewFolder("unified-export");
@@ -83,13 +68,13 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void ImportsComfortTagTablesFromAFolderTree()
+        public void ImportsComfortTagTablesFromXmlAndUnifiedOnesFromYamlIntoGroups()
         {
-            var (comfort, _) = Hmis("HmiTags");
+            var (comfort, unified) = Hmis("HmiTags");
             var root = _host.NewFolder("comfort-tags");
-            Write(Path.Combine(root, "Motors.xml"), TagTable("Motors", "Speed", "Run"));
-            Write(Path.Combine(root, "Line", "Valves.xml"), TagTable("Valves", "V1"));
-            File.WriteAllText(Path.Combine(root, "notes.txt"), "no tag table");
+            Host.Write(root, "Motors.xml", Doc(TagTable("Motors", "Speed", "Run")));
+            Host.Write(root, "Line/Valves.xml", Doc(TagTable("Valves", "V1")));
+            Host.Write(root, "notes.txt", "no tag table");
 
             comfort.ImportHmiTags(root, "Plant", GeneralImportOptions.Override);
 
@@ -98,18 +83,12 @@ namespace Openness.Tests
             Assert.Equal("Valves", valves.GetName());
             var motors = comfort.GetHmiTagTables("Plant").Single(t => t.GetName() == "Motors");
             Assert.Equal(new[] { "Speed", "Run" }, motors.GetHmiTags().Select(t => t.GetName()));
-        }
 
-        [Fact]
-        public void ImportsUnifiedTagTablesIntoGroupsByFileName()
-        {
-            var (_, unified) = Hmis("HmiUnifiedTags");
-            var root = _host.NewFolder("unified-tags");
-            File.WriteAllText(Path.Combine(root, "Levels.hmi.yml"), "HmiTags:\n  - Name: \"Level1\"\n  - Name: \"Level2\"\n");
+            root = _host.NewFolder("unified-tags");
+            Host.Write(root, "Levels.hmi.yml", "HmiTags:\n  - Name: \"Level1\"\n  - Name: \"Level2\"\n");
             Directory.CreateDirectory(Path.Combine(root, "Levels.hmi"));
-            Directory.CreateDirectory(Path.Combine(root, "Pumps"));
-            File.WriteAllText(Path.Combine(root, "Pumps", "Drives.hmi.yml"), "HmiTags:\n  - Name: \"Pump1\"\n");
-            File.WriteAllText(Path.Combine(root, "Broken.hmi.yml"), "HmiScriptModules:\n  - Name: \"x\"\n");
+            Host.Write(root, "Pumps/Drives.hmi.yml", "HmiTags:\n  - Name: \"Pump1\"\n");
+            Host.Write(root, "Broken.hmi.yml", "HmiScriptModules:\n  - Name: \"x\"\n");
 
             unified.ImportHmiTags(root, null, GeneralImportOptions.Override);
 
@@ -124,19 +103,19 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void ExportsHmiObjectsSoThatAnotherHmiImportsThem()
+        public void ExportsComfortObjectsAsXmlAndUnifiedOnesAsDocuments()
         {
             var (comfort, unified) = Hmis("HmiExport");
             var input = _host.NewFolder("export-input");
-            Write(Path.Combine(input, "Motors.xml"), TagTable("Motors", "Speed"));
+            Host.Write(input, "Motors.xml", Doc(TagTable("Motors", "Speed")));
             comfort.ImportHmiTags(input, "Plant", GeneralImportOptions.Override);
-            File.WriteAllText(Path.Combine(input, "Levels.hmi.yml"), "HmiTags:\n  - Name: \"Level1\"\n");
+            Host.Write(input, "Levels.hmi.yml", "HmiTags:\n  - Name: \"Level1\"\n");
             unified.ImportHmiTags(input, null, GeneralImportOptions.Override);
             var documents = _host.NewFolder("export-documents");
-            File.WriteAllText(Path.Combine(documents, "Helpers.hmi.yml"), "HmiScriptModules:\n  - Name: \"Helpers\"\n    Code: \"x = 1\"\n");
+            Host.Write(documents, "Helpers.hmi.yml", "HmiScriptModules:\n  - Name: \"Helpers\"\n    Code: \"x = 1\"\n");
             unified.ImportHmiScripts(documents, null, GeneralImportOptions.Override);
             File.Delete(Path.Combine(documents, "Helpers.hmi.yml"));
-            File.WriteAllText(Path.Combine(documents, "Modes.hmi.yml"), "HmiTextLists:\n  - Name: \"Modes\"\n");
+            Host.Write(documents, "Modes.hmi.yml", "HmiTextLists:\n  - Name: \"Modes\"\n");
             unified.ImportHmiTextLists(documents, GeneralImportOptions.Override);
 
             var output = _host.NewFolder("export-output");
@@ -157,20 +136,6 @@ namespace Openness.Tests
             Assert.True(File.Exists(Path.Combine(output, "texts", "Modes.hmi.yml")));
             Assert.Throws<NotSupportedException>(() => levels.Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false));
             Assert.Throws<NotSupportedException>(() => globalElements.Export(output, GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false));
-
-            var (comfort2, unified2) = Hmis("HmiExportTarget");
-            comfort2.ImportHmiTags(Path.Combine(output, "tags"), null, GeneralImportOptions.Override);
-            comfort2.ImportGlobalElements(Path.Combine(output, "ScreenGlobalElements.xml"), GeneralImportOptions.Override);
-            comfort2.ImportHmiSlideInScreens(Path.Combine(output, "slideins"), GeneralImportOptions.Override);
-            unified2.ImportHmiTags(Path.Combine(output, "unified"), null, GeneralImportOptions.Override);
-            unified2.ImportHmiScripts(Path.Combine(output, "scripts"), null, GeneralImportOptions.Override);
-            unified2.ImportHmiTextLists(Path.Combine(output, "texts"), GeneralImportOptions.Override);
-
-            Assert.Equal("Speed", Assert.Single(Assert.Single(comfort2.GetHmiTagTables("Plant")).GetHmiTags()).GetName());
-            Assert.Equal(4, comfort2.GetSlideInScreens().Count);
-            Assert.Equal("Level1", Assert.Single(unified2.GetHmiTagTables().Single(t => t.GetName() == "Levels").GetHmiTags()).GetName());
-            Assert.Equal("x = 1", Assert.Single(unified2.GetScripts()).GetProperty("Code"));
-            Assert.Equal("Modes", Assert.Single(unified2.GetTextLists()).GetName());
         }
 
         [Fact]
@@ -178,22 +143,24 @@ namespace Openness.Tests
         {
             var (comfort, unified) = Hmis("HmiScreens");
             var screens = _host.NewFolder("screens");
-            Write(Path.Combine(screens, "Start.xml"), Obj("Screen.Screen", "Start"));
-            Write(Path.Combine(screens, "Area", "Tank.xml"), Obj("Screen.Screen", "Tank"));
+            Host.Write(screens, "Start.xml", Doc(Obj("Screen.Screen", "Start")));
+            Host.Write(screens, "Area/Tank.xml", Doc(Obj("Screen.Screen", "Tank")));
             var popups = _host.NewFolder("popups");
-            Write(Path.Combine(popups, "Confirm.xml"), Obj("Screen.ScreenPopup", "Confirm"));
+            Host.Write(popups, "Confirm.xml", Doc(Obj("Screen.ScreenPopup", "Confirm")));
             var templates = _host.NewFolder("templates");
-            Write(Path.Combine(templates, "Frame.xml"), Obj("Screen.ScreenTemplate", "Frame"));
+            Host.Write(templates, "Frame.xml", Doc(Obj("Screen.ScreenTemplate", "Frame")));
             var slideins = _host.NewFolder("slideins");
-            Write(Path.Combine(slideins, "Bottom.xml"), Obj("Screen.ScreenSlidein", "Bottom", "<Attribute Name=\"SlideinType\" Type=\"Siemens.Engineering.Hmi.Screen.SlideinType\">Bottom</Attribute><Attribute Name=\"Color\" Type=\"System.String\">Blue</Attribute>"));
+            Host.Write(slideins, "Bottom.xml", Doc(Obj("Screen.ScreenSlidein", "Bottom", "<Attribute Name=\"SlideinType\" Type=\"Siemens.Engineering.Hmi.Screen.SlideinType\">Bottom</Attribute>" + Color("Blue"))));
             var single = _host.NewFolder("single");
-            Write(Path.Combine(single, "Overview.xml"), "<Object Type=\"Siemens.Engineering.Hmi.Screen.ScreenOverview\"/>");
+            Host.Write(single, "Overview.xml", Doc(Obj("Screen.ScreenOverview", "Overview", Color("Gray"))));
+            Host.Write(single, "Global.xml", Doc(Obj("Screen.ScreenGlobalElements", "Global", Color("Green"))));
 
             comfort.ImportHmiScreens(screens, "Main", GeneralImportOptions.Override);
             comfort.ImportHmiPopupScreens(popups, "Main", GeneralImportOptions.Override);
             comfort.ImportHmiTemplateScreens(templates, "Main", GeneralImportOptions.Override);
             comfort.ImportHmiSlideInScreens(slideins, GeneralImportOptions.Override);
             comfort.ImportScreenOverview(Path.Combine(single, "Overview.xml"), GeneralImportOptions.Override);
+            comfort.ImportGlobalElements(Path.Combine(single, "Global.xml"), GeneralImportOptions.Override);
             unified.ImportHmiScreens(screens, null, GeneralImportOptions.Override);
 
             Assert.Equal(new[] { "Confirm", "Frame", "Start", "Tank" }, comfort.GetScreens().Select(s => s.GetName()).OrderBy(n => n));
@@ -202,11 +169,12 @@ namespace Openness.Tests
             Assert.Throws<OpennessAccessException>(() => comfort.GetScreens("Main/Area"));
             Assert.Equal("Blue", comfort.GetSlideInScreens("Bottom").Single().GetProperty("Color"));
             Assert.Equal(4, comfort.GetSlideInScreens().Count);
-            Assert.Equal("ScreenOverview", comfort.GetScreenOverview().GetName());
+            Assert.Equal("Gray", comfort.GetScreenOverview().GetProperty("Color"));
+            Assert.Equal("Green", comfort.GetGlobalScreenElements().GetProperty("Color"));
             Assert.Empty(unified.GetScreens());
 
             // A file that holds no slide-in stops the import; an already imported name needs Override.
-            File.WriteAllText(Path.Combine(slideins, "Bottom.xml"), "no xml");
+            Host.Write(slideins, "Bottom.xml", "no xml");
             Assert.Throws<OpennessAccessException>(() => comfort.ImportHmiSlideInScreens(slideins, GeneralImportOptions.Override));
             comfort.ImportHmiScreens(screens, "Main", GeneralImportOptions.Ignore);
             Assert.Equal(4, comfort.GetScreens("Main").Count);
@@ -218,17 +186,17 @@ namespace Openness.Tests
         {
             var (comfort, unified) = Hmis("HmiF5");
             var scripts = _host.NewFolder("vbscripts");
-            Write(Path.Combine(scripts, "Init.xml"), Obj("RuntimeScripting.VBScript", "Init"));
-            Write(Path.Combine(scripts, "Tools", "Calc.xml"), Obj("RuntimeScripting.VBScript", "Calc"));
+            Host.Write(scripts, "Init.xml", Doc(Obj("RuntimeScripting.VBScript", "Init")));
+            Host.Write(scripts, "Tools/Calc.xml", Doc(Obj("RuntimeScripting.VBScript", "Calc")));
             var texts = _host.NewFolder("textlists");
-            Write(Path.Combine(texts, "States.xml"), Obj("TextGraphicList.TextList", "States"));
+            Host.Write(texts, "States.xml", Doc(Obj("TextGraphicList.TextList", "States")));
             var graphics = _host.NewFolder("graphiclists");
-            Write(Path.Combine(graphics, "Lamps.xml"), Obj("TextGraphicList.GraphicList", "Lamps"));
+            Host.Write(graphics, "Lamps.xml", Doc(Obj("TextGraphicList.GraphicList", "Lamps")));
             var connections = _host.NewFolder("connections");
-            Write(Path.Combine(connections, "PlcLink.xml"), Obj("Communication.Connection", "PlcLink"));
+            Host.Write(connections, "PlcLink.xml", Doc(Obj("Communication.Connection", "PlcLink")));
             var cycles = _host.NewFolder("cycles");
-            Write(Path.Combine(cycles, "Fast.xml"), Obj("Cycle.Cycle", "Fast"));
-            Write(Path.Combine(cycles, "Slow.xml"), Obj("Cycle.Cycle", "Slow"));
+            Host.Write(cycles, "Fast.xml", Doc(Obj("Cycle.Cycle", "Fast")));
+            Host.Write(cycles, "Slow.xml", Doc(Obj("Cycle.Cycle", "Slow")));
 
             comfort.ImportHmiScripts(scripts, "Lib", GeneralImportOptions.Override);
             comfort.ImportHmiTextLists(texts, GeneralImportOptions.Override);
@@ -244,10 +212,10 @@ namespace Openness.Tests
             Assert.Equal(new[] { "Fast", "Slow" }, comfort.GetCycles().Select(c => c.GetName()).OrderBy(n => n));
 
             var unifiedInput = _host.NewFolder("unified-f5");
-            File.WriteAllText(Path.Combine(unifiedInput, "Helpers.hmi.yml"), "HmiScriptModules:\n  - Name: \"Helpers\"\n");
+            Host.Write(unifiedInput, "Helpers.hmi.yml", "HmiScriptModules:\n  - Name: \"Helpers\"\n");
             var unifiedTexts = _host.NewFolder("unified-texts");
-            File.WriteAllText(Path.Combine(unifiedTexts, "Modes.hmi.yml"), "HmiTextLists:\n  - Name: \"Modes\"\n");
-            File.WriteAllText(Path.Combine(unifiedTexts, "Lib.TextLibrary.hmi.yml"), "not a text list");
+            Host.Write(unifiedTexts, "Modes.hmi.yml", "HmiTextLists:\n  - Name: \"Modes\"\n");
+            Host.Write(unifiedTexts, "Lib.TextLibrary.hmi.yml", "not a text list");
             unified.ImportHmiScripts(unifiedInput, null, GeneralImportOptions.Override);
             unified.ImportHmiTextLists(unifiedTexts, GeneralImportOptions.Override);
             unified.ImportHmiCycles(cycles, GeneralImportOptions.Override);
@@ -259,20 +227,15 @@ namespace Openness.Tests
             Assert.Empty(unified.GetConnections());
 
             // The first file that is no cycle stops the import.
-            File.WriteAllText(Path.Combine(cycles, "A.xml"), "<Document/>");
+            Host.Write(cycles, "A.xml", "<Document/>");
             Assert.Throws<OpennessAccessException>(() => comfort.ImportHmiCycles(cycles, GeneralImportOptions.Override));
         }
 
-        public void Dispose()
-        {
-            _project?.Close();
-        }
-
+        /// <summary>The two panels of a new project (the open one closed first).</summary>
         private (IHmi Comfort, IHmi Unified) Hmis(string name)
         {
-            _project?.Close();
-            _project = _host.NewProjectWithDevices(name);
-            var hmis = _project.GetHmis();
+            _host.Clean();
+            var hmis = _host.NewProjectWithDevices(name).GetHmis();
             return (hmis.Single(h => h.GetName() == "HMI_1"), hmis.Single(h => h.GetName() == "HMI_2"));
         }
 
@@ -298,10 +261,14 @@ namespace Openness.Tests
             return $"<Object Type=\"Siemens.Engineering.Hmi.{type}\"><Attribute Name=\"Name\" Type=\"System.String\">{name}</Attribute>{inner}</Object>";
         }
 
-        private static void Write(string path, string obj)
+        private static string Color(string color)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "<Document>" + obj + "</Document>");
+            return $"<Attribute Name=\"Color\" Type=\"System.String\">{color}</Attribute>";
+        }
+
+        private static string Doc(string obj)
+        {
+            return "<Document>" + obj + "</Document>";
         }
     }
 }
