@@ -21,11 +21,7 @@ namespace Openness.Tests
             _host = host;
         }
 
-        /// <summary>Closes the project a test leaves open (unsaved), so that the next one can create its own.</summary>
-        public void Dispose()
-        {
-            _host.Portal.GetProject()?.Close();
-        }
+        public void Dispose() => _host.Clean();
 
         [Fact]
         public void ProjectLibraryImportMakesTypesOfTheDocumentsAndLinksTheImportedObjects()
@@ -91,8 +87,7 @@ namespace Openness.Tests
 
             Assert.Throws<ArgumentNullException>(() => _host.Portal.CreateGlobalLibrary(folder, " ", false));
             Assert.Throws<InvalidOperationException>(() => _host.Portal.CreateGlobalLibrary(folder, "Parts", false));
-            var text = Path.Combine(folder, "Parts.txt");
-            File.WriteAllText(text, string.Empty);
+            var text = Host.Write(folder, "Parts.txt", string.Empty);
             Assert.Throws<NotSupportedException>(() => _host.Portal.RetrieveArchiveLibrary(retrievedFolder, text, false));
             Assert.Throws<FileNotFoundException>(() => _host.Portal.RetrieveArchiveLibrary(retrievedFolder, Path.Combine(folder, "Missing.zal21"), false));
         }
@@ -192,7 +187,7 @@ namespace Openness.Tests
             library.DeleteFolder("X/Unknown");
             library.CreateFolder(string.Empty);
             project.Save();
-            var file = Directory.GetFiles(_host.Root, "Folders.ap21", SearchOption.AllDirectories).Single();
+            var file = _host.FileOf(project);
             Assert.Contains(">Y</Attribute>", File.ReadAllText(file));
             Assert.DoesNotContain(">Z</Attribute>", File.ReadAllText(file));
 
@@ -259,12 +254,12 @@ namespace Openness.Tests
             plc.GetProgramBlocks("Imported/Motors").Single().Delete();
             var motor = library.FindLibraryType("Motor").GetVersions().Single();
             motor.Instantiate("Unknown", string.Empty, "Again");
-            Assert.Empty(plc.GetProgramBlocks(string.Empty).Where(block => block.GetName() == "Motor"));
+            Assert.DoesNotContain(plc.GetProgramBlocks(string.Empty), block => block.GetName() == "Motor");
             motor.Instantiate("PLC_1", string.Empty, "Again");
             var again = (Impl.ProgramBlock)plc.GetProgramBlocks("Again").Single();
             Assert.Equal(motor.GetGuid().ToString(), again.GetTypeVersionGuid());
             var sources = _host.NewFolder("plain");
-            File.WriteAllText(Path.Combine(sources, "Plain.scl"), "FUNCTION \"Plain\" : Void\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(sources, "Plain.scl", "FUNCTION \"Plain\" : Void\nBEGIN\nEND_FUNCTION\n");
             plc.ImportBlocks(sources, string.Empty, GeneralImportOptions.Override);
             var plain = (Impl.ProgramBlock)plc.GetProgramBlocks(string.Empty).Single(block => block.GetName() == "Plain");
             Assert.False(plain.IsLibraryType());
@@ -303,7 +298,7 @@ namespace Openness.Tests
         /// <summary>A new project with the devices (the open project closed first).</summary>
         private IProject NewProject(string name)
         {
-            _host.Portal.GetProject()?.Close();
+            _host.Clean();
             return _host.NewProjectWithDevices(name);
         }
 
@@ -319,10 +314,9 @@ namespace Openness.Tests
         private string Sources()
         {
             var root = _host.NewFolder("sources");
-            Directory.CreateDirectory(Path.Combine(root, "Motors"));
-            File.WriteAllText(Path.Combine(root, "Valve.s7dcl"),
+            Host.Write(root, "Valve.s7dcl",
                 "TYPE \"Valve\"\nVERSION : 0.1\n   STRUCT\n      Open : Bool;\n   END_STRUCT;\nEND_TYPE\n");
-            File.WriteAllText(Path.Combine(root, "Motors", "Motor.s7dcl"),
+            Host.Write(root, "Motors/Motor.s7dcl",
                 "FUNCTION_BLOCK \"Motor\"\nVERSION : 0.1\n   VAR_INPUT\n      Start : Bool;\n      Valve : \"Valve\";\n   END_VAR\nBEGIN\nEND_FUNCTION_BLOCK\n");
             return root;
         }

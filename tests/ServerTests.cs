@@ -64,17 +64,14 @@ namespace Openness.Tests
                 Assert.Empty(server.GetServerProjectPaths("Hall"));
 
                 var folder = _host.NewFolder("bad");
-                var archive = Path.Combine(folder, "Line.zap21");
-                File.WriteAllText(archive, "");
-                var longName = Path.Combine(folder, new string('n', 95) + ".ap21");
-                File.WriteAllText(longName, "");
-                var longDir = Directory.CreateDirectory(Path.Combine(folder, new string('d', 150))).FullName;
-                File.WriteAllText(Path.Combine(longDir, "Deep.ap21"), "");
+                var archive = Host.Write(folder, "Line.zap21", "");
+                var longName = Host.Write(folder, new string('n', 95) + ".ap21", "");
+                var longPath = Host.Write(folder, Path.Combine(new string('d', 150), "Deep.ap21"), "");
                 Assert.Throws<ArgumentNullException>(() => server.AddProject(" "));
                 Assert.Throws<FileNotFoundException>(() => server.AddProject(Path.Combine(folder, "missing.ap21")));
                 Assert.Throws<NotSupportedException>(() => server.AddProject(archive));
                 Assert.Throws<ArgumentOutOfRangeException>(() => server.AddProject(longName));
-                Assert.Throws<ArgumentOutOfRangeException>(() => server.AddProject(Path.Combine(longDir, "Deep.ap21")));
+                Assert.Throws<ArgumentOutOfRangeException>(() => server.AddProject(longPath));
                 Assert.Throws<OpennessAccessException>(() => _host.Portal.AddProjectServer("no url", "Broken"));
                 var secure = NewServer(out _, "https");
                 Assert.Equal("HTTPS", secure.GetProperty("Protocol"));
@@ -134,8 +131,7 @@ namespace Openness.Tests
                 server.AddProject(SavedProject("Mill"));
                 var sessions = _host.NewFolder("sessions");
                 Directory.CreateDirectory(Path.Combine(sessions, "Taken"));
-                var text = Path.Combine(sessions, "notes.txt");
-                File.WriteAllText(text, "");
+                var text = Host.Write(sessions, "notes.txt", "");
                 Assert.Throws<ArgumentNullException>(() => server.CreateLocalSession("Mill", sessions, " "));
                 Assert.Throws<ArgumentException>(() => server.CreateLocalSession("A/B/Mill", sessions, "S"));
                 Assert.Throws<InvalidOperationException>(() => server.CreateLocalSession("Saw", sessions, "S"));

@@ -12,7 +12,7 @@ using Project = Siemens.TiaPortal.OpennessApi21_1.Implementations.Project;
 namespace Openness.Tests
 {
     [Collection(nameof(Host))]
-    public class TestSuiteTests
+    public class TestSuiteTests : IDisposable
     {
         private readonly Host _host;
 
@@ -20,6 +20,8 @@ namespace Openness.Tests
         {
             _host = host;
         }
+
+        public void Dispose() => _host.Clean();
 
         /// <summary>A file of the stand-in's test suite form holding objects of the host type with these names.</summary>
         private static void WriteSuiteFile(string path, string hostType, params string[] names)
@@ -39,69 +41,55 @@ namespace Openness.Tests
         public void ImportsListsScopesAndExportsApplicationAndSystemTests()
         {
             var project = _host.NewProjectWithDevices("Tests");
-            try
-            {
-                var import = _host.NewFolder("tests-in");
-                WriteSuiteFile(Path.Combine(import, "Motor.TAT"), "Siemens.Engineering.TestSuite.ApplicationTest.TestCase", "MotorStarts");
-                WriteSuiteFile(Path.Combine(import, "Line.TTST"), "Siemens.Engineering.TestSuite.ApplicationTest.TestCase", "LineRuns", "LineStops");
-                WriteSuiteFile(Path.Combine(import, "lower.tat"), "Siemens.Engineering.TestSuite.ApplicationTest.TestCase", "Ignored");
-                WriteSuiteFile(Path.Combine(import, "Opc.TST"), "Siemens.Engineering.TestSuite.SystemTest.SystemTestCase", "OpcRead");
-                var importer = (Project)project;
-                importer.ImportApplicationTests(import, GeneralImportOptions.Override, TestSuiteTestCaseImportOptions.All);
-                importer.ImportSystemTests(import, GeneralImportOptions.Override, TestSuiteTestCaseImportOptions.All);
-                Assert.Throws<DirectoryNotFoundException>(() => importer.ImportSystemTests(Path.Combine(import, "missing"), GeneralImportOptions.Override, TestSuiteTestCaseImportOptions.All));
+            var import = _host.NewFolder("tests-in");
+            WriteSuiteFile(Path.Combine(import, "Motor.TAT"), "Siemens.Engineering.TestSuite.ApplicationTest.TestCase", "MotorStarts");
+            WriteSuiteFile(Path.Combine(import, "Line.TTST"), "Siemens.Engineering.TestSuite.ApplicationTest.TestCase", "LineRuns", "LineStops");
+            WriteSuiteFile(Path.Combine(import, "lower.tat"), "Siemens.Engineering.TestSuite.ApplicationTest.TestCase", "Ignored");
+            WriteSuiteFile(Path.Combine(import, "Opc.TST"), "Siemens.Engineering.TestSuite.SystemTest.SystemTestCase", "OpcRead");
+            var importer = (Project)project;
+            importer.ImportApplicationTests(import, GeneralImportOptions.Override, TestSuiteTestCaseImportOptions.All);
+            importer.ImportSystemTests(import, GeneralImportOptions.Override, TestSuiteTestCaseImportOptions.All);
+            Assert.Throws<DirectoryNotFoundException>(() => importer.ImportSystemTests(Path.Combine(import, "missing"), GeneralImportOptions.Override, TestSuiteTestCaseImportOptions.All));
 
-                var tests = project.GetApplicationTests();
-                Assert.Equal(new[] { "LineRuns", "LineStops", "MotorStarts" }, tests.Select(t => t.GetName()).OrderBy(n => n));
-                var motor = tests.Single(t => t.GetName() == "MotorStarts");
-                // An unknown PLC is logged and the scope is set to no PLC, which the host refuses.
-                Assert.Throws<OpennessAccessException>(() => motor.SetScope("PLC_9", null, TestSuiteTestExecutionMode.Simulation));
-                motor.SetScope("PLC_1", "Sim1", TestSuiteTestExecutionMode.OnPlc);
-                var export = Path.Combine(_host.NewFolder("tests-out"), "sub");
-                Assert.True(motor.Export(export));
-                var file = Path.Combine(export, "MotorStarts.TAT");
-                Assert.Equal("PLC_1", Attribute(file, "PlcName"));
-                Assert.Equal("Sim1", Attribute(file, "InstanceName"));
-                Assert.Equal("OnPlc", Attribute(file, "ExecutionMode"));
+            var tests = project.GetApplicationTests();
+            Assert.Equal(new[] { "LineRuns", "LineStops", "MotorStarts" }, tests.Select(t => t.GetName()).OrderBy(n => n));
+            var motor = tests.Single(t => t.GetName() == "MotorStarts");
+            // An unknown PLC is logged and the scope is set to no PLC, which the host refuses.
+            Assert.Throws<OpennessAccessException>(() => motor.SetScope("PLC_9", null, TestSuiteTestExecutionMode.Simulation));
+            motor.SetScope("PLC_1", "Sim1", TestSuiteTestExecutionMode.OnPlc);
+            var export = Path.Combine(_host.NewFolder("tests-out"), "sub");
+            Assert.True(motor.Export(export));
+            var file = Path.Combine(export, "MotorStarts.TAT");
+            Assert.Equal("PLC_1", Attribute(file, "PlcName"));
+            Assert.Equal("Sim1", Attribute(file, "InstanceName"));
+            Assert.Equal("OnPlc", Attribute(file, "ExecutionMode"));
 
-                var opc = Assert.Single(project.GetSystemTests());
-                Assert.Equal("OpcRead", opc.GetName());
-                var folder = _host.NewFolder("opc-interface");
-                opc.SetScope("opc.tcp://127.0.0.1:4840", OpcuaServerInterfaces.OpcuaServerSource, folder);
-                Assert.True(opc.Export(export));
-                file = Path.Combine(export, "OpcRead.TST");
-                Assert.Equal("opc.tcp://127.0.0.1:4840", Attribute(file, "OpcuaServerAddress"));
-                Assert.Equal("OpcuaServerSource", Attribute(file, "ServerInterface"));
-                Assert.Equal(folder, Attribute(file, "ServerInterfaceFolder"));
-            }
-            finally
-            {
-                project.Close();
-            }
+            var opc = Assert.Single(project.GetSystemTests());
+            Assert.Equal("OpcRead", opc.GetName());
+            var folder = _host.NewFolder("opc-interface");
+            opc.SetScope("opc.tcp://127.0.0.1:4840", OpcuaServerInterfaces.OpcuaServerSource, folder);
+            Assert.True(opc.Export(export));
+            file = Path.Combine(export, "OpcRead.TST");
+            Assert.Equal("opc.tcp://127.0.0.1:4840", Attribute(file, "OpcuaServerAddress"));
+            Assert.Equal("OpcuaServerSource", Attribute(file, "ServerInterface"));
+            Assert.Equal(folder, Attribute(file, "ServerInterfaceFolder"));
         }
 
         [Fact]
         public void ImportsListsAndExportsRuleSets()
         {
             var project = _host.NewProject("Rules");
-            try
-            {
-                var import = _host.NewFolder("rules-in");
-                WriteSuiteFile(Path.Combine(import, "Naming.xml"), "Siemens.Engineering.TestSuite.StyleGuide.RuleSet", "Naming");
-                WriteSuiteFile(Path.Combine(import, "Other.XML"), "Siemens.Engineering.TestSuite.StyleGuide.RuleSet", "Ignored");
-                ((Project)project).ImportRuleSets(import, GeneralImportOptions.Override, TestSuiteRuleSetImportOptions.WholeThingAsProvided);
-                Assert.Throws<DirectoryNotFoundException>(() => ((Project)project).ImportRuleSets(Path.Combine(import, "missing"), GeneralImportOptions.Override, TestSuiteRuleSetImportOptions.WholeThingAsProvided));
+            var import = _host.NewFolder("rules-in");
+            WriteSuiteFile(Path.Combine(import, "Naming.xml"), "Siemens.Engineering.TestSuite.StyleGuide.RuleSet", "Naming");
+            WriteSuiteFile(Path.Combine(import, "Other.XML"), "Siemens.Engineering.TestSuite.StyleGuide.RuleSet", "Ignored");
+            ((Project)project).ImportRuleSets(import, GeneralImportOptions.Override, TestSuiteRuleSetImportOptions.WholeThingAsProvided);
+            Assert.Throws<DirectoryNotFoundException>(() => ((Project)project).ImportRuleSets(Path.Combine(import, "missing"), GeneralImportOptions.Override, TestSuiteRuleSetImportOptions.WholeThingAsProvided));
 
-                var ruleSet = Assert.Single(project.GetRuleSets());
-                Assert.Equal("Naming", ruleSet.GetName());
-                var export = _host.NewFolder("rules-out");
-                Assert.True(ruleSet.Export(export));
-                Assert.Equal("Naming", Attribute(Path.Combine(export, "Naming.xml"), "Name"));
-            }
-            finally
-            {
-                project.Close();
-            }
+            var ruleSet = Assert.Single(project.GetRuleSets());
+            Assert.Equal("Naming", ruleSet.GetName());
+            var export = _host.NewFolder("rules-out");
+            Assert.True(ruleSet.Export(export));
+            Assert.Equal("Naming", Attribute(Path.Combine(export, "Naming.xml"), "Name"));
         }
 
         [Fact]
@@ -115,7 +103,7 @@ namespace Openness.Tests
             Assert.DoesNotContain("ShownInEditor", project.GetProperties());
             Assert.Throws<OpennessAccessException>(() => Assert.Single(project.GetPlcs()).OpenDeviceEditor());
             project.Save();
-            var path = Directory.GetFiles(_host.Root, "Editors.ap21", SearchOption.AllDirectories).Single();
+            var path = _host.FileOf(project);
             project.Close();
 
             var portal = _host.Adapter.OpenPortal(PortalMode.WithUserInterface);
@@ -137,7 +125,7 @@ namespace Openness.Tests
                 Assert.Equal("Topology", panel.GetProperty("ShownInEditor"));
 
                 var sources = _host.NewFolder("editor-blocks");
-                File.WriteAllText(Path.Combine(sources, "Motor.scl"), "FUNCTION_BLOCK \"Motor\"\nBEGIN\nEND_FUNCTION_BLOCK\n");
+                Host.Write(sources, "Motor.scl", "FUNCTION_BLOCK \"Motor\"\nBEGIN\nEND_FUNCTION_BLOCK\n");
                 var plc = opened.GetPlcs()[0];
                 plc.ImportBlocks(sources, "", GeneralImportOptions.Override);
                 var block = (ProgramBlock)plc.GetProgramBlocks("").Single(b => b.GetName() == "Motor");

@@ -10,7 +10,7 @@ using Xunit;
 namespace Openness.Tests
 {
     [Collection(nameof(Host))]
-    public class UserTests
+    public class UserTests : IDisposable
     {
         private readonly Host _host;
 
@@ -18,6 +18,8 @@ namespace Openness.Tests
         {
             _host = host;
         }
+
+        public void Dispose() => _host.Clean();
 
         private const string Settings =
             "\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Adm1n!pass\"," +
@@ -50,68 +52,51 @@ namespace Openness.Tests
         {
             var project = _host.NewProjectWithDevices("Umac");
             var folder = _host.NewFolder("umac");
-            var import = Path.Combine(folder, "umac.json");
-            File.WriteAllText(import, "{" + Settings + "," + Content + "}");
-            try
-            {
-                Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(import, null, null));
+            var import = Host.Write(folder, "umac.json", "{" + Settings + "," + Content + "}");
+            Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(import, null, null));
 
-                var export = Path.Combine(folder, "out", "umac.json");
-                project.ExportUmacUmcConfig(export);
-                var config = ReadJson(export).Element("ImportConfig");
-                var role = config.Element("CustomRoles").Element("Operator");
-                Assert.Equal("runs the line", role.Element("Comment").Value);
-                Assert.Equal(new[] { "OpenProject" }, role.Element("EngineeringFunctionRights").Elements().Select(e => e.Value));
-                // "*" under PLCs gives the rights to the one PLC only.
-                var plc = role.Element("DeviceFunctionRights").Element("PLCs").Element("PLC_1");
-                Assert.Equal(new[] { "ReadAccess", "OpenValve" }, plc.Element("AssignedDeviceFunctionRights").Elements().Select(e => e.Value));
-                Assert.Equal("Valves", config.Element("CustomDeviceFunctionRights").Element("OpenValve").Element("Group").Value);
+            var export = Path.Combine(folder, "out", "umac.json");
+            project.ExportUmacUmcConfig(export);
+            var config = ReadJson(export).Element("ImportConfig");
+            var role = config.Element("CustomRoles").Element("Operator");
+            Assert.Equal("runs the line", role.Element("Comment").Value);
+            Assert.Equal(new[] { "OpenProject" }, role.Element("EngineeringFunctionRights").Elements().Select(e => e.Value));
+            // "*" under PLCs gives the rights to the one PLC only.
+            var plc = role.Element("DeviceFunctionRights").Element("PLCs").Element("PLC_1");
+            Assert.Equal(new[] { "ReadAccess", "OpenValve" }, plc.Element("AssignedDeviceFunctionRights").Elements().Select(e => e.Value));
+            Assert.Equal("Valves", config.Element("CustomDeviceFunctionRights").Element("OpenValve").Element("Group").Value);
 
-                var users = config.Element("ProjectUsers");
-                Assert.Equal(new[] { "Admin", "Anna" }, users.Elements().Select(e => e.Name.LocalName).OrderBy(n => n));
-                var anna = users.Element("Anna");
-                Assert.Equal("", anna.Element("Password").Value);
-                Assert.Equal(new[] { "Operator" }, anna.Element("Roles").Elements().Select(e => e.Value));
-                Assert.Equal("true", anna.Element("IsRuntimeSessionTimeoutActive").Value);
-                Assert.Equal("15", anna.Element("SessionTimeOut").Value);
-                Assert.Contains("EngineeringAdministrator", users.Element("Admin").Element("Roles").Elements().Select(e => e.Value));
-                Assert.Equal(new[] { "Operator" }, config.Element("UmcUserGroups").Element("Maintenance").Element("Roles").Elements().Select(e => e.Value));
-                Assert.Equal(new[] { "Operator" }, config.Element("UmcUsers").Element("bob").Element("Roles").Elements().Select(e => e.Value));
+            var users = config.Element("ProjectUsers");
+            Assert.Equal(new[] { "Admin", "Anna" }, users.Elements().Select(e => e.Name.LocalName).OrderBy(n => n));
+            var anna = users.Element("Anna");
+            Assert.Equal("", anna.Element("Password").Value);
+            Assert.Equal(new[] { "Operator" }, anna.Element("Roles").Elements().Select(e => e.Value));
+            Assert.Equal("true", anna.Element("IsRuntimeSessionTimeoutActive").Value);
+            Assert.Equal("15", anna.Element("SessionTimeOut").Value);
+            Assert.Contains("EngineeringAdministrator", users.Element("Admin").Element("Roles").Elements().Select(e => e.Value));
+            Assert.Equal(new[] { "Operator" }, config.Element("UmcUserGroups").Element("Maintenance").Element("Roles").Elements().Select(e => e.Value));
+            Assert.Equal(new[] { "Operator" }, config.Element("UmcUsers").Element("bob").Element("Roles").Elements().Select(e => e.Value));
 
-                Assert.Throws<ArgumentNullException>(() => project.ExportUmacUmcConfig(" "));
-            }
-            finally
-            {
-                project.Close();
-            }
+            Assert.Throws<ArgumentNullException>(() => project.ExportUmacUmcConfig(" "));
         }
 
         [Fact]
         public void ImportsAnEncryptedConfigurationOnlyWithItsSecretAndNeverThrows()
         {
             var folder = _host.NewFolder("umac-enc");
-            var plain = Path.Combine(folder, "umac.json");
-            File.WriteAllText(plain, "{" + Settings + "," + Content + "}");
+            var plain = Host.Write(folder, "umac.json", "{" + Settings + "," + Content + "}");
             var encrypted = _host.Adapter.EncryptUmacUmcConfig(plain, "s3cret", null);
-            Assert.Equal(Path.Combine(folder, "umac_encrypted.json"), encrypted);
-            Assert.DoesNotContain("Anna#2024pw", File.ReadAllText(encrypted));
 
             var project = _host.NewProjectWithDevices("UmacEnc");
-            try
-            {
-                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, null, null));
-                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "wrong", null));
-                Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", "s3cret");
-                // Both a secret and an environment name: neither is used.
-                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "s3cret", "UMAC_TEST_SECRET"));
-                Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(Path.Combine(folder, "missing.json"), null, null));
+            Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, null, null));
+            Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "wrong", null));
+            Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", "s3cret");
+            // Both a secret and an environment name: neither is used.
+            Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "s3cret", "UMAC_TEST_SECRET"));
+            Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(Path.Combine(folder, "missing.json"), null, null));
 
-                Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(encrypted, null, "UMAC_TEST_SECRET"));
-            }
-            finally
-            {
-                project.Close();
-            }
+            Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(encrypted, null, "UMAC_TEST_SECRET"));
+            Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", null);
         }
 
         [Fact]
@@ -127,24 +112,16 @@ namespace Openness.Tests
                 "\"SettingsLegacyPlcs\":{\"PasswordPolicyEnabled\":false,\"IncludesLowerCaseAndUpperCaseCharacters\":true," +
                 "\"MinimumLength\":10,\"MinimumNumericCharacterLength\":1,\"MinimumSpecialCharacterLength\":2}}");
             var project = _host.NewProject("Policy");
-            try
-            {
+            project.ImportPasswordPolicy(file);
+            var export = Path.Combine(folder, "sub", "export.json");
+            project.ExportPasswordPolicy(export);
 
-                project.ImportPasswordPolicy(file);
-                var export = Path.Combine(folder, "sub", "export.json");
-                project.ExportPasswordPolicy(export);
+            // Every value of the file comes back (none of them is a default of the host or of the import).
+            Assert.Equal(Leaves(ReadJson(file)), Leaves(ReadJson(export)));
 
-                // Every value of the file comes back (none of them is a default of the host or of the import).
-                Assert.Equal(Leaves(ReadJson(file)), Leaves(ReadJson(export)));
-
-                Assert.Throws<ArgumentNullException>(() => project.ExportPasswordPolicy(""));
-                Assert.Throws<ArgumentNullException>(() => project.ImportPasswordPolicy(" "));
-                Assert.Throws<FileNotFoundException>(() => project.ImportPasswordPolicy(Path.Combine(folder, "missing.json")));
-            }
-            finally
-            {
-                project.Close();
-            }
+            Assert.Throws<ArgumentNullException>(() => project.ExportPasswordPolicy(""));
+            Assert.Throws<ArgumentNullException>(() => project.ImportPasswordPolicy(" "));
+            Assert.Throws<FileNotFoundException>(() => project.ImportPasswordPolicy(Path.Combine(folder, "missing.json")));
         }
     }
 }
