@@ -113,8 +113,7 @@ namespace Openness.Tests
         {
             var plc = NewPlc("Sd");
             var dir = _host.NewFolder("sd");
-            var sub = Directory.CreateDirectory(Path.Combine(dir, "Group1", "Sub")).FullName;
-            File.WriteAllText(Path.Combine(sub, "Motor.s7res"), "old");
+            var sub = Path.GetDirectoryName(Host.Write(dir, "Group1/Sub/Motor.s7res", "old"));
 
             Block(plc, "Motor").Export(dir, GeneralExportFormats.SimaticSD, GeneralExportOptions.WithDefaults, true);
             plc.GetUserDataTypes(null).Single().Export(dir, GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false);

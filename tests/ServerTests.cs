@@ -8,7 +8,7 @@ using Xunit;
 namespace Openness.Tests
 {
     [Collection(nameof(Host))]
-    public class ServerTests
+    public class ServerTests : IDisposable
     {
         private readonly Host _host;
 
@@ -16,6 +16,8 @@ namespace Openness.Tests
         {
             _host = host;
         }
+
+        public void Dispose() => _host.Clean();
 
         /// <summary>A new server on a loopback port of its own.</summary>
         private IProjectServer NewServer(out string name, string scheme = "http")

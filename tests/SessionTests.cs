@@ -160,9 +160,8 @@ namespace Openness.Tests
         public void A6_A7_CredentialsAnswerTheAuthenticationOfAProtectedProject()
         {
             var folder = _host.NewFolder("umac");
-            var config = Path.Combine(folder, "umac.json");
-            File.WriteAllText(config, "{\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Secret-1\"}," +
-                                      "\"ImportConfig\":{\"ProjectUsers\":{\"Operator\":{\"Password\":\"Operator-1\",\"Roles\":[]}}}}");
+            var config = Host.Write(folder, "umac.json", "{\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Secret-1\"}," +
+                                                         "\"ImportConfig\":{\"ProjectUsers\":{\"Operator\":{\"Password\":\"Operator-1\",\"Roles\":[]}}}}");
             var adapter = OwnAdapter();
             var portal = adapter.OpenPortal(PortalMode.WithoutUserInterface);
             var project = portal.CreateProject(folder, "Guarded", false);

@@ -103,8 +103,7 @@ namespace Openness.Tests
         public void ExportsThePasswordPolicyAndImportsItBack()
         {
             var folder = _host.NewFolder("policy");
-            var file = Path.Combine(folder, "policy.json");
-            File.WriteAllText(file,
+            var file = Host.Write(folder, "policy.json",
                 "{\"SettingsRuntimeAndEngineering\":{\"MinimumLength\":12,\"MinimumNumericCharacterLength\":2,\"MinimumSpecialCharacterLength\":1," +
                 "\"IncludesLowerCaseAndUpperCaseCharacters\":true,\"MinimumUserPasswordsBlockedForReuse\":3,\"EnablePasswordAging\":true," +
                 "\"PasswordValidity\":60,\"PasswordValidityPrewarningTime\":7}," +
