@@ -8,6 +8,12 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
         Automatic = 1
     }
 
+    public enum CleanUpMode
+    {
+        PreserveDefaultVersionOfUnusedTypes = 0,
+        DeleteUnusedTypes = 1
+    }
+
     public enum ConflictMode
     {
         Unknown = 0,
@@ -69,6 +75,13 @@ namespace Siemens.TiaPortal.OpennessContracts.Enums
         SimaticML = 0,
         ExternalSource = 1,
         SimaticSD = 2
+    }
+
+    public enum ExportOptions
+    {
+        WithDefaults = 0,
+        None = 1,
+        WithReadOnly = 2
     }
 
     public enum HarmonizeOptions
