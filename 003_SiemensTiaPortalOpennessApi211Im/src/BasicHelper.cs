@@ -497,18 +497,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         #region parents and lookups
 
         /// <summary>
-        /// The project that holds the object: the walk up the parents stops at the first project
-        /// (as LibraryTypeVersion.GetParentProject does). Null when the object is not in a project,
-        /// or is in a multiuser project (a local session), which is not a Project.
+        /// The project that holds the object (LibraryTypeVersion.GetParentProject). Null when the
+        /// object is not in a project, or is in a multiuser project (a local session), which is
+        /// not a Project.
         /// </summary>
         internal static Siemens.Engineering.Project GetParentProject(IEngineeringObject engineeringObject)
         {
-            IEngineeringObject parent = engineeringObject?.Parent;
-            while (parent != null && !(parent is Siemens.Engineering.Project || parent is Siemens.Engineering.Multiuser.MultiuserProject))
-            {
-                parent = parent.Parent;
-            }
-            return parent as Siemens.Engineering.Project;
+            return LibraryTypeVersion.GetParentProject(engineeringObject) as Siemens.Engineering.Project;
         }
 
         /// <summary>
@@ -565,12 +560,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         /// <summary>
         /// The PLC software of the device item, or null when its software is not PLC software
-        /// (same rule as Plc.CheckPlcSoftware).
+        /// (Plc.CheckPlcSoftware).
         /// </summary>
         internal static PlcSoftware GetPlcSoftware(DeviceItem deviceItem)
         {
-            SoftwareContainer softwareContainer = deviceItem?.GetService<SoftwareContainer>();
-            return softwareContainer?.Software as PlcSoftware;
+            return Plc.CheckPlcSoftware(deviceItem);
         }
 
         /// <summary>
@@ -632,8 +626,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         /// <summary>
         /// PLC when an item of the device (slots and their sub-slots, as Project.IsUmacDevice
-        /// looks) holds PLC software, HMI when it holds an HMI target or unified HMI software,
-        /// otherwise (also for null) Unknown.
+        /// looks) holds PLC software, HMI when it holds HMI software (Project.IsHmi), otherwise
+        /// (also for null) Unknown.
         /// </summary>
         internal static DeviceType GetTypeOfDevice(Siemens.Engineering.HW.Device device)
         {
@@ -643,12 +637,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     foreach (DeviceItem item in new[] { deviceItem }.Concat(deviceItem.DeviceItems))
                     {
-                        object software = item.GetService<SoftwareContainer>()?.Software;
-                        if (software is PlcSoftware)
+                        if (GetPlcSoftware(item) != null)
                         {
                             return DeviceType.PLC;
                         }
-                        if (software is Siemens.Engineering.Hmi.HmiTarget || software is Siemens.Engineering.HmiUnified.HmiSoftware)
+                        if (Project.IsHmi(item, out _))
                         {
                             return DeviceType.HMI;
                         }

@@ -817,7 +817,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             return null;
         }
 
-        private IEngineeringObject GetParentProject(IEngineeringObject libraryTypeVersion)
+        internal static IEngineeringObject GetParentProject(IEngineeringObject libraryTypeVersion)
         {
             IEngineeringObject engObjParent = libraryTypeVersion.Parent;
             // The walk stops at the first Project or MultiuserProject ancestor. It returns null if

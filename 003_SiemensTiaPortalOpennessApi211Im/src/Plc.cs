@@ -445,7 +445,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             return false;
         }
 
-        private PlcSoftware CheckPlcSoftware(DeviceItem plcItem)
+        internal static PlcSoftware CheckPlcSoftware(DeviceItem plcItem)
         {
             SoftwareContainer softwareContainer = plcItem.GetService<SoftwareContainer>();
             // Returns null for devices whose software is not PLC software, so callers must handle

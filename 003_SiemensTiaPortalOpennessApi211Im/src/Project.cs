@@ -1275,7 +1275,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             return false;
         }
 
-        private bool IsHmi(DeviceItem deviceItem, out HmiType type)
+        internal static bool IsHmi(DeviceItem deviceItem, out HmiType type)
         {
             SoftwareContainer softwareContainer = deviceItem.GetService<SoftwareContainer>();
             if (softwareContainer != null)
