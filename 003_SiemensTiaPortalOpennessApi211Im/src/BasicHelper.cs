@@ -10,6 +10,7 @@ using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using System.Xml.XPath;
 using log4net;
 using Siemens.Engineering;
 using Siemens.Engineering.Compiler;
@@ -237,42 +238,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Parses a color given as a name ("Red"), as hex "#RRGGBB" / "#AARRGGBB" or as decimal
-        /// "R,G,B" / "A,R,G,B". Other text throws InvalidCastException.
+        /// Parses a color as ColorTranslator.FromHtml does: a name ("Red"), "#RRGGBB", or "R,G,B" /
+        /// "A,R,G,B" with the current culture's list separator. Other text throws.
         /// </summary>
         internal static System.Drawing.Color ParseSimpleColor(string value)
         {
-            string text = value?.Trim() ?? throw new InvalidCastException("No color given.");
-
-            if (text.StartsWith("#") && (text.Length == 7 || text.Length == 9)
-                && int.TryParse(text.Substring(1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out int argb))
-            {
-                return text.Length == 7 ? System.Drawing.Color.FromArgb(255, System.Drawing.Color.FromArgb(argb)) : System.Drawing.Color.FromArgb(argb);
-            }
-
-            string[] parts = text.Split(',');
-            if (parts.Length == 3 || parts.Length == 4)
-            {
-                var numbers = new List<int>();
-                foreach (string part in parts)
-                {
-                    if (!int.TryParse(part.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int number) || number < 0 || number > 255)
-                    {
-                        throw new InvalidCastException($"'{value}' is not a color.");
-                    }
-                    numbers.Add(number);
-                }
-                return numbers.Count == 3
-                    ? System.Drawing.Color.FromArgb(numbers[0], numbers[1], numbers[2])
-                    : System.Drawing.Color.FromArgb(numbers[0], numbers[1], numbers[2], numbers[3]);
-            }
-
-            System.Drawing.Color named = System.Drawing.Color.FromName(text);
-            if (named.IsKnownColor)
-            {
-                return named;
-            }
-            throw new InvalidCastException($"'{value}' is not a color.");
+            return System.Drawing.ColorTranslator.FromHtml(value);
         }
 
         /// <summary>
@@ -335,36 +306,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// The namespace declarations of an XML file, prefix ("" for the default namespace) to
-        /// namespace name; the first declaration of a prefix wins.
+        /// The namespaces in scope at the root element of an XML file, prefix ("" for the default
+        /// namespace) to namespace name.
         /// </summary>
-        internal static Dictionary<string, string> GetNamespaces(string xmlFile)
+        internal static IDictionary<string, string> GetNamespaces(string xmlFile)
         {
-            var namespaces = new Dictionary<string, string>();
-            using (XmlReader reader = XmlReader.Create(xmlFile))
-            {
-                while (reader.Read())
-                {
-                    if (reader.NodeType != XmlNodeType.Element || !reader.MoveToFirstAttribute())
-                    {
-                        continue;
-                    }
-                    do
-                    {
-                        if (reader.Name == "xmlns" || reader.Prefix == "xmlns")
-                        {
-                            string prefix = reader.Prefix == "xmlns" ? reader.LocalName : string.Empty;
-                            if (!namespaces.ContainsKey(prefix))
-                            {
-                                namespaces.Add(prefix, reader.Value);
-                            }
-                        }
-                    }
-                    while (reader.MoveToNextAttribute());
-                    reader.MoveToElement();
-                }
-            }
-            return namespaces;
+            XPathNavigator navigator = new XPathDocument(xmlFile).CreateNavigator();
+            navigator.MoveToFollowing(XPathNodeType.Element);
+            return navigator.GetNamespacesInScope(XmlNamespaceScope.ExcludeXml);
         }
 
         /// <summary>
