@@ -247,18 +247,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Copies the text into a SecureString, one AppendChar per character; null gives an empty
-        /// SecureString.
+        /// Copies the text into a SecureString, one AppendChar per character.
         /// </summary>
         internal static SecureString GetSecureString(string plain)
         {
             var secureString = new SecureString();
-            if (plain != null)
+            foreach (char c in plain)
             {
-                foreach (char c in plain)
-                {
-                    secureString.AppendChar(c);
-                }
+                secureString.AppendChar(c);
             }
             return secureString;
         }
@@ -269,11 +265,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static SecureString DecodeBase64String(string base64)
         {
-            if (base64 == null)
-            {
-                throw new ArgumentNullException(nameof(base64));
-            }
-            return GetSecureString(Encoding.UTF8.GetString(Convert.FromBase64String(base64.Trim())));
+            return GetSecureString(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
         }
 
         #endregion
@@ -552,25 +544,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         internal static PlcUnitBase GetSoftwareUnitByName(string name, PlcSoftware plcSoftware)
         {
             PlcUnitProvider unitProvider = plcSoftware?.GetService<PlcUnitProvider>();
-            if (unitProvider == null || string.IsNullOrEmpty(name))
-            {
-                return null;
-            }
-            foreach (PlcSafetyUnit safetyUnit in unitProvider.UnitGroup.SafetyUnits)
-            {
-                if (safetyUnit.Name == name)
-                {
-                    return safetyUnit;
-                }
-            }
-            foreach (PlcUnit unit in unitProvider.UnitGroup.Units)
-            {
-                if (unit.Name == name)
-                {
-                    return unit;
-                }
-            }
-            return null;
+            return unitProvider?.UnitGroup.SafetyUnits.Cast<PlcUnitBase>().Concat(unitProvider.UnitGroup.Units).FirstOrDefault(unit => unit.Name == name);
         }
 
         /// <summary>
@@ -649,10 +623,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static IExecutionResult Compile(ICompilable compilable, ILog log)
         {
-            if (compilable == null)
-            {
-                throw new ArgumentNullException(nameof(compilable));
-            }
             try
             {
                 CompilerResult compilerResult = compilable.Compile();
@@ -678,40 +648,28 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         /// <summary>
         /// Logs on to the safety offline program of the device item when it has one with a
-        /// password and is not logged on yet. The password is read from the environment variable
+        /// password. The password is read from the environment variable
         /// <see cref="SafetyPasswordVariable"/> (Base64); without it the login is skipped with a
         /// warning. A wrong password fails in the host with its exception.
         /// </summary>
         internal static void LoginToSafetyOfflineProgram(ILog log, DeviceItem deviceItem)
         {
             Siemens.Engineering.Safety.SafetyAdministration safetyAdministration =
-                deviceItem?.GetService<Siemens.Engineering.Safety.SafetyAdministration>();
-            if (safetyAdministration == null)
+                deviceItem.GetService<Siemens.Engineering.Safety.SafetyAdministration>();
+            if (safetyAdministration == null || !safetyAdministration.IsSafetyOfflineProgramPasswordSet)
             {
-                log?.Debug($"No safety administration on '{deviceItem?.Name}', no safety login needed");
-                return;
-            }
-            if (!safetyAdministration.IsSafetyOfflineProgramPasswordSet)
-            {
-                log?.Debug($"No safety offline program password set on '{deviceItem.Name}', no safety login needed");
-                return;
-            }
-            if (safetyAdministration.IsLoggedOnToSafetyOfflineProgram)
-            {
-                log?.Debug($"Already logged on to the safety offline program of '{deviceItem.Name}'");
                 return;
             }
 
             string encodedPassword = Environment.GetEnvironmentVariable(SafetyPasswordVariable);
             if (string.IsNullOrEmpty(encodedPassword))
             {
-                log?.Warn($"Safety login skipped for '{deviceItem.Name}': environment variable {SafetyPasswordVariable} is not set");
+                log.Warn($"Safety login skipped for '{deviceItem.Name}': environment variable {SafetyPasswordVariable} is not set");
                 return;
             }
 
-            log?.Info($"Logging on to the safety offline program of '{deviceItem.Name}'...");
+            log.Info($"Logging on to the safety offline program of '{deviceItem.Name}'...");
             safetyAdministration.LoginToSafetyOfflineProgram(DecodeBase64String(encodedPassword));
-            log?.Debug($"Logged on to the safety offline program of '{deviceItem.Name}': {safetyAdministration.IsLoggedOnToSafetyOfflineProgram}");
         }
 
         #endregion
