@@ -872,7 +872,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         _log.Debug($"HMI(s): {string.Join(", ", hmiNames)}");
                         _log.Debug($"PLC(s): {string.Join(", ", plcNames)}");
                         sivarc.Generate(hmiNames, plcNames,
-                            Siemens.Engineering.SiVArc.GenerationOptions.FillMissingTags | Siemens.Engineering.SiVArc.GenerationOptions.Functions | Siemens.Engineering.SiVArc.GenerationOptions.DataBlocks);
+                            GenerationOptions.FillMissingTags | GenerationOptions.Functions | GenerationOptions.DataBlocks);
                         _log.Debug("SiVArc generation completed successfully");
                     }
                     else
