@@ -296,10 +296,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 typeGroup = unit.TypeGroup;
             }
 
-            if (groups.Count > 0)
-            {
-                blockGroup = ImportHelper.CreateOrGetBlockGroupStructure(blockGroup, groups);
-            }
+            blockGroup = ImportHelper.CreateOrGetBlockGroupStructure(blockGroup, groups) ?? blockGroup;
 
             foreach (string file in System.IO.Directory.GetFiles(directory, "*.s7dcl"))
             {
@@ -316,14 +313,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         continue;
                     }
 
-                    IEngineeringObject imported = (IEngineeringObject)blockGroup.Blocks.Find(name) ?? typeGroup.Types.Find(name);
-                    if (imported == null)
-                    {
-                        _log.Error($"'{name}' not found after the import of '{file}'");
-                        continue;
-                    }
-
-                    folder.Types.Create(imported);
+                    folder.Types.Create((IEngineeringObject)blockGroup.Blocks.Find(name) ?? typeGroup.Types.Find(name));
                     _log.Debug($"Library type '{name}' created from '{file}'");
                 }
                 catch (Exception ex)
