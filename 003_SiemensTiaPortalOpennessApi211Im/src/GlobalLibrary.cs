@@ -1142,7 +1142,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 
                 // A global library belongs to no project; the languages are those of the project
                 // open in the library's portal.
-                var projectLanguageSettings = (BasicHelper.GetParentProject(_globalLibrary) ?? _portal.Projects.First(e => e.IsPrimary)).LanguageSettings;
+                var projectLanguageSettings = _portal.Projects.First(e => e.IsPrimary).LanguageSettings;
 
                 var exportObjects = new List<IEngineeringObject>();
                 // A source language must be one of the project languages. Otherwise the export is
