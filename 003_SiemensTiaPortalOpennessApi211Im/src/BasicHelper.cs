@@ -73,10 +73,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static string BuildFolderPath(string directoryPath, List<string> folders)
         {
-            if (directoryPath == null)
-            {
-                throw new ArgumentNullException(nameof(directoryPath));
-            }
             string path = directoryPath;
             if (folders != null)
             {
@@ -95,10 +91,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static string NameToPathName(string path)
         {
-            if (path == null)
-            {
-                throw new ArgumentNullException(nameof(path));
-            }
             // A drive ("C:") or a rooted start keeps its characters.
             Match root = Regex.Match(path, @"^([A-Za-z]:)?[\\/]*");
             var result = new StringBuilder(path.Substring(0, root.Length));
@@ -111,10 +103,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         private static string NameToFileName(string name)
         {
-            if (name == null)
-            {
-                throw new ArgumentNullException(nameof(name));
-            }
             var result = new StringBuilder(name.Length);
             foreach (char c in name)
             {
