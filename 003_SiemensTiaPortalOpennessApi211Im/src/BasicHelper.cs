@@ -235,14 +235,18 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Copies the text into a SecureString, one AppendChar per character.
+        /// Copies the text into a SecureString, one AppendChar per character; null gives an empty
+        /// SecureString.
         /// </summary>
         internal static SecureString GetSecureString(string plain)
         {
             var secureString = new SecureString();
-            foreach (char c in plain)
+            if (plain != null)
             {
-                secureString.AppendChar(c);
+                foreach (char c in plain)
+                {
+                    secureString.AppendChar(c);
+                }
             }
             return secureString;
         }
