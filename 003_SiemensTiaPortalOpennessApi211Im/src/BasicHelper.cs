@@ -621,19 +621,19 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 var compilerHelper = new CompilerHelper();
                 foreach (string message in compilerHelper.GetCompilerMessages(compilerResult, "Error"))
                 {
-                    log?.Error(message);
+                    log.Error(message);
                 }
                 foreach (string message in compilerHelper.GetCompilerMessages(compilerResult, "Warning"))
                 {
-                    log?.Warn(message);
+                    log.Warn(message);
                 }
-                log?.Info($"Compile result: {compilerResult.State}");
+                log.Info($"Compile result: {compilerResult.State}");
                 return new ExecutionResult(compilerResult);
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
                 var exception = new OpennessAccessException(ex.Message?.Trim());
-                log?.Error("", exception);
+                log.Error("", exception);
                 throw exception;
             }
         }
