@@ -187,9 +187,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         #region options and values
 
         /// <summary>
-        /// Maps the general import option onto the host's ImportOptions, as Project.ImportTestSuite
-        /// does: Ignore = None, Append = SkipInactiveCultures, SkipExisting =
-        /// ActivateInactiveCultures, anything else Override.
+        /// Maps the general import option onto the host's ImportOptions, as
+        /// Project.ImportApplicationTests does: Ignore = None, Append = SkipInactiveCultures,
+        /// SkipExisting = ActivateInactiveCultures, anything else Override.
         /// </summary>
         internal static Siemens.Engineering.ImportOptions ParseImportOptions(GeneralImportOptions importOptions)
         {
