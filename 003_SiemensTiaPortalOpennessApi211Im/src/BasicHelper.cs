@@ -10,6 +10,7 @@ using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using System.Xml.XPath;
 using log4net;
 using Siemens.Engineering;
 using Siemens.Engineering.Compiler;
@@ -72,10 +73,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static string BuildFolderPath(string directoryPath, List<string> folders)
         {
-            if (directoryPath == null)
-            {
-                throw new ArgumentNullException(nameof(directoryPath));
-            }
             string path = directoryPath;
             if (folders != null)
             {
@@ -94,10 +91,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static string NameToPathName(string path)
         {
-            if (path == null)
-            {
-                throw new ArgumentNullException(nameof(path));
-            }
             // A drive ("C:") or a rooted start keeps its characters.
             Match root = Regex.Match(path, @"^([A-Za-z]:)?[\\/]*");
             var result = new StringBuilder(path.Substring(0, root.Length));
@@ -110,10 +103,6 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         private static string NameToFileName(string name)
         {
-            if (name == null)
-            {
-                throw new ArgumentNullException(nameof(name));
-            }
             var result = new StringBuilder(name.Length);
             foreach (char c in name)
             {
@@ -198,9 +187,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         #region options and values
 
         /// <summary>
-        /// Maps the general import option onto the host's ImportOptions, as Project.ImportTestSuite
-        /// does: Ignore = None, Append = SkipInactiveCultures, SkipExisting =
-        /// ActivateInactiveCultures, anything else Override.
+        /// Maps the general import option onto the host's ImportOptions, as
+        /// Project.ImportApplicationTests does: Ignore = None, Append = SkipInactiveCultures,
+        /// SkipExisting = ActivateInactiveCultures, anything else Override.
         /// </summary>
         internal static Siemens.Engineering.ImportOptions ParseImportOptions(GeneralImportOptions importOptions)
         {
@@ -237,42 +226,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Parses a color given as a name ("Red"), as hex "#RRGGBB" / "#AARRGGBB" or as decimal
-        /// "R,G,B" / "A,R,G,B". Other text throws InvalidCastException.
+        /// Parses a color as ColorTranslator.FromHtml does: a name ("Red"), "#RRGGBB", or "R,G,B" /
+        /// "A,R,G,B" with the current culture's list separator. Other text throws.
         /// </summary>
         internal static System.Drawing.Color ParseSimpleColor(string value)
         {
-            string text = value?.Trim() ?? throw new InvalidCastException("No color given.");
-
-            if (text.StartsWith("#") && (text.Length == 7 || text.Length == 9)
-                && int.TryParse(text.Substring(1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out int argb))
-            {
-                return text.Length == 7 ? System.Drawing.Color.FromArgb(255, System.Drawing.Color.FromArgb(argb)) : System.Drawing.Color.FromArgb(argb);
-            }
-
-            string[] parts = text.Split(',');
-            if (parts.Length == 3 || parts.Length == 4)
-            {
-                var numbers = new List<int>();
-                foreach (string part in parts)
-                {
-                    if (!int.TryParse(part.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int number) || number < 0 || number > 255)
-                    {
-                        throw new InvalidCastException($"'{value}' is not a color.");
-                    }
-                    numbers.Add(number);
-                }
-                return numbers.Count == 3
-                    ? System.Drawing.Color.FromArgb(numbers[0], numbers[1], numbers[2])
-                    : System.Drawing.Color.FromArgb(numbers[0], numbers[1], numbers[2], numbers[3]);
-            }
-
-            System.Drawing.Color named = System.Drawing.Color.FromName(text);
-            if (named.IsKnownColor)
-            {
-                return named;
-            }
-            throw new InvalidCastException($"'{value}' is not a color.");
+            return System.Drawing.ColorTranslator.FromHtml(value);
         }
 
         /// <summary>
@@ -298,11 +257,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static SecureString DecodeBase64String(string base64)
         {
-            if (base64 == null)
-            {
-                throw new ArgumentNullException(nameof(base64));
-            }
-            return GetSecureString(Encoding.UTF8.GetString(Convert.FromBase64String(base64.Trim())));
+            return GetSecureString(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
         }
 
         #endregion
@@ -335,36 +290,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// The namespace declarations of an XML file, prefix ("" for the default namespace) to
-        /// namespace name; the first declaration of a prefix wins.
+        /// The namespaces in scope at the root element of an XML file, prefix ("" for the default
+        /// namespace) to namespace name.
         /// </summary>
-        internal static Dictionary<string, string> GetNamespaces(string xmlFile)
+        internal static IDictionary<string, string> GetNamespaces(string xmlFile)
         {
-            var namespaces = new Dictionary<string, string>();
-            using (XmlReader reader = XmlReader.Create(xmlFile))
-            {
-                while (reader.Read())
-                {
-                    if (reader.NodeType != XmlNodeType.Element || !reader.MoveToFirstAttribute())
-                    {
-                        continue;
-                    }
-                    do
-                    {
-                        if (reader.Name == "xmlns" || reader.Prefix == "xmlns")
-                        {
-                            string prefix = reader.Prefix == "xmlns" ? reader.LocalName : string.Empty;
-                            if (!namespaces.ContainsKey(prefix))
-                            {
-                                namespaces.Add(prefix, reader.Value);
-                            }
-                        }
-                    }
-                    while (reader.MoveToNextAttribute());
-                    reader.MoveToElement();
-                }
-            }
-            return namespaces;
+            XPathNavigator navigator = new XPathDocument(xmlFile).CreateNavigator();
+            navigator.MoveToFollowing(XPathNodeType.Element);
+            return navigator.GetNamespacesInScope(XmlNamespaceScope.ExcludeXml);
         }
 
         /// <summary>
@@ -497,18 +430,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         #region parents and lookups
 
         /// <summary>
-        /// The project that holds the object: the walk up the parents stops at the first project
-        /// (as LibraryTypeVersion.GetParentProject does). Null when the object is not in a project,
-        /// or is in a multiuser project (a local session), which is not a Project.
+        /// The project that holds the object (LibraryTypeVersion.GetParentProject). Null when the
+        /// object is not in a project, or is in a multiuser project (a local session), which is
+        /// not a Project.
         /// </summary>
         internal static Siemens.Engineering.Project GetParentProject(IEngineeringObject engineeringObject)
         {
-            IEngineeringObject parent = engineeringObject?.Parent;
-            while (parent != null && !(parent is Siemens.Engineering.Project || parent is Siemens.Engineering.Multiuser.MultiuserProject))
-            {
-                parent = parent.Parent;
-            }
-            return parent as Siemens.Engineering.Project;
+            return LibraryTypeVersion.GetParentProject(engineeringObject) as Siemens.Engineering.Project;
         }
 
         /// <summary>
@@ -565,12 +493,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         /// <summary>
         /// The PLC software of the device item, or null when its software is not PLC software
-        /// (same rule as Plc.CheckPlcSoftware).
+        /// (Plc.CheckPlcSoftware).
         /// </summary>
         internal static PlcSoftware GetPlcSoftware(DeviceItem deviceItem)
         {
-            SoftwareContainer softwareContainer = deviceItem?.GetService<SoftwareContainer>();
-            return softwareContainer?.Software as PlcSoftware;
+            return Plc.CheckPlcSoftware(deviceItem);
         }
 
         /// <summary>
@@ -609,31 +536,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         internal static PlcUnitBase GetSoftwareUnitByName(string name, PlcSoftware plcSoftware)
         {
             PlcUnitProvider unitProvider = plcSoftware?.GetService<PlcUnitProvider>();
-            if (unitProvider == null || string.IsNullOrEmpty(name))
-            {
-                return null;
-            }
-            foreach (PlcSafetyUnit safetyUnit in unitProvider.UnitGroup.SafetyUnits)
-            {
-                if (safetyUnit.Name == name)
-                {
-                    return safetyUnit;
-                }
-            }
-            foreach (PlcUnit unit in unitProvider.UnitGroup.Units)
-            {
-                if (unit.Name == name)
-                {
-                    return unit;
-                }
-            }
-            return null;
+            return unitProvider?.UnitGroup.SafetyUnits.Cast<PlcUnitBase>().Concat(unitProvider.UnitGroup.Units).FirstOrDefault(unit => unit.Name == name);
         }
 
         /// <summary>
         /// PLC when an item of the device (slots and their sub-slots, as Project.IsUmacDevice
-        /// looks) holds PLC software, HMI when it holds an HMI target or unified HMI software,
-        /// otherwise (also for null) Unknown.
+        /// looks) holds PLC software, HMI when it holds HMI software (Project.IsHmi), otherwise
+        /// (also for null) Unknown.
         /// </summary>
         internal static DeviceType GetTypeOfDevice(Siemens.Engineering.HW.Device device)
         {
@@ -643,12 +552,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 {
                     foreach (DeviceItem item in new[] { deviceItem }.Concat(deviceItem.DeviceItems))
                     {
-                        object software = item.GetService<SoftwareContainer>()?.Software;
-                        if (software is PlcSoftware)
+                        if (GetPlcSoftware(item) != null)
                         {
                             return DeviceType.PLC;
                         }
-                        if (software is Siemens.Engineering.Hmi.HmiTarget || software is Siemens.Engineering.HmiUnified.HmiSoftware)
+                        if (Project.IsHmi(item, out _))
                         {
                             return DeviceType.HMI;
                         }
@@ -707,69 +615,53 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal static IExecutionResult Compile(ICompilable compilable, ILog log)
         {
-            if (compilable == null)
-            {
-                throw new ArgumentNullException(nameof(compilable));
-            }
             try
             {
                 CompilerResult compilerResult = compilable.Compile();
                 var compilerHelper = new CompilerHelper();
                 foreach (string message in compilerHelper.GetCompilerMessages(compilerResult, "Error"))
                 {
-                    log?.Error(message);
+                    log.Error(message);
                 }
                 foreach (string message in compilerHelper.GetCompilerMessages(compilerResult, "Warning"))
                 {
-                    log?.Warn(message);
+                    log.Warn(message);
                 }
-                log?.Info($"Compile result: {compilerResult.State}");
+                log.Info($"Compile result: {compilerResult.State}");
                 return new ExecutionResult(compilerResult);
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
                 var exception = new OpennessAccessException(ex.Message?.Trim());
-                log?.Error("", exception);
+                log.Error("", exception);
                 throw exception;
             }
         }
 
         /// <summary>
         /// Logs on to the safety offline program of the device item when it has one with a
-        /// password and is not logged on yet. The password is read from the environment variable
+        /// password. The password is read from the environment variable
         /// <see cref="SafetyPasswordVariable"/> (Base64); without it the login is skipped with a
         /// warning. A wrong password fails in the host with its exception.
         /// </summary>
         internal static void LoginToSafetyOfflineProgram(ILog log, DeviceItem deviceItem)
         {
             Siemens.Engineering.Safety.SafetyAdministration safetyAdministration =
-                deviceItem?.GetService<Siemens.Engineering.Safety.SafetyAdministration>();
-            if (safetyAdministration == null)
+                deviceItem.GetService<Siemens.Engineering.Safety.SafetyAdministration>();
+            if (safetyAdministration == null || !safetyAdministration.IsSafetyOfflineProgramPasswordSet)
             {
-                log?.Debug($"No safety administration on '{deviceItem?.Name}', no safety login needed");
-                return;
-            }
-            if (!safetyAdministration.IsSafetyOfflineProgramPasswordSet)
-            {
-                log?.Debug($"No safety offline program password set on '{deviceItem.Name}', no safety login needed");
-                return;
-            }
-            if (safetyAdministration.IsLoggedOnToSafetyOfflineProgram)
-            {
-                log?.Debug($"Already logged on to the safety offline program of '{deviceItem.Name}'");
                 return;
             }
 
             string encodedPassword = Environment.GetEnvironmentVariable(SafetyPasswordVariable);
             if (string.IsNullOrEmpty(encodedPassword))
             {
-                log?.Warn($"Safety login skipped for '{deviceItem.Name}': environment variable {SafetyPasswordVariable} is not set");
+                log.Warn($"Safety login skipped for '{deviceItem.Name}': environment variable {SafetyPasswordVariable} is not set");
                 return;
             }
 
-            log?.Info($"Logging on to the safety offline program of '{deviceItem.Name}'...");
+            log.Info($"Logging on to the safety offline program of '{deviceItem.Name}'...");
             safetyAdministration.LoginToSafetyOfflineProgram(DecodeBase64String(encodedPassword));
-            log?.Debug($"Logged on to the safety offline program of '{deviceItem.Name}': {safetyAdministration.IsLoggedOnToSafetyOfflineProgram}");
         }
 
         #endregion

@@ -872,7 +872,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         _log.Debug($"HMI(s): {string.Join(", ", hmiNames)}");
                         _log.Debug($"PLC(s): {string.Join(", ", plcNames)}");
                         sivarc.Generate(hmiNames, plcNames,
-                            Siemens.Engineering.SiVArc.GenerationOptions.FillMissingTags | Siemens.Engineering.SiVArc.GenerationOptions.Functions | Siemens.Engineering.SiVArc.GenerationOptions.DataBlocks);
+                            GenerationOptions.FillMissingTags | GenerationOptions.Functions | GenerationOptions.DataBlocks);
                         _log.Debug("SiVArc generation completed successfully");
                     }
                     else
@@ -1275,7 +1275,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             return false;
         }
 
-        private bool IsHmi(DeviceItem deviceItem, out HmiType type)
+        internal static bool IsHmi(DeviceItem deviceItem, out HmiType type)
         {
             SoftwareContainer softwareContainer = deviceItem.GetService<SoftwareContainer>();
             if (softwareContainer != null)
