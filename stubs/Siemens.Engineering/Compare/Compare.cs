@@ -41,20 +41,6 @@ namespace Siemens.Engineering.Compare
 
         public CompareResultElement RootElement => Child<CompareResultElement>("RootElement");
 
-        /// <summary>
-        /// Compares two objects (e.g. the offline PLC software and the copy last downloaded; null for a side
-        /// that is missing). Parts are paired by their key and name; an element is ObjectsDifferent when the
-        /// attribute values of the pair differ, FolderContentsDifferent when only something below differs,
-        /// LeftMissing/RightMissing when one side lacks it, else ObjectsIdentical.
-        /// </summary>
-        internal static CompareResult Of(EngineeringObject left, EngineeringObject right)
-        {
-            var result = new CompareResult();
-            var root = result.RootElement;
-            Fill(root, left, right, left?.NameValue ?? string.Empty, right?.NameValue ?? string.Empty);
-            return result;
-        }
-
         private static bool Fill(CompareResultElement element, EngineeringObject left, EngineeringObject right, string leftName, string rightName)
         {
             element.Attributes["LeftName"] = left == null ? string.Empty : leftName;

@@ -59,10 +59,6 @@ namespace Siemens.Engineering.Compiler
             root.Attributes["State"] = total;
             result.Messages.Append(string.Empty, $"Compiling finished (errors: {errors}; warnings: {warnings})", total);
             result.Attributes["State"] = total;
-            result.Attributes["ErrorCount"] = errors;
-            result.Attributes["WarningCount"] = warnings;
-            root.Attributes["ErrorCount"] = errors;
-            root.Attributes["WarningCount"] = warnings;
             return result;
         }
 
@@ -93,15 +89,9 @@ namespace Siemens.Engineering.Compiler
         internal CompilerResult()
         {
             Attributes["State"] = CompilerResultState.Success;
-            Attributes["ErrorCount"] = 0;
-            Attributes["WarningCount"] = 0;
         }
 
         public CompilerResultState State => Get<CompilerResultState>("State");
-
-        public int ErrorCount => Get<int>("ErrorCount");
-
-        public int WarningCount => Get<int>("WarningCount");
 
         public CompilerResultMessageComposition Messages => Composition<CompilerResultMessageComposition>("Messages");
     }
@@ -113,8 +103,6 @@ namespace Siemens.Engineering.Compiler
             Attributes["Path"] = string.Empty;
             Attributes["Description"] = string.Empty;
             Attributes["State"] = CompilerResultState.Success;
-            Attributes["ErrorCount"] = 0;
-            Attributes["WarningCount"] = 0;
         }
 
         public string Path => Get<string>("Path");
@@ -122,10 +110,6 @@ namespace Siemens.Engineering.Compiler
         public string Description => Get<string>("Description");
 
         public CompilerResultState State => Get<CompilerResultState>("State");
-
-        public int ErrorCount => Get<int>("ErrorCount");
-
-        public int WarningCount => Get<int>("WarningCount");
 
         public CompilerResultMessageComposition Messages => Composition<CompilerResultMessageComposition>("Messages");
     }
@@ -143,8 +127,6 @@ namespace Siemens.Engineering.Compiler
             message.Attributes["Path"] = path ?? string.Empty;
             message.Attributes["Description"] = description ?? string.Empty;
             message.Attributes["State"] = state;
-            message.Attributes["ErrorCount"] = state == CompilerResultState.Error ? 1 : 0;
-            message.Attributes["WarningCount"] = state == CompilerResultState.Warning ? 1 : 0;
             return Add(message);
         }
     }

@@ -294,9 +294,6 @@ namespace Siemens.Engineering
     [Serializable]
     public class NonRecoverableException : Exception
     {
-        public NonRecoverableException(string message) : base(message)
-        {
-        }
     }
 
     [Serializable]

@@ -65,9 +65,6 @@ namespace Siemens.Engineering.Download.Configurations
                 Set("Answer", text);
             }
         }
-
-        /// <summary>The password given, or null.</summary>
-        internal string Password => Get<string>("Answer");
     }
 
     public enum ActiveTestCanBeAbortedSelections

@@ -103,8 +103,6 @@ namespace Siemens.Engineering.Library
 
         public LibraryTypeFolder TypeFolder => Child<LibraryTypeSystemFolder>("TypeFolder");
 
-        public MasterCopyFolder MasterCopyFolder => Child<MasterCopySystemFolder>("MasterCopyFolder");
-
         internal override void Modified()
         {
             Attributes["IsModified"] = true;

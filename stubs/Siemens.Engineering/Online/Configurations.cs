@@ -29,9 +29,6 @@ namespace Siemens.Engineering.Online.Configurations
         {
             Set("Answer", SecureText.ToText(password));
         }
-
-        /// <summary>The password given, or null.</summary>
-        internal string Password => Get<string>("Answer");
     }
 
     /// <summary>Reads the text of a SecureString (null for none).</summary>

@@ -192,18 +192,6 @@ namespace Siemens.Engineering.Umac
         {
             UmacData.Of(project).Protect(user, password);
         }
-
-        /// <summary>True if the project is protected (has engineering function rights).</summary>
-        internal static bool IsProtected(EngineeringObject project)
-        {
-            return UmacData.Of(project).IsProtected;
-        }
-
-        /// <summary>For opening a protected project: the user who logged in (a logged-in user cannot delete itself).</summary>
-        internal static void LoggedIn(EngineeringObject project, string user)
-        {
-            UmacData.Of(project).LoggedInUser = user;
-        }
     }
 
     public class Role : EngineeringObject
