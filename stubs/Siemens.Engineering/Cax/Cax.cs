@@ -13,9 +13,7 @@ namespace Siemens.Engineering.Cax
 {
     public enum CaxImportOptions
     {
-        MoveToParkingLot,
-        RetainTiaDevice,
-        OverwriteTiaDevice
+        RetainTiaDevice
     }
 
     /// <summary>

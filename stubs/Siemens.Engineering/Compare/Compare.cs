@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Holds compare results: a tree of elements pairing the objects of two models (offline and online copy).
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Siemens.Engineering.Online;
@@ -14,7 +13,6 @@ namespace Siemens.Engineering.Compare
         ObjectsDifferent,
         LeftMissing,
         RightMissing,
-        FolderContentsIdentical,
         FolderContentsDifferent
     }
 

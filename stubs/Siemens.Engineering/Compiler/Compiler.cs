@@ -1,7 +1,5 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Holds the compile service and its result: one message per object compiled, naming it.
-using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Siemens.Engineering.Compiler

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Siemens.Engineering.Connection;
-using Siemens.Engineering.HW;
 using Siemens.Engineering.Online;
 using Siemens.Engineering.Online.Configurations;
 

@@ -60,7 +60,6 @@ namespace Siemens.Engineering.HW.Features
     [Flags]
     public enum WebDBGenerateOptions
     {
-        None = 0,
         Override = 1
     }
 

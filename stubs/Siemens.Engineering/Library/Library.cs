@@ -487,9 +487,7 @@ namespace Siemens.Engineering.Library
 
     public enum LibraryArchivationMode
     {
-        None,
         Compressed,
-        DiscardRestorableData,
         DiscardRestorableDataAndCompressed
     }
 

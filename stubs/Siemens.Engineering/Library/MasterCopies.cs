@@ -2,7 +2,6 @@
 // This file holds the master copies of a library: folders, master copies (a copy of the source object as
 // child "Content") and their content descriptions.
 using System;
-using System.Linq;
 
 namespace Siemens.Engineering.Library.MasterCopies
 {

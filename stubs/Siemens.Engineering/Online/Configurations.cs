@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Online configurations (Siemens.Engineering.Online.Configurations): the questions an online access
 // asks through an OnlineConfigurationDelegate, e.g. the read access password of the device.
-using System;
 using System.Runtime.InteropServices;
 using System.Security;
 

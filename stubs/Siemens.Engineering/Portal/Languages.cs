@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Holds languages (project/library language settings) and multilingual texts.
 using System.Globalization;
-using System.Linq;
 
 namespace Siemens.Engineering
 {

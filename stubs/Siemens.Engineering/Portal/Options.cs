@@ -28,15 +28,12 @@ namespace Siemens.Engineering
 
     public enum OpenMode
     {
-        ReadOnly,
         ReadWrite
     }
 
     public enum ProjectArchivationMode
     {
-        None,
         Compressed,
-        DiscardRestorableData,
         DiscardRestorableDataAndCompressed
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // This file holds the external sources (Siemens.Engineering.SW.ExternalSources): groups, sources,
 // block generation from ST source text and source generation from blocks and types.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -133,7 +133,6 @@ namespace Siemens.Engineering.SW
     [Flags]
     public enum SWImportOptions
     {
-        None = 0,
         IgnoreStructuralChanges = 1,
         IgnoreMissingReferencedObjects = 2,
         IgnoreUnitAttributes = 4

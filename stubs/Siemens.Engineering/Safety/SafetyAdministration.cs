@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Safety services of a device item (SafetyAdministration, SafetyPrintout) and the safety program they
 // reach: settings with the block number assignment, runtime groups, the offline program password.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

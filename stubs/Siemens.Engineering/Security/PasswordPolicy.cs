@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Password policy services of a project (engineering/runtime, S7-1200/1500 PLCs, legacy PLCs); the
 // settings are attributes of one object kept as a child of the project.
-using System;
 
 namespace Siemens.Engineering.Security
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Siemens.Engineering.Hmi;
 using Siemens.Engineering.HmiUnified;
-using Siemens.Engineering.HW;
 using Siemens.Engineering.SW;
 
 namespace Siemens.Engineering.SiVArc
@@ -13,7 +12,6 @@ namespace Siemens.Engineering.SiVArc
     [Flags]
     public enum GenerationOptions
     {
-        None = 0,
         FillMissingTags = 1,
         Functions = 2,
         DataBlocks = 4

@@ -1,6 +1,5 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Application tests: the group, its test cases (scope: PLC, PLCSIM instance, execution mode) and load options.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Siemens.Engineering.SW;

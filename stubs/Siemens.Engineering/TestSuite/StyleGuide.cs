@@ -1,6 +1,5 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Style guide: the group, its rule sets and the rule set load options.
-using System;
 using System.Collections.Generic;
 using System.IO;
 

@@ -1,6 +1,5 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // System tests: the group, its test cases (scope: OPC UA server address, interface, folder) and load options.
-using System;
 using System.Collections.Generic;
 using System.IO;
 

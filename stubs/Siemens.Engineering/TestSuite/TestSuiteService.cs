@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // The test suite service of a project (application tests, system tests, style guide rule sets) and
 // the plain XML files its test cases and rule sets are saved to and loaded from.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
