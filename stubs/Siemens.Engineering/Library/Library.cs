@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
@@ -138,17 +137,18 @@ namespace Siemens.Engineering.Library
         internal void WriteFile(FileInfo file)
         {
             file.Directory.Create();
+            new XDocument(Model()).Save(file.FullName);
+            Attributes["IsModified"] = false;
+        }
+
+        /// <summary>The model of the library as its file holds it: not modified.</summary>
+        internal XElement Model()
+        {
             var modified = IsModified;
             Attributes["IsModified"] = false;
-            try
-            {
-                new XDocument(ModelFile.Write(this)).Save(file.FullName);
-            }
-            catch
-            {
-                Attributes["IsModified"] = modified;
-                throw;
-            }
+            var model = ModelFile.Write(this);
+            Attributes["IsModified"] = modified;
+            return model;
         }
     }
 
@@ -181,44 +181,8 @@ namespace Siemens.Engineering.Library
         /// </summary>
         public void Archive(DirectoryInfo targetDirectory, string targetName, LibraryArchivationMode mode)
         {
-            if (targetDirectory == null || !targetDirectory.Exists || string.IsNullOrEmpty(targetName))
-            {
-                throw new EngineeringException("The archive directory must exist and the archive name must be given.");
-            }
-            var archive = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, targetName));
-            if (archive.Exists)
-            {
-                throw new EngineeringException($"The archive '{archive.FullName}' already exists.");
-            }
-            var level = mode == LibraryArchivationMode.Compressed || mode == LibraryArchivationMode.DiscardRestorableDataAndCompressed
-                ? CompressionLevel.Optimal
-                : CompressionLevel.NoCompression;
-            var name = Name;
-            var file = Path;
-            using (var zip = ZipFile.Open(archive.FullName, ZipArchiveMode.Create))
-            {
-                var folder = file?.Directory;
-                if (folder != null && folder.Exists)
-                {
-                    foreach (var other in folder.EnumerateFiles("*", SearchOption.AllDirectories))
-                    {
-                        if (other.FullName == file.FullName || other.FullName == archive.FullName)
-                        {
-                            continue;
-                        }
-                        var relative = other.FullName.Substring(folder.FullName.Length).TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
-                        zip.CreateEntryFromFile(other.FullName, name + "/" + relative.Replace('\\', '/'), level);
-                    }
-                }
-                var entry = zip.CreateEntry(name + "/" + name + FileExtension, level);
-                var modified = IsModified;
-                using (var stream = entry.Open())
-                {
-                    Attributes["IsModified"] = false;
-                    new XDocument(ModelFile.Write(this)).Save(stream);
-                    Attributes["IsModified"] = modified;
-                }
-            }
+            ModelFolder.Pack(targetDirectory, targetName, mode == LibraryArchivationMode.Compressed || mode == LibraryArchivationMode.DiscardRestorableDataAndCompressed,
+                Name, Path, FileExtension, Model());
         }
 
         /// <summary>Removes the versions of the selected types that are neither default nor in work, then the empty folders.</summary>
@@ -336,37 +300,7 @@ namespace Siemens.Engineering.Library
         /// <summary>Unpacks an archive made by UserGlobalLibrary.Archive into targetDirectory and opens the library file in it.</summary>
         public UserGlobalLibrary RetrieveWithUpgrade(FileInfo archivePath, DirectoryInfo targetDirectory, OpenMode openMode)
         {
-            if (archivePath == null || !archivePath.Exists || targetDirectory == null)
-            {
-                throw new EngineeringException($"The archive '{archivePath?.FullName}' does not exist.");
-            }
-            string libraryEntry;
-            try
-            {
-                using (var zip = ZipFile.OpenRead(archivePath.FullName))
-                {
-                    libraryEntry = zip.Entries.Select(entry => entry.FullName)
-                        .FirstOrDefault(entry => IsLibraryFile(System.IO.Path.GetExtension(entry)));
-                    if (libraryEntry == null)
-                    {
-                        throw new EngineeringException($"The archive '{archivePath.FullName}' holds no library.");
-                    }
-                    foreach (var entry in zip.Entries)
-                    {
-                        if (File.Exists(System.IO.Path.Combine(targetDirectory.FullName, entry.FullName)))
-                        {
-                            throw new EngineeringException($"The file '{entry.FullName}' already exists in '{targetDirectory.FullName}'.");
-                        }
-                    }
-                }
-                targetDirectory.Create();
-                ZipFile.ExtractToDirectory(archivePath.FullName, targetDirectory.FullName);
-            }
-            catch (InvalidDataException e)
-            {
-                throw new EngineeringException($"The file '{archivePath.FullName}' is not a library archive: {e.Message}");
-            }
-            var file = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, libraryEntry));
+            var file = ModelFolder.Unpack(archivePath, targetDirectory, entry => IsLibraryFile(System.IO.Path.GetExtension(entry)), "library");
             return string.Equals(file.Extension, GlobalLibrary.FileExtension, StringComparison.OrdinalIgnoreCase)
                 ? OpenFile(file, openMode)
                 : OpenWithUpgrade(file);
@@ -537,7 +471,7 @@ namespace Siemens.Engineering.Library
             var lines = new List<string> { string.Join("\t", new[] { "Path" }.Concat(cultures.Select(culture => culture.Name))) };
             foreach (var text in texts)
             {
-                lines.Add(string.Join("\t", new[] { ModelPath.Of(text) }.Concat(cultures.Select(culture => Escape(text.TextOf(culture))))));
+                lines.Add(string.Join("\t", new[] { ModelPath.Of(text) }.Concat(cultures.Select(culture => text.CellOf(culture)))));
             }
             path.Directory?.Create();
             File.WriteAllLines(path.FullName, lines, Encoding.UTF8);
@@ -577,33 +511,10 @@ namespace Siemens.Engineering.Library
                 }
                 for (var i = updateSourceLanguage ? 0 : 1; i < cultures.Count; i++)
                 {
-                    text.SetText(cultures[i], Unescape(cells[i + 1]));
+                    text.SetFromCell(cultures[i], cells[i + 1]);
                 }
             }
             return new LibraryTextResult(state);
-        }
-
-        private static string Escape(string text)
-        {
-            return (text ?? string.Empty).Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
-        }
-
-        private static string Unescape(string text)
-        {
-            var result = new StringBuilder();
-            for (var i = 0; i < text.Length; i++)
-            {
-                if (text[i] == '\\' && i + 1 < text.Length)
-                {
-                    i++;
-                    result.Append(text[i] == 't' ? '\t' : text[i] == 'r' ? '\r' : text[i] == 'n' ? '\n' : text[i]);
-                }
-                else
-                {
-                    result.Append(text[i]);
-                }
-            }
-            return result.ToString();
         }
     }
 }

@@ -250,7 +250,7 @@ namespace Siemens.Engineering.Multiuser
             }
             else
             {
-                ServerFiles.CopyFolder(project.Directory, target);
+                ModelFolder.Copy(project.Directory, target);
             }
             ServerFiles.SaveRegistry(target, new XDocument(new XElement("ServerProject", new XAttribute("Revision", 1))));
         }
@@ -448,19 +448,6 @@ namespace Siemens.Engineering.Multiuser
             catch (Exception e) when (e is System.Xml.XmlException || e is IOException)
             {
                 throw new EngineeringException($"The file '{file.FullName}' is not a project file: {e.Message}");
-            }
-        }
-
-        internal static void CopyFolder(DirectoryInfo source, DirectoryInfo target)
-        {
-            target.Create();
-            foreach (var file in source.EnumerateFiles())
-            {
-                file.CopyTo(Path.Combine(target.FullName, file.Name), true);
-            }
-            foreach (var folder in source.EnumerateDirectories())
-            {
-                CopyFolder(folder, target.CreateSubdirectory(folder.Name));
             }
         }
     }

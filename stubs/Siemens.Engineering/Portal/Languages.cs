@@ -1,6 +1,7 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Holds languages (project/library language settings) and multilingual texts.
 using System.Globalization;
+using System.Text;
 
 namespace Siemens.Engineering
 {
@@ -85,6 +86,31 @@ namespace Siemens.Engineering
         {
             var item = Items.Find(culture.Name) ?? Items.CreateItem<MultilingualTextItem>(culture.Name);
             item.Set("Text", text);
+        }
+
+        /// <summary>The text of the culture as one cell of a tab-separated text file: backslash, tab and line breaks escaped.</summary>
+        internal string CellOf(CultureInfo culture)
+        {
+            return TextOf(culture).Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
+        }
+
+        /// <summary>Sets the text of the culture from a cell written by CellOf.</summary>
+        internal void SetFromCell(CultureInfo culture, string cell)
+        {
+            var text = new StringBuilder();
+            for (var i = 0; i < cell.Length; i++)
+            {
+                if (cell[i] == '\\' && i + 1 < cell.Length)
+                {
+                    i++;
+                    text.Append(cell[i] == 't' ? '\t' : cell[i] == 'r' ? '\r' : cell[i] == 'n' ? '\n' : cell[i]);
+                }
+                else
+                {
+                    text.Append(cell[i]);
+                }
+            }
+            SetText(culture, text.ToString());
         }
     }
 

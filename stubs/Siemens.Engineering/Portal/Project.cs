@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Security;
 using System.Text;
@@ -125,7 +124,7 @@ namespace Siemens.Engineering
             var lines = new List<string> { string.Join("\t", "Path", sourceLanguage.Name, targetLanguage.Name) };
             foreach (var text in Descendants().OfType<MultilingualText>())
             {
-                lines.Add(string.Join("\t", ModelPath.Of(text), Escape(text.TextOf(sourceLanguage)), Escape(text.TextOf(targetLanguage))));
+                lines.Add(string.Join("\t", ModelPath.Of(text), text.CellOf(sourceLanguage), text.CellOf(targetLanguage)));
             }
             path.Directory?.Create();
             File.WriteAllLines(path.FullName, lines, Encoding.UTF8);
@@ -177,10 +176,10 @@ namespace Siemens.Engineering
                         state = ProjectTextResultState.Warning;
                         continue;
                     }
-                    text.SetText(target, Unescape(cells[2]));
+                    text.SetFromCell(target, cells[2]);
                     if (updateSourceLanguage)
                     {
-                        text.SetText(source, Unescape(cells[1]));
+                        text.SetFromCell(source, cells[1]);
                     }
                     log.Add($"Imported: {cells[0]}");
                 }
@@ -192,29 +191,6 @@ namespace Siemens.Engineering
             logFile.Directory.Create();
             File.WriteAllLines(logFile.FullName, log, Encoding.UTF8);
             return new ProjectTextResult(state, logFile);
-        }
-
-        private static string Escape(string text)
-        {
-            return (text ?? string.Empty).Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
-        }
-
-        private static string Unescape(string text)
-        {
-            var result = new StringBuilder();
-            for (var i = 0; i < text.Length; i++)
-            {
-                if (text[i] == '\\' && i + 1 < text.Length)
-                {
-                    i++;
-                    result.Append(text[i] == 't' ? '\t' : text[i] == 'r' ? '\r' : text[i] == 'n' ? '\n' : text[i]);
-                }
-                else
-                {
-                    result.Append(text[i]);
-                }
-            }
-            return result.ToString();
         }
 
         internal override object CreateService(Type serviceType)
@@ -323,7 +299,7 @@ namespace Siemens.Engineering
             var source = PathValue?.Directory;
             if (source != null && source.Exists)
             {
-                CopyFolder(source, targetDirectory, PathValue.Name);
+                ModelFolder.Copy(source, targetDirectory, PathValue.Name);
             }
             NameValue = name;
             PathValue = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, name + FileExtension));
@@ -336,56 +312,8 @@ namespace Siemens.Engineering
         /// </summary>
         public void Archive(DirectoryInfo targetDirectory, string targetName, ProjectArchivationMode mode)
         {
-            targetDirectory?.Refresh();
-            if (targetDirectory == null || !targetDirectory.Exists || string.IsNullOrEmpty(targetName))
-            {
-                throw new EngineeringException("The archive directory must exist and the archive name must be given.");
-            }
-            var archive = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, targetName));
-            if (archive.Exists)
-            {
-                throw new EngineeringException($"The archive '{archive.FullName}' already exists.");
-            }
-            var name = NameValue;
-            var level = mode == ProjectArchivationMode.Compressed || mode == ProjectArchivationMode.DiscardRestorableDataAndCompressed
-                ? CompressionLevel.Optimal
-                : CompressionLevel.NoCompression;
-            using (var zip = ZipFile.Open(archive.FullName, ZipArchiveMode.Create))
-            {
-                var folder = PathValue?.Directory;
-                if (folder != null && folder.Exists)
-                {
-                    foreach (var file in folder.EnumerateFiles("*", SearchOption.AllDirectories))
-                    {
-                        if (file.FullName == PathValue.FullName || file.FullName == archive.FullName)
-                        {
-                            continue;
-                        }
-                        var relative = file.FullName.Substring(folder.FullName.Length).TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
-                        zip.CreateEntryFromFile(file.FullName, name + "/" + relative.Replace('\\', '/'), level);
-                    }
-                }
-                var entry = zip.CreateEntry(name + "/" + name + FileExtension, level);
-                using (var stream = entry.Open())
-                {
-                    new XDocument(ModelFile.Write(this)).Save(stream);
-                }
-            }
-        }
-
-        private static void CopyFolder(DirectoryInfo source, DirectoryInfo target, string skipFile)
-        {
-            foreach (var file in source.EnumerateFiles())
-            {
-                if (file.Name != skipFile)
-                {
-                    file.CopyTo(System.IO.Path.Combine(target.FullName, file.Name), true);
-                }
-            }
-            foreach (var folder in source.EnumerateDirectories())
-            {
-                CopyFolder(folder, target.CreateSubdirectory(folder.Name), null);
-            }
+            ModelFolder.Pack(targetDirectory, targetName, mode == ProjectArchivationMode.Compressed || mode == ProjectArchivationMode.DiscardRestorableDataAndCompressed,
+                NameValue, PathValue, FileExtension, ModelFile.Write(this));
         }
     }
 
@@ -466,37 +394,8 @@ namespace Siemens.Engineering
         /// <summary>Unpacks an archive made by Project.Archive into targetDirectory and opens the project file in it.</summary>
         public Project RetrieveWithUpgrade(FileInfo sourcePath, DirectoryInfo targetDirectory, UmacDelegate umacDelegate)
         {
-            if (sourcePath == null || !sourcePath.Exists || targetDirectory == null)
-            {
-                throw new EngineeringException($"The archive '{sourcePath?.FullName}' does not exist.");
-            }
-            string projectEntry;
-            try
-            {
-                using (var zip = ZipFile.OpenRead(sourcePath.FullName))
-                {
-                    projectEntry = zip.Entries.Select(entry => entry.FullName)
-                        .FirstOrDefault(entry => entry.EndsWith(ProjectBase.FileExtension, StringComparison.OrdinalIgnoreCase));
-                    if (projectEntry == null)
-                    {
-                        throw new EngineeringException($"The archive '{sourcePath.FullName}' holds no project.");
-                    }
-                    foreach (var entry in zip.Entries)
-                    {
-                        if (File.Exists(System.IO.Path.Combine(targetDirectory.FullName, entry.FullName)))
-                        {
-                            throw new EngineeringException($"The file '{entry.FullName}' already exists in '{targetDirectory.FullName}'.");
-                        }
-                    }
-                }
-                targetDirectory.Create();
-                ZipFile.ExtractToDirectory(sourcePath.FullName, targetDirectory.FullName);
-            }
-            catch (InvalidDataException e)
-            {
-                throw new EngineeringException($"The file '{sourcePath.FullName}' is not a project archive: {e.Message}");
-            }
-            return OpenWithUpgrade(new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, projectEntry)), umacDelegate);
+            var file = ModelFolder.Unpack(sourcePath, targetDirectory, entry => entry.EndsWith(ProjectBase.FileExtension, StringComparison.OrdinalIgnoreCase), "project");
+            return OpenWithUpgrade(file, umacDelegate);
         }
     }
 
