@@ -3,7 +3,6 @@
 // of such a file, which creates the devices (with their software, see HardwareRules).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -110,7 +109,7 @@ namespace Siemens.Engineering.Cax
             var element = new XElement("InternalElement", new XAttribute("Name", item.Name ?? string.Empty), new XAttribute("Kind", kind));
             foreach (var attribute in item.Attributes.Where(a => a.Key != "Name" && a.Value != null))
             {
-                element.Add(new XElement("Attribute", new XAttribute("Name", attribute.Key), new XElement("Value", Text(attribute.Value))));
+                element.Add(new XElement("Attribute", new XAttribute("Name", attribute.Key), new XElement("Value", ModelFile.ToText(attribute.Value))));
             }
             foreach (var child in item.DeviceItems)
             {
@@ -188,30 +187,13 @@ namespace Siemens.Engineering.Cax
                     continue;
                 }
                 var text = (string)attribute.Element("Value") ?? string.Empty;
-                item.Attributes[name] = item.Attributes.TryGetValue(name, out var current) && current != null ? Convert(text, current.GetType()) : text;
+                item.Attributes[name] = item.Attributes.TryGetValue(name, out var current) && current != null ? ModelFile.FromImportText(current.GetType(), text) : text;
             }
         }
 
         private static string Value(XElement element, string name)
         {
             return (string)element.Elements("Attribute").FirstOrDefault(a => (string)a.Attribute("Name") == name)?.Element("Value");
-        }
-
-        private static object Convert(string text, Type type)
-        {
-            try
-            {
-                return type.IsEnum ? Enum.Parse(type, text) : System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-            }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
-            {
-                throw new EngineeringException($"The value '{text}' does not fit an attribute of type {type.Name}.");
-            }
-        }
-
-        private static string Text(object value)
-        {
-            return value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value.ToString();
         }
 
         private static void WriteLog(FileInfo logFile, List<string> lines)

@@ -77,7 +77,8 @@ namespace Siemens.Engineering
             return typeof(ModelFile).Assembly.GetType(name) ?? Type.GetType(name, true);
         }
 
-        private static string ToText(object value)
+        /// <summary>The text of a value as the stand-in's files hold it; null for a value no file holds.</summary>
+        internal static string ToText(object value)
         {
             switch (value)
             {
@@ -100,7 +101,8 @@ namespace Siemens.Engineering
             }
         }
 
-        private static object FromText(Type type, string text)
+        /// <summary>The value of the type that a text written by ToText stands for.</summary>
+        internal static object FromText(Type type, string text, bool ignoreCase = false)
         {
             if (type == typeof(DateTime))
             {
@@ -112,7 +114,7 @@ namespace Siemens.Engineering
             }
             if (type.IsEnum)
             {
-                return Enum.Parse(type, text);
+                return Enum.Parse(type, text, ignoreCase);
             }
             if (type == typeof(Guid))
             {
@@ -123,6 +125,19 @@ namespace Siemens.Engineering
                 return Version.Parse(text);
             }
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>FromText for a value of an import file: a text that does not fit the type is refused.</summary>
+        internal static object FromImportText(Type type, string text, bool ignoreCase = false)
+        {
+            try
+            {
+                return FromText(type, text, ignoreCase);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
+            {
+                throw new EngineeringException($"The value '{text}' does not fit an attribute of type {type.Name}.");
+            }
         }
     }
 }

@@ -1,8 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Holds the Unified HMI documents: a plain YAML-like text ("<kind>:" then "  - Name: ..." items) written and read back.
-using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -24,7 +22,7 @@ namespace Siemens.Engineering.HmiUnified
                 var prefix = "  - ";
                 foreach (var attribute in item.Attributes.OrderBy(a => a.Key == "Name" ? 0 : 1))
                 {
-                    var value = ToText(attribute.Value);
+                    var value = ModelFile.ToText(attribute.Value);
                     if (value != null)
                     {
                         text.Append(prefix).Append(attribute.Key).Append(": ").Append(Quote(value)).Append('\n');
@@ -79,36 +77,9 @@ namespace Siemens.Engineering.HmiUnified
                 foreach (var pair in values)
                 {
                     item.Attributes.TryGetValue(pair.Key, out var current);
-                    item.Attributes[pair.Key] = current == null || current is string ? pair.Value : FromText(current.GetType(), pair.Value);
+                    item.Attributes[pair.Key] = current == null || current is string ? pair.Value : ModelFile.FromImportText(current.GetType(), pair.Value);
                 }
                 item.Modified();
-            }
-        }
-
-        private static string ToText(object value)
-        {
-            switch (value)
-            {
-                case null:
-                    return null;
-                case Enum _:
-                    return value.ToString();
-                case IConvertible convertible:
-                    return convertible.ToString(CultureInfo.InvariantCulture);
-                default:
-                    return null;
-            }
-        }
-
-        private static object FromText(Type type, string text)
-        {
-            try
-            {
-                return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-            }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
-            {
-                throw new EngineeringException($"The value '{text}' does not fit the type {type.Name}.");
             }
         }
 

@@ -46,7 +46,7 @@ namespace Siemens.Engineering.SW
             var attributes = new XElement("AttributeList");
             foreach (var attribute in item.Attributes)
             {
-                var text = ToText(attribute.Value);
+                var text = attribute.Value is bool flag ? (flag ? "true" : "false") : ModelFile.ToText(attribute.Value);
                 if (text == null)
                 {
                     continue;
@@ -125,7 +125,7 @@ namespace Siemens.Engineering.SW
                 {
                     var key = attribute.Name.LocalName;
                     item.Attributes[key] = item.Attributes.TryGetValue(key, out var current) && current != null
-                        ? FromText(current.GetType(), attribute.Value)
+                        ? ModelFile.FromImportText(current.GetType(), attribute.Value, true)
                         : attribute.Value;
                 }
             }
@@ -189,41 +189,6 @@ namespace Siemens.Engineering.SW
                 return new Compiler.Compilable(owner);
             }
             return null;
-        }
-
-        private static string ToText(object value)
-        {
-            switch (value)
-            {
-                case null:
-                    return null;
-                case string text:
-                    return text;
-                case bool flag:
-                    return flag ? "true" : "false";
-                case Enum _:
-                    return value.ToString();
-                case IConvertible convertible:
-                    return convertible.ToString(CultureInfo.InvariantCulture);
-                default:
-                    return null;
-            }
-        }
-
-        private static object FromText(Type type, string text)
-        {
-            try
-            {
-                if (type.IsEnum)
-                {
-                    return Enum.Parse(type, text, true);
-                }
-                return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-            }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
-            {
-                throw new EngineeringException($"The value '{text}' does not fit an attribute of type {type.Name}.");
-            }
         }
     }
 }
