@@ -224,7 +224,7 @@ namespace Siemens.Engineering.SW.Blocks
                 throw new EngineeringException($"The file '{path.FullName}' holds no block.");
             }
             var block = Sw1Code.NewBlock(unit);
-            CheckReferences(block, swImportOptions);
+            Sw1Code.CheckReferences(Owner, block, swImportOptions);
             Sw1Code.Place(this, block, (importOptions & ImportOptions.Override) != 0);
         }
 
@@ -273,37 +273,13 @@ namespace Siemens.Engineering.SW.Blocks
 
         public PlcBlock CreateFrom(MasterCopy masterCopy)
         {
-            var block = masterCopy?.CreateInstanceCopy(Owner) as PlcBlock;
-            if (block == null)
-            {
-                throw new EngineeringException("The master copy holds no block.");
-            }
-            return Sw1Code.Place(this, block, false);
+            return Sw1Code.PlaceCopy(this, masterCopy?.CreateInstanceCopy(Owner), "The master copy holds no block.");
         }
 
         /// <summary>A block made from the version's content, marked as its instance.</summary>
         public PlcBlock CreateFrom(CodeBlockLibraryTypeVersion libraryTypeVersion)
         {
-            var block = libraryTypeVersion?.CreateInstanceCopy(Owner) as PlcBlock;
-            if (block == null)
-            {
-                throw new EngineeringException("The library type version holds no block.");
-            }
-            return Sw1Code.Place(this, block, false);
-        }
-
-        private void CheckReferences(PlcBlock block, SWImportOptions swImportOptions)
-        {
-            if ((swImportOptions & SWImportOptions.IgnoreMissingReferencedObjects) != 0 || Owner == null)
-            {
-                return;
-            }
-            var names = new HashSet<string>(Sw1Code.Scope(Owner).Descendants().Where(Sw1Code.IsReferenceable).Select(o => o.NameValue));
-            var missing = Sw1Code.References(block).Select(r => r.Name).Where(n => n != block.Name && !names.Contains(n)).Distinct().ToList();
-            if (missing.Count > 0)
-            {
-                throw new EngineeringException($"Block '{block.Name}': referenced objects are missing: {string.Join(", ", missing)}.");
-            }
+            return Sw1Code.PlaceCopy(this, libraryTypeVersion?.CreateInstanceCopy(Owner), "The library type version holds no block.");
         }
     }
 

@@ -716,34 +716,55 @@ namespace Siemens.Engineering.SW
             return top;
         }
 
-        /// <summary>Places a block in the composition; a block of the same name in the scope is replaced only when allowed.</summary>
-        internal static PlcBlock Place(PlcBlockComposition target, PlcBlock block, bool replace)
+        /// <summary>
+        /// Places a block or type in the composition; one of the same kind and name in the scope is replaced only
+        /// when allowed. A block gets a number that is free in its family.
+        /// </summary>
+        internal static T Place<T>(Composition<T> target, T item, bool replace) where T : EngineeringObject
         {
-            var existing = Scope(target.Owner).Descendants().OfType<PlcBlock>().FirstOrDefault(b => b.Name == block.Name);
+            var existing = Scope(target.Owner).Descendants().OfType<T>().FirstOrDefault(other => other.NameValue == item.NameValue);
             if (existing != null && !replace)
             {
-                throw new EngineeringException($"A block with the name '{block.Name}' already exists.");
+                throw new EngineeringException($"A {(item is PlcType ? "PLC data type" : "block")} with the name '{item.NameValue}' already exists.");
             }
             if (existing != null && !target.Contains(existing))
             {
                 existing.RemoveFromParent();
             }
-            block.Attributes["Number"] = FreeNumber(target.Owner, block, existing);
-            return target.Add(block);
+            if (item is PlcBlock block)
+            {
+                block.Attributes["Number"] = FreeNumber(target.Owner, block, existing as PlcBlock);
+            }
+            return target.Add(item);
         }
 
-        internal static PlcType Place(PlcTypeComposition target, PlcType type, bool replace)
+        /// <summary>Places the copy made from a master copy or a library type version; no copy of the kind is refused with the message.</summary>
+        internal static T PlaceCopy<T>(Composition<T> target, EngineeringObject copy, string message) where T : EngineeringObject
         {
-            var existing = Scope(target.Owner).Descendants().OfType<PlcType>().FirstOrDefault(t => t.Name == type.Name);
-            if (existing != null && !replace)
+            if (!(copy is T item))
             {
-                throw new EngineeringException($"A PLC data type with the name '{type.Name}' already exists.");
+                throw new EngineeringException(message);
             }
-            if (existing != null && !target.Contains(existing))
+            return Place(target, item, false);
+        }
+
+        /// <summary>
+        /// For an import into the owner's scope: refuses the block or type when a name it refers to (other than its
+        /// own) names no object of the scope, unless IgnoreMissingReferencedObjects is set or there is no owner.
+        /// </summary>
+        internal static void CheckReferences(EngineeringObject owner, EngineeringObject item, SWImportOptions options)
+        {
+            if ((options & SWImportOptions.IgnoreMissingReferencedObjects) != 0 || owner == null)
             {
-                existing.RemoveFromParent();
+                return;
             }
-            return target.Add(type);
+            var names = new HashSet<string>(Scope(owner).Descendants().Where(IsReferenceable).Select(o => o.NameValue));
+            var missing = References(item).Select(r => r.Name).Where(n => n != item.NameValue && !names.Contains(n)).Distinct().ToList();
+            if (missing.Count > 0)
+            {
+                throw new EngineeringException((item is PlcType ? $"PLC data type '{item.NameValue}': referenced types" : $"Block '{item.NameValue}': referenced objects")
+                    + $" are missing: {string.Join(", ", missing)}.");
+            }
         }
 
         private static int FreeNumber(EngineeringObject owner, PlcBlock block, PlcBlock replaced)

@@ -2,7 +2,6 @@
 // This file holds the PLC data types (Siemens.Engineering.SW.Types): groups, types and their library types.
 using System;
 using System.IO;
-using System.Linq;
 using Siemens.Engineering.Compiler;
 using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.Library.MasterCopies;
@@ -139,15 +138,7 @@ namespace Siemens.Engineering.SW.Types
                 throw new EngineeringException($"The file '{path.FullName}' holds no PLC data type.");
             }
             var type = Sw1Code.NewType(unit);
-            if ((swImportOptions & SWImportOptions.IgnoreMissingReferencedObjects) == 0 && Owner != null)
-            {
-                var names = Sw1Code.Scope(Owner).Descendants().Where(Sw1Code.IsReferenceable).Select(o => o.NameValue).ToList();
-                var missing = Sw1Code.References(type).Select(r => r.Name).Where(n => n != type.Name && !names.Contains(n)).Distinct().ToList();
-                if (missing.Count > 0)
-                {
-                    throw new EngineeringException($"PLC data type '{type.Name}': referenced types are missing: {string.Join(", ", missing)}.");
-                }
-            }
+            Sw1Code.CheckReferences(Owner, type, swImportOptions);
             Sw1Code.Place(this, type, (importOptions & ImportOptions.Override) != 0);
         }
 
@@ -167,23 +158,13 @@ namespace Siemens.Engineering.SW.Types
 
         public PlcType CreateFrom(MasterCopy masterCopy)
         {
-            var type = masterCopy?.CreateInstanceCopy(Owner) as PlcType;
-            if (type == null)
-            {
-                throw new EngineeringException("The master copy holds no PLC data type.");
-            }
-            return Sw1Code.Place(this, type, false);
+            return Sw1Code.PlaceCopy(this, masterCopy?.CreateInstanceCopy(Owner), "The master copy holds no PLC data type.");
         }
 
         /// <summary>A type made from the version's content, marked as its instance.</summary>
         public PlcType CreateFrom(PlcTypeLibraryTypeVersion libraryTypeVersion)
         {
-            var type = libraryTypeVersion?.CreateInstanceCopy(Owner) as PlcType;
-            if (type == null)
-            {
-                throw new EngineeringException("The library type version holds no PLC data type.");
-            }
-            return Sw1Code.Place(this, type, false);
+            return Sw1Code.PlaceCopy(this, libraryTypeVersion?.CreateInstanceCopy(Owner), "The library type version holds no PLC data type.");
         }
     }
 
