@@ -1,9 +1,12 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Writes a tree of stand-in objects as plain XML and reads it back: the project file, the library
-// file and the export files of the stand-in all use it.
+// file and the export files of the stand-in all use it; also the checks of the files an open or an
+// import is given.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Siemens.Engineering
@@ -63,6 +66,56 @@ namespace Siemens.Engineering
                 {
                     composition.AddItem(Read(itemElement, item));
                 }
+            }
+        }
+
+        /// <summary>Refuses a file to open that is not given or does not exist; kind names it in the messages ("project", "library").</summary>
+        internal static void CheckFile(FileInfo path, string kind)
+        {
+            if (path == null)
+            {
+                throw new EngineeringException($"The {kind} file must be given.");
+            }
+            path.Refresh();
+            if (!path.Exists)
+            {
+                throw new EngineeringException($"The {kind} file '{path.FullName}' does not exist.");
+            }
+        }
+
+        /// <summary>Reads a file to open; a file that is no XML or whose root element is not accepted is not a file of the kind.</summary>
+        internal static XElement Load(FileInfo path, string kind, Func<XElement, bool> accept)
+        {
+            XElement element;
+            try
+            {
+                element = XElement.Load(path.FullName);
+            }
+            catch (Exception e) when (e is XmlException || e is IOException)
+            {
+                throw new EngineeringException($"The file '{path.FullName}' is not a {kind} file: {e.Message}");
+            }
+            if (!accept(element))
+            {
+                throw new EngineeringException($"The file '{path.FullName}' is not a {kind} file.");
+            }
+            return element;
+        }
+
+        /// <summary>Reads an XML file given to an import; a missing or unreadable file is refused.</summary>
+        internal static XDocument LoadXml(FileInfo path)
+        {
+            if (path == null || !path.Exists)
+            {
+                throw new EngineeringException($"The file '{path?.FullName}' does not exist.");
+            }
+            try
+            {
+                return XDocument.Load(path.FullName);
+            }
+            catch (Exception e) when (e is XmlException || e is IOException)
+            {
+                throw new EngineeringException($"The file '{path.FullName}' is no XML file: {e.Message}");
             }
         }
 

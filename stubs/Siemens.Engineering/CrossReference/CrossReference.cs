@@ -193,13 +193,10 @@ namespace Siemens.Engineering.CrossReference
         public IList<SourceObject> Sources => SourceList.AsReadOnly();
     }
 
-    /// <summary>An object whose references are listed; a container lists its content as children.</summary>
-    public class SourceObject
+    /// <summary>What a source object and a reference object tell of their object.</summary>
+    public abstract class CrossReferenceObject
     {
-        internal readonly List<SourceObject> ChildList = new List<SourceObject>();
-        internal readonly List<ReferenceObject> ReferenceList = new List<ReferenceObject>();
-
-        internal SourceObject(EngineeringObject item)
+        internal CrossReferenceObject(EngineeringObject item)
         {
             UnderlyingObject = item;
             Name = item.NameValue;
@@ -220,6 +217,17 @@ namespace Siemens.Engineering.CrossReference
         public string TypeName { get; }
 
         public IEngineeringObject UnderlyingObject { get; }
+    }
+
+    /// <summary>An object whose references are listed; a container lists its content as children.</summary>
+    public class SourceObject : CrossReferenceObject
+    {
+        internal readonly List<SourceObject> ChildList = new List<SourceObject>();
+        internal readonly List<ReferenceObject> ReferenceList = new List<ReferenceObject>();
+
+        internal SourceObject(EngineeringObject item) : base(item)
+        {
+        }
 
         public IList<SourceObject> Children => ChildList.AsReadOnly();
 
@@ -227,31 +235,13 @@ namespace Siemens.Engineering.CrossReference
     }
 
     /// <summary>An object related to the source, with the places of the references.</summary>
-    public class ReferenceObject
+    public class ReferenceObject : CrossReferenceObject
     {
         internal readonly List<Location> LocationList = new List<Location>();
 
-        internal ReferenceObject(EngineeringObject item)
+        internal ReferenceObject(EngineeringObject item) : base(item)
         {
-            UnderlyingObject = item;
-            Name = item.NameValue;
-            Address = CrossReferenceService.AddressOf(item);
-            Device = CrossReferenceService.DeviceOf(item);
-            Path = CrossReferenceService.PathOf(item);
-            TypeName = CrossReferenceService.TypeNameOf(item);
         }
-
-        public string Address { get; }
-
-        public string Device { get; }
-
-        public string Name { get; }
-
-        public string Path { get; }
-
-        public string TypeName { get; }
-
-        public IEngineeringObject UnderlyingObject { get; }
 
         public IList<Location> Locations => LocationList.AsReadOnly();
     }

@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 
 namespace Siemens.Engineering.Hmi
@@ -28,19 +27,7 @@ namespace Siemens.Engineering.Hmi
             {
                 throw new ArgumentNullException(nameof(path));
             }
-            if (!path.Exists)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' does not exist.");
-            }
-            XElement element;
-            try
-            {
-                element = XDocument.Load(path.FullName).Root?.Element("Object");
-            }
-            catch (XmlException e)
-            {
-                throw new EngineeringException($"The file '{path.Name}' is no import file: {e.Message}");
-            }
+            var element = ModelFile.LoadXml(path).Root?.Element("Object");
             var type = element == null ? null : typeof(ModelFile).Assembly.GetType((string)element.Attribute("Type") ?? string.Empty);
             if (type == null || !typeof(T).IsAssignableFrom(type))
             {

@@ -353,15 +353,7 @@ namespace Siemens.Engineering.Library
 
         private static void CheckFile(FileInfo path)
         {
-            if (path == null)
-            {
-                throw new EngineeringException("The library file must be given.");
-            }
-            path.Refresh();
-            if (!path.Exists)
-            {
-                throw new EngineeringException($"The library file '{path.FullName}' does not exist.");
-            }
+            ModelFile.CheckFile(path, "library");
             if (!IsLibraryFile(path.Extension))
             {
                 throw new EngineeringException($"The file '{path.FullName}' is not a library file.");
@@ -370,21 +362,8 @@ namespace Siemens.Engineering.Library
 
         private static XElement Load(FileInfo path)
         {
-            XElement element;
-            try
-            {
-                element = XElement.Load(path.FullName);
-            }
-            catch (Exception e) when (e is System.Xml.XmlException || e is IOException)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a library file: {e.Message}");
-            }
-            var type = (string)element.Attribute("Type");
-            if (type != typeof(GlobalLibrary).FullName && type != typeof(UserGlobalLibrary).FullName)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a library file.");
-            }
-            return element;
+            return ModelFile.Load(path, "library", root => (string)root.Attribute("Type") == typeof(GlobalLibrary).FullName
+                || (string)root.Attribute("Type") == typeof(UserGlobalLibrary).FullName);
         }
 
         private UserGlobalLibrary OpenFile(FileInfo path, OpenMode openMode)

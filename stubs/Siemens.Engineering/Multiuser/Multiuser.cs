@@ -124,15 +124,7 @@ namespace Siemens.Engineering.Multiuser
 
         private LocalSession OpenSession(FileInfo path, bool serverView)
         {
-            if (path == null)
-            {
-                throw new EngineeringException("The local session file must be given.");
-            }
-            path.Refresh();
-            if (!path.Exists)
-            {
-                throw new EngineeringException($"The local session file '{path.FullName}' does not exist.");
-            }
+            ModelFile.CheckFile(path, "local session");
             if (!path.Extension.StartsWith(".als", StringComparison.OrdinalIgnoreCase))
             {
                 throw new EngineeringException($"The file '{path.FullName}' is not a local session file.");
@@ -141,19 +133,7 @@ namespace Siemens.Engineering.Multiuser
             {
                 throw new EngineeringException($"The local session '{path.FullName}' is already open.");
             }
-            XElement sessionElement;
-            try
-            {
-                sessionElement = XElement.Load(path.FullName);
-            }
-            catch (System.Xml.XmlException e)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a local session file: {e.Message}");
-            }
-            if (sessionElement.Name != "LocalSession")
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a local session file.");
-            }
+            var sessionElement = ModelFile.Load(path, "local session", root => root.Name == "LocalSession");
             var name = Path.GetFileNameWithoutExtension(path.Name);
             if (Find(name) != null)
             {
@@ -436,19 +416,7 @@ namespace Siemens.Engineering.Multiuser
 
         internal static XElement LoadModel(FileInfo file)
         {
-            try
-            {
-                var element = XElement.Load(file.FullName);
-                if (element.Name != "Object")
-                {
-                    throw new EngineeringException($"The file '{file.FullName}' is not a project file.");
-                }
-                return element;
-            }
-            catch (Exception e) when (e is System.Xml.XmlException || e is IOException)
-            {
-                throw new EngineeringException($"The file '{file.FullName}' is not a project file: {e.Message}");
-            }
+            return ModelFile.Load(file, "project", root => root.Name == "Object");
         }
     }
 }

@@ -351,32 +351,12 @@ namespace Siemens.Engineering
         /// <summary>Opens a project file; a protected project asks for credentials (ProjectBase.Authenticate).</summary>
         public Project OpenWithUpgrade(FileInfo path, UmacDelegate umacDelegate)
         {
-            if (path == null)
-            {
-                throw new EngineeringException("The project file must be given.");
-            }
-            path.Refresh();
-            if (!path.Exists)
-            {
-                throw new EngineeringException($"The project file '{path.FullName}' does not exist.");
-            }
+            ModelFile.CheckFile(path, "project");
             if (this.Any(project => string.Equals(project.Path?.FullName, path.FullName, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new EngineeringException($"The project '{path.FullName}' is already open.");
             }
-            XElement element;
-            try
-            {
-                element = XElement.Load(path.FullName);
-            }
-            catch (System.Xml.XmlException e)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a project file: {e.Message}");
-            }
-            if ((string)element.Attribute("Type") != typeof(Project).FullName)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a project file.");
-            }
+            var element = ModelFile.Load(path, "project", root => (string)root.Attribute("Type") == typeof(Project).FullName);
             var project = (Project)ModelFile.Read(element, Owner);
             project.NameValue = System.IO.Path.GetFileNameWithoutExtension(path.Name);
             project.PathValue = path;

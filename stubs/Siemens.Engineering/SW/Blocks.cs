@@ -218,7 +218,7 @@ namespace Siemens.Engineering.SW.Blocks
         /// <summary>Reads a SimaticML block file and creates the block; a block of the same name is replaced only with ImportOptions.Override.</summary>
         public void Import(FileInfo path, ImportOptions importOptions, SWImportOptions swImportOptions)
         {
-            var unit = Sw1Code.ReadXml(Sw1Files.ReadXml(path));
+            var unit = Sw1Code.ReadXml(ModelFile.LoadXml(path));
             if (unit == null)
             {
                 throw new EngineeringException($"The file '{path.FullName}' holds no block.");

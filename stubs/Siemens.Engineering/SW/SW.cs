@@ -71,7 +71,7 @@ namespace Siemens.Engineering.SW
         /// </summary>
         public void ImportCfcCharts(FileInfo path, string modelVersion, int filter, bool unattended, bool deleteAtTarget)
         {
-            var root = Sw1Files.ReadXml(path).Root;
+            var root = ModelFile.LoadXml(path).Root;
             if (root.Name.LocalName != "CfcCharts" || (string)root.Attribute("ModelVersion") != modelVersion)
             {
                 throw new EngineeringException($"The file '{path.Name}' holds no CFC charts of the model version '{modelVersion}'.");

@@ -70,22 +70,6 @@ namespace Siemens.Engineering.SW
             path.Directory?.Create();
             document.Save(path.FullName);
         }
-
-        internal static XDocument ReadXml(FileInfo path)
-        {
-            if (path == null || !path.Exists)
-            {
-                throw new EngineeringException($"The file '{path?.FullName}' does not exist.");
-            }
-            try
-            {
-                return XDocument.Load(path.FullName);
-            }
-            catch (System.Xml.XmlException e)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is no XML file: {e.Message}");
-            }
-        }
     }
 
     internal static class Sw1Code

@@ -82,19 +82,7 @@ namespace Siemens.Engineering.SW
             {
                 throw new ArgumentNullException(nameof(path));
             }
-            if (!path.Exists)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' does not exist.");
-            }
-            XDocument document;
-            try
-            {
-                document = XDocument.Load(path.FullName);
-            }
-            catch (Exception e)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a valid import file: {e.Message}");
-            }
+            var document = ModelFile.LoadXml(path);
             var name = ElementName(typeof(T));
             var element = document.Root?.Name.LocalName == name
                 ? document.Root

@@ -132,7 +132,7 @@ namespace Siemens.Engineering.SW.Types
         /// <summary>Reads a SimaticML type file (SW.Types.PlcStruct) and creates the type; one of the same name is replaced only with ImportOptions.Override.</summary>
         public void Import(FileInfo path, ImportOptions importOptions, SWImportOptions swImportOptions)
         {
-            var unit = Sw1Code.ReadXml(Sw1Files.ReadXml(path));
+            var unit = Sw1Code.ReadXml(ModelFile.LoadXml(path));
             if (unit == null)
             {
                 throw new EngineeringException($"The file '{path.FullName}' holds no PLC data type.");

@@ -4,7 +4,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using Siemens.Engineering.TestSuite.ApplicationTest;
 using Siemens.Engineering.TestSuite.StyleGuide;
@@ -61,19 +60,7 @@ namespace Siemens.Engineering.TestSuite
         /// </summary>
         internal static IList<T> Load<T>(Composition<T> composition, FileInfo path, ImportOptions importOptions) where T : EngineeringObject
         {
-            if (path == null || !path.Exists)
-            {
-                throw new EngineeringException($"The file '{path?.FullName}' does not exist.");
-            }
-            XDocument document;
-            try
-            {
-                document = XDocument.Load(path.FullName);
-            }
-            catch (XmlException ex)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' cannot be read: {ex.Message}");
-            }
+            var document = ModelFile.LoadXml(path);
             var elements = document.Root?.Name == RootName
                 ? document.Root.Elements("Object").Where(element => (string)element.Attribute("Type") == typeof(T).FullName).ToList()
                 : new List<XElement>();
