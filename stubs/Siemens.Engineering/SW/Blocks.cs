@@ -8,8 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
-using Siemens.Engineering.Compiler;
-using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.Library.MasterCopies;
 using Siemens.Engineering.Library.Types;
 using Siemens.Engineering.SW.ExternalSources;
@@ -139,27 +137,11 @@ namespace Siemens.Engineering.SW.Blocks
 
         internal override object CreateService(Type serviceType)
         {
-            if (serviceType == typeof(ICompilable))
-            {
-                return new Compilable(this);
-            }
-            if (serviceType == typeof(CrossReferenceService))
-            {
-                return new CrossReferenceService(this);
-            }
             if (serviceType == typeof(PlcBlockProtectionProvider))
             {
                 return new PlcBlockProtectionProvider(this);
             }
-            if (serviceType == typeof(LibraryTypeInstanceInfo))
-            {
-                return Attributes.ContainsKey("LibraryTypeVersionGuid") ? new LibraryTypeInstanceInfo(this) : null;
-            }
-            if (serviceType == typeof(FingerprintProvider))
-            {
-                return new FingerprintProvider(this);
-            }
-            return base.CreateService(serviceType);
+            return Sw1Code.CreateService(this, serviceType);
         }
     }
 

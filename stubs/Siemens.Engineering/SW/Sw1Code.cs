@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using Siemens.Engineering.Library.Types;
 using Siemens.Engineering.SW.Blocks;
 using Siemens.Engineering.SW.Types;
 
@@ -768,6 +769,16 @@ namespace Siemens.Engineering.SW
                 number++;
             }
             return number;
+        }
+
+        /// <summary>The services of a block or type: those of every PLC object, and the info of a library type instance.</summary>
+        internal static object CreateService(EngineeringObject item, Type serviceType)
+        {
+            if (serviceType == typeof(LibraryTypeInstanceInfo))
+            {
+                return item.Attributes.ContainsKey(LibraryTypeVersion.InstanceAttribute) ? new LibraryTypeInstanceInfo(item) : null;
+            }
+            return Sw2Objects.CreateService(item, serviceType, true);
         }
 
         /// <summary>The owner's group property (BlockGroup, TypeGroup...) of the nearest owner that has one.</summary>

@@ -2,8 +2,6 @@
 // This file holds the PLC data types (Siemens.Engineering.SW.Types): groups, types and their library types.
 using System;
 using System.IO;
-using Siemens.Engineering.Compiler;
-using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.Library.MasterCopies;
 using Siemens.Engineering.Library.Types;
 using Siemens.Engineering.SW.Blocks;
@@ -103,23 +101,7 @@ namespace Siemens.Engineering.SW.Types
 
         internal override object CreateService(Type serviceType)
         {
-            if (serviceType == typeof(ICompilable))
-            {
-                return new Compilable(this);
-            }
-            if (serviceType == typeof(CrossReferenceService))
-            {
-                return new CrossReferenceService(this);
-            }
-            if (serviceType == typeof(LibraryTypeInstanceInfo))
-            {
-                return Attributes.ContainsKey("LibraryTypeVersionGuid") ? new LibraryTypeInstanceInfo(this) : null;
-            }
-            if (serviceType == typeof(FingerprintProvider))
-            {
-                return new FingerprintProvider(this);
-            }
-            return base.CreateService(serviceType);
+            return Sw1Code.CreateService(this, serviceType);
         }
     }
 
