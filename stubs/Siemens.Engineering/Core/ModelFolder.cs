@@ -1,6 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
-// The folder of a model file (a project or a global library): copying it, packing it into a zip archive
-// and unpacking such an archive.
+// The folder of a model file (a project or a global library): creating it, copying it, packing it into a
+// zip archive and unpacking such an archive.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -11,6 +11,29 @@ namespace Siemens.Engineering
 {
     internal static class ModelFolder
     {
+        /// <summary>
+        /// Creates the folder &lt;targetDirectory&gt;/&lt;name&gt; of a new project or library; refused when it exists or
+        /// when one of the open ones has the name. Kind names it in the messages ("project", "library").
+        /// </summary>
+        internal static DirectoryInfo Create<T>(Composition<T> open, DirectoryInfo targetDirectory, string name, string kind) where T : EngineeringObject
+        {
+            if (targetDirectory == null || string.IsNullOrEmpty(name))
+            {
+                throw new EngineeringException($"The directory and the name of the {kind} must be given.");
+            }
+            var folder = new DirectoryInfo(Path.Combine(targetDirectory.FullName, name));
+            if (folder.Exists)
+            {
+                throw new EngineeringException($"The {kind} folder '{folder.FullName}' already exists.");
+            }
+            if (open.Find(name) != null)
+            {
+                throw new EngineeringException($"A {kind} with the name '{name}' is already open.");
+            }
+            folder.Create();
+            return folder;
+        }
+
         /// <summary>Copies the files and folders of source into target, all but the file named skipFile at the top.</summary>
         internal static void Copy(DirectoryInfo source, DirectoryInfo target, string skipFile = null)
         {

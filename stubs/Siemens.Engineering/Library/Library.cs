@@ -309,20 +309,7 @@ namespace Siemens.Engineering.Library
         /// <summary>Creates &lt;targetDirectory&gt;/&lt;name&gt;/&lt;name&gt;.al21; an existing folder is refused.</summary>
         public T Create<T>(DirectoryInfo targetDirectory, string name) where T : UserGlobalLibrary
         {
-            if (targetDirectory == null || string.IsNullOrEmpty(name))
-            {
-                throw new EngineeringException("The directory and the name of the library must be given.");
-            }
-            var folder = new DirectoryInfo(System.IO.Path.Combine(targetDirectory.FullName, name));
-            if (folder.Exists)
-            {
-                throw new EngineeringException($"The library folder '{folder.FullName}' already exists.");
-            }
-            if (Find(name) != null)
-            {
-                throw new EngineeringException($"A library with the name '{name}' is already open.");
-            }
-            folder.Create();
+            var folder = ModelFolder.Create(this, targetDirectory, name, "library");
             var library = (T)Activator.CreateInstance(typeof(T), true);
             library.NameValue = name;
             library.Attributes["Author"] = Environment.UserName;

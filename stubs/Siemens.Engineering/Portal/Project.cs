@@ -326,20 +326,7 @@ namespace Siemens.Engineering
         /// <summary>Creates &lt;targetDirectory&gt;/&lt;name&gt;/&lt;name&gt;.ap21; an existing folder is refused.</summary>
         public Project Create(DirectoryInfo targetDirectory, string name)
         {
-            if (targetDirectory == null || string.IsNullOrEmpty(name))
-            {
-                throw new EngineeringException("The directory and the name of the project must be given.");
-            }
-            var folder = new DirectoryInfo(System.IO.Path.Combine(targetDirectory.FullName, name));
-            if (folder.Exists)
-            {
-                throw new EngineeringException($"The project folder '{folder.FullName}' already exists.");
-            }
-            if (Find(name) != null)
-            {
-                throw new EngineeringException($"A project with the name '{name}' is already open.");
-            }
-            folder.Create();
+            var folder = ModelFolder.Create(this, targetDirectory, name, "project");
             var project = new Project();
             project.NameValue = name;
             project.PathValue = new FileInfo(System.IO.Path.Combine(folder.FullName, name + ProjectBase.FileExtension));
