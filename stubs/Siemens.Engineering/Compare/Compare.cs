@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Holds compare results: a tree of elements pairing the objects of two models (offline and online copy).
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Siemens.Engineering.Online;
@@ -14,7 +13,6 @@ namespace Siemens.Engineering.Compare
         ObjectsDifferent,
         LeftMissing,
         RightMissing,
-        FolderContentsIdentical,
         FolderContentsDifferent
     }
 
@@ -40,20 +38,6 @@ namespace Siemens.Engineering.Compare
         }
 
         public CompareResultElement RootElement => Child<CompareResultElement>("RootElement");
-
-        /// <summary>
-        /// Compares two objects (e.g. the offline PLC software and the copy last downloaded; null for a side
-        /// that is missing). Parts are paired by their key and name; an element is ObjectsDifferent when the
-        /// attribute values of the pair differ, FolderContentsDifferent when only something below differs,
-        /// LeftMissing/RightMissing when one side lacks it, else ObjectsIdentical.
-        /// </summary>
-        internal static CompareResult Of(EngineeringObject left, EngineeringObject right)
-        {
-            var result = new CompareResult();
-            var root = result.RootElement;
-            Fill(root, left, right, left?.NameValue ?? string.Empty, right?.NameValue ?? string.Empty);
-            return result;
-        }
 
         private static bool Fill(CompareResultElement element, EngineeringObject left, EngineeringObject right, string leftName, string rightName)
         {

@@ -1,9 +1,12 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Writes a tree of stand-in objects as plain XML and reads it back: the project file, the library
-// file and the export files of the stand-in all use it.
+// file and the export files of the stand-in all use it; also the checks of the files an open or an
+// import is given.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Siemens.Engineering
@@ -66,6 +69,56 @@ namespace Siemens.Engineering
             }
         }
 
+        /// <summary>Refuses a file to open that is not given or does not exist; kind names it in the messages ("project", "library").</summary>
+        internal static void CheckFile(FileInfo path, string kind)
+        {
+            if (path == null)
+            {
+                throw new EngineeringException($"The {kind} file must be given.");
+            }
+            path.Refresh();
+            if (!path.Exists)
+            {
+                throw new EngineeringException($"The {kind} file '{path.FullName}' does not exist.");
+            }
+        }
+
+        /// <summary>Reads a file to open; a file that is no XML or whose root element is not accepted is not a file of the kind.</summary>
+        internal static XElement Load(FileInfo path, string kind, Func<XElement, bool> accept)
+        {
+            XElement element;
+            try
+            {
+                element = XElement.Load(path.FullName);
+            }
+            catch (Exception e) when (e is XmlException || e is IOException)
+            {
+                throw new EngineeringException($"The file '{path.FullName}' is not a {kind} file: {e.Message}");
+            }
+            if (!accept(element))
+            {
+                throw new EngineeringException($"The file '{path.FullName}' is not a {kind} file.");
+            }
+            return element;
+        }
+
+        /// <summary>Reads an XML file given to an import; a missing or unreadable file is refused.</summary>
+        internal static XDocument LoadXml(FileInfo path)
+        {
+            if (path == null || !path.Exists)
+            {
+                throw new EngineeringException($"The file '{path?.FullName}' does not exist.");
+            }
+            try
+            {
+                return XDocument.Load(path.FullName);
+            }
+            catch (Exception e) when (e is XmlException || e is IOException)
+            {
+                throw new EngineeringException($"The file '{path.FullName}' is no XML file: {e.Message}");
+            }
+        }
+
         /// <summary>A copy of the object under a new parent.</summary>
         internal static T Copy<T>(T item, IEngineeringObject parent) where T : EngineeringObject
         {
@@ -77,7 +130,8 @@ namespace Siemens.Engineering
             return typeof(ModelFile).Assembly.GetType(name) ?? Type.GetType(name, true);
         }
 
-        private static string ToText(object value)
+        /// <summary>The text of a value as the stand-in's files hold it; null for a value no file holds.</summary>
+        internal static string ToText(object value)
         {
             switch (value)
             {
@@ -100,7 +154,8 @@ namespace Siemens.Engineering
             }
         }
 
-        private static object FromText(Type type, string text)
+        /// <summary>The value of the type that a text written by ToText stands for.</summary>
+        internal static object FromText(Type type, string text, bool ignoreCase = false)
         {
             if (type == typeof(DateTime))
             {
@@ -112,7 +167,7 @@ namespace Siemens.Engineering
             }
             if (type.IsEnum)
             {
-                return Enum.Parse(type, text);
+                return Enum.Parse(type, text, ignoreCase);
             }
             if (type == typeof(Guid))
             {
@@ -123,6 +178,19 @@ namespace Siemens.Engineering
                 return Version.Parse(text);
             }
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>FromText for a value of an import file: a text that does not fit the type is refused.</summary>
+        internal static object FromImportText(Type type, string text, bool ignoreCase = false)
+        {
+            try
+            {
+                return FromText(type, text, ignoreCase);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
+            {
+                throw new EngineeringException($"The value '{text}' does not fit an attribute of type {type.Name}.");
+            }
         }
     }
 }

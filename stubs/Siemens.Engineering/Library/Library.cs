@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
@@ -103,8 +102,6 @@ namespace Siemens.Engineering.Library
 
         public LibraryTypeFolder TypeFolder => Child<LibraryTypeSystemFolder>("TypeFolder");
 
-        public MasterCopyFolder MasterCopyFolder => Child<MasterCopySystemFolder>("MasterCopyFolder");
-
         internal override void Modified()
         {
             Attributes["IsModified"] = true;
@@ -140,17 +137,18 @@ namespace Siemens.Engineering.Library
         internal void WriteFile(FileInfo file)
         {
             file.Directory.Create();
+            new XDocument(Model()).Save(file.FullName);
+            Attributes["IsModified"] = false;
+        }
+
+        /// <summary>The model of the library as its file holds it: not modified.</summary>
+        internal XElement Model()
+        {
             var modified = IsModified;
             Attributes["IsModified"] = false;
-            try
-            {
-                new XDocument(ModelFile.Write(this)).Save(file.FullName);
-            }
-            catch
-            {
-                Attributes["IsModified"] = modified;
-                throw;
-            }
+            var model = ModelFile.Write(this);
+            Attributes["IsModified"] = modified;
+            return model;
         }
     }
 
@@ -183,44 +181,8 @@ namespace Siemens.Engineering.Library
         /// </summary>
         public void Archive(DirectoryInfo targetDirectory, string targetName, LibraryArchivationMode mode)
         {
-            if (targetDirectory == null || !targetDirectory.Exists || string.IsNullOrEmpty(targetName))
-            {
-                throw new EngineeringException("The archive directory must exist and the archive name must be given.");
-            }
-            var archive = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, targetName));
-            if (archive.Exists)
-            {
-                throw new EngineeringException($"The archive '{archive.FullName}' already exists.");
-            }
-            var level = mode == LibraryArchivationMode.Compressed || mode == LibraryArchivationMode.DiscardRestorableDataAndCompressed
-                ? CompressionLevel.Optimal
-                : CompressionLevel.NoCompression;
-            var name = Name;
-            var file = Path;
-            using (var zip = ZipFile.Open(archive.FullName, ZipArchiveMode.Create))
-            {
-                var folder = file?.Directory;
-                if (folder != null && folder.Exists)
-                {
-                    foreach (var other in folder.EnumerateFiles("*", SearchOption.AllDirectories))
-                    {
-                        if (other.FullName == file.FullName || other.FullName == archive.FullName)
-                        {
-                            continue;
-                        }
-                        var relative = other.FullName.Substring(folder.FullName.Length).TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
-                        zip.CreateEntryFromFile(other.FullName, name + "/" + relative.Replace('\\', '/'), level);
-                    }
-                }
-                var entry = zip.CreateEntry(name + "/" + name + FileExtension, level);
-                var modified = IsModified;
-                using (var stream = entry.Open())
-                {
-                    Attributes["IsModified"] = false;
-                    new XDocument(ModelFile.Write(this)).Save(stream);
-                    Attributes["IsModified"] = modified;
-                }
-            }
+            ModelFolder.Pack(targetDirectory, targetName, mode == LibraryArchivationMode.Compressed || mode == LibraryArchivationMode.DiscardRestorableDataAndCompressed,
+                Name, Path, FileExtension, Model());
         }
 
         /// <summary>Removes the versions of the selected types that are neither default nor in work, then the empty folders.</summary>
@@ -338,37 +300,7 @@ namespace Siemens.Engineering.Library
         /// <summary>Unpacks an archive made by UserGlobalLibrary.Archive into targetDirectory and opens the library file in it.</summary>
         public UserGlobalLibrary RetrieveWithUpgrade(FileInfo archivePath, DirectoryInfo targetDirectory, OpenMode openMode)
         {
-            if (archivePath == null || !archivePath.Exists || targetDirectory == null)
-            {
-                throw new EngineeringException($"The archive '{archivePath?.FullName}' does not exist.");
-            }
-            string libraryEntry;
-            try
-            {
-                using (var zip = ZipFile.OpenRead(archivePath.FullName))
-                {
-                    libraryEntry = zip.Entries.Select(entry => entry.FullName)
-                        .FirstOrDefault(entry => IsLibraryFile(System.IO.Path.GetExtension(entry)));
-                    if (libraryEntry == null)
-                    {
-                        throw new EngineeringException($"The archive '{archivePath.FullName}' holds no library.");
-                    }
-                    foreach (var entry in zip.Entries)
-                    {
-                        if (File.Exists(System.IO.Path.Combine(targetDirectory.FullName, entry.FullName)))
-                        {
-                            throw new EngineeringException($"The file '{entry.FullName}' already exists in '{targetDirectory.FullName}'.");
-                        }
-                    }
-                }
-                targetDirectory.Create();
-                ZipFile.ExtractToDirectory(archivePath.FullName, targetDirectory.FullName);
-            }
-            catch (InvalidDataException e)
-            {
-                throw new EngineeringException($"The file '{archivePath.FullName}' is not a library archive: {e.Message}");
-            }
-            var file = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, libraryEntry));
+            var file = ModelFolder.Unpack(archivePath, targetDirectory, entry => IsLibraryFile(System.IO.Path.GetExtension(entry)), "library");
             return string.Equals(file.Extension, GlobalLibrary.FileExtension, StringComparison.OrdinalIgnoreCase)
                 ? OpenFile(file, openMode)
                 : OpenWithUpgrade(file);
@@ -377,20 +309,7 @@ namespace Siemens.Engineering.Library
         /// <summary>Creates &lt;targetDirectory&gt;/&lt;name&gt;/&lt;name&gt;.al21; an existing folder is refused.</summary>
         public T Create<T>(DirectoryInfo targetDirectory, string name) where T : UserGlobalLibrary
         {
-            if (targetDirectory == null || string.IsNullOrEmpty(name))
-            {
-                throw new EngineeringException("The directory and the name of the library must be given.");
-            }
-            var folder = new DirectoryInfo(System.IO.Path.Combine(targetDirectory.FullName, name));
-            if (folder.Exists)
-            {
-                throw new EngineeringException($"The library folder '{folder.FullName}' already exists.");
-            }
-            if (Find(name) != null)
-            {
-                throw new EngineeringException($"A library with the name '{name}' is already open.");
-            }
-            folder.Create();
+            var folder = ModelFolder.Create(this, targetDirectory, name, "library");
             var library = (T)Activator.CreateInstance(typeof(T), true);
             library.NameValue = name;
             library.Attributes["Author"] = Environment.UserName;
@@ -421,15 +340,7 @@ namespace Siemens.Engineering.Library
 
         private static void CheckFile(FileInfo path)
         {
-            if (path == null)
-            {
-                throw new EngineeringException("The library file must be given.");
-            }
-            path.Refresh();
-            if (!path.Exists)
-            {
-                throw new EngineeringException($"The library file '{path.FullName}' does not exist.");
-            }
+            ModelFile.CheckFile(path, "library");
             if (!IsLibraryFile(path.Extension))
             {
                 throw new EngineeringException($"The file '{path.FullName}' is not a library file.");
@@ -438,21 +349,8 @@ namespace Siemens.Engineering.Library
 
         private static XElement Load(FileInfo path)
         {
-            XElement element;
-            try
-            {
-                element = XElement.Load(path.FullName);
-            }
-            catch (Exception e) when (e is System.Xml.XmlException || e is IOException)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a library file: {e.Message}");
-            }
-            var type = (string)element.Attribute("Type");
-            if (type != typeof(GlobalLibrary).FullName && type != typeof(UserGlobalLibrary).FullName)
-            {
-                throw new EngineeringException($"The file '{path.FullName}' is not a library file.");
-            }
-            return element;
+            return ModelFile.Load(path, "library", root => (string)root.Attribute("Type") == typeof(GlobalLibrary).FullName
+                || (string)root.Attribute("Type") == typeof(UserGlobalLibrary).FullName);
         }
 
         private UserGlobalLibrary OpenFile(FileInfo path, OpenMode openMode)
@@ -489,9 +387,7 @@ namespace Siemens.Engineering.Library
 
     public enum LibraryArchivationMode
     {
-        None,
         Compressed,
-        DiscardRestorableData,
         DiscardRestorableDataAndCompressed
     }
 
@@ -541,7 +437,7 @@ namespace Siemens.Engineering.Library
             var lines = new List<string> { string.Join("\t", new[] { "Path" }.Concat(cultures.Select(culture => culture.Name))) };
             foreach (var text in texts)
             {
-                lines.Add(string.Join("\t", new[] { ModelPath.Of(text) }.Concat(cultures.Select(culture => Escape(text.TextOf(culture))))));
+                lines.Add(string.Join("\t", new[] { ModelPath.Of(text) }.Concat(cultures.Select(culture => text.CellOf(culture)))));
             }
             path.Directory?.Create();
             File.WriteAllLines(path.FullName, lines, Encoding.UTF8);
@@ -581,33 +477,10 @@ namespace Siemens.Engineering.Library
                 }
                 for (var i = updateSourceLanguage ? 0 : 1; i < cultures.Count; i++)
                 {
-                    text.SetText(cultures[i], Unescape(cells[i + 1]));
+                    text.SetFromCell(cultures[i], cells[i + 1]);
                 }
             }
             return new LibraryTextResult(state);
-        }
-
-        private static string Escape(string text)
-        {
-            return (text ?? string.Empty).Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
-        }
-
-        private static string Unescape(string text)
-        {
-            var result = new StringBuilder();
-            for (var i = 0; i < text.Length; i++)
-            {
-                if (text[i] == '\\' && i + 1 < text.Length)
-                {
-                    i++;
-                    result.Append(text[i] == 't' ? '\t' : text[i] == 'r' ? '\r' : text[i] == 'n' ? '\n' : text[i]);
-                }
-                else
-                {
-                    result.Append(text[i]);
-                }
-            }
-            return result.ToString();
         }
     }
 }

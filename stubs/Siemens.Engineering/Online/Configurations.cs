@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (Siemens.Engineering), written from the project's own callers.
 // Online configurations (Siemens.Engineering.Online.Configurations): the questions an online access
 // asks through an OnlineConfigurationDelegate, e.g. the read access password of the device.
-using System;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -29,9 +28,6 @@ namespace Siemens.Engineering.Online.Configurations
         {
             Set("Answer", SecureText.ToText(password));
         }
-
-        /// <summary>The password given, or null.</summary>
-        internal string Password => Get<string>("Answer");
     }
 
     /// <summary>Reads the text of a SecureString (null for none).</summary>

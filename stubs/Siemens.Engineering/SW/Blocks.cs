@@ -8,9 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
-using System.Xml.Linq;
-using Siemens.Engineering.Compiler;
-using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.Library.MasterCopies;
 using Siemens.Engineering.Library.Types;
 using Siemens.Engineering.SW.ExternalSources;
@@ -140,27 +137,11 @@ namespace Siemens.Engineering.SW.Blocks
 
         internal override object CreateService(Type serviceType)
         {
-            if (serviceType == typeof(ICompilable))
-            {
-                return new Compilable(this);
-            }
-            if (serviceType == typeof(CrossReferenceService))
-            {
-                return new CrossReferenceService(this);
-            }
             if (serviceType == typeof(PlcBlockProtectionProvider))
             {
                 return new PlcBlockProtectionProvider(this);
             }
-            if (serviceType == typeof(LibraryTypeInstanceInfo))
-            {
-                return Attributes.ContainsKey("LibraryTypeVersionGuid") ? new LibraryTypeInstanceInfo(this) : null;
-            }
-            if (serviceType == typeof(FingerprintProvider))
-            {
-                return new FingerprintProvider(this);
-            }
-            return base.CreateService(serviceType);
+            return Sw1Code.CreateService(this, serviceType);
         }
     }
 
@@ -219,13 +200,13 @@ namespace Siemens.Engineering.SW.Blocks
         /// <summary>Reads a SimaticML block file and creates the block; a block of the same name is replaced only with ImportOptions.Override.</summary>
         public void Import(FileInfo path, ImportOptions importOptions, SWImportOptions swImportOptions)
         {
-            var unit = Sw1Code.ReadXml(Sw1Files.ReadXml(path));
+            var unit = Sw1Code.ReadXml(ModelFile.LoadXml(path));
             if (unit == null)
             {
                 throw new EngineeringException($"The file '{path.FullName}' holds no block.");
             }
             var block = Sw1Code.NewBlock(unit);
-            CheckReferences(block, swImportOptions);
+            Sw1Code.CheckReferences(Owner, block, swImportOptions);
             Sw1Code.Place(this, block, (importOptions & ImportOptions.Override) != 0);
         }
 
@@ -274,37 +255,13 @@ namespace Siemens.Engineering.SW.Blocks
 
         public PlcBlock CreateFrom(MasterCopy masterCopy)
         {
-            var block = masterCopy?.CreateInstanceCopy(Owner) as PlcBlock;
-            if (block == null)
-            {
-                throw new EngineeringException("The master copy holds no block.");
-            }
-            return Sw1Code.Place(this, block, false);
+            return Sw1Code.PlaceCopy(this, masterCopy?.CreateInstanceCopy(Owner), "The master copy holds no block.");
         }
 
         /// <summary>A block made from the version's content, marked as its instance.</summary>
         public PlcBlock CreateFrom(CodeBlockLibraryTypeVersion libraryTypeVersion)
         {
-            var block = libraryTypeVersion?.CreateInstanceCopy(Owner) as PlcBlock;
-            if (block == null)
-            {
-                throw new EngineeringException("The library type version holds no block.");
-            }
-            return Sw1Code.Place(this, block, false);
-        }
-
-        private void CheckReferences(PlcBlock block, SWImportOptions swImportOptions)
-        {
-            if ((swImportOptions & SWImportOptions.IgnoreMissingReferencedObjects) != 0 || Owner == null)
-            {
-                return;
-            }
-            var names = new HashSet<string>(Sw1Code.Scope(Owner).Descendants().Where(Sw1Code.IsReferenceable).Select(o => o.NameValue));
-            var missing = Sw1Code.References(block).Select(r => r.Name).Where(n => n != block.Name && !names.Contains(n)).Distinct().ToList();
-            if (missing.Count > 0)
-            {
-                throw new EngineeringException($"Block '{block.Name}': referenced objects are missing: {string.Join(", ", missing)}.");
-            }
+            return Sw1Code.PlaceCopy(this, libraryTypeVersion?.CreateInstanceCopy(Owner), "The library type version holds no block.");
         }
     }
 
