@@ -74,7 +74,7 @@ namespace Openness.Tests
             Assert.Equal("PLC_1", devices[0].GetModules().Single().GetName());
             Assert.Equal(new[] { "Rack", "PLC_2" }, devices[3].GetModules().Select(module => module.GetName()));
             Assert.Equal(new[] { "PLC_1", "PLC_2" }, project.GetPlcs().Select(plc => plc.GetName()));
-            Assert.Equal(new[] { "HMI_1:ClassicHmi", "HMI_2:HmiUnified" }, project.GetHmis().Select(hmi => hmi.GetName() + ":" + hmi.GetHmiType()));
+            Assert.Equal(new[] { "HMI_1:Comfort", "HMI_2:Unified" }, project.GetHmis().Select(hmi => hmi.GetName() + ":" + hmi.GetHmiType()));
         }
 
         [Fact]

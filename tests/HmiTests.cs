@@ -43,8 +43,7 @@ namespace Openness.Tests
             Assert.Equal("ScreenOverview", comfort.GetScreenOverview().GetName());
             Assert.Empty(comfort.GetAlarms());
             Assert.Empty(comfort.GetAlarmClasses());
-            // A folder that does not exist is walked as a null folder.
-            Assert.Throws<OpennessAccessException>(() => comfort.GetScreens("Missing"));
+            Assert.Empty(comfort.GetScreens("Missing"));
 
             Assert.Equal(new[] { "Home", "Tank" }, unified.GetScreens().Select(s => s.GetName()));
             Assert.Equal("Tank", Assert.Single(unified.GetScreens("Plant")).GetName());
@@ -165,8 +164,8 @@ namespace Openness.Tests
 
             Assert.Equal(new[] { "Confirm", "Frame", "Start", "Tank" }, comfort.GetScreens().Select(s => s.GetName()).OrderBy(n => n));
             Assert.Equal(new[] { "Start", "Tank", "Confirm", "Frame" }, comfort.GetScreens("Main").Select(s => s.GetName()));
-            // The path is looked up in the screen, popup and template trees alike.
-            Assert.Throws<OpennessAccessException>(() => comfort.GetScreens("Main/Area"));
+            // The path is looked up in the screen, popup and template trees alike; Area is only in the screen tree.
+            Assert.Equal("Tank", Assert.Single(comfort.GetScreens("Main/Area")).GetName());
             Assert.Equal("Blue", comfort.GetSlideInScreens("Bottom").Single().GetProperty("Color"));
             Assert.Equal(4, comfort.GetSlideInScreens().Count);
             Assert.Equal("Gray", comfort.GetScreenOverview().GetProperty("Color"));

@@ -131,7 +131,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
             try
             {
-                var type = _hmiType.ToString();
+                var type = _hmiType == HmiType.Comfort ? nameof(HmiType.Comfort) : nameof(HmiType.Unified);
                 _log.Debug("HMI type resolved: '" + type + "'");
                 return type;
             }
@@ -777,13 +777,16 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     int i = 0;
 
                     var searchFolder = targetHmi.ScreenFolder.Folders.Find(folderStructure[i++]);
-                    // The descent stops at the first segment that is not found, leaving
-                    // searchFolder null.
+                    // The descent stops at the first segment that is not found; a tree
+                    // without that folder adds nothing.
                     while (searchFolder != null && i < folderStructure.Count)
                     {
                         searchFolder = searchFolder.Folders.Find(folderStructure[i++]);
                     }
-                    folderStack.Push(searchFolder);
+                    if (searchFolder != null)
+                    {
+                        folderStack.Push(searchFolder);
+                    }
                 }
 
                 // Walk the folder structure
@@ -849,7 +852,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     {
                         searchFolder = searchFolder.Folders.Find(folderStructure[i++]);
                     }
-                    folderStack.Push(searchFolder);
+                    if (searchFolder != null)
+                    {
+                        folderStack.Push(searchFolder);
+                    }
                 }
 
                 // Walk the folder structure
@@ -915,7 +921,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     {
                         searchFolder = searchFolder.Folders.Find(folderStructure[i++]);
                     }
-                    folderStack.Push(searchFolder);
+                    if (searchFolder != null)
+                    {
+                        folderStack.Push(searchFolder);
+                    }
                 }
 
                 // Walk the folder structure
