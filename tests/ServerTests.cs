@@ -92,9 +92,17 @@ namespace Openness.Tests
             try
             {
                 server.AddProject(SavedProject("Cell"));
+                server.AddProject(SavedProject("Line"));
                 var sessions = _host.NewFolder("sessions");
                 var sessionFile = server.CreateLocalSession("Cell", sessions, "Work");
                 Assert.Equal(Path.Combine(sessions, "Work", "Work.als21"), sessionFile);
+                // A second session beside it, whose local copy holds a device not committed to the server.
+                var bobFile = server.CreateLocalSession("Line", sessions, "Bob");
+                var own = Host.Write(sessions, "notes.txt", "mine");
+                var bob = _host.Portal.OpenProject(bobFile);
+                _host.ImportCax(bob, Host.Device("PLC_9", "6ES7 513-1AL02-0AB0/V2.5"));
+                bob.Save();
+                bob.Close();
 
                 var project = _host.Portal.OpenProject(sessionFile);
                 Assert.True(project.IsLocalSession());
@@ -107,10 +115,17 @@ namespace Openness.Tests
                 Assert.Equal(2, project.CommitAndClose("first change"));
                 var serverView = _host.Portal.OpenProject(sessionFile, true);
                 Assert.True(serverView.IsLocalSession());
-                serverView.Close();
+                // With another session open, the server view is still what opens.
+                Assert.Empty(_host.Portal.OpenProject(bobFile, true).GetPlcs());
 
+                // The open session is closed before its folder is deleted.
+                _host.Portal.OpenProject(sessionFile);
                 server.DeleteLocalSession(sessionFile, "Cell");
+                Assert.Null(_host.Portal.GetProject());
                 Assert.False(Directory.Exists(Path.Combine(sessions, "Work")));
+                Assert.True(File.Exists(own));
+                Assert.Equal("PLC_9", Assert.Single(_host.Portal.OpenProject(bobFile).GetPlcs()).GetName());
+                _host.Portal.GetProject().Close();
                 // The session is gone from the server: a reserved one can be made again.
                 Assert.NotNull(server.CreateLocalSession("Cell", _host.NewFolder("again"), "Work"));
 

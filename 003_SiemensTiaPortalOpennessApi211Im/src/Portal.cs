@@ -248,10 +248,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         }
                         else
                         {
-                            // This branch always opens the local copy, even when serverProjectView
-                            // was requested, because only the earlier branch takes that flag into
-                            // account.
-                            localSession = _tiaPortal.LocalSessions.Open(projectFileInfo);
+                            localSession = serverProjectView
+                                ? _tiaPortal.LocalSessions.OpenServerProject(projectFileInfo)
+                                : _tiaPortal.LocalSessions.Open(projectFileInfo);
                             project = localSession.Project;
                         }
                     }

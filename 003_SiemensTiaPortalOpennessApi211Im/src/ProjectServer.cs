@@ -468,9 +468,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         projectinPortal?.Close();
                         if (localSessionInfo.ProjectFileInfo.DirectoryName != null)
                         {
-                            // Deletes the parent of the session folder recursively, not only the
-                            // session folder itself.
-                            Directory.Delete(localSessionInfo.ProjectFileInfo.DirectoryName, true);
+                            Directory.Delete(localSessionInfo.ProjectFileInfo.FullName, true);
                         }
                     }
                 }
