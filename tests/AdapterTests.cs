@@ -29,7 +29,7 @@ namespace Openness.Tests
             Assert.Equal(_host.LibraryFilePath, portalInfo.LibraryFilePath);
             Assert.True(_host.Portal.GetProcessId() > 0);
             // The host's API lives only in the portal's domain, loaded from the installation.
-            Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), assembly => assembly.GetName().Name == "Siemens.Engineering");
+            Assert.False(_host.HostInCallerDomain);
             Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Siemens.Engineering.dll")));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Siemens.TiaPortal.OpennessAdapter.Implementations;
@@ -29,6 +30,7 @@ namespace Openness.Tests
             LibraryFilePath = Siemens.Engineering.Installer.Program.Install(Path.Combine(Root, "installation"));
             Adapter = new Adapter();
             Portal = Adapter.OpenPortal(PortalMode.WithoutUserInterface);
+            HostInCallerDomain = AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == "Siemens.Engineering");
         }
 
         public string Root { get; }
@@ -38,6 +40,9 @@ namespace Openness.Tests
         public Adapter Adapter { get; }
 
         public IPortal Portal { get; }
+
+        /// <summary>Whether the host's API was loaded into the tests' domain when the portal had been opened (a test may load it later).</summary>
+        public bool HostInCallerDomain { get; }
 
         /// <summary>A new folder of the test run.</summary>
         public string NewFolder(string name)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
@@ -134,9 +135,21 @@ namespace Openness.Tests
             Assert.Equal(new[] { "W2" }, plc.GetPlcWatchTables("Watch/Sub").Select(t => t.GetName()));
             Assert.Equal(new[] { "Axis", "Cam" }, plc.GetTechnologyObjects("").Select(t => t.GetName()).OrderBy(n => n));
             Assert.Equal(new[] { "Cam" }, plc.GetTechnologyObjects("Sub").Select(t => t.GetName()));
-            // A failing watch table file ends the whole import.
+            // A failing watch table file ends the whole import with the host's exception, which reaches a
+            // caller that resolves the host's library, as a program that catches the host's exceptions does.
             Host.Write(root, "Bad.xml", "no xml");
-            Assert.ThrowsAny<Exception>(() => plc.ImportWatchTables(root, "Other", GeneralImportOptions.Ignore));
+            ResolveEventHandler resolve = (sender, args) => new AssemblyName(args.Name).Name == "Siemens.Engineering" ? Assembly.LoadFrom(_host.LibraryFilePath) : null;
+            AppDomain.CurrentDomain.AssemblyResolve += resolve;
+            try
+            {
+                var refused = Assert.ThrowsAny<Exception>(() => plc.ImportWatchTables(root, "Other", GeneralImportOptions.Ignore));
+                Assert.Equal("Siemens.Engineering.EngineeringException", refused.GetType().FullName);
+                Assert.Contains("Bad.xml", refused.Message);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= resolve;
+            }
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 
 namespace Siemens.Engineering
 {
@@ -79,7 +80,8 @@ namespace Siemens.Engineering
             if (!_services.TryGetValue(typeof(T), out var service))
             {
                 service = CreateService(typeof(T));
-                if (service != null)
+                // The info of a library type instance follows the instance's current link, so it is made anew each time.
+                if (service != null && !(service is Library.Types.LibraryTypeInstanceInfo))
                 {
                     _services[typeof(T)] = service;
                 }
@@ -278,6 +280,11 @@ namespace Siemens.Engineering
             DetailMessageData = new List<ExceptionMessageData> { new ExceptionMessageData(message) };
         }
 
+        protected EngineeringException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            DetailMessageData = new List<ExceptionMessageData> { new ExceptionMessageData(Message) };
+        }
+
         public IList<ExceptionMessageData> DetailMessageData { get; }
     }
 
@@ -300,6 +307,10 @@ namespace Siemens.Engineering
     public class EngineeringNotSupportedException : Exception
     {
         public EngineeringNotSupportedException(string message) : base(message)
+        {
+        }
+
+        protected EngineeringNotSupportedException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }
