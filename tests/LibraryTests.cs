@@ -210,6 +210,10 @@ namespace Openness.Tests
             plc.GetUserDataTypes(string.Empty).Single().SetProperty("Name", "Valve_2");
             library.HarmonizeProject(LibraryHarmonizeOptions.ExactlyAsLibrary);
             Assert.Equal("Valve", plc.GetUserDataTypes(string.Empty).Single().GetName());
+            // A type whose instance is gone is deleted.
+            plc.GetUserDataTypes(string.Empty).Single().Delete();
+            library.FindLibraryType("Valve").Delete();
+            Assert.Empty(library.GetTypes());
 
             Assert.Throws<ArgumentOutOfRangeException>(() => library.UpdateLibrary(null, "Shared", UpdateMode.Unknown, DeleteMode.Scoped, ConflictMode.Fail));
             Assert.Throws<InvalidEnumArgumentException>(() => library.UpdateLibrary(null, "Shared", (UpdateMode)42, DeleteMode.Scoped, ConflictMode.Fail));
@@ -238,6 +242,8 @@ namespace Openness.Tests
             Assert.Equal(new[] { "Lib", "Valve.udt" }, Directory.GetFileSystemEntries(export).Select(Path.GetFileName).OrderBy(name => name));
 
             Assert.Null(first.Edit("Unknown"));
+            var udt = (Impl.UserDataType)plc.GetUserDataTypes(string.Empty).Single();
+            Assert.Equal(first.GetGuid().ToString(), udt.GetTypeVersionGuid());
             var work = first.Edit("PLC_1");
             Assert.Equal(LibraryTypeVersionState.InWork, work.GetState());
             work.Release(LibraryDependenciesMode.Global, string.Empty, "Tester", "Second");
@@ -246,7 +252,7 @@ namespace Openness.Tests
             var second = valve.FindVersion("0.0.2");
             Assert.Equal(LibraryTypeVersionState.Commited, second.GetState());
             Assert.Equal("Second", second.GetComment());
-            Assert.Equal(second.GetGuid().ToString(), ((Impl.UserDataType)plc.GetUserDataTypes(string.Empty).Single()).GetTypeVersionGuid());
+            Assert.Equal(second.GetGuid().ToString(), udt.GetTypeVersionGuid());
             second.Edit(string.Empty).Discard();
             Assert.Equal(2, valve.GetVersions().Count);
 
@@ -298,6 +304,20 @@ namespace Openness.Tests
             Assert.DoesNotContain("Motor", plc.GetProgramBlocks(string.Empty).Select(item => item.GetName()));
             block.Instantiate("PLC_1", string.Empty, "Copies");
             Assert.Equal("Motor", plc.GetProgramBlocks("Copies").Single().GetName());
+
+            // A tag table goes into the folder given; a tag into the table that the path names, made when missing.
+            var tags = _host.NewFolder("tags");
+            Host.Write(tags, "Tags.xml", "<Document><Engineering version=\"V21\" /><SW.Tags.PlcTagTable ID=\"0\"><AttributeList><Name>Tags</Name></AttributeList><ObjectList>" +
+                "<SW.Tags.PlcTag ID=\"1\" CompositionName=\"Tags\"><AttributeList><Name>Start</Name><DataTypeName>Bool</DataTypeName><LogicalAddress>%I0.0</LogicalAddress></AttributeList></SW.Tags.PlcTag>" +
+                "</ObjectList></SW.Tags.PlcTagTable></Document>");
+            plc.ImportPlcTags(tags, string.Empty, GeneralImportOptions.Override);
+            var table = plc.GetPlcTagTables(string.Empty).Single();
+            var tableCopy = ((Impl.BaseScripting)table).CreateMasterCopy(string.Empty);
+            var tagCopy = ((Impl.BaseScripting)table.GetPlcTags().Single()).CreateMasterCopy(string.Empty);
+            tableCopy.Instantiate("PLC_1", string.Empty, "Copies");
+            tagCopy.Instantiate("PLC_1", string.Empty, "Copies/Extra");
+            Assert.Equal(new[] { "Extra", "Tags" }, plc.GetPlcTagTables("Copies").Select(item => item.GetName()).OrderBy(name => name));
+            Assert.Equal("Start", plc.GetPlcTagTables("Copies").Single(item => item.GetName() == "Extra").GetPlcTags().Single().GetName());
         }
 
         /// <summary>A new project with the devices (the open project closed first).</summary>

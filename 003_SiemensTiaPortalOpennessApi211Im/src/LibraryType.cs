@@ -45,7 +45,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         protected override void InnerDelete()
         {
-            throw new NotImplementedException();
+            _libraryType.Delete();
+            Dispose();
         }
 
         /// <inheritdoc />

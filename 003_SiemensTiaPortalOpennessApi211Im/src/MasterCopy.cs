@@ -377,7 +377,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
                 // From here on the checks compare the full type name exactly, not by prefix. A
                 // content type that only begins with one of these names does not match.
-                if (softwareContainer.Software is PlcSoftware && string.Equals(contentType, typeof(PlcTagTable).FullName, StringComparison.Ordinal))
+                if (softwareContainer.Software is PlcSoftware && string.Equals(contentType, typeof(Siemens.Engineering.SW.Tags.PlcTagTable).FullName, StringComparison.Ordinal))
                 {
                     // NOTE: PlcTagTable
                     if (!string.IsNullOrEmpty(softwareUnitName))
@@ -424,7 +424,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                 }
 
-                if (softwareContainer.Software is PlcSoftware && string.Equals(contentType, typeof(PlcTag).FullName, StringComparison.Ordinal))
+                if (softwareContainer.Software is PlcSoftware && string.Equals(contentType, typeof(Siemens.Engineering.SW.Tags.PlcTag).FullName, StringComparison.Ordinal))
                 {
                     // NOTE: PlcTag
                     if (folderNamePathCollection.Count == 0)

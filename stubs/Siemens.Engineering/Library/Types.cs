@@ -122,6 +122,17 @@ namespace Siemens.Engineering.Library.Types
             return new List<string> { "SimaticMLWithExportOptionsWithoutDocumentInfo" };
         }
 
+        /// <summary>Deletes the type with its versions; a type that has instances in the project is refused.</summary>
+        public void Delete()
+        {
+            var project = Ancestor<ProjectBase>();
+            if (project != null && LibraryOperations.InstancesIn(project).Any(item => Versions.Any(version => item.Get<Guid>(LibraryTypeVersion.InstanceAttribute) == version.Guid)))
+            {
+                throw new EngineeringException($"The type '{Name}' has instances and cannot be deleted.");
+            }
+            RemoveFromParent();
+        }
+
         internal LibraryTypeVersion DefaultVersion =>
             Versions.FirstOrDefault(version => version.IsDefault)
             ?? Versions.Where(version => version.State == LibraryTypeVersionState.Committed).OrderByDescending(version => version.VersionNumber).FirstOrDefault();
