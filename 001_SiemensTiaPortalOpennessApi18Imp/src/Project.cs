@@ -217,7 +217,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
 
 
             // Check archive file
-            if (File.Exists(archiveFileFullName))
+            if (this._tiaSession == null && File.Exists(archiveFileFullName))
             {
                 if (deleteExistingArchive)
                 {
@@ -237,8 +237,8 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             try
             {
                 // Local sessions throw NotSupportedException from inside the try block. The filter
-                // only catches engineering exceptions, so this propagates unwrapped, and only
-                // after any existing archive has already been deleted.
+                // only catches engineering exceptions, so this propagates unwrapped, and any
+                // existing archive is left in place.
                 if (this._tiaSession != null)
                 {
                     throw new NotSupportedException("Local sessions cannot be archived in this API version.");
@@ -902,9 +902,9 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                         importedSecret = env;
                     }
                 }
-                // The argument secret is used only when no environment variable name is supplied.
-                // If both are given, importedSecret stays null.
-                if (!String.IsNullOrEmpty(secret) && String.IsNullOrEmpty(secretEnvValueName))
+                // The argument secret is used whenever it is supplied and takes precedence over
+                // the environment variable.
+                if (!String.IsNullOrEmpty(secret))
                 {
                     _log.Info("Set secret...");
                     importedSecret = secret;
@@ -1337,14 +1337,15 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             {
                 // Get exclusive access
                 this._exclusiveAccess = portal.ExclusiveAccess(dialogText);
-                // If creating the transaction fails, _exclusiveAccess remains set while
-                // _transaction stays null. A later StartTransaction then proceeds and overwrites
-                // it.
+                // If creating the transaction fails, the exclusive access is released again and
+                // _exclusiveAccess is cleared.
                 this._transaction = this._exclusiveAccess.Transaction(this._tiaProject, undoText);
 
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
+                this._exclusiveAccess?.Dispose();
+                this._exclusiveAccess = null;
                 var connectionException = new OpennessAccessException(ex.Message?.Trim());
                 this._log.Error("", connectionException);
                 throw connectionException;
