@@ -417,8 +417,8 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
 
                         if (localSession.ProjectFileInfo.DirectoryName != null)
                         {
-                            // Deletes the folder that holds the session, with all of its contents.
-                            Directory.Delete(localSession.ProjectFileInfo.DirectoryName, true);
+                            // Deletes the session folder, with all of its contents.
+                            Directory.Delete(localSession.ProjectFileInfo.FullName, true);
                         }
                     }
                 }
