@@ -55,6 +55,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       this._umacConfigurator = umacConfigurator ?? throw new ArgumentNullException(nameof (umacConfigurator));
       this._umcServerConfigurator = umcServerConfigurator ?? throw new ArgumentNullException(nameof (umcServerConfigurator));
       this._tiaProject = tiaProject ?? throw new ArgumentNullException(nameof (tiaProject));
+      this._umacDevices = new Dictionary<string, UmacDevice>();
     }
 
     public void Export(string filePath)
@@ -68,8 +69,8 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           CustomRoleDefinition roleDefinition = new CustomRoleDefinition();
           foreach (EngineeringFunctionRight functionRight in (IEnumerable<EngineeringFunctionRight>) customRole.AssignedEngineeringRights)
             roleDefinition.EngineeringFunctionRights.Add(functionRight.Identifier);
-          // This requires the constructor that takes the device dictionary; otherwise the field is
-          // null here.
+          // Devices come from the constructor that takes the device dictionary; otherwise the
+          // dictionary is empty here.
           foreach (KeyValuePair<string, UmacDevice> umacDevice in this._umacDevices)
           {
             UmacDeviceFunctionRights deviceFunctionRights = new UmacDeviceFunctionRights();
@@ -621,7 +622,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       // The name "*" applies the rights to every device of the given type. Device names come from
       // the dictionary passed to the constructor; the other constructor leaves that dictionary
-      // null, which breaks this lookup.
+      // empty, so no device matches.
       if (umacDeviceName == "*")
       {
         foreach (KeyValuePair<string, UmacDevice> umacDevice in this._umacDevices)
