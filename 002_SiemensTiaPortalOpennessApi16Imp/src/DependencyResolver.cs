@@ -52,28 +52,35 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             string[] files = Directory.GetFiles(directory);
             foreach (string file in files)
             {
-                string extension = Path.GetExtension(file);
-                FileBlockInfo parseResult = null;
-                switch (extension)
+                try
                 {
-                    case ".scl":
-                    case ".db":
-                    case ".awl":
-                        parseResult = STFileParser.Parse(file, group);
-                        break;
-                    case ".xml":
-                        parseResult = SimaticMLFileParser.Parse(file, group);
-                        break;
-                    default:
-                        Console.WriteLine("Fileformat is not supported\n Filepath: " + file);
-                        break;
-                }
+                    string extension = Path.GetExtension(file);
+                    FileBlockInfo parseResult = null;
+                    switch (extension)
+                    {
+                        case ".scl":
+                        case ".db":
+                        case ".awl":
+                            parseResult = STFileParser.Parse(file, group);
+                            break;
+                        case ".xml":
+                            parseResult = SimaticMLFileParser.Parse(file, group);
+                            break;
+                        default:
+                            Console.WriteLine("Fileformat is not supported\n Filepath: " + file);
+                            break;
+                    }
 
-                if (parseResult != null)
+                    if (parseResult != null)
+                    {
+                        // The key is the file name, matched against dependency names, so a file only
+                        // satisfies a dependency if it is named after the block or type.
+                        _filesToImport.Add(parseResult.FileName, parseResult.BlockInfo);
+                    }
+                }
+                catch (Exception e)
                 {
-                    // The key is the file name, matched against dependency names, so a file only
-                    // satisfies a dependency if it is named after the block or type.
-                    _filesToImport.Add(parseResult.FileName, parseResult.BlockInfo);
+                    _log.Error("File skipped: " + file + " " + (e.Message ?? ""));
                 }
             }
         }
@@ -111,14 +118,21 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 string[] subDirs = Directory.GetDirectories(directory);
                 foreach (string dir in subDirs)
                 {
-                    if (group.Groups.Find(Path.GetFileName(dir)) == null)
+                    try
                     {
-                        PlcBlockUserGroup subGroup = group.Groups.Create(Path.GetFileName(dir));
-                        CreateSubGroupsAndParse(subGroup, dir);
+                        if (group.Groups.Find(Path.GetFileName(dir)) == null)
+                        {
+                            PlcBlockUserGroup subGroup = group.Groups.Create(Path.GetFileName(dir));
+                            CreateSubGroupsAndParse(subGroup, dir);
+                        }
+                        else
+                        {
+                            CreateSubGroupsAndParse(group.Groups.Find(Path.GetFileName(dir)), dir);
+                        }
                     }
-                    else
+                    catch (Exception e)
                     {
-                        CreateSubGroupsAndParse(group.Groups.Find(Path.GetFileName(dir)), dir);
+                        _log.Error("Folder skipped: " + dir + " " + (e.Message ?? ""));
                     }
                 }
             }
@@ -208,9 +222,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         // Circular dependency
                         if (_alreadyImportFile.Contains(dependency))
                         {
-                            // Removing at i shifts the list, so the next dependency moves into
-                            // slot i and is not checked in this pass.
+                            // Removing at i shifts the list, so i is stepped back to check the
+                            // next dependency that moves into slot i.
                             entry.Dependencies.RemoveAt(i);
+                            i--;
                         }
                         else if (dependencyValue.Dependencies.Any())
                         {
