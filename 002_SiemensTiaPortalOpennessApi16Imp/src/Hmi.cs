@@ -180,10 +180,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 _log.Info(error ?? string.Empty);
             }
 
-            // The return value is whatever the helper's IsCompileFailed reports after
+            // The return value is the negation of what the helper's IsCompileFailed reports after
             // GetCompilerMessages has run on it. When the result carries no messages, the helper
             // was never given the result.
-            return helper.IsCompileFailed();
+            return !helper.IsCompileFailed();
         }
 
         /// <inheritdoc />
@@ -338,7 +338,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     _log.Info(error ?? string.Empty);
                 }
 
-                return helper.IsCompileFailed();
+                return !helper.IsCompileFailed();
             }
 
             return false;
@@ -706,7 +706,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         hmiUserFolder = hmiUserFolder.Folders.Find(folderStrucure[index++]);
                     }
 
-                    folders.Push(hmiUserFolder);
+                    if (hmiUserFolder != null)
+                    {
+                        folders.Push(hmiUserFolder);
+                    }
                 }
 
                 while (folders.Count > 0)
