@@ -54,7 +54,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 		/// Unlike the other wrappers, a Unified connection does not throw here; it only logs an
 		/// error and no file is written.
 		/// </summary>
-		protected override void InnerExport(string filePath, ExportOptions exportOptions)
+		protected override void InnerExport(string filePath, Siemens.TiaPortal.OpennessContracts.Enums.ExportOptions exportOptions)
 		{
 			if (GetHmiType() == HmiType.Comfort_Advanced)
 			{
