@@ -81,7 +81,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 
 		/// <summary>
 		/// Walks up the parents and builds the path with the outermost name first; the walk stops
-		/// at the first parent that is neither a tag table nor the system tag folder.
+		/// at the first parent that is neither a tag table nor a tag folder.
 		/// </summary>
 		protected override List<string> GetParentGroupName()
 		{
@@ -103,28 +103,35 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 				}
 				else
 				{
-					if (!(parent is TagSystemFolder))
+					if (!(parent is TagFolder))
 					{
 						return list;
 					}
-					TagSystemFolder tagFolder = (TagSystemFolder)parent;
+					TagFolder tagFolder = (TagFolder)parent;
 					string name2 = ((TagFolder)tagFolder).Name;
 					if (name2 != null)
 					{
 						list.Insert(0, name2);
 					}
-					parent = tagFolder.Parent;
+					parent = ((IEngineeringInstance)tagFolder).Parent;
 				}
 			}
 			return list;
 		}
 
 		/// <summary>
-		/// Casts to the Comfort/Advanced tag type without checking the model.
+		/// Deletes the wrapped tag of either model.
 		/// </summary>
 		protected override void InnerDelete()
 		{
-			((Tag)_hmiTag).Delete();
+			if (GetHmiType() == HmiType.Comfort_Advanced)
+			{
+				((Tag)_hmiTag).Delete();
+			}
+			else
+			{
+				((Siemens.Engineering.HmiUnified.HmiTags.HmiTag)_hmiTag).Delete();
+			}
 			Dispose();
 		}
 	}
