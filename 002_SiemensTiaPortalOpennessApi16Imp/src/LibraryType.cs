@@ -122,9 +122,9 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 // malformed input, and these are not caught here. For example, "1.0.2" parses,
                 // while "v1" throws.
                 var version = Version.Parse(versionNumber);
-                // The LibraryType constructor rejects null, so a version that is not found ends in
-                // ArgumentNullException rather than a null return.
-                return new LibraryTypeVersion(_libraryType.Versions.Find(version));
+                // A version that is not found yields a null return.
+                var libraryTypeVersion = _libraryType.Versions.Find(version);
+                return libraryTypeVersion != null ? new LibraryTypeVersion(libraryTypeVersion) : null;
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
