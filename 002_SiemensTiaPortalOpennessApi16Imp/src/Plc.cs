@@ -1156,7 +1156,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 
             // The return value comes from the helper's state after the message extraction above.
             // An exception during compile returns false before the helper is consulted.
-            return helper.IsCompileFailed();
+            return !helper.IsCompileFailed();
         }
 
         /// <summary>
@@ -1209,7 +1209,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         _log.Info(item ?? "");
                     }
                 }
-                return helper.IsCompileFailed();
+                return !helper.IsCompileFailed();
             }
 
             return false;
