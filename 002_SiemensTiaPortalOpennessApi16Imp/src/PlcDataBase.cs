@@ -50,17 +50,17 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         }
 
         /// <summary>
-        /// None and WithDefaults are crossed over: None maps to WithDefaults and WithDefaults maps
-        /// to None. Any other value, including a combination of flags, throws.
+        /// None maps to None and WithDefaults maps to WithDefaults. Any other value, including a
+        /// combination of flags, throws.
         /// </summary>
         protected Siemens.Engineering.ExportOptions ParseOptions(OpennessContracts.Enums.ExportOptions exportOptions)
         {
             switch (exportOptions)
             {
                 case OpennessContracts.Enums.ExportOptions.None:
-                    return Siemens.Engineering.ExportOptions.WithDefaults;
-                case OpennessContracts.Enums.ExportOptions.WithDefaults:
                     return Siemens.Engineering.ExportOptions.None;
+                case OpennessContracts.Enums.ExportOptions.WithDefaults:
+                    return Siemens.Engineering.ExportOptions.WithDefaults;
                 case OpennessContracts.Enums.ExportOptions.WithReadOnly:
                     return Siemens.Engineering.ExportOptions.WithReadOnly;
                 default:
@@ -159,9 +159,9 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                             {
                                 File.Delete(full_path);
                             }
-                            // Only the target root is created here, not the group subfolders that
-                            // may be part of full_path.
-                            Directory.CreateDirectory(BasicHelper.NameToPathName(targetDirectoryPath));
+                            // The folder of full_path is created here, including the group
+                            // subfolders that may be part of it.
+                            Directory.CreateDirectory(Path.GetDirectoryName(full_path));
                             InnerExport(full_path, exportOptions);
 
                             break;
