@@ -432,13 +432,13 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     {
                         // A failed safety login aborts the entire upgrade run, leaving devices
                         // that were already upgraded changed and all later devices untouched; the
-                        // error is only logged.
+                        // error is logged and reported to the caller.
                         BasicHelper.LoginToSafetyOfflineProgram(_log,deviceItem);
                     }
                     catch (Exception e)
                     {
                         _log.Error("ERROR: Upgrading the hardware was not possible" + e);
-                        return;
+                        throw new OpennessAccessException(e.Message?.Trim());
                     }
 
                     // When full is true, both the firmware and the device version are upgraded;
@@ -816,6 +816,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
+                if (_exclusiveAccess != null && _transaction == null)
+                {
+                    _exclusiveAccess.Dispose();
+                    _exclusiveAccess = null;
+                }
                 var openEx = new OpennessAccessException(ex.Message?.Trim());
                 _log.Error("", openEx);
                 throw openEx;
