@@ -239,8 +239,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                             referencedTypes = evaluateDependencyXml(referencedTypes, type);
                         }
 
-                        // For arrays the regex match has already captured the element type, so
-                        // this branch adds the same name again and the set keeps it once.
+                        // For arrays the regex above does not match, so the element type is taken
+                        // from the quoted name after the bounds.
                         if (type.StartsWith("Array["))
                         {
 
@@ -249,6 +249,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                             {
                                 type = type.Substring(index);
                             }
+                            match = Regex.Match(type, "\"(.+)\"");
                             if (match.Success)
                             {
                                 type = match.Groups[1].Value;
