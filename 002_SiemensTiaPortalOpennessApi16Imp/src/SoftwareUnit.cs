@@ -169,9 +169,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     tmp = tmp.Groups.Find(pathElements[index++]);
                 }
 
-                // If a path element is missing, tmp is null when pushed, and the Pop loop below
-                // then dereferences null.
-                groups.Push(tmp);
+                // If a path element is missing, tmp is null and nothing is pushed, so no blocks
+                // are returned.
+                if (tmp != null)
+                    groups.Push(tmp);
             }
             else
             {
@@ -461,9 +462,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     tmp = tmp.Groups.Find(pathElements[index++]);
                 }
 
-                // A path element that does not resolve leaves a null group on the stack, the same
-                // as for blocks.
-                groups.Push(tmp);
+                // A path element that does not resolve leaves the stack empty, the same as for
+                // blocks.
+                if (tmp != null)
+                    groups.Push(tmp);
             }
             else
             {
@@ -525,9 +527,9 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         {
                             tmp = tmp.Groups.Find(pathElements[index++]);
                         }
-                        // A path element that does not resolve leaves null on the stack, and the
-                        // Pop loop dereferences it.
-                        groups.Push(tmp);
+                        // A path element that does not resolve leaves the stack empty.
+                        if (tmp != null)
+                            groups.Push(tmp);
                     }
                     else
                     {
@@ -591,7 +593,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         tmp = tmp.Groups.Find(pathElements[index++]);
                     }
 
-                    groups.Push(tmp);
+                    if (tmp != null)
+                        groups.Push(tmp);
                 }
                 else
                 {
@@ -662,8 +665,9 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         tmp = tmp.Groups.Find(pathElements[index++]);
                     }
 
-                    // A path element that does not resolve leaves null on the stack.
-                    groups.Push(tmp);
+                    // A path element that does not resolve leaves the stack empty.
+                    if (tmp != null)
+                        groups.Push(tmp);
                 }
                 else
                 {
