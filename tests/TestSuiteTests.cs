@@ -54,8 +54,7 @@ namespace Openness.Tests
             var tests = project.GetApplicationTests();
             Assert.Equal(new[] { "LineRuns", "LineStops", "MotorStarts" }, tests.Select(t => t.GetName()).OrderBy(n => n));
             var motor = tests.Single(t => t.GetName() == "MotorStarts");
-            // An unknown PLC is logged and the scope is set to no PLC, which the host refuses.
-            Assert.Throws<OpennessAccessException>(() => motor.SetScope("PLC_9", null, TestSuiteTestExecutionMode.Simulation));
+            Assert.Contains("PLC_9 could not be found", Assert.Throws<OpennessAccessException>(() => motor.SetScope("PLC_9", null, TestSuiteTestExecutionMode.Simulation)).Message);
             motor.SetScope("PLC_1", "Sim1", TestSuiteTestExecutionMode.OnPlc);
             var export = Path.Combine(_host.NewFolder("tests-out"), "sub");
             Assert.True(motor.Export(export));

@@ -94,11 +94,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                 }
 
-                // A missing PLC is only logged; execution continues and plcSoftware stays null.
+                // A missing PLC is logged and reported to the caller.
                 if (plcSoftware == null)
                 {
                     _log.Error("PLC with the name: " + plcName + " could not be found");
-
+                    throw new OpennessAccessException("PLC with the name: " + plcName + " could not be found");
                 }
                 ExecutionMode openExecutionMode;
                 switch (executionMode)
@@ -113,15 +113,16 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         throw new ArgumentOutOfRangeException(nameof(executionMode), executionMode, null);
                 }
 
-                // When an instance name is given, the instance scope is set and then the plain PLC
-                // scope is set as well.
+                // When an instance name is given, the instance scope is set; otherwise the plain PLC
+                // scope is set.
                 if (instanceName != null && plcSoftware != null)
                 {
                     _applicationTestCase.SetScope(plcSoftware, instanceName,openExecutionMode);
                 }
-
-                // Runs even when plcSoftware is null.
-                _applicationTestCase.SetScope(plcSoftware);
+                else
+                {
+                    _applicationTestCase.SetScope(plcSoftware);
+                }
                 _log.Info("Scope successfully set to PLC: " + plcName);
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
