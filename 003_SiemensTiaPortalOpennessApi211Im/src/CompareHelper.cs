@@ -77,10 +77,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             {
                 // The message has the form "<state>: <path><left> ::: <right>", for example
                 // "LeftMissing: Blocks > Main ::: Main".
-                path = compareResultElement.ComparisonResult.ToString() + ": " + path +
-                                    compareResultElement.LeftName + " ::: " + compareResultElement.RightName;
-
-                _compareResults.Add(path);
+                _compareResults.Add(compareResultElement.ComparisonResult.ToString() + ": " + path +
+                                    compareResultElement.LeftName + " ::: " + compareResultElement.RightName);
 
                 // This class never resets the flag, so it stays true once any difference is found.
                 _contentIsDifferent = true;
