@@ -60,7 +60,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             {
                 switch (logLevel)
                 {
-                    // Only the "Error" level sets the failed flag. With other levels, errors are
+                    // Only the "Error" and "All" levels set the failed flag. With other levels, errors are
                     // neither collected nor flagged.
                     case "Error":
                         if (compilerResultMessage.State == CompilerResultState.Error)
@@ -94,6 +94,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     case "All":
                         subMessage = compilerResultMessage.State + ": " + subMessage + compilerResultMessage.Description;
                         _compilerResults.Add(subMessage);
+                        if (compilerResultMessage.State == CompilerResultState.Error)
+                        {
+                            _compileFailed = true;
+                        }
                         break;
                     // For unknown levels, only messages containing "Compiling finished" are kept,
                     // for example just the final summary line.
