@@ -75,14 +75,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             // OPERATION
             //-----------------------------------------------------------------
 
+            // The name is read before the underlying device is deleted, for the log line below.
+            var name = this._device.Name;
             this._device.Delete();
-            // Disposing only sets the disposed flag. The wrapped device is left untouched, which
-            // is why its name can still be read for the log line below.
+            // Disposing only sets the disposed flag. The wrapped device is left untouched.
             this.Dispose();
 
-            // The name is read after the underlying device has been deleted. Whether that read
-            // succeeds depends on the engineering object.
-            this._log.Debug($"Deleted Device: {this._device.Name}");
+            this._log.Debug($"Deleted Device: {name}");
         }
 
         /// <summary>
