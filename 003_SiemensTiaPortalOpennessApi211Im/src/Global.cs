@@ -401,9 +401,11 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                             }
                             else
                             {
-                                // Unlike the first open path, serverProjectView is not applied
-                                // here, so a replacement open always uses a local session.
-                                localSession = tiaPortal.LocalSessions.Open(projectFile);
+                                // As in the first open path, serverProjectView selects the
+                                // server project view.
+                                localSession = serverProjectView
+                                    ? tiaPortal.LocalSessions.OpenServerProject(projectFile)
+                                    : tiaPortal.LocalSessions.Open(projectFile);
                                 project = localSession.Project;
                             }
                         }
@@ -421,7 +423,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     else
                     {
                         _log.Debug("Open project from local session");
-                        localSession = tiaPortal.LocalSessions.Open(projectFile);
+                        localSession = serverProjectView
+                            ? tiaPortal.LocalSessions.OpenServerProject(projectFile)
+                            : tiaPortal.LocalSessions.Open(projectFile);
                         project = localSession.Project;
                     }
                 }
@@ -624,26 +628,28 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         /// <summary>
         /// Fills the portal's authentication request from credentials captured in
-        /// OpenAttachProject. It depends on _umacCredentials having been set before the portal
-        /// raises the event.
+        /// OpenAttachProject. Without credentials, only the authentication type is set.
         /// </summary>
         private void OnAuthentication(object sender, AuthenticationEventArgs e)
         {
-            e.UmacCredentials.Name = _umacCredentials.UserName;
-            e.UmacCredentials.SetPassword(_umacCredentials.Password);
-
-            // Any mode other than Global maps to a local user.
-            switch (_umacCredentials.UserMode)
+            if (_umacCredentials != null)
             {
-                case UmacUserMode.Local:
-                    e.UmacCredentials.Type = UmacUserType.Local;
-                    break;
-                case UmacUserMode.Global:
-                    e.UmacCredentials.Type = UmacUserType.Global;
-                    break;
-                default:
-                    e.UmacCredentials.Type = UmacUserType.Local;
-                    break;
+                e.UmacCredentials.Name = _umacCredentials.UserName;
+                e.UmacCredentials.SetPassword(_umacCredentials.Password);
+
+                // Any mode other than Global maps to a local user.
+                switch (_umacCredentials.UserMode)
+                {
+                    case UmacUserMode.Local:
+                        e.UmacCredentials.Type = UmacUserType.Local;
+                        break;
+                    case UmacUserMode.Global:
+                        e.UmacCredentials.Type = UmacUserType.Global;
+                        break;
+                    default:
+                        e.UmacCredentials.Type = UmacUserType.Local;
+                        break;
+                }
             }
 
             // Windows authentication is always forced, whatever user mode was set.
