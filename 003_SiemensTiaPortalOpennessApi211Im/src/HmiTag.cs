@@ -116,7 +116,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                     parentObject = tagTable.Parent;
                 }
-                else if (parentObject is TagSystemFolder tagFolder)
+                else if (parentObject is TagUserFolder tagFolder)
                 {
                     string folderName = tagFolder.Name;
                     if (folderName != null)
