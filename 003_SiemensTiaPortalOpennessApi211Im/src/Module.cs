@@ -72,14 +72,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             // OPERATION
             //-----------------------------------------------------------------
 
+            var name = this._module.Name;
             this._module.Delete();
-            // Dispose only flags this wrapper. The item is not released, so its name can still be
-            // read below.
+            // Dispose only flags this wrapper. The item is not released.
             this.Dispose();
 
-            // The name is read after the item has been deleted. Whether that read succeeds depends
-            // on the engineering object.
-            this._log.Debug($"Deleted Module: {this._module.Name}");
+            // The name was read before the item was deleted.
+            this._log.Debug($"Deleted Module: {name}");
         }
 
         /// <summary>
