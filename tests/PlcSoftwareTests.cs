@@ -62,8 +62,8 @@ namespace Openness.Tests
             Assert.Equal("TechnologyObject", plc.GetTechnologyObjects(null).Single().GetType());
             Assert.Equal("Pump.scl", plc.GetExternalSources(null).Single().GetName());
 
-            // A folder that does not exist: the library pushes the missing group and fails on it.
-            Assert.Throws<NullReferenceException>(() => plc.GetProgramBlocks("Group1/Nope"));
+            // A folder that does not exist holds nothing.
+            Assert.Empty(plc.GetProgramBlocks("Group1/Nope"));
         }
 
         [Fact]

@@ -185,8 +185,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             {
                 _log.Info("Switching PLC online...");
                 OnlineProvider onlineProvider = _plcHardware.GetService<OnlineProvider>();
-                // This assumes the CPU has an OnlineProvider; on an R/H system it is null and this
-                // line throws a NullReferenceException that is not wrapped.
+                // The CPU must have an OnlineProvider; on an R/H system it is null and going online
+                // here is reported as an OpennessAccessException.
+                if (onlineProvider == null)
+                {
+                    string errMsg = "Online provider not available";
+                    _log.Error(errMsg);
+                    throw new OpennessAccessException(errMsg);
+                }
                 ConnectionConfiguration connectionConfiguration = onlineProvider.Configuration;
 
                 // Case 1: No parameters provided - use default connection
@@ -415,9 +421,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 _log.Info("Comparing PLC offline/online content...");
                 OnlineProvider onlineProvider = _plcHardware.GetService<OnlineProvider>();
 
-                // Comparison runs only when already online; offline, or without PLC software, the
-                // method reports false, meaning "no difference".
-                if (onlineProvider.State == OnlineState.Online)
+                // Comparison runs only when already online; offline, without an online provider, or
+                // without PLC software, the method reports false, meaning "no difference".
+                if (onlineProvider != null && onlineProvider.State == OnlineState.Online)
                 {
                     PlcSoftware plcSoftware = CheckPlcSoftware(_plcHardware);
                     if (plcSoftware != null)
@@ -495,9 +501,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         folder = folder.Groups.Find(groups[groupIndex++]);
                     }
 
-                    // If any level of the path was not found, null is pushed and the loop below
-                    // throws a NullReferenceException on group.TagTables.
-                    groupsStack.Push(folder);
+                    // If any level of the path was not found, nothing is pushed and an empty list
+                    // is returned.
+                    if (folder != null)
+                    {
+                        groupsStack.Push(folder);
+                    }
                 }
 
                 // Depth-first walk over all nested groups with an explicit stack, so deep folder
@@ -556,7 +565,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         folder = folder.Groups.Find(groups[groupIndex++]);
                     }
 
-                    groupsStack.Push(folder);
+                    if (folder != null)
+                    {
+                        groupsStack.Push(folder);
+                    }
                 }
 
                 while (groupsStack.Count > 0)
@@ -677,7 +689,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         folder = folder.Groups.Find(groups[groupIndex++]);
                     }
 
-                    groupsStack.Push(folder);
+                    if (folder != null)
+                    {
+                        groupsStack.Push(folder);
+                    }
                 }
 
                 while (groupsStack.Count > 0)
@@ -744,7 +759,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         folder = folder.Groups.Find(groups[groupIndex++]);
                     }
 
-                    groupsStack.Push(folder);
+                    if (folder != null)
+                    {
+                        groupsStack.Push(folder);
+                    }
                 }
 
                 while (groupsStack.Count > 0)
@@ -860,7 +878,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         folder = folder.Groups.Find(groups[groupIndex++]);
                     }
 
-                    groupsStack.Push(folder);
+                    if (folder != null)
+                    {
+                        groupsStack.Push(folder);
+                    }
                 }
 
                 while (groupsStack.Count > 0)
@@ -917,7 +938,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         folder = folder.Groups.Find(groups[groupIndex++]);
                     }
 
-                    groupsStack.Push(folder);
+                    if (folder != null)
+                    {
+                        groupsStack.Push(folder);
+                    }
                 }
 
                 while (groupsStack.Count > 0)
