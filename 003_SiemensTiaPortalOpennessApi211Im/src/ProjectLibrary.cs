@@ -51,7 +51,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// <param name="projectLibrary">The instance of the project library.</param>
         internal ProjectLibrary(Siemens.TiaPortal.OpennessContracts.Interfaces.IProjectLibrary projectLibrary)
         {
-            _iProjectLibrary = (Siemens.Engineering.Library.ILibrary)projectLibrary;
+            _projectLibrary = ((ProjectLibrary)projectLibrary)._projectLibrary;
+            _iProjectLibrary = _projectLibrary;
         }
 
         /// <inheritdoc/>
