@@ -140,7 +140,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Collects names from the first Call and every GlobalVariable Access in one network;
+        /// Collects names from every Call and every GlobalVariable Access in one network;
         /// FlgNet and Parts are in the v4 namespace, so other versions yield nothing.
         /// </summary>
         private static HashSet<string> GetReferencedBlocks(XElement xAttribute)
@@ -153,9 +153,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             {
                 var parts = flgNet.Element(nsPrefix + "Parts");
                 // A FlgNet without Parts throws here.
-                var call = parts.Element(nsPrefix + "Call");
-
-                if (call != null)
+                foreach (var call in parts.Elements(nsPrefix + "Call"))
                 {
                     var callInfo = call.Element(nsPrefix + "CallInfo");
                     var name = callInfo.Attribute("Name");
@@ -264,6 +262,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                             {
                                 nameMarker = nameMarker.Substring(index);
                             }
+                            match = Regex.Match(nameMarker, "\"(.+)\"");
                             if (match.Success)
                             {
                                 nameMarker = match.Groups[1].Value;
