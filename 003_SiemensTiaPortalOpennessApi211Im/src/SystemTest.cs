@@ -92,13 +92,16 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         throw new ArgumentOutOfRangeException(nameof(opcuaServerInterfaceType), opcuaServerInterfaceType, null);
                 }
 
-                // With a folder path, the folder-based scope is set first, then the plain scope is
-                // always set too.
+                // With a folder path, the folder-based scope is set; otherwise the plain scope is
+                // set.
                 if (opcuaServerInterfaceFolderPath != null)
                 {
                     _systemTestCase.SetScope(opcuaServerAddress, opcuaServerInterfaceTypeValue, new DirectoryInfo(opcuaServerInterfaceFolderPath));
                 }
-                _systemTestCase.SetScope(opcuaServerAddress, opcuaServerInterfaceTypeValue );
+                else
+                {
+                    _systemTestCase.SetScope(opcuaServerAddress, opcuaServerInterfaceTypeValue );
+                }
                 _log.Info("scope successfully set to the OPC UA address: " + opcuaServerAddress);
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
