@@ -28,8 +28,8 @@ public class UmcUmacHelper
     private string _secret;
 
     /// <summary>
-    /// This constructor is the only one that sets the device map; with the other one, any path
-    /// touching devices dereferences null.
+    /// This constructor is the only one that sets the device map; with the other one, the device
+    /// map is empty.
     /// </summary>
     public UmcUmacHelper(UmacConfigurator umacConfigurator, UmcServerConfigurator umcServerConfigurator, ProjectBase tiaProject, Dictionary<string, UmacDevice> umacDevices)
     {
@@ -40,12 +40,13 @@ public class UmcUmacHelper
     }
 
     /// <summary>
-    /// Without the device map, Export's device loop and any device right assignment on import fail
-    /// with a null reference.
+    /// Without a device map an empty one is used, so no device rights are exported or assigned on
+    /// import.
     /// </summary>
     public UmcUmacHelper(UmacConfigurator umacConfigurator, UmcServerConfigurator umcServerConfigurator, ProjectBase tiaProject)
     {
         _umacConfigurator = umacConfigurator ?? throw new ArgumentNullException(nameof(umacConfigurator));
+        _umacDevices = new Dictionary<string, UmacDevice>();
         _umcServerConfigurator = umcServerConfigurator ?? throw new ArgumentNullException(nameof(umcServerConfigurator));
         _tiaProject = tiaProject ?? throw new ArgumentNullException(nameof(tiaProject));
     }
@@ -946,11 +947,10 @@ public class UmcUmacHelper
     private void UnassignAllEngineeringFunctionRightsFromCustomRole(string customRoleName)
     {
         var customRoleToEdit = GetCustomRoleByName(customRoleName);
-        foreach (var engineeringFunctionRight in customRoleToEdit.AssignedEngineeringRights)
+        foreach (var engineeringFunctionRight in customRoleToEdit.AssignedEngineeringRights.ToList())
         {
-            // Removing from AssignedEngineeringRights while enumerating the same collection may
-            // throw or skip entries, depending on how that collection handles change during
-            // enumeration.
+            // The rights are copied to a list first, because Remove changes
+            // AssignedEngineeringRights.
             if (!customRoleToEdit.AssignedEngineeringRights.Remove(engineeringFunctionRight))
             {
                 _log.Error($"Failed to unassign engineering function right \"{engineeringFunctionRight.Identifier}\" from custom role \"{customRoleName}\": Unknown error");
@@ -1083,10 +1083,9 @@ public class UmcUmacHelper
             var projectUsersToDelete = new List<ProjectUser>();
             foreach (var item in _umacConfigurator.ProjectUsers)
             {
-                // When stored credentials are set, every project user reaches the continue, not
-                // only the logged-in one, so nothing is added to the delete list and the Anonymous
-                // branch is never reached.
-                if (UmacCredentialsSetter.CredentialsAreSet)
+                // When stored credentials are set, only the logged-in user reaches the continue;
+                // all others go on to the Anonymous check and the delete list.
+                if (UmacCredentialsSetter.CredentialsAreSet && item.Name == UmacCredentialsSetter.GetCredentials().UserName)
                 {
                     var user = UmacCredentialsSetter.GetCredentials();
                     if (item.Name == user.UserName)
@@ -1169,9 +1168,9 @@ public class UmcUmacHelper
             return;
         }
 
-        // Roles are removed from AnonymousUser.Roles while that same collection is being
-        // enumerated, unlike the delete passes, which copy to a list first.
-        foreach (var item in _umacConfigurator.AnonymousUser.Roles)
+        // Roles are copied to a list first, as in the delete passes, because Remove changes
+        // AnonymousUser.Roles.
+        foreach (var item in _umacConfigurator.AnonymousUser.Roles.ToList())
         {
             _umacConfigurator.AnonymousUser.Roles.Remove(item);
             _log.Debug($"  Removed role '{item.Identifier}' from Anonymous user");
