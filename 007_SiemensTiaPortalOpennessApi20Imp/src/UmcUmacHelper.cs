@@ -871,7 +871,7 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
         {
             CustomRole customRole = GetCustomRoleByName(customRoleName);
 
-            foreach (var engineeringFunctionRight in customRole.AssignedEngineeringRights)
+            foreach (var engineeringFunctionRight in customRole.AssignedEngineeringRights.ToList())
             {
                 if (customRole.AssignedEngineeringRights.Remove(engineeringFunctionRight) == false)
                 {
@@ -1070,7 +1070,7 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
                 _log.Info("Failed to deactivate anonymous user: Anonymous user is already deactivated");
             }
 
-            foreach (Role role in _umacConfigurator.AnonymousUser.Roles)
+            foreach (Role role in _umacConfigurator.AnonymousUser.Roles.ToList())
             {
                 _umacConfigurator.AnonymousUser.Roles.Remove(role);
             }
