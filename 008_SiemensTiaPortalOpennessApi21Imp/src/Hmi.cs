@@ -162,16 +162,16 @@ namespace Siemens.TiaPortal.OpennessApi21.Implementations
             CompilerResult res;
             try
             {
-                // Any exception during compile is logged and reported as false instead of being
-                // rethrown. This differs from the other methods, which wrap Openness errors in
-                // OpennessAccessException.
+                // Any exception during compile is logged and reported as true, a failed compile,
+                // instead of being rethrown. This differs from the other methods, which wrap
+                // Openness errors in OpennessAccessException.
                 res = hmiCompile.Compile();
             }
             catch (Exception e)
             {
                 _log.Error("ERROR: Compile failed with the following message: " + e);
 
-                return false;
+                return true;
             }
 
             // With no messages the log loop does nothing, but IsCompileFailed is still consulted.
@@ -197,8 +197,7 @@ namespace Siemens.TiaPortal.OpennessApi21.Implementations
             }
 
             // The result comes from CompilerHelper's own state after the message queries, not from
-            // res directly. The shown code does not settle what true means, so keep it consistent
-            // with CompileHmiTarget.
+            // res directly. True means the compile failed, as in Plc and CompileHmiTarget.
             return compiler.IsCompileFailed();
         }
 
@@ -350,7 +349,7 @@ namespace Siemens.TiaPortal.OpennessApi21.Implementations
                 {
                     _log.Error("ERROR: Compile failed with the following message: " + e);
 
-                    return false;
+                    return true;
                 }
 
                
