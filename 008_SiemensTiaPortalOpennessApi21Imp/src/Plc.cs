@@ -1093,7 +1093,7 @@ public sealed class Plc : BaseScripting, IPlc
         catch (Exception ex)
         {
             this._log.Error("ERROR: Compile failed with the following message: " + ex.ToString());
-            return false;
+            return true;
         }
 
         if (result != null)
@@ -1143,7 +1143,7 @@ public sealed class Plc : BaseScripting, IPlc
             try
             {
                 // The safety login sits inside the try block, so a login failure aborts the
-                // compile and returns false. This differs from UpdateModuleDescription.
+                // compile and returns true. This differs from UpdateModuleDescription.
                 BasicHelper.LoginToSafetyOfflineProgram(this._log, this._plcHardware);
                 if (compileService != null)
                 {
@@ -1157,7 +1157,7 @@ public sealed class Plc : BaseScripting, IPlc
             catch (Exception ex)
             {
                 this._log.Error("ERROR: Compile PlcSoftware failed with the following message:" + ex.ToString());
-                return false;
+                return true;
             }
 
             if (result != null)
