@@ -80,6 +80,7 @@ namespace Openness.Tests
             Assert.Equal(new[] { "Motors", "Valves" }, comfort.GetHmiTagTables().Select(t => t.GetName()).OrderBy(n => n));
             var valves = Assert.Single(comfort.GetHmiTagTables("Plant/Line"));
             Assert.Equal("Valves", valves.GetName());
+            Assert.Empty(comfort.GetHmiTagTables("Missing"));
             var motors = comfort.GetHmiTagTables("Plant").Single(t => t.GetName() == "Motors");
             Assert.Equal(new[] { "Speed", "Run" }, motors.GetHmiTags().Select(t => t.GetName()));
 
@@ -96,6 +97,8 @@ namespace Openness.Tests
             Assert.Equal(new[] { "Level1", "Level2" }, unified.GetHmiTagTables().Single(t => t.GetName() == "Levels").GetHmiTags().Select(t => t.GetName()));
             var drives = Assert.Single(unified.GetHmiTagTables("Pumps"));
             Assert.Equal("Pump1", Assert.Single(drives.GetHmiTags()).GetName());
+            drives.GetHmiTags().Single().Delete();
+            Assert.Empty(drives.GetHmiTags());
 
             unified.ImportHmiTags(Path.Combine(root, "Pumps"), "Area/Pumps", GeneralImportOptions.Override);
             Assert.Equal("Drives", Assert.Single(unified.GetHmiTagTables("Area/Pumps")).GetName());

@@ -142,12 +142,18 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// The object is cast to a classic tag with no generation check, so a unified tag fails
-        /// here with an invalid cast.
+        /// Deletes the wrapped tag of either model.
         /// </summary>
         protected override void InnerDelete()
         {
-            ((Tag)_hmiTag).Delete();
+            if (GetHmiType() == HmiType.HmiClassic)
+            {
+                ((Tag)_hmiTag).Delete();
+            }
+            else
+            {
+                ((UnifiedHmiTag)_hmiTag).Delete();
+            }
             // Dispose runs only after Delete returns, so a failed delete leaves this wrapper
             // usable.
             Dispose();

@@ -11,6 +11,8 @@ namespace Siemens.Engineering.HmiUnified.HmiTags
         }
 
         public string Name => NameValue;
+
+        public void Delete() => RemoveFromParent();
     }
 
     public class HmiTagComposition : Composition<HmiTag>
