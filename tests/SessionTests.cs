@@ -184,7 +184,8 @@ namespace Openness.Tests
 
             // A7: the encrypted copy holds salt, IV, the hashed secret and no plain password.
             Assert.Contains("No secret provided", Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, null, null)).Message);
-            Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, "s3cret", "UPGRADER_P_PW"));
+            // A given secret takes precedence over the variable, here unset.
+            Assert.Equal(Path.Combine(folder, "umac_encrypted.json"), adapter.EncryptUmacUmcConfig(config, "s3cret", "UPGRADER_P_PW"));
             Assert.Throws<ArgumentNullException>(() => adapter.EncryptUmacUmcConfig(" ", "s3cret", null));
             Assert.Throws<FileNotFoundException>(() => adapter.EncryptUmacUmcConfig(Path.Combine(folder, "missing.json"), "s3cret", null));
             SetVariables(null, "s3cret", null);

@@ -91,8 +91,9 @@ namespace Openness.Tests
             Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, null, null));
             Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "wrong", null));
             Environment.SetEnvironmentVariable("UMAC_TEST_SECRET", "s3cret");
-            // Both a secret and an environment name: neither is used.
-            Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "s3cret", "UMAC_TEST_SECRET"));
+            // Both a secret and an environment name: the secret takes precedence.
+            Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(encrypted, "wrong", "UMAC_TEST_SECRET"));
+            Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(encrypted, "s3cret", "UMAC_UNSET_SECRET"));
             Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(Path.Combine(folder, "missing.json"), null, null));
 
             Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(encrypted, null, "UMAC_TEST_SECRET"));

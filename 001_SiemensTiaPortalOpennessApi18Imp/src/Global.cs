@@ -583,9 +583,8 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                     }
                 }
 
-                // When both a secret and a variable name are given, neither branch applies,
-                // finalSecret stays null and the call fails with "No secret provided".
-                if (!string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(secretEnvValueName))
+                // A given secret takes precedence over the environment variable.
+                if (!string.IsNullOrEmpty(secret))
                 {
                     _log.Info("Set secret...");
                     finalSecret = secret;

@@ -474,10 +474,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 _log.Info("Start encrypting UMC/UMAC configuration");
                 string userSecret = null;
 
-                // The secret source is exclusive. The environment variable is read only when no
-                // secret is passed, and the parameter is used only when no variable name is
-                // passed. If both are given, neither is used, userSecret stays null and the call
-                // fails with "No secret provided".
+                // The environment variable is read only when no secret is passed; a passed
+                // secret takes precedence.
                 if (string.IsNullOrEmpty(secret) && !string.IsNullOrEmpty(secretEnvValueName))
                 {
                     _log.Debug("Read secret from environment variable: " + secretEnvValueName);
@@ -493,7 +491,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         userSecret = envValue;
                     }
                 }
-                if (!string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(secretEnvValueName))
+                if (!string.IsNullOrEmpty(secret))
                 {
                     _log.Debug("Set secret from parameter");
                     userSecret = secret;
@@ -532,8 +530,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 _log.Info("Start setting UMAC credentials from configuration file");
                 string userSecret = null;
 
-                // Same exclusive choice of secret source as in EncryptUmacUmcConfig. Here a
-                // missing secret is tolerated as long as the config is not encrypted.
+                // Same choice of secret source as in EncryptUmacUmcConfig. Here a missing secret
+                // is tolerated as long as the config is not encrypted.
                 if (string.IsNullOrEmpty(secret) && !string.IsNullOrEmpty(secretEnvValueName))
                 {
                     _log.Debug("Read secret from environment variable: " + secretEnvValueName);
@@ -548,7 +546,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
 
                 }
-                if (!string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(secretEnvValueName))
+                if (!string.IsNullOrEmpty(secret))
                 {
                     _log.Debug("Set secret from parameter");
                     userSecret = secret;

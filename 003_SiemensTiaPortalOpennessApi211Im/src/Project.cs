@@ -934,10 +934,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 _log.Info($"Importing UMAC/UMC configuration from '{importFilePath}'...");
                 string secretToLoad = null;
 
-                // The secret is chosen as follows. An explicit secret is used only when no
-                // environment variable name is given. The environment variable is read only when
-                // no explicit secret is given. If both are supplied, neither is used and the
-                // import runs with a null secret.
+                // The secret is chosen as follows. An explicit secret takes precedence. The
+                // environment variable is read only when no explicit secret is given.
                 if (string.IsNullOrEmpty(secret) && !string.IsNullOrEmpty(secretEnvValueName))
                 {
                     _log.Debug($"Reading secret from environment variable: '{secretEnvValueName}'");
@@ -954,7 +952,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                 }
 
-                if (!string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(secretEnvValueName))
+                if (!string.IsNullOrEmpty(secret))
                 {
                     _log.Debug("Using provided secret...");
                     secretToLoad = secret;

@@ -866,11 +866,10 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
 					}
 				}
 
-				// This branch runs only when exactly one source is given. If both a secret and an
-				// environment variable name are passed, neither is used and the import runs with a
-				// null password. If only the variable name is given and the variable is empty, the
-				// password is also null and an error is logged.
-				if (!string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(secretEnvValueName))
+				// A given secret takes precedence over the environment variable. If only the
+				// variable name is given and the variable is empty, the password is null and an
+				// error is logged.
+				if (!string.IsNullOrEmpty(secret))
 				{
 					_log.Info("Set secret...");
 					password = secret;
