@@ -513,7 +513,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                     catch (Exception ex)
                     {
                         _log.Error("ERROR: Upgrading the hardware was not possible" + ex.ToString());
-                        return;
+                        throw new OpennessAccessException(ex.Message?.Trim());
                     }
                     if (full)
                     {

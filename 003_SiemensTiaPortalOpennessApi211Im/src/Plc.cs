@@ -1146,14 +1146,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             var hwUpgrader = new HwUpgrader();
             try
             {
-                // If safety login fails the upgrade is skipped and only logged, so callers get no
-                // error.
+                // If safety login fails the upgrade is skipped and the error is reported to the
+                // caller.
                 BasicHelper.LoginToSafetyOfflineProgram(_log, _plcHardware);
             }
             catch (Exception ex)
             {
                 _log.Error("ERROR: Upgrading the hardware was not possible" + ex.ToString());
-                return;
+                throw new OpennessAccessException(ex.Message?.Trim());
             }
 
             // Full upgrades both firmware and device version; otherwise only firmware changes.

@@ -517,14 +517,14 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     try
                     {
                         // Each item is logged in to its safety offline program before it is
-                        // upgraded. If one login throws, the method returns, and items already
-                        // upgraded stay upgraded.
+                        // upgraded. If one login throws, the error is reported to the caller, and
+                        // items already upgraded stay upgraded.
                         BasicHelper.LoginToSafetyOfflineProgram(_log, deviceItem);
                     }
                     catch (Exception ex)
                     {
                         _log.Error("ERROR: Upgrading the hardware was not possible" + ex.ToString());
-                        return;
+                        throw new OpennessAccessException(ex.Message?.Trim());
                     }
 
                     if (full)

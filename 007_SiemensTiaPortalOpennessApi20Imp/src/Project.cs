@@ -482,14 +482,14 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
 					try
 					{
 						// The safety offline program is logged into before each item is upgraded.
-						// One failed login stops the whole upgrade, and the remaining items and
-						// devices are left as they are.
+						// One failed login stops the whole upgrade and is reported to the caller; the
+						// remaining items and devices are left as they are.
 						BasicHelper.LoginToSafetyOfflineProgram(_log, item);
 					}
 					catch (Exception e)
 					{
 						_log.Error("ERROR: Upgrading the hardware was not possible" + e.ToString());
-						return;
+						throw new OpennessAccessException(e.Message?.Trim());
 					}
 
 

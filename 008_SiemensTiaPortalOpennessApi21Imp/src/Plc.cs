@@ -1202,7 +1202,7 @@ public sealed class Plc : BaseScripting, IPlc
         catch (Exception ex)
         {
             this._log.Error("ERROR: Upgrading the hardware was not possible" + ex.ToString());
-            return;
+            throw new OpennessAccessException(ex.Message?.Trim());
         }
 
         if (full)
