@@ -111,6 +111,9 @@ namespace Openness.Tests
                 Assert.Throws<NotSupportedException>(() => project.SaveAs(sessions, "Copy"));
                 Assert.Throws<NotSupportedException>(() => project.Archive(sessions, "Copy", false));
                 Assert.False(File.Exists(Path.Combine(sessions, "Copy.zap21")));
+                var older = Host.Write(sessions, "Copy.zamc21", "an older archive");
+                Assert.Throws<NotSupportedException>(() => project.Archive(sessions, "Copy", true));
+                Assert.True(File.Exists(older));
                 Assert.Throws<ArgumentNullException>(() => project.CommitAndClose(" "));
                 Assert.Equal(2, project.CommitAndClose("first change"));
                 var serverView = _host.Portal.OpenProject(sessionFile, true);

@@ -238,8 +238,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             var archiveFileName = archiveName + ".z" + _tiaProject.Path.Extension.Substring(1);
             var localArchiveName = Path.Combine(directoryInfo.FullName, archiveFileName);
             // When deleteExistingArchive is true, the old archive is deleted before archiving
-            // starts, so if archiving then fails, no archive is left.
-            if (File.Exists(localArchiveName))
+            // starts, so if archiving then fails, no archive is left. A local session, which
+            // cannot be archived, leaves it in place.
+            if (_tiaSession == null && File.Exists(localArchiveName))
             {
                 if (deleteExistingArchive)
                 {
@@ -259,7 +260,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                 if (_tiaSession != null)
                 {
                     // This NotSupportedException does not match the catch filter, so it reaches
-                    // the caller unwrapped, after any existing archive has already been deleted.
+                    // the caller unwrapped, and any existing archive is left in place.
                     throw new NotSupportedException("Local sessions cannot be archived in this API version.");
                 }
 
@@ -1421,14 +1422,15 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             try
             {
                 // The exclusive access is opened before the transaction and holds it. If
-                // Transaction throws, _exclusiveAccess stays set while _transaction is null, so
-                // the state counts as not in a transaction.
+                // Transaction throws, the exclusive access is released again and cleared.
                 _exclusiveAccess = process.ExclusiveAccess(dialogText);
                 _transaction = _exclusiveAccess.Transaction(_tiaProject, undoText);
                 _log.Debug("Transaction started successfully");
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
+                _exclusiveAccess?.Dispose();
+                _exclusiveAccess = null;
                 var openessAccessException = new OpennessAccessException(ex.Message?.Trim());
                 _log.Error("", openessAccessException);
                 throw openessAccessException;

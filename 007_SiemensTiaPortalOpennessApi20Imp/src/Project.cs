@@ -206,10 +206,10 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
 			// length checks above measure the name without this extension.
 			var archiveFileName = archiveName + ".z" + _tiaProject.Path.Extension.Substring(1);
 			var zipArchiveFileName = Path.Combine(targetDirectory.FullName, archiveFileName);
-			if (File.Exists(zipArchiveFileName))
+			if (_tiaSession is null && File.Exists(zipArchiveFileName))
 			{
-				// This runs before the local-session check below. In a local session, an existing
-				// archive is deleted and then the NotSupportedException is thrown.
+				// A local session skips this, so its existing archive is left in place when the
+				// NotSupportedException below is thrown.
 				if (deleteExistingArchive)
 				{
 					_log.Info("Delete existing archive file: " + zipArchiveFileName);
@@ -1316,6 +1316,8 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
 			}
 			catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
 			{
+				_exclusiveAccess?.Dispose();
+				_exclusiveAccess = null;
 				var exception = new OpennessAccessException(ex.Message?.Trim());
 				_log.Error("", exception);
 				throw exception;
