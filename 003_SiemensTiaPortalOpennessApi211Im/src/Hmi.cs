@@ -1026,7 +1026,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     {
                         searchFolder = searchFolder.Folders.Find(folderStructure[i++]);
                     }
-                    folderStack.Push(searchFolder);
+                    if (searchFolder != null)
+                    {
+                        folderStack.Push(searchFolder);
+                    }
                 }
 
                 // Walk the folder structure
@@ -1125,7 +1128,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     {
                         searchFolder = searchFolder.Folders.Find(folderStructure[i++]);
                     }
-                    folderStack.Push(searchFolder);
+                    if (searchFolder != null)
+                    {
+                        folderStack.Push(searchFolder);
+                    }
                 }
 
                 // Walk the folder structure
@@ -1193,7 +1199,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     {
                         searchFolder = searchFolder.Groups.Find(folderStructure[i++]);
                     }
-                    folderStack.Push(searchFolder);
+                    if (searchFolder != null)
+                    {
+                        folderStack.Push(searchFolder);
+                    }
                 }
 
                 // Walk the folder structure

@@ -158,7 +158,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     cBlock = cBlock.Groups.Find(folderStructure[i++]);
                 }
 
-                groupStack.Push(cBlock);
+                if (cBlock != null)
+                {
+                    groupStack.Push(cBlock);
+                }
             }
 
             // The explicit stack visits every nested group depth-first without recursion. Groups
@@ -491,7 +494,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     cBlock = cBlock.Groups.Find(folderStructure[i++]);
                 }
 
-                groupStack.Push(cBlock);
+                if (cBlock != null)
+                {
+                    groupStack.Push(cBlock);
+                }
             }
 
             while (groupStack.Count > 0)
@@ -555,7 +561,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                             cBlock = cBlock.Groups.Find(folderStructure[i++]);
                         }
 
-                        groupStack.Push(cBlock);
+                        if (cBlock != null)
+                        {
+                            groupStack.Push(cBlock);
+                        }
                     }
 
                     while (groupStack.Count > 0)
@@ -623,7 +632,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         cBlock = cBlock.Groups.Find(folderStructure[i++]);
                     }
 
-                    groupStack.Push(cBlock);
+                    if (cBlock != null)
+                    {
+                        groupStack.Push(cBlock);
+                    }
                 }
 
                 while (groupStack.Count > 0)
@@ -697,7 +709,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         cES = cES.Groups.Find(folderStructure[i++]);
                     }
 
-                    groupStack.Push(cES);
+                    if (cES != null)
+                    {
+                        groupStack.Push(cES);
+                    }
                 }
 
                 while (groupStack.Count > 0)
