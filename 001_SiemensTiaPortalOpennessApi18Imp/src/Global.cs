@@ -442,8 +442,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                             }
                             else
                             {
-                                // The server project view is honoured only on this path; the other
-                                // session opens below always use Open.
+                                // The server project view is honoured on every session open.
                                 localSession = serverProjectView
                                     ? tiaPortal.LocalSessions.OpenServerProject(filePath)
                                     : tiaPortal.LocalSessions.Open(filePath);
@@ -484,7 +483,9 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                             }
                             else
                             {
-                                localSession = tiaPortal.LocalSessions.Open(filePath);
+                                localSession = serverProjectView
+                                    ? tiaPortal.LocalSessions.OpenServerProject(filePath)
+                                    : tiaPortal.LocalSessions.Open(filePath);
                                 tiaProject = localSession.Project;
                             }
                         }
@@ -502,7 +503,9 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                         else
                         {
                             _log.Info("Open project from local session");
-                            localSession = tiaPortal.LocalSessions.Open(filePath);
+                            localSession = serverProjectView
+                                ? tiaPortal.LocalSessions.OpenServerProject(filePath)
+                                : tiaPortal.LocalSessions.Open(filePath);
                             tiaProject = localSession.Project;
                         }
                     }
@@ -648,21 +651,24 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         /// </summary>
         private void OnAuthentication(object sender, AuthenticationEventArgs e)
         {
-            e.UmacCredentials.Name = _umacCredentials.UserName;
-            e.UmacCredentials.SetPassword(_umacCredentials.Password);
-
-            // Any user mode other than GlobalUser is sent as a project user.
-            switch (_umacCredentials.UserMode)
+            if (_umacCredentials != null)
             {
-                case UmacUserMode.LocalUser:
-                    e.UmacCredentials.Type = UmacUserType.Project;
-                    break;
-                case UmacUserMode.GlobalUser:
-                    e.UmacCredentials.Type = UmacUserType.Global;
-                    break;
-                default:
-                    e.UmacCredentials.Type = UmacUserType.Project;
-                    break;
+                e.UmacCredentials.Name = _umacCredentials.UserName;
+                e.UmacCredentials.SetPassword(_umacCredentials.Password);
+
+                // Any user mode other than GlobalUser is sent as a project user.
+                switch (_umacCredentials.UserMode)
+                {
+                    case UmacUserMode.LocalUser:
+                        e.UmacCredentials.Type = UmacUserType.Project;
+                        break;
+                    case UmacUserMode.GlobalUser:
+                        e.UmacCredentials.Type = UmacUserType.Global;
+                        break;
+                    default:
+                        e.UmacCredentials.Type = UmacUserType.Project;
+                        break;
+                }
             }
 
             e.AuthenticationTypeProvider = AuthenticationTypeProvider.OpennessImplicit;

@@ -282,7 +282,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                     }
 
                     // delete all before import
-                    foreach (var runtimeGroup in this._safetyAdministration.RuntimeGroups)
+                    foreach (var runtimeGroup in this._safetyAdministration.RuntimeGroups.ToList())
                     {
                         // All existing runtime groups are removed, so after the import the set of
                         // groups matches the file, apart from groups whose blocks cannot be found.
