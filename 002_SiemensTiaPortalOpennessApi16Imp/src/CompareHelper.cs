@@ -72,8 +72,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 // Message format example: a changed child "FB1" under root "PLC_1" gives "Changed:
                 // PLC_1 > FB1 ::: FB1". The right name is appended even when it is empty, as for
                 // an added or deleted item.
-                path = compareResultElement.ComparisonResult.ToString() + ": " + path + compareResultElement.LeftName + " ::: " + compareResultElement.RightName;
-                _compareResults.Add(path);
+                _compareResults.Add(compareResultElement.ComparisonResult.ToString() + ": " + path + compareResultElement.LeftName + " ::: " + compareResultElement.RightName);
                 _contentIsDifferent = true;
             }
                 
@@ -81,8 +80,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             {
                 foreach (CompareResultElement resultChildElement in compareResultElement.Elements)
                 {
-                    // The child path extends the local path, so once a parent is reported, its
-                    // children's messages also carry the parent's state prefix and right name.
+                    // The child path extends the local path with the child's left name.
                     GetRootPaths(resultChildElement, path + resultChildElement.LeftName + " > ");
                 }
             }

@@ -47,15 +47,15 @@ namespace Siemens.TiaPortal.OpennessApi20.Implementations
         }
 
         /// <summary>
-        /// This constructor leaves the device dictionary null. Export, and any import whose custom
-        /// roles list device rights, read that dictionary, so they fail with this constructor. Only
-        /// imports without device rights work with it.
+        /// This constructor uses an empty device dictionary, so no device rights are exported or
+        /// assigned on import.
         /// </summary>
         public UmcUmacHelper(UmacConfigurator umacConfigurator, UmcServerConfigurator umcServerConfigurator, ProjectBase tiaProject)
         {
             _umacConfigurator = umacConfigurator ?? throw new ArgumentNullException(nameof(umacConfigurator));
             _umcServerConfigurator = umcServerConfigurator ?? throw new ArgumentNullException(nameof(umcServerConfigurator));
             _tiaProject = tiaProject ?? throw new ArgumentNullException(nameof(tiaProject));
+            _umacDevices = new Dictionary<string, UmacDevice>();
         }
 
         #region Export
