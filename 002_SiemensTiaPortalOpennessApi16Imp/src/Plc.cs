@@ -229,10 +229,15 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 
             try
             {
-                // Unlike GetOnlineState, there is no null check or R/H fallback here. The provider
-                // must exist, or the next line fails with a NullReferenceException that is not
-                // wrapped.
+                // Unlike GetOnlineState, there is no R/H fallback here. A missing provider is
+                // reported as an OpennessAccessException.
                 OnlineProvider onlineProvider = _plcHardware.GetService<OnlineProvider>();
+                if (onlineProvider == null)
+                {
+                    string errMsg = "Online provider not available";
+                    _log.Error(errMsg);
+                    throw new OpennessAccessException(errMsg);
+                }
                 ConnectionConfiguration connectionConfiguration = onlineProvider.Configuration;
 
                 // 1) No parameters → use existing configuration
@@ -413,10 +418,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             try
             {
                 OnlineProvider onlineProvider = _plcHardware.GetService<OnlineProvider>();
-                // The comparison only runs while the CPU is online. Offline, or without PLC
-                // software, the method falls through to false, which callers cannot tell apart
-                // from "in sync".
-                if (onlineProvider.State == OnlineState.Online)
+                // The comparison only runs while the CPU is online. Offline, without an online
+                // provider, or without PLC software, the method falls through to false, which
+                // callers cannot tell apart from "in sync".
+                if (onlineProvider != null && onlineProvider.State == OnlineState.Online)
                 {
                     // Any software container that holds something other than PlcSoftware yields
                     // null, so the comparison is skipped.

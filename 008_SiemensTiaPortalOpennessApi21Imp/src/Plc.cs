@@ -200,8 +200,13 @@ public sealed class Plc : BaseScripting, IPlc
         try
         {
             OnlineProvider? onlineProvider = this._plcHardware.GetService<OnlineProvider>();
-            // There is no null check on the provider. A CPU without an OnlineProvider fails here
-            // with a NullReferenceException, which the filter does not translate.
+            // A CPU without an OnlineProvider is reported as an OpennessAccessException.
+            if (onlineProvider == null)
+            {
+                string errMsg = "Online provider not available";
+                this._log.Error(errMsg);
+                throw new OpennessAccessException(errMsg);
+            }
             ConnectionConfiguration? config = onlineProvider.Configuration;
 
             // If no parameters provided, fall back to existing configuration
@@ -353,10 +358,9 @@ public sealed class Plc : BaseScripting, IPlc
     {
         try
         {
-            // There is no null check. A CPU without an OnlineProvider throws a
-            // NullReferenceException here.
+            // A CPU without an OnlineProvider compares nothing.
             OnlineProvider? onlineService = this._plcHardware.GetService<OnlineProvider>();
-            if (onlineService.State == OnlineState.Online)
+            if (onlineService != null && onlineService.State == OnlineState.Online)
             {
                 PlcSoftware? plcSoftware = this.CheckPlcSoftware(this._plcHardware);
                 if (plcSoftware != null)
