@@ -144,10 +144,9 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             if (flgNet != null)
             {
                 XElement parts = flgNet.Element($"{ns}Parts");
-                // Assumes Parts exists whenever FlgNet does; only the first Call element of the
-                // network is read.
-                XElement callElement = parts.Element($"{ns}Call");
-                if (callElement != null)
+                // Assumes Parts exists whenever FlgNet does; every Call element of the network is
+                // read.
+                foreach (XElement callElement in parts.Elements($"{ns}Call"))
                 {
                     XAttribute callName = callElement.Element($"{ns}CallInfo").Attribute("Name");
                     dependencies = evaluateDependencyXml(dependencies, callName.Value);
