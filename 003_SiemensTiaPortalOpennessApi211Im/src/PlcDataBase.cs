@@ -263,10 +263,9 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         // Create the path if it is not existence.
                         // In other case, the respective exception will be thrown
                         // by te API.
-                        Directory.CreateDirectory(
-                            BasicHelper.NameToPathName(targetDirectoryPath));
-                        // The directory created above is the target root only. InnerExport must
-                        // cope with any group subfolders that BuildPath added.
+                        Directory.CreateDirectory(BasicHelper.NameToPathName(Path.GetDirectoryName(path)));
+                        // The directory created above includes any group subfolders that
+                        // BuildPath added.
                         this.InnerExport(path, exportOptions);
                         break;
                     case GeneralExportFormats.SCL:
