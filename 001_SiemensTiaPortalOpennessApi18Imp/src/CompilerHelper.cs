@@ -97,8 +97,8 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                             // Output format is "State: path > path > Description".
                             localMessagePath = compilerResultMessage.State + ": " + localMessagePath + compilerResultMessage.Description;
                             _compilerResults.Add(localMessagePath);
-                            // Compiling counts as failed only when the "Error" level is requested
-                            // and an error message is actually collected.
+                            // Compiling counts as failed when the "Error" or "All" level is
+                            // requested and an error message is actually collected.
                             _compileFailed = true;
                         }
                         break;
@@ -127,6 +127,10 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                         {
                             localMessagePath = compilerResultMessage.State + ": " + localMessagePath + compilerResultMessage.Description;
                             _compilerResults.Add(localMessagePath);
+                            if (compilerResultMessage.State == CompilerResultState.Error)
+                            {
+                                _compileFailed = true;
+                            }
                         }
                         break;
                     // An unknown level, including null, keeps only messages whose description
