@@ -44,7 +44,7 @@ namespace Openness.Tests
             var udt = (Impl.UserDataType)plc.GetUserDataTypes(string.Empty).Single();
             Assert.Equal(library.FindLibraryType("Valve").GetGuid().ToString(), udt.GetTypeGuid());
 
-            // B11: the texts of one type of the project library.
+            // The texts of one type of the project library.
             var texts = Path.Combine(_host.NewFolder("type-texts"), "Motor.tsv");
             ((Impl.LibraryType)motor).ExportLibraryTexts(texts, "en-US", new List<string> { "de-DE" });
             Assert.True(File.Exists(texts));

@@ -10,7 +10,7 @@ using Impl = Siemens.TiaPortal.OpennessApi21_1.Implementations;
 
 namespace Openness.Tests
 {
-    /// <summary>Jobs B1–B9, B11: open, copy, create, save, archive, delete projects, transactions, options, texts.</summary>
+    /// <summary>Open, copy, create, save, archive, delete projects, transactions, options, texts.</summary>
     [Collection(nameof(Host))]
     public class ProjectTests : IDisposable
     {
@@ -27,7 +27,7 @@ namespace Openness.Tests
         public void Dispose() => _host.Clean();
 
         [Fact]
-        public void B1_OpensAProjectFileAndRefusesWrongInput()
+        public void OpensAProjectFileAndRefusesWrongInput()
         {
             var folder = _host.NewFolder("open");
             var file = Created(folder, "Line");
@@ -54,7 +54,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B2_OpensACopyOfTheWholeProjectFolder()
+        public void OpensACopyOfTheWholeProjectFolder()
         {
             var file = Created(_host.NewFolder("source"), "Press");
             Host.Write(Path.GetDirectoryName(file), "notes.txt", "kept");
@@ -72,7 +72,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B3_CreatesAProjectFolderWithItsFile()
+        public void CreatesAProjectFolderWithItsFile()
         {
             var folder = _host.NewFolder("create");
             var project = Portal.CreateProject(folder, "Plant", false);
@@ -91,7 +91,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B4_B9_CurrentProjectSavesOptionsAndKnowsItsPortal()
+        public void CurrentProjectSavesOptionsAndKnowsItsPortal()
         {
             var file = Created(_host.NewFolder("current"), "Cell");
             var project = Portal.GetProject();
@@ -112,7 +112,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B5_SavesTheProjectUnderANewName()
+        public void SavesTheProjectUnderANewName()
         {
             var folder = _host.NewFolder("saveas");
             Created(folder, "Draft");
@@ -130,7 +130,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B6_ArchivesAndRetrievesAProjectByTheNameInsideTheArchive()
+        public void ArchivesAndRetrievesAProjectByTheNameInsideTheArchive()
         {
             Created(_host.NewFolder("archive"), "Mill");
             var project = Portal.GetProject();
@@ -161,7 +161,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B7_DeletesTheProjectFolder()
+        public void DeletesTheProjectFolder()
         {
             var folder = _host.NewFolder("delete");
             var file = Created(folder, "Scrap");
@@ -172,7 +172,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B8_TransactionsCommitOrRollBack()
+        public void TransactionsCommitOrRollBack()
         {
             Created(_host.NewFolder("transaction"), "Undo");
             var project = Portal.GetProject();
@@ -194,7 +194,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void B11_ExportsAndImportsProjectAndLibraryTexts()
+        public void ExportsAndImportsProjectAndLibraryTexts()
         {
             var project = (Impl.Project)_host.NewProjectWithDevices("Texts");
             var folder = _host.NewFolder("texts");

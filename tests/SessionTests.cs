@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Openness.Tests
 {
-    /// <summary>Jobs A1–A7: installations, products, portals, logging, UMAC credentials and config encryption.</summary>
+    /// <summary>Installations, products, portals, logging, UMAC credentials and config encryption.</summary>
     [Collection(nameof(Host))]
     public class SessionTests
     {
@@ -31,7 +31,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void A1_ListsInstallationsWithTheirHighestPublicApiAndSkipsIncompleteOnes()
+        public void ListsInstallationsWithTheirHighestPublicApiAndSkipsIncompleteOnes()
         {
             // Portal 21.0 gets a lower second public API; TIAP19 has no path; the library of TIAP20 is missing.
             Host.WriteRegistry(Openness + @"21.0\PublicAPI\20.0", "Siemens.Engineering", _host.LibraryFilePath);
@@ -65,7 +65,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void A2_ScansBundlesAndProducts()
+        public void ScansBundlesAndProducts()
         {
             Host.WriteRegistry(Wow + @"Global\Bundles\Empty", "Title", "No products");
             var scanner = new ProductScanner();
@@ -81,7 +81,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void A3_A4_OpensReusesAttachesDetachesAndClosesPortals()
+        public void OpensReusesAttachesDetachesAndClosesPortals()
         {
             var adapter = OwnAdapter();
             Assert.Contains("No matching TIA Portal version", Assert.Throws<OpennessAccessException>(() => adapter.AttachToPortal(PortalMode.WithUserInterface)).Message);
@@ -112,7 +112,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void A5_LogsToTheGivenFileAndToTheConsoleByLevel()
+        public void LogsToTheGivenFileAndToTheConsoleByLevel()
         {
             var adapter = OwnAdapter();
             var folder = _host.NewFolder("logging");
@@ -157,7 +157,7 @@ namespace Openness.Tests
         }
 
         [Fact]
-        public void A6_A7_CredentialsAnswerTheAuthenticationOfAProtectedProject()
+        public void CredentialsAnswerTheAuthenticationOfAProtectedProject()
         {
             var folder = _host.NewFolder("umac");
             var config = Host.Write(folder, "umac.json", "{\"GeneralSettings\":{\"ProjectProtectorUsername\":\"Admin\",\"ProjectProtectorPassword\":\"Secret-1\"}," +
@@ -182,7 +182,7 @@ namespace Openness.Tests
             Assert.Equal("Guarded", portal.OpenProject(file).GetProperty("Name"));
             portal.GetProject().Close();
 
-            // A7: the encrypted copy holds salt, IV, the hashed secret and no plain password.
+            // The encrypted copy holds salt, IV, the hashed secret and no plain password.
             Assert.Contains("No secret provided", Assert.Throws<OpennessAccessException>(() => adapter.EncryptUmacUmcConfig(config, null, null)).Message);
             // A given secret takes precedence over the variable, here unset.
             Assert.Equal(Path.Combine(folder, "umac_encrypted.json"), adapter.EncryptUmacUmcConfig(config, "s3cret", "UPGRADER_P_PW"));
@@ -200,7 +200,7 @@ namespace Openness.Tests
             Assert.DoesNotContain("Secret-1", json);
             Assert.DoesNotContain("Operator-1", json);
 
-            // A6 by config (on the implementation's Global): the encrypted file with its secret.
+            // Credentials by config (on the implementation's Global): the encrypted file with its secret.
             var global = Global(adapter);
             var missing = Path.Combine(folder, "missing.json");
             Assert.Contains("no secret provided", Assert.Throws<Exception>(() => global.SetUmacCredentialsByConfig(encrypted, UmacUserMode.Global, null, null)).Message);
