@@ -225,7 +225,7 @@ namespace Openness.Tests
         /// </summary>
         private static Adapter OwnAdapter() => new Adapter();
 
-        /// <summary>The Global (003's class) of the adapter's only installation.</summary>
+        /// <summary>The Global (the V21 implementation's class) of the adapter's only installation.</summary>
         private static Global Global(Adapter adapter)
         {
             var globals = (Dictionary<string, IGlobal>)typeof(Adapter).GetField("_globals", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adapter);
