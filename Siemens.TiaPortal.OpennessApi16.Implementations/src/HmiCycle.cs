@@ -48,7 +48,7 @@ public sealed class HmiCycle : HmiDataBase, IHmiCycle, IPlcDataBase, IBaseScript
 		// Options are translated by ParseOptions before the engineering export writes the file at
 		// filePath.
 		_hmiCycle.Export(new FileInfo(filePath), ParseOptions(exportOptions));
-		_log.Info((object)("HMI Cycle: " + _hmiCycle.Name + " exported successfully"));
+		_log.Info("HMI Cycle: " + _hmiCycle.Name + " exported successfully");
 	}
 
 	protected override void InnerDelete()

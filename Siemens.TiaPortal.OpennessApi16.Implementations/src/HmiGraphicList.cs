@@ -40,11 +40,11 @@ public sealed class HmiGraphicList : HmiDataBase, IHmiGraphicList, IPlcDataBase,
 		if (GetHmiType() == HmiType.Comfort)
 		{
 			_hmiGraphicList.Export(new FileInfo(filePath), ParseOptions(exportOptions));
-			_log.Info((object)("HMI Graphic list: " + _hmiGraphicList.Name + " exported successfully"));
+			_log.Info("HMI Graphic list: " + _hmiGraphicList.Name + " exported successfully");
 		}
 		else
 		{
-			_log.Error((object)"HmiUnified Graphic list cannot be exported");
+			_log.Error("HmiUnified Graphic list cannot be exported");
 		}
 	}
 

@@ -242,30 +242,30 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       
       if (updateMode == UpdateMode.None)
       {
-        throw new ArgumentOutOfRangeException(nameof(updateMode), (object)updateMode, (string)null);
+        throw new ArgumentOutOfRangeException(nameof(updateMode), updateMode, null);
       }
 
-      if (!Enum.IsDefined(typeof(UpdateMode), (object)updateMode))
+      if (!Enum.IsDefined(typeof(UpdateMode), updateMode))
       {
         throw new InvalidEnumArgumentException(nameof(updateMode), (int)updateMode, typeof(UpdateMode));
       }
 
       if (deleteMode == DeleteMode.None)
       {
-        throw new ArgumentOutOfRangeException(nameof(deleteMode), (object)deleteMode, (string)null);
+        throw new ArgumentOutOfRangeException(nameof(deleteMode), deleteMode, null);
       }
 
-      if (!Enum.IsDefined(typeof(DeleteMode), (object)deleteMode))
+      if (!Enum.IsDefined(typeof(DeleteMode), deleteMode))
       {
         throw new InvalidEnumArgumentException(nameof(deleteMode), (int)deleteMode, typeof(DeleteMode));
       }
 
       if (conflictMode == ConflictMode.None)
       {
-        throw new ArgumentOutOfRangeException(nameof(conflictMode), (object)conflictMode, (string)null);
+        throw new ArgumentOutOfRangeException(nameof(conflictMode), conflictMode, null);
       }
 
-      if (!Enum.IsDefined(typeof(ConflictMode), (object)conflictMode))
+      if (!Enum.IsDefined(typeof(ConflictMode), conflictMode))
       {
         throw new InvalidEnumArgumentException(nameof(conflictMode), (int)conflictMode, typeof(ConflictMode));
       }
@@ -285,7 +285,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             forceUpdateMode = ForceUpdateMode.UpdateOnlyWhenSafe;
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof(updateMode), (object)updateMode, (string)null);
+            throw new ArgumentOutOfRangeException(nameof(updateMode), updateMode, null);
         }
 
         DeleteUnusedVersionsMode itemDeletionMode;
@@ -298,7 +298,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             itemDeletionMode = DeleteUnusedVersionsMode.DeleteNoTypeVersion;
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof(deleteMode), (object)deleteMode, (string)null);
+            throw new ArgumentOutOfRangeException(nameof(deleteMode), deleteMode, null);
         }
         
         StructureConflictResolutionMode conflictResolutionMode;
@@ -314,7 +314,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             conflictResolutionMode = StructureConflictResolutionMode.ExitOnError;
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof(conflictMode), (object)conflictMode, (string)null);
+            throw new ArgumentOutOfRangeException(nameof(conflictMode), conflictMode, null);
         }
 
         // With a name, the target is an already known global library opened by its info. Single
@@ -372,30 +372,30 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       if (updateMode == UpdateMode.None)
       {
-        throw new ArgumentOutOfRangeException(nameof(updateMode), (object) updateMode, (string) null);
+        throw new ArgumentOutOfRangeException(nameof(updateMode), updateMode, null);
       }
 
-      if (!Enum.IsDefined(typeof (UpdateMode), (object) updateMode))
+      if (!Enum.IsDefined(typeof (UpdateMode), updateMode))
       {
         throw new InvalidEnumArgumentException(nameof(updateMode), (int) updateMode, typeof (UpdateMode));
       }
 
       if (deleteMode == DeleteMode.None)
       {
-        throw new ArgumentOutOfRangeException(nameof(deleteMode), (object) deleteMode, (string) null);
+        throw new ArgumentOutOfRangeException(nameof(deleteMode), deleteMode, null);
       }
 
-      if (!Enum.IsDefined(typeof (DeleteMode), (object) deleteMode))
+      if (!Enum.IsDefined(typeof (DeleteMode), deleteMode))
       {
         throw new InvalidEnumArgumentException(nameof(deleteMode), (int) deleteMode, typeof (DeleteMode));
       }
 
       if (conflictMode == ConflictMode.None)
       {
-        throw new ArgumentOutOfRangeException(nameof(conflictMode), (object) conflictMode, (string) null);
+        throw new ArgumentOutOfRangeException(nameof(conflictMode), conflictMode, null);
       }
 
-      if (!Enum.IsDefined(typeof (ConflictMode), (object) conflictMode))
+      if (!Enum.IsDefined(typeof (ConflictMode), conflictMode))
       {
         throw new InvalidEnumArgumentException(nameof(conflictMode), (int) conflictMode, typeof (ConflictMode));
       }
@@ -415,7 +415,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             forceUpdateMode = ForceUpdateMode.UpdateOnlyWhenSafe;
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof(updateMode), (object) updateMode, (string) null);
+            throw new ArgumentOutOfRangeException(nameof(updateMode), updateMode, null);
         }
 
         DeleteUnusedVersionsMode itemDeletionMode;
@@ -428,7 +428,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             itemDeletionMode = DeleteUnusedVersionsMode.DeleteNoTypeVersion;
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof(deleteMode), (object) deleteMode, (string) null);
+            throw new ArgumentOutOfRangeException(nameof(deleteMode), deleteMode, null);
         }
 
         StructureConflictResolutionMode conflictResolutionMode;
@@ -444,7 +444,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             conflictResolutionMode = StructureConflictResolutionMode.ExitOnError;
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof(conflictMode), (object) conflictMode, (string) null);
+            throw new ArgumentOutOfRangeException(nameof(conflictMode), conflictMode, null);
         }
 
         // Refills _updateProjectScopes before each call, so scopes reflect the devices currently

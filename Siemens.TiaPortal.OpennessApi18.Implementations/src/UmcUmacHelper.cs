@@ -62,7 +62,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       try
       {
-        this._log.Info((object) "Start exporting UMC and UMAC configuration of the TIA Portal project");
+        this._log.Info("Start exporting UMC and UMAC configuration of the TIA Portal project");
         UmcUmacConfiguration umcUmacConfiguration = new UmcUmacConfiguration();
         foreach (CustomRole customRole in (IEnumerable<CustomRole>) this._umacConfigurator.CustomRoles)
         {
@@ -107,7 +107,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           }
           roleDefinition.Comment = customRole.Comment;
           umcUmacConfiguration.ImportConfig.CustomRoles.Add(((Engineering.Umac.Role) customRole).Identifier, roleDefinition);
-          this._log.Info((object) ("Export custom role " + ((Engineering.Umac.Role) customRole).Identifier));
+          this._log.Info("Export custom role " + ((Engineering.Umac.Role) customRole).Identifier);
         }
         foreach (ProjectUser projectUser in (IEnumerable<ProjectUser>) this._umacConfigurator.ProjectUsers)
         {
@@ -115,7 +115,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           // it.
           if (((Engineering.Umac.User) projectUser).Name == "Anonymous" && !this.AnonymousUserIsActive())
           {
-            this._log.Info((object) "Skip export Anonymous project user, is not active");
+            this._log.Info("Skip export Anonymous project user, is not active");
           }
           else
           {
@@ -130,7 +130,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             projectUserDefinition.Comment = projectUser.Comment;
             projectUserDefinition.SessionTimeOut = projectUser.SessionTimeOut;
             umcUmacConfiguration.ImportConfig.ProjectUsers.Add(((Engineering.Umac.User) projectUser).Name, projectUserDefinition);
-            this._log.Info((object) ("Export project user " + ((Engineering.Umac.User) projectUser).Name));
+            this._log.Info("Export project user " + ((Engineering.Umac.User) projectUser).Name);
           }
         }
         foreach (UmcUserGroup umcUserGroup in (IEnumerable<UmcUserGroup>) this._umacConfigurator.UmcUserGroups)
@@ -139,7 +139,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           foreach (Engineering.Umac.Role role in (IEnumerable<Engineering.Umac.Role>) umcUserGroup.Roles)
             groupDefinition.Roles.Add(role.Identifier);
           umcUmacConfiguration.ImportConfig.UmcUserGroups.Add(umcUserGroup.Name, groupDefinition);
-          this._log.Info((object) ("Export umc user group " + umcUserGroup.Name));
+          this._log.Info("Export umc user group " + umcUserGroup.Name);
         }
         foreach (UmcUser umcUser in (IEnumerable<UmcUser>) this._umacConfigurator.UmcUsers)
         {
@@ -147,15 +147,15 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           foreach (Engineering.Umac.Role role in ((Engineering.Umac.User) umcUser).Roles)
             umcUserDefinition.Roles.Add(role.Identifier);
           umcUmacConfiguration.ImportConfig.UmcUsers.Add(((Engineering.Umac.User) umcUser).Name, umcUserDefinition);
-          this._log.Info((object) ("Export umc user  " + ((Engineering.Umac.User) umcUser).Name));
+          this._log.Info("Export umc user  " + ((Engineering.Umac.User) umcUser).Name);
         }
         BasicHelper.WriteJson<UmcUmacConfiguration>(filePath, umcUmacConfiguration);
-        this._log.Info((object) "Finished exporting UMC and UMAC configuration to the TIA Portal project");
+        this._log.Info("Finished exporting UMC and UMAC configuration to the TIA Portal project");
       }
       catch (Exception ex) when (ex is Siemens.Engineering.EngineeringException || ex is NonRecoverableException)
       {
         OpennessAccessException accessException = new OpennessAccessException(ex.Message?.Trim());
-        this._log.Error((object) "", (Exception) accessException);
+        this._log.Error("", (Exception) accessException);
         throw accessException;
       }
     }
@@ -164,7 +164,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       try
       {
-        this._log.Info((object) "Start importing UMC and UMAC configuration of the TIA Portal project");
+        this._log.Info("Start importing UMC and UMAC configuration of the TIA Portal project");
         UmcUmacConfiguration configuration = BasicHelper.ReadJson<UmcUmacConfiguration>(importUmcUmacConfigFile);
         // A null section counts as zero, so that section's import step is skipped entirely.
         int customRoleCount = configuration.ImportConfig.CustomRoles?.Count ?? 0;
@@ -180,7 +180,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         {
           if (string.IsNullOrEmpty(secret))
           {
-            this._log.Error((object) "Configuration is encrypted but no secret provided!");
+            this._log.Error("Configuration is encrypted but no secret provided!");
             throw new Exception("Configuration is encrypted but no secret provided!");
           }
           else if (CryptoHelper.HashSecret(secret, configuration.EncryptionConfiguration.Salt) == configuration.EncryptionConfiguration.HashedSecret)
@@ -192,7 +192,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           }
           else
           {
-            this._log.Error((object) "Secrets does not match");
+            this._log.Error("Secrets does not match");
             throw new Exception("Configuration is encrypted but provided secret does not match!");
           }
         }
@@ -219,21 +219,21 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         // identifier.
         if (customDeviceFunctionRightCount > 0)
         {
-          this._log.Info((object) "Import custom device function rights into TIA Portal project");
+          this._log.Info("Import custom device function rights into TIA Portal project");
           this.ImportCustomDeviceFunctionRights(configuration);  // prüft Existenz
-          this._log.Info((object) "Finished importing custom device function rights  into TIA Portal project");
+          this._log.Info("Finished importing custom device function rights  into TIA Portal project");
         }
         if (customRoleCount > 0)
         {
-          this._log.Info((object) "Import custom roles into TIA Portal project");
+          this._log.Info("Import custom roles into TIA Portal project");
           this.ImportCustomRoles(configuration); // prüft Existenz
-          this._log.Info((object) "Finished importing custom roles into TIA Portal project");
+          this._log.Info("Finished importing custom roles into TIA Portal project");
         }
         if (projectUserCount > 0)
         {
-          this._log.Info((object) "Import project users into TIA Portal project");
+          this._log.Info("Import project users into TIA Portal project");
           this.ImportProjectUsers(configuration);  // prüft Existenz
-          this._log.Info((object) "Finished importing project users into TIA Portal project");
+          this._log.Info("Finished importing project users into TIA Portal project");
         }
         // Server credentials are read only when groups or UMC users are imported. Without a
         // username and password, GetUmcServer throws InvalidOperationException on the first
@@ -241,23 +241,23 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         if (umcUserGroupCount > 0)
         {
           this.GetUmcServerCredentials(configuration.GeneralSettings);
-          this._log.Info((object) "Import UMC user groups into TIA Portal project");
+          this._log.Info("Import UMC user groups into TIA Portal project");
           this.ImportUmcUserGroups(configuration);  // prüft Existenz
-          this._log.Info((object) "Finished importing UMC user groups into TIA Portal project");
+          this._log.Info("Finished importing UMC user groups into TIA Portal project");
         }
         if (umcUserCount > 0)
         {
           this.GetUmcServerCredentials(configuration.GeneralSettings);
-          this._log.Info((object) "Import UMC users into TIA Portal project");
+          this._log.Info("Import UMC users into TIA Portal project");
           this.ImportUmcUsers(configuration);  // prüft Existenz
-          this._log.Info((object) "Finished importing UMC users into TIA Portal project");
+          this._log.Info("Finished importing UMC users into TIA Portal project");
         }
-        this._log.Info((object) "Finished importing UMC and UMAC configuration to the TIA Portal project");
+        this._log.Info("Finished importing UMC and UMAC configuration to the TIA Portal project");
       }
       catch (Exception ex) when (ex is Siemens.Engineering.EngineeringException || ex is NonRecoverableException)
       {
         OpennessAccessException accessException = new OpennessAccessException(ex.Message?.Trim());
-        this._log.Error((object) "", (Exception) accessException);
+        this._log.Error("", (Exception) accessException);
         throw accessException;
       }
     }
@@ -270,17 +270,17 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         {
           if (configuration.GeneralSettings.OverwriteConfiguration)
           {
-            this._log.Info((object) ("UMC user group \"" + umcUserGroup.Key + "\" already exists and overwrite parameter is set. Removing UMC user group from project and recreating it with new configuration"));
+            this._log.Info("UMC user group \"" + umcUserGroup.Key + "\" already exists and overwrite parameter is set. Removing UMC user group from project and recreating it with new configuration");
             UmcUserGroup userGroupByName = this.GetUmcUserGroupByName(umcUserGroup.Key);
             if (userGroupByName != null)
             {
               userGroupByName.Delete();
-              this._log.Info((object) ("UMC user group \"" + umcUserGroup.Key + "\" was successfully removed from the project"));
+              this._log.Info("UMC user group \"" + umcUserGroup.Key + "\" was successfully removed from the project");
             }
           }
           else
           {
-            this._log.Warn((object) ("UMC user group \"" + umcUserGroup.Key + "\" already exists in the project and overwrite parameter is not set. No changes will be made to this group"));
+            this._log.Warn("UMC user group \"" + umcUserGroup.Key + "\" already exists in the project and overwrite parameter is not set. No changes will be made to this group");
             continue;
           }
         }
@@ -289,14 +289,14 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         try
         {
           this.ImportUmcUserGroup(umcUserGroup.Key);
-          this._log.Info((object) ("UMC user group \"" + umcUserGroup.Key + "\" was successfully imported"));
-          this._log.Info((object) "Assign Engineering function rights to newly created UMC user group");
+          this._log.Info("UMC user group \"" + umcUserGroup.Key + "\" was successfully imported");
+          this._log.Info("Assign Engineering function rights to newly created UMC user group");
           foreach (string role in umcUserGroup.Value.Roles)
             this.AssignRoleToUmcUserGroup(umcUserGroup.Key, role);
         }
         catch (Exception ex)
         {
-          this._log.Error((object) ("Failed to import or to assign Role to UMC user group \"" + umcUserGroup.Key + "\".... " + ex.Message));
+          this._log.Error("Failed to import or to assign Role to UMC user group \"" + umcUserGroup.Key + "\".... " + ex.Message);
         }
       }
     }
@@ -313,7 +313,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       // not pile up credentials, because each one writes the same current fields.
       UmcUserGroupInfo userGroupByName = this.GetUmcServer().GetUserGroupByName(umcUserGroupName);
       if (userGroupByName == null)
-        this._log.Error((object) ("Failed to get information for UMC user group \"" + umcUserGroupName + "\": No UMC user group with that name exists on the server"));
+        this._log.Error("Failed to get information for UMC user group \"" + umcUserGroupName + "\": No UMC user group with that name exists on the server");
       return userGroupByName;
     }
 
@@ -321,7 +321,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       UmcUserGroup umcUserGroup = this._umacConfigurator.UmcUserGroups.Find(umcUserGroupName);
       if (umcUserGroup == null)
-        this._log.Error((object) ("Failed to get UMC user group \"" + umcUserGroupName + "\": No UMC user group with that name exists in the project"));
+        this._log.Error("Failed to get UMC user group \"" + umcUserGroupName + "\": No UMC user group with that name exists in the project");
       return umcUserGroup;
     }
 
@@ -332,7 +332,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       if (roleByName == null || umcUserGroupByName == null)
         return;
       umcUserGroupByName.Roles.Add(roleByName);
-      this._log.Info((object) ("Assigned engineering function right \"" + roleIdentifier + "\" to UMC user group \"" + umcUserGroupName + "\""));
+      this._log.Info("Assigned engineering function right \"" + roleIdentifier + "\" to UMC user group \"" + umcUserGroupName + "\"");
     }
 
     /// <summary>
@@ -345,16 +345,16 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       SecureString umcServerPassword = null;
       if (string.IsNullOrEmpty(generalSettings.UmcServerUsername))
       {
-        this._log.Warn((object) "No UMC server username is specified in the configuration file");
+        this._log.Warn("No UMC server username is specified in the configuration file");
       }
       else
       {
         umcServerUsername = generalSettings.UmcServerUsername;
-        this._log.Info((object) "UMC server username was successfully read from configuration file");
+        this._log.Info("UMC server username was successfully read from configuration file");
       }
       if (string.IsNullOrEmpty(generalSettings.UmcServerPassword))
       {
-        this._log.Warn((object) "No UMC server password is specified in the configuration file");
+        this._log.Warn("No UMC server password is specified in the configuration file");
       }
       else
       {
@@ -367,7 +367,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           char c = umcServerPassword1[index];
           umcServerPassword.AppendChar(c);
         }
-        this._log.Info((object) "UMC server password was successfully read from configuration file");
+        this._log.Info("UMC server password was successfully read from configuration file");
       }
       if (string.IsNullOrEmpty(umcServerUsername) || umcServerPassword == null || umcServerPassword.Length <= 0)
         return;
@@ -414,17 +414,17 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             // to them.
             if (configuration.GeneralSettings.OverwriteConfiguration)
             {
-              this._log.Info((object) "Anonymous user is already activated and overwrite parameter is set. Updating Anonymous user roles");
+              this._log.Info("Anonymous user is already activated and overwrite parameter is set. Updating Anonymous user roles");
               this.DeactivateAnonymousUser();
             }
             else
             {
-              this._log.Info((object) "Anonymous user is already activated and overwrite parameter is not set. No changes will be made to this user");
+              this._log.Info("Anonymous user is already activated and overwrite parameter is not set. No changes will be made to this user");
               continue;
             }
           }
           this._umacConfigurator.ActivateAnonymousUser();
-          this._log.Info((object) "Assign roles to Anonymous user");
+          this._log.Info("Assign roles to Anonymous user");
         }
         else
         {
@@ -433,7 +433,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           {
             if (configuration.GeneralSettings.OverwriteConfiguration)
             {
-              this._log.Info((object) ("Project user \"" + projectUser.Key + "\" already exists and overwrite parameter is set. Deleting project user and recreating it with new configuration"));
+              this._log.Info("Project user \"" + projectUser.Key + "\" already exists and overwrite parameter is set. Deleting project user and recreating it with new configuration");
               try
               {
                 this.GetProjectUserByName(projectUser.Key).Delete();
@@ -446,18 +446,18 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                 // synchronised in place and the user is not recreated.
                 if (ex.Message.Contains("Logged-in user cannot delete / deactivate itself") || ex.Message.Contains("Operation failed. At least one user or user group must be assigned the system-defined role"))
                 {
-                  this._log.Warn((object) ("Project user \"" + projectUser.Key + "\" currently is logged-in, try to add new roles and removed not configured roles..."));
+                  this._log.Warn("Project user \"" + projectUser.Key + "\" currently is logged-in, try to add new roles and removed not configured roles...");
                   this.ImportAndRemovedRolesToLoggedInUser(projectUser.Key, projectUser.Value.Roles);
                   continue;
                 }
                 else
                   throw;
               }
-              this._log.Info((object) ("Project user \"" + projectUser.Key + "\" was successfully deleted"));
+              this._log.Info("Project user \"" + projectUser.Key + "\" was successfully deleted");
             }
             else
             {
-              this._log.Warn((object) ("Project user \"" + projectUser.Key + "\" already exists and overwrite parameter is not set. No changes will be made to this user"));
+              this._log.Warn("Project user \"" + projectUser.Key + "\" already exists and overwrite parameter is not set. No changes will be made to this user");
               continue;
             }
           }
@@ -467,8 +467,8 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           ProjectUser projectUser1 = this._umacConfigurator.ProjectUsers.Create(projectUser.Key, password);
           projectUser1.Comment = projectUser.Value.Comment;
           projectUser1.SessionTimeOut = projectUser.Value.SessionTimeOut;
-          this._log.Info((object) ("Project user \"" + projectUser.Key + "\" was successfully created"));
-          this._log.Info((object) "Assign roles to newly created project user");
+          this._log.Info("Project user \"" + projectUser.Key + "\" was successfully created");
+          this._log.Info("Assign roles to newly created project user");
         }
         foreach (string role in projectUser.Value.Roles)
           this.AssignRoleToProjectUser(projectUser.Key, role);
@@ -482,7 +482,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       if (roleByName == null || projectUserByName == null)
         return;
       projectUserByName.Roles.Add(roleByName);
-      this._log.Info((object) ("Assigned role \"" + roleIdentifier + "\" to project user  \"" + userName + "\""));
+      this._log.Info("Assigned role \"" + roleIdentifier + "\" to project user  \"" + userName + "\"");
     }
 
     /// <summary>
@@ -502,7 +502,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           if (roleByName != null && role == null)
           {
             ((Engineering.Umac.User) projectUserByName).Roles.Add(roleByName);
-            this._log.Info((object) ("Assigned role \"" + newRoles + "\" to project user  \"" + userName + "\""));
+            this._log.Info("Assigned role \"" + newRoles + "\" to project user  \"" + userName + "\"");
           }
         }
         // The list is copied with ToList before removal, because removing entries while
@@ -510,7 +510,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         foreach (Engineering.Umac.Role role in ((IEnumerable<Engineering.Umac.Role>) ((Engineering.Umac.User) projectUserByName).Roles).Where<Engineering.Umac.Role>((Func<Engineering.Umac.Role, bool>) (role => !newRolesList.Contains(role.Identifier))).ToList<Engineering.Umac.Role>())
         {
           ((Engineering.Umac.User) projectUserByName).Roles.Remove(role);
-          this._log.Info((object) ("Removed role \"" + role.Name + "\" from project user \"" + userName + "\""));
+          this._log.Info("Removed role \"" + role.Name + "\" from project user \"" + userName + "\"");
         }
       }
     }
@@ -519,7 +519,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       ProjectUser projectUser = this._umacConfigurator.ProjectUsers.Find(userName);
       if (projectUser == null)
-        this._log.Error((object) ("Failed to get user with name \"" + userName + "\": No user with this name exists in the project"));
+        this._log.Error("Failed to get user with name \"" + userName + "\": No user with this name exists in the project");
       return projectUser;
     }
 
@@ -542,10 +542,10 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       {
         if (projectUserDefinition.Key.Equals("Anonymous"))
         {
-          this._log.Info((object) "Anonymous user definition found in config file. Anonymous user will be created");
+          this._log.Info("Anonymous user definition found in config file. Anonymous user will be created");
           return;
         }
-        this._log.Warn((object) ("No password is specified for project user \"" + projectUserDefinition.Key + "\" in the configuration file"));
+        this._log.Warn("No password is specified for project user \"" + projectUserDefinition.Key + "\" in the configuration file");
       }
       else
       {
@@ -579,25 +579,25 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         {
           if (configuration.GeneralSettings.OverwriteConfiguration)
           {
-            this._log.Info((object)("Custom role \"" + customRole.Key + "\" already exists and overwrite parameter is set. Updating role's engineering function rights according to the configuration file"));
+            this._log.Info("Custom role \"" + customRole.Key + "\" already exists and overwrite parameter is set. Updating role's engineering function rights according to the configuration file");
             this.UnassignAllEngineeringFunctionRightsFromCustomRole(customRole.Key);
-            this._log.Info((object)("Successfully removed all previously assigned engineering function rights from custom role \"" + customRole.Key + "\""));
+            this._log.Info("Successfully removed all previously assigned engineering function rights from custom role \"" + customRole.Key + "\"");
           }
           else
           {
-            this._log.Warn((object) ("Custom role \"" + customRole.Key + "\" already exists and overwrite parameter is not set. No changes will be made to this role"));
+            this._log.Warn("Custom role \"" + customRole.Key + "\" already exists and overwrite parameter is not set. No changes will be made to this role");
             continue;
           }
         }       
         else 
         {
           this._umacConfigurator.CustomRoles.Create(customRole.Key, customRole.Value.Comment ?? "");
-          this._log.Info((object)("Custom role \"" + customRole.Key + "\" was successfully created"));          
+          this._log.Info("Custom role \"" + customRole.Key + "\" was successfully created");          
         }
-        this._log.Info((object) ("Assign Engineering function rights to custom role \"" + customRole.Key + "\""));
+        this._log.Info("Assign Engineering function rights to custom role \"" + customRole.Key + "\"");
         foreach (string functionRight in customRole.Value.EngineeringFunctionRights)
           this.AssignEngineeringFunctionRightToCustomRole(customRole.Key, functionRight);
-        this._log.Info((object) ("Assign device runtime rights to custom role \"" + customRole.Key + "\""));
+        this._log.Info("Assign device runtime rights to custom role \"" + customRole.Key + "\"");
         this.AssignDeviceRuntimeFunctionRightsToCustomRole(customRole.Key, customRole.Value.DeviceFunctionRights);
       }
     }
@@ -640,7 +640,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           this.AssignDeviceRuntimeFunctionRightToCustomRole(umacDeviceName, customRoleName, functionRight, deviceType);
       }
       else
-        this._log.Warn((object) ("Device \"" + umacDeviceName + "\" does not exist, function rights can not be assigned"));
+        this._log.Warn("Device \"" + umacDeviceName + "\" does not exist, function rights can not be assigned");
     }
 
     private void ImportUmcUsers(UmcUmacConfiguration configuration)
@@ -651,25 +651,25 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         {
           if (configuration.GeneralSettings.OverwriteConfiguration)
           {
-            this._log.Info((object) ("UMC user \"" + umcUser.Key + "\" already exists and overwrite parameter is set. Removing UMC user from project and recreating it with new configuration"));
+            this._log.Info("UMC user \"" + umcUser.Key + "\" already exists and overwrite parameter is set. Removing UMC user from project and recreating it with new configuration");
             UmcUser umcUserByName = this.GetUmcUserByName(umcUser.Key);
             if (umcUserByName != null)
             {
               umcUserByName.Delete();
-              this._log.Info((object) ("UMC user \"" + umcUser.Key + "\" was successfully removed from the project"));
+              this._log.Info("UMC user \"" + umcUser.Key + "\" was successfully removed from the project");
             }
           }
           else
           {
-            this._log.Warn((object) ("UMC user \"" + umcUser.Key + "\" already exists in the project and overwrite parameter is not set. No changes will be made to this group"));
+            this._log.Warn("UMC user \"" + umcUser.Key + "\" already exists in the project and overwrite parameter is not set. No changes will be made to this group");
             continue;
           }
         }
         // Unlike groups, a UMC user that is missing on the server is not caught here, so the whole
         // import fails.
         this.ImportUmcUser(umcUser.Key);
-        this._log.Info((object) ("UMC user \"" + umcUser.Key + "\" was successfully imported"));
-        this._log.Info((object) "Assign Engineering function rights to newly created UMC user");
+        this._log.Info("UMC user \"" + umcUser.Key + "\" was successfully imported");
+        this._log.Info("Assign Engineering function rights to newly created UMC user");
         foreach (string role in umcUser.Value.Roles)
           this.AssignRoleToUmcUser(umcUser.Key, role);
       }
@@ -681,7 +681,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       UmcUser umcUser = this._umacConfigurator.UmcUsers.Find(umcUserName);
       if (umcUser == null)
-        this._log.Error((object) ("Failed to get UMC user \"" + umcUserName + "\": No UMC user with that name exists in the project"));
+        this._log.Error("Failed to get UMC user \"" + umcUserName + "\": No UMC user with that name exists in the project");
       return umcUser;
     }
 
@@ -695,7 +695,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       UmcUserInfo userByName = this.GetUmcServer().GetUserByName(umcUserName);
       if (userByName == null)
-        this._log.Error((object) ("Failed to get information for UMC user \"" + umcUserName + "\": No UMC user with that name exists on the server"));
+        this._log.Error("Failed to get information for UMC user \"" + umcUserName + "\": No UMC user with that name exists on the server");
       return userByName;
     }
 
@@ -706,7 +706,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       if (roleByName == null || umcUserByName == null)
         return;
       umcUserByName.Roles.Add(roleByName);
-      this._log.Info((object) ("Assigned engineering function right \"" + roleIdentifier + "\" to UMC user \"" + umcUserName + "\""));
+      this._log.Info("Assigned engineering function right \"" + roleIdentifier + "\" to UMC user \"" + umcUserName + "\"");
     }
 
     private void AssignEngineeringFunctionRightToCustomRole(
@@ -720,7 +720,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       if (engineeringFunctionRightByIdentifier == null)
         return;
       customRoleByName.AssignedEngineeringRights.Add(engineeringFunctionRightByIdentifier);
-      this._log.Info((object) ("Assigned engineering function right \"" + engineeringFunctionRightIdentifier + "\" to custom role \"" + customRoleName + "\""));
+      this._log.Info("Assigned engineering function right \"" + engineeringFunctionRightIdentifier + "\" to custom role \"" + customRoleName + "\"");
     }
 
     private void AssignDeviceRuntimeFunctionRightToCustomRole(
@@ -734,14 +734,14 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       if (functionRuntimeRightByIdentifier == null)
         return;
       customRoleByName.AssignDeviceFunctionRight(this._umacDevices[umacDeviceName], functionRuntimeRightByIdentifier);
-      this._log.Info((object) string.Format("Assigned device runtime right \"{0}\" to custom role \"{1}\" on the \"{2}\" device \"{3}\"", (object) engineeringFunctionRightIdentifier, (object) customRoleName, (object) deviceType, (object) umacDeviceName));
+      this._log.Info(string.Format("Assigned device runtime right \"{0}\" to custom role \"{1}\" on the \"{2}\" device \"{3}\"", engineeringFunctionRightIdentifier, customRoleName, deviceType, umacDeviceName));
     }
 
     private DeviceFunctionRight GetDeviceFunctionRuntimeRightByIdentifier(string umacDeviceName, string deviceFunctionRightIdentifier)
     {
       DeviceFunctionRight functionRight = this._umacDevices[umacDeviceName].AvailableDeviceFunctionRights.Find(deviceFunctionRightIdentifier);
       if (functionRight == null)
-        this._log.Error((object) ("Failed to get device runtime function right with identifier \"" + deviceFunctionRightIdentifier + "\": No device runtime function right with this identifier exists on the device: \"" + umacDeviceName + "\""));
+        this._log.Error("Failed to get device runtime function right with identifier \"" + deviceFunctionRightIdentifier + "\": No device runtime function right with this identifier exists on the device: \"" + umacDeviceName + "\"");
       return functionRight;
     }
 
@@ -749,7 +749,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       EngineeringFunctionRight functionRight = this._umacConfigurator.EngineeringFunctionRights.Find(engineeringFunctionRightIdentifier);
       if (functionRight == null)
-        this._log.Error((object) ("Failed to get engineering function right with identifier \"" + engineeringFunctionRightIdentifier + "\": No engineering function right with this identifier exists in the project"));
+        this._log.Error("Failed to get engineering function right with identifier \"" + engineeringFunctionRightIdentifier + "\": No engineering function right with this identifier exists in the project");
       return functionRight;
     }
 
@@ -763,7 +763,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       foreach (EngineeringFunctionRight assignedEngineeringRight in ((IEnumerable<EngineeringFunctionRight>) customRoleByName.AssignedEngineeringRights).ToList<EngineeringFunctionRight>())
       {
         if (!customRoleByName.AssignedEngineeringRights.Remove(assignedEngineeringRight))
-          this._log.Error((object) ("Failed to unassign engineering function right \"" + assignedEngineeringRight.Identifier + "\" from custom role \"" + customRoleName + "\": Unknown error"));
+          this._log.Error("Failed to unassign engineering function right \"" + assignedEngineeringRight.Identifier + "\" from custom role \"" + customRoleName + "\": Unknown error");
       }
     }
 
@@ -771,7 +771,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
     {
       CustomRole customRole = this._umacConfigurator.CustomRoles.Find(customRoleName);
       if (customRole == null)
-        this._log.Error((object) ("Failed to get custom role with identifier \"" + customRoleName + "\": No custom role with this name exists in the project"));
+        this._log.Error("Failed to get custom role with identifier \"" + customRoleName + "\": No custom role with this name exists in the project");
       return customRole;
     }
 
@@ -783,12 +783,12 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       {
         if (this.CustomDeviceFunctionRightExists(deviceFunctionRight.Key))
         {
-          this._log.Warn((object) ("Custom device function right \"" + deviceFunctionRight.Key + "\" already exists in the project"));
+          this._log.Warn("Custom device function right \"" + deviceFunctionRight.Key + "\" already exists in the project");
         }
         else
         {
           this._umacConfigurator.CustomDeviceFunctionRights.Create(deviceFunctionRight.Key, deviceFunctionRight.Value.Group, deviceFunctionRight.Value.Comment);
-          this._log.Info((object) ("Custom device function right \"" + deviceFunctionRight.Key + "\" was successfully imported"));
+          this._log.Info("Custom device function right \"" + deviceFunctionRight.Key + "\" was successfully imported");
         }
       }
     }
@@ -805,7 +805,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       }
       catch (Exception ex)
       {
-        this._log.Warn((object) ("Failed to get custom device function right \"" + functionRightName + "\": No custom device function right with that name exists in the project, exception: " + ex.Message));
+        this._log.Warn("Failed to get custom device function right \"" + functionRightName + "\": No custom device function right with that name exists in the project, exception: " + ex.Message);
       }
       return false;
     }
@@ -820,7 +820,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       if (role == null)
         role = this._umacConfigurator.CustomRoles.Find(roleIdentifier);
       if (role == null)
-        this._log.Error((object) ("Failed to get role with identifier \"" + roleIdentifier + "\": No system or custom role with this identifier/name exists in the project"));
+        this._log.Error("Failed to get role with identifier \"" + roleIdentifier + "\": No system or custom role with this identifier/name exists in the project");
       return role;
     }
 
@@ -835,10 +835,10 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       bool deleteCustomRoles,
       bool deleteUmcUsers)
     {
-      this._log.Info((object) "Delete existing configuration from TIA Portal project according to configuration file");
+      this._log.Info("Delete existing configuration from TIA Portal project according to configuration file");
       if (deleteUmcUserGroups)
       {
-        this._log.Info((object) "Remove UMC user groups from the project");
+        this._log.Info("Remove UMC user groups from the project");
         // Each collection is copied before deleting, because Delete removes items from the
         // composition that is being iterated.
         List<UmcUserGroup> umcUserGroupList = new List<UmcUserGroup>();
@@ -846,39 +846,39 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           umcUserGroupList.Add(umcUserGroup);
         foreach (UmcUserGroup umcUserGroup in umcUserGroupList)
         {
-          this._log.Info((object) ("Remove UMC user group " + umcUserGroup.Name));
+          this._log.Info("Remove UMC user group " + umcUserGroup.Name);
           umcUserGroup.Delete();
         }
-        this._log.Info((object) "Finished removing UMC user groups from TIA Portal project");
+        this._log.Info("Finished removing UMC user groups from TIA Portal project");
       }
       if (deleteUmcUsers)
       {
-        this._log.Info((object) "Remove UMC users from the project");
+        this._log.Info("Remove UMC users from the project");
         List<UmcUser> umcUserList = new List<UmcUser>();
         foreach (UmcUser umcUser in (IEnumerable<UmcUser>) this._umacConfigurator.UmcUsers)
           umcUserList.Add(umcUser);
         foreach (UmcUser umcUser in umcUserList)
         {
-          this._log.Info((object) ("Remove UMC user " + umcUser.Name));
+          this._log.Info("Remove UMC user " + umcUser.Name);
           umcUser.Delete();
         }
-        this._log.Info((object) "Finished removing UMC users from TIA Portal project");
+        this._log.Info("Finished removing UMC users from TIA Portal project");
       }
       if (deleteProjectUsers)
       {
-        this._log.Info((object) "Delete local project users");
+        this._log.Info("Delete local project users");
         List<ProjectUser> projectUserList = new List<ProjectUser>();
         foreach (ProjectUser projectUser in (IEnumerable<ProjectUser>) this._umacConfigurator.ProjectUsers)
         {
           if (UmacCredentialsSetter.CredentialsAreSet && ((Engineering.Umac.User) projectUser).Name == UmacCredentialsSetter.GetCredentials().UserName)
           {
-            this._log.Info((object) "Skip currently logged in user");
+            this._log.Info("Skip currently logged in user");
           }
           else if (((Engineering.Umac.User) projectUser).Name == "Anonymous")
           {
             if (this.AnonymousUserIsActive())
             {
-              this._log.Info((object) "Deactivate Anonymous user");
+              this._log.Info("Deactivate Anonymous user");
               this.DeactivateAnonymousUser();
             }
           }
@@ -887,7 +887,7 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         }
         foreach (ProjectUser projectUser in projectUserList)
         {
-          this._log.Info((object) ("Delete project user " + ((Engineering.Umac.User) projectUser).Name));
+          this._log.Info("Delete project user " + ((Engineering.Umac.User) projectUser).Name);
           try
           {
             projectUser.Delete();
@@ -898,34 +898,34 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
             // other error stops the whole import.
             if (ex.Message.Contains("Logged-in user cannot delete / deactivate itself"))
             {
-              this._log.Warn((object) ("Project user \"" + ((Engineering.Umac.User) projectUser).Name + "\" currently is logged-in, delete this user is not possible..."));
+              this._log.Warn("Project user \"" + ((Engineering.Umac.User) projectUser).Name + "\" currently is logged-in, delete this user is not possible...");
               continue;
             }
             else
               throw;
           }
         }
-        this._log.Info((object) "Finished deleting project users from TIA Portal project");
+        this._log.Info("Finished deleting project users from TIA Portal project");
       }
       if (!deleteCustomRoles)
         return;
-      this._log.Info((object) "Delete custom roles");
+      this._log.Info("Delete custom roles");
       List<CustomRole> customRoleList = new List<CustomRole>();
       foreach (CustomRole customRole in (IEnumerable<CustomRole>) this._umacConfigurator.CustomRoles)
         customRoleList.Add(customRole);
       foreach (CustomRole customRole in customRoleList)
       {
-        this._log.Info((object) ("Delete custom role " + ((Engineering.Umac.Role) customRole).Name));
+        this._log.Info("Delete custom role " + ((Engineering.Umac.Role) customRole).Name);
         customRole.Delete();
       }
-      this._log.Info((object) "Finished deleting custom roles from TIA Portal project");
+      this._log.Info("Finished deleting custom roles from TIA Portal project");
     }
 
     private void DeactivateAnonymousUser()
     {
       // Only a log message is written here; the code continues and calls Deactivate anyway.
       if (!this._umacConfigurator.AnonymousUser.IsActive)
-        this._log.Info((object) "Failed to deactivate anonymous user: Anonymous user is already deactivated");
+        this._log.Info("Failed to deactivate anonymous user: Anonymous user is already deactivated");
       foreach (Engineering.Umac.Role role in ((IEnumerable<Engineering.Umac.Role>) ((Engineering.Umac.User) this._umacConfigurator.AnonymousUser).Roles).ToList<Engineering.Umac.Role>())
         ((Engineering.Umac.User) this._umacConfigurator.AnonymousUser).Roles.Remove(role);
       this._umacConfigurator.AnonymousUser.Deactivate();
@@ -938,16 +938,16 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
       GeneralSettingsDefinition generalSettings = umacConfiguration.GeneralSettings;
       if (string.IsNullOrEmpty(generalSettings.ProjectProtectorUsername))
       {
-        this._log.Warn((object) "No project username is specified in the configuration file\n");
+        this._log.Warn("No project username is specified in the configuration file\n");
       }
       else
       {
-        this._log.Info((object) "Project username was successfully read from configuration file");
+        this._log.Info("Project username was successfully read from configuration file");
         userName = generalSettings.ProjectProtectorUsername;
       }
       if (string.IsNullOrEmpty(generalSettings.ProjectProtectorPassword))
       {
-        this._log.Warn((object) "No project password is specified in the configuration");
+        this._log.Warn("No project password is specified in the configuration");
       }
       else
       {
@@ -962,13 +962,13 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
           char c = str[index];
           password.AppendChar(c);
         }
-        this._log.Info((object) "Project password was successfully read from configuration file");
+        this._log.Info("Project password was successfully read from configuration file");
       }
       // A project that already has engineering function rights is treated as protected. Protection
       // is then skipped even when a protector username and password are configured.
       if (this._umacConfigurator.EngineeringFunctionRights.Count > 0)
       {
-        this._log.Info((object) ("Project is already protected, protector user " + userName + " will not be added, skip protection... "));
+        this._log.Info("Project is already protected, protector user " + userName + " will not be added, skip protection... ");
         return;
       }
       // Protection only happens when both a username and a non-empty password are present. If
@@ -983,18 +983,18 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
         string name = "ThisIsTestProtectorUserToDelete";
         this._umacConfigurator.ProjectUsers.Create(name, password).Delete();
         this._tiaProject.ProtectProject(userName, password);
-        this._log.Info((object) "Project successfully protected");
+        this._log.Info("Project successfully protected");
       }
       catch (Exception ex) when (ex is Siemens.Engineering.EngineeringException || ex is NonRecoverableException)
       {
-        this._log.Error((object) ("Could not protect the project with user: " + userName));
+        this._log.Error("Could not protect the project with user: " + userName);
         // Only a single detail message is unwrapped into the thrown exception. With zero or
         // several details, the top-level message is used. This cast assumes an
         // EngineeringException, while the filter also admits NonRecoverableException.
         if (((Siemens.Engineering.EngineeringException) ex).DetailMessageData.Count == 1)
         {
           string text = ((Siemens.Engineering.EngineeringException) ex).DetailMessageData[0].Text;
-          this._log.Error((object) text.Trim());
+          this._log.Error(text.Trim());
           throw new OpennessAccessException(text);
         }
         else
