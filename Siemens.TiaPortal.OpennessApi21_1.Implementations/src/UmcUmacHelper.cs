@@ -1087,11 +1087,7 @@ public class UmcUmacHelper
                 // all others go on to the Anonymous check and the delete list.
                 if (UmacCredentialsSetter.CredentialsAreSet && item.Name == UmacCredentialsSetter.GetCredentials().UserName)
                 {
-                    var user = UmacCredentialsSetter.GetCredentials();
-                    if (item.Name == user.UserName)
-                    {
-                        _log.Debug("Skip currently logged in user");
-                    }
+                    _log.Debug("Skip currently logged in user");
                     continue;
                 }
                 else
