@@ -115,7 +115,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
                 // When an instance name is given, the instance scope is set; otherwise the plain PLC
                 // scope is set.
-                if (instanceName != null && plcSoftware != null)
+                if (instanceName != null)
                 {
                     _applicationTestCase.SetScope(plcSoftware, instanceName,openExecutionMode);
                 }

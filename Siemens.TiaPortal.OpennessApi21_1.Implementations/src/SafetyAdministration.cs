@@ -288,7 +288,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                     }
                     // All existing runtime groups are deleted before the file's groups are
                     // created, so the import replaces them rather than merging.
-                    foreach (Siemens.Engineering.Safety.RuntimeGroup rungc in _safetyAdministration.RuntimeGroups.Cast<Siemens.Engineering.Safety.RuntimeGroup>().ToList())
+                    foreach (Siemens.Engineering.Safety.RuntimeGroup rungc in _safetyAdministration.RuntimeGroups.ToList())
                     {
                         rungc.Delete();
                     }
