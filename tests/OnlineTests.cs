@@ -119,7 +119,18 @@ namespace Openness.Tests
                 Assert.Throws<OpennessAccessException>(() => _host.Portal.ShowOnlineFingerPrints("PN/IE", "Ethernet", "127.0.0.8")).Message);
 
             plc.GoOnline("PN/IE", "Ethernet", "127.0.0.8");
-            _host.Portal.ShowOnlineFingerPrints("PN/IE", "Ethernet", "127.0.0.8");
+            // The device asks for its read access password, which only UPGRADER_P_READ_ACCESS_PW gives.
+            Assert.Contains("read access password",
+                Assert.Throws<OpennessAccessException>(() => _host.Portal.ShowOnlineFingerPrints("PN/IE", "Ethernet", "127.0.0.8")).Message);
+            Environment.SetEnvironmentVariable("UPGRADER_P_READ_ACCESS_PW", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("read")));
+            try
+            {
+                _host.Portal.ShowOnlineFingerPrints("PN/IE", "Ethernet", "127.0.0.8");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UPGRADER_P_READ_ACCESS_PW", null);
+            }
             Assert.Contains(Host.ReadLog(log), line => line.Contains("ShowOnlineFingerPrints - Hardware :::: "));
             Assert.Contains(Host.ReadLog(log), line => line.Contains("ShowOnlineFingerPrints - Software/BlockGroup :::: "));
 

@@ -51,6 +51,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// </summary>
         internal const string SafetyPasswordVariable = "UPGRADER_P_SAFETY_PW";
 
+        /// <summary>
+        /// Environment variable that holds the read access password of an online device, Base64
+        /// encoded like UPGRADER_P_PW.
+        /// </summary>
+        internal const string ReadAccessPasswordVariable = "UPGRADER_P_READ_ACCESS_PW";
+
         #region paths and names
 
         /// <summary>

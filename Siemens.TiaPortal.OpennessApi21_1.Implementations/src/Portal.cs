@@ -932,13 +932,13 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         {
             if (onlineConfiguration is OnlineReadAccessPassword onlineReadAccessPassword)
             {
-                string password = "passWD";
-                var secureStringPassword = new SecureString();
-                foreach (var c in password)
+                // The password is read from the environment; when it is not set, none is given
+                // and the device refuses the read.
+                string encodedPassword = Environment.GetEnvironmentVariable(BasicHelper.ReadAccessPasswordVariable);
+                if (!string.IsNullOrEmpty(encodedPassword))
                 {
-                    secureStringPassword.AppendChar(c);
+                    onlineReadAccessPassword.SetPassword(BasicHelper.DecodeBase64String(encodedPassword));
                 }
-                onlineReadAccessPassword.SetPassword(secureStringPassword);
             }
             else
             {
