@@ -153,7 +153,13 @@ namespace Openness.Tests
 
             // The project folder named inside the archive ("Mill") exists already.
             Assert.Contains("Mill", Assert.Throws<InvalidOperationException>(() => Portal.RetrieveArchive(target, archive, false)).Message);
-            Assert.Equal("Mill", Portal.RetrieveArchive(target, archive, true).GetProperty("Name"));
+            var mill = Portal.RetrieveArchive(target, archive, true);
+            Assert.Equal("Mill", mill.GetProperty("Name"));
+            // The retrieved project has unsaved changes: it stays open.
+            mill.SetVirtualPlcSupport(true);
+            var again = _host.NewFolder("retrieved-again");
+            Assert.Contains("unsaved", Assert.Throws<NotSupportedException>(() => Portal.RetrieveArchive(again, archive, false)).Message);
+            Assert.Empty(Directory.GetFileSystemEntries(again));
             var wrong = Path.Combine(archives, "Backup.zip");
             File.Copy(archive, wrong);
             Assert.Throws<NotSupportedException>(() => Portal.RetrieveArchive(target, wrong, false));

@@ -365,8 +365,12 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                         localSession?.Close();
                     }
 
-                    // A regular primary project is closed here without any check for unsaved
-                    // changes, unlike CreateProject.
+                    // A regular primary project with unsaved changes stops the call too, as in
+                    // CreateProject.
+                    if (project != null && project.IsModified)
+                    {
+                        throw new NotSupportedException("An unsaved project is still open.");
+                    }
                     project?.Close();
 
                     _log.Info($"Retrieving project from archive '{archiveFileInfo}' to '{targetDirectoryPath}'...");
