@@ -161,10 +161,10 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                 switch (this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode)
                 {
                     case BlockNumbersManagementMode.Automatic:
-                        output.Settings.AssignmentOfBlockNumbers.ManagementMode = Enums.BlockNumbersManagementMode.Manual;
+                        output.Settings.AssignmentOfBlockNumbers.ManagementMode = Enums.BlockNumbersManagementMode.Automatic;
                         break;
                     case BlockNumbersManagementMode.Manual:
-                        output.Settings.AssignmentOfBlockNumbers.ManagementMode = Enums.BlockNumbersManagementMode.Automatic;
+                        output.Settings.AssignmentOfBlockNumbers.ManagementMode = Enums.BlockNumbersManagementMode.Manual;
                         break;
                     default: throw new ArgumentOutOfRangeException(nameof(this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode), this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode, null);
                 }
@@ -255,10 +255,10 @@ namespace Siemens.TiaPortal.OpennessApi18.Implementations
                     switch (saconf.Settings.AssignmentOfBlockNumbers.ManagementMode)
                     {
                         case Enums.BlockNumbersManagementMode.Automatic:
-                            this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.Manual;
+                            this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.Automatic;
                             break;
                         case Enums.BlockNumbersManagementMode.Manual:
-                            this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.Automatic;
+                            this._safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.Manual;
                             break;
                         default: throw new ArgumentOutOfRangeException(nameof(saconf.Settings.AssignmentOfBlockNumbers.ManagementMode), saconf.Settings.AssignmentOfBlockNumbers.ManagementMode, null);
                     }
