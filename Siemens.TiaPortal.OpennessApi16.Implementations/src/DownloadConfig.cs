@@ -339,7 +339,6 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             SetExpandDownloadSelection();
             SetConsistentBlocksDownloadSelection();
             SetAllBlocksDownloadSelection();
-            SetDataBlockReinitializationSelection();
         }
 
         /// <summary>
