@@ -58,10 +58,10 @@ namespace Openness.Tests
             Assert.Empty(unified.GetGraphicLists());
             Assert.Empty(unified.GetHmiTagTables("Missing"));
 
-            // What the code says a Unified HMI can't export: screens as XML, connections (logged, no file), alarms.
+            // What the code says a Unified HMI can't export: screens as XML, connections, alarms.
             var output = _host.NewFolder("unified-export");
             Assert.Throws<NotSupportedException>(() => unified.GetScreens().First().Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false));
-            connection.Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false);
+            Assert.Throws<NotSupportedException>(() => connection.Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false));
             Assert.Empty(Directory.GetFiles(output));
             Assert.Throws<NotImplementedException>(() => unified.GetAlarms().First().Export(output, GeneralExportFormats.UserXML, GeneralExportOptions.WithDefaults, false));
         }

@@ -51,8 +51,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 		}
 
 		/// <summary>
-		/// Unlike the other wrappers, a Unified connection does not throw here; it only logs an
-		/// error and no file is written.
+		/// A Unified connection throws NotSupportedException here and no file is written.
 		/// </summary>
 		protected override void InnerExport(string filePath, Siemens.TiaPortal.OpennessContracts.Enums.ExportOptions exportOptions)
 		{
@@ -63,7 +62,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 			}
 			else
 			{
-				_log.Error("HmiUnified connection cannot be exported");
+				throw new NotSupportedException("HmiUnified connection cannot be exported");
 			}
 		}
 

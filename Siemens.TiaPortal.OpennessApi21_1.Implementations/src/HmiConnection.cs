@@ -80,9 +80,8 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         /// <param name="exportOptions">The export options</param>
         protected override void InnerExport(string filePath, GeneralExportOptions exportOptions)
         {
-            // Only classic connections reach the export call; a unified connection is logged as an
-            // error and the method returns without throwing, so no file is written and the caller
-            // sees no exception.
+            // Only classic connections reach the export call; a unified connection throws
+            // NotSupportedException and no file is written.
             if (GetHmiType() == HmiType.Default)
             {
                 ((Siemens.Engineering.Hmi.Communication.Connection)_hmiConnection).Export(new FileInfo(filePath),
@@ -93,7 +92,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                           " exported successfully");
             }
             else
-                _log.Error("HmiUnified connection cannot be exported");
+                throw new NotSupportedException("HmiUnified connection cannot be exported");
         }
 
         /// <summary>
