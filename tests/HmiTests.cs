@@ -208,6 +208,7 @@ namespace Openness.Tests
 
             Assert.Equal(new[] { "Calc", "Init" }, comfort.GetScripts().Select(s => s.GetName()).OrderBy(n => n));
             Assert.Equal(new[] { "Calc" }, comfort.GetScripts("Lib/Tools").Select(s => s.GetName()));
+            Assert.Throws<NotSupportedException>(() => comfort.GetScripts().First().Export(_host.NewFolder("vb-documents"), GeneralExportFormats.SourceAndXML, GeneralExportOptions.WithDefaults, false));
             Assert.Equal("States", Assert.Single(comfort.GetTextLists()).GetName());
             Assert.Equal("Lamps", Assert.Single(comfort.GetGraphicLists()).GetName());
             Assert.Equal("PlcLink", Assert.Single(comfort.GetConnections()).GetName());

@@ -88,7 +88,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
 
         /// <summary>
         /// This exports a unified module into the directory under the module's own naming, and the
-        /// file name argument is never used. Classic scripts do nothing here and raise no error.
+        /// file name argument is never used. Classic scripts throw NotSupportedException.
         /// </summary>
         protected override void InnerExportAsDocuments(DirectoryInfo dir,string fileNameWithoutExtension)
         {
@@ -96,6 +96,10 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             {
                 ((HmiScriptModule)_hmiScript).Export(dir);
                 this._log.Info($"HMI JS script: {((HmiScriptModule)_hmiScript).Name} exported successfully");
+            }
+            else
+            {
+                throw new NotSupportedException("HmiClassic Script cannot be exported as SimaticSD");
             }
         }
 
