@@ -58,6 +58,7 @@ namespace Openness.Tests
             Host.Write(root, "Type.xml", Element("SW.Types.PlcStruct", "Type"));
             Host.Write(root, "Broken.xml", "<Document><Nothing/></Document>");
             Host.Write(root, "Lower.SCL", "FUNCTION \"Lower\" : Void\nBEGIN\nEND_FUNCTION\n");
+            Host.Write(root, "Empty.s7dcl", "");
             var log = _host.UseLog("flat");
 
             plc.ImportBlocks(root, null, GeneralImportOptions.Ignore);
@@ -70,6 +71,9 @@ namespace Openness.Tests
             Assert.Equal(new[] { "One", "Two" }, plc.GetProgramBlocks("").Select(b => b.GetName()).OrderBy(n => n));
             Assert.Equal(new[] { "Type" }, plc.GetUserDataTypes("").Select(t => t.GetName()));
             Assert.Empty(plc.GetExternalSources(""));
+            // A document that holds no block is reported, not logged as imported.
+            Assert.Equal(2, lines.Count(line => line.Contains("Import message: ") && line.Contains("holds no block")));
+            Assert.DoesNotContain(lines, line => line.Contains("Successfully imported") && line.EndsWith("Empty.s7dcl"));
             Assert.Throws<DirectoryNotFoundException>(() => plc.ImportBlocks(Path.Combine(root, "missing"), null, GeneralImportOptions.Ignore));
         }
 

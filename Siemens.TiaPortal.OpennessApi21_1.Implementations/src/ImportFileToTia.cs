@@ -112,13 +112,17 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
                                 blockInfo.Key,
                                 BasicHelper.ParseImportDocumentOptions(importOptions));
                         
-                        // Only a Warnings state logs messages; other states pass silently.
-                        if (importResult.State == DocumentResultState.Warnings)
+                        // Warnings and errors log their messages; an Error state imported nothing.
+                        if (importResult.State != DocumentResultState.Succeeded)
                         {
                             foreach (var msg in importResult.Messages)
                             {
                                 _log.Error(string.Format("Import message: {0}", msg));
                             }
+                        }
+                        if (importResult.State == DocumentResultState.Error)
+                        {
+                            return;
                         }
                         break;
                     default:
