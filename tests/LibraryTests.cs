@@ -55,6 +55,7 @@ namespace Openness.Tests
             library.Import(Sources(), "PLC_1", "Unknown", string.Empty, "Other");
             Assert.Equal(2, library.GetTypes().Count);
             Assert.Null(library.FindLibraryType("Nothing"));
+            Assert.Throws<DirectoryNotFoundException>(() => library.Import(Path.Combine(Sources(), "missing"), "PLC_1", string.Empty, string.Empty, "Lib"));
         }
 
         [Fact]

@@ -325,8 +325,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
         }
 
         /// <summary>
-        /// Any exception from this subtree is logged and swallowed. The rest of that subtree is
-        /// skipped, while sibling directories handled by the caller still run.
+        /// Any exception from this subtree is logged and thrown on, so the import stops there.
         /// </summary>
         private void CreateSubFoldersAndParse(Siemens.Engineering.Library.Types.LibraryTypeFolder? folder, string directory, List<string> groups, SoftwareContainer? softwareContainer, string softwareUnitName)
         {
@@ -340,6 +339,7 @@ namespace Siemens.TiaPortal.OpennessApi21_1.Implementations
             catch (Exception ex)
             {
                 _log.Error(ex.Message ?? "");
+                throw;
             }
         }
 
